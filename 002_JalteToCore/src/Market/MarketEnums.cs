@@ -1,0 +1,181 @@
+namespace JalteTo.Core.Market;
+
+/// <summary>
+/// Whether convergence levels must hold together or may build up over time.
+/// </summary>
+public enum ConvergenceCounting
+{
+    Together,
+    Accumulate,
+}
+
+public enum ConvergenceDirection
+{
+    Up,
+    Neutral,
+    Down,
+}
+
+/// <summary>
+/// Levels reached in order, Done after L3.
+/// </summary>
+public enum ConvergencePhase
+{
+    L1,
+    L2,
+    L3,
+    Done,
+}
+
+public enum ConvergenceStatus
+{
+    Wait,
+    Pin,
+    Hit,
+    Miss,
+    Expired,
+    TimedOut,
+}
+
+/// <summary>
+/// How the cycle trend gates a setup.
+/// </summary>
+public enum CycleFilter
+{
+    Ignore,
+    Friendly,
+    NotAgainst,
+    MinScore,
+    MaxScore,
+}
+
+public enum CycleTrend
+{
+    Unknown,
+    Up,
+    PullbackUp,
+    Sideways,
+    BounceDown,
+    Down,
+}
+
+public enum DiscoverCategory
+{
+    MostActive,
+    BigMovers,
+    UnusualVolume,
+    Peers,
+    LeadingSectors,
+    Community,
+    Earnings,
+}
+
+/// <summary>
+/// The direction of a feed switch, None if no switch.
+/// </summary>
+public enum FailoverChange
+{
+    None,
+    ToBackup,
+    ToPrimary,
+}
+
+public enum FeedHealthChange
+{
+    None,
+    Stalled,
+    Recovered,
+    Ended,
+}
+
+public enum FeedHealthState
+{
+    Ok,
+    Stalled,
+}
+
+/// <summary>
+/// Why a feed counts as stalled.
+/// </summary>
+public enum FeedStallKind
+{
+    None,
+    SamePrices,
+    Unreachable,
+    NoPoll,
+    Paused,
+}
+
+public enum MarketFilter
+{
+    Ignore,
+    Up,
+    Down,
+}
+
+public enum MoverList
+{
+    Gainers,
+    Losers,
+    Active,
+}
+
+/// <summary>
+/// How old a quote is, from live down to saved.
+/// </summary>
+public enum QuoteFreshness
+{
+    Live,
+    Recent,
+    Delayed,
+    Closed,
+    Saved,
+}
+
+public enum SetupBias
+{
+    Bull,
+    Neutral,
+    Bear,
+}
+
+public enum SetupDirection
+{
+    Up,
+    Neutral,
+    Down,
+}
+
+/// <summary>
+/// How long after a setup it is judged.
+/// </summary>
+public enum SetupEvalPeriod
+{
+    Min15,
+    Min30,
+    Hour1,
+    Hour2,
+    Hour4,
+    EndOfDay,
+}
+
+public enum SetupHighlightMode
+{
+    Row,
+    Text,
+}
+
+public enum SetupRowLayout
+{
+    Auto,
+    OneLine,
+    TwoLines,
+}
+
+public enum SetupStatus
+{
+    Active,
+    Hit,
+    Miss,
+    Expired,
+}
