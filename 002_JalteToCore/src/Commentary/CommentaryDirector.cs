@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.Text.Json.Serialization;
-using JalteTo.Core.Cube;
-using JalteTo.Core.Lab;
-using JalteTo.Core.Lessons;
 
 namespace JalteTo.Core.Commentary;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using JalteTo.Core.Cache;
 using JalteTo.Core.Historical;
 using JalteTo.Core.Market;
 

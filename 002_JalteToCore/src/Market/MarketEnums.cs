@@ -49,16 +49,6 @@ public enum CycleFilter
     MaxScore,
 }
 
-public enum CycleTrend
-{
-    Unknown,
-    Up,
-    PullbackUp,
-    Sideways,
-    BounceDown,
-    Down,
-}
-
 public enum DiscoverCategory
 {
     MostActive,
@@ -80,32 +70,6 @@ public enum FailoverChange
     ToPrimary,
 }
 
-public enum FeedHealthChange
-{
-    None,
-    Stalled,
-    Recovered,
-    Ended,
-}
-
-public enum FeedHealthState
-{
-    Ok,
-    Stalled,
-}
-
-/// <summary>
-/// Why a feed counts as stalled.
-/// </summary>
-public enum FeedStallKind
-{
-    None,
-    SamePrices,
-    Unreachable,
-    NoPoll,
-    Paused,
-}
-
 public enum MarketFilter
 {
     Ignore,
@@ -118,18 +82,6 @@ public enum MoverList
     Gainers,
     Losers,
     Active,
-}
-
-/// <summary>
-/// How old a quote is, from live down to saved.
-/// </summary>
-public enum QuoteFreshness
-{
-    Live,
-    Recent,
-    Delayed,
-    Closed,
-    Saved,
 }
 
 public enum SetupBias

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using JalteTo.Core.Crypto;
-using JalteTo.Core.Storage;
 
 namespace JalteTo.Core.Trades;
 
