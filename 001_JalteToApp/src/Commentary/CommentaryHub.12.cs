@@ -1,5 +1,4 @@
 using System;
-using JalteTo.App.Shared;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -10,11 +9,7 @@ using System.Windows;
 using JalteTo.App.Services;
 using JalteTo.Core;
 using JalteTo.Core.Commentary;
-using JalteTo.Core.Events;
-using JalteTo.Core.Integrations;
 using JalteTo.Core.Market;
-using JalteTo.Core.Scoring;
-using JalteTo.Core.Util;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Windows.Threading;

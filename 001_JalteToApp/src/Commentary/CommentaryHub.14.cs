@@ -8,15 +8,10 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using JalteTo.Core;
-using JalteTo.Core.Analytics;
 using JalteTo.Core.Commentary;
 using JalteTo.Core.Diagnostics;
-using JalteTo.Core.Infrastructure;
 using JalteTo.Core.Market;
-using JalteTo.Core.Ops;
 using JalteTo.Core.Security;
-using JalteTo.Core.Trading;
-using JalteTo.App.Brokers;
 
 namespace JalteTo.App.Commentary;
 

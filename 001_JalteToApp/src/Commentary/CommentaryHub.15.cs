@@ -4,9 +4,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
-using JalteTo.App.Components;
 using JalteTo.Core.Commentary;
-using JalteTo.Core.Markers;
 using JalteTo.Core.Market;
 using JalteTo.Core.Security;
 

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using JalteTo.App.Avatars;
 using JalteTo.Core.Commentary;
 using JalteTo.Core.Market;
 using Win = System.Windows;

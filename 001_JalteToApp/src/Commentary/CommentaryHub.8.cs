@@ -3,9 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Text.Json;
 using JalteTo.Core.Commentary;
-using JalteTo.Core.Indicators;
 using JalteTo.Core.Market;
-using JalteTo.Core.Ollama;
 
 namespace JalteTo.App.Commentary;
 

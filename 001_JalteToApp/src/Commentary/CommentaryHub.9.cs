@@ -3,15 +3,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using JalteTo.App.Services;
 using JalteTo.Core.Commentary;
-using JalteTo.Core.Flow;
-using JalteTo.Core.Scans;
 using System.Threading.Channels;
 using System.Windows.Threading;
 using JalteTo.Core.Files;
 using JalteTo.Core.Market;
-using JalteTo.Core.Signals;
-using JalteTo.Platform;
-using JalteTo.Core.Chart;
 
 
 namespace JalteTo.App.Commentary;

@@ -10,12 +10,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using JalteTo.App.Application;
-using JalteTo.App.Broker;
-using JalteTo.App.Diagnostics;
-using JalteTo.App.Market;
 using JalteTo.App.Overlays;
-using JalteTo.Core.Alerts;
 using JalteTo.Core.Commentary;
 using JalteTo.Core.Market;
 

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using JalteTo.Core.Commentary;
-using JalteTo.Core.Tradovate;
-using JalteTo.Core.Triggers;
 using System.IO;
 using System.Net.Http;
 using System.Net.WebSockets;

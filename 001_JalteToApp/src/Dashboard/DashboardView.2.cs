@@ -13,26 +13,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using JalteTo.App.BarReplay;
 using JalteTo.App.Commentary;
-using JalteTo.App.Helio;
-using JalteTo.App.Narration;
-using JalteTo.App.News;
-using JalteTo.App.Onboarding;
-using JalteTo.App.UI;
-using JalteTo.Core.AI;
-using JalteTo.Core.Alpaca;
-using JalteTo.Core.Alerts;
-using JalteTo.Core.Calendar;
 using JalteTo.Core.Crypto;
 using JalteTo.Core.Files;
-using JalteTo.Core.Live;
 using JalteTo.Core.Market;
-using JalteTo.Core.Models;
-using JalteTo.Core.Patterns;
-using JalteTo.Core.Replay;
 using JalteTo.Core.Settings;
-using JalteTo.Core.Spread;
 
 namespace JalteTo.App.Dashboard
 {

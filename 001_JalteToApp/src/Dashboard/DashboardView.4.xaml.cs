@@ -7,14 +7,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using JalteTo.App.Alerts;
 using JalteTo.App.Commentary;
 using JalteTo.Core.Diagnostics;
 using JalteTo.Core.Display;
 using JalteTo.Core.Files;
-using JalteTo.Core.Indicators;
 using JalteTo.Core.License;
-using JalteTo.Core.Patterns;
 using JalteTo.Core.Settings;
 using JalteTo.Core.Market;
 

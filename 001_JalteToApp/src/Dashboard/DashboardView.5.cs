@@ -7,19 +7,14 @@ using System.Linq;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using JalteTo.App.Assistant;
-using static JalteTo.Core.Text.Display;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using JalteTo.Core.Commentary;
 using JalteTo.Core.Crypto;
 using JalteTo.Core.Display;
-using JalteTo.Core.Journal;
 using JalteTo.Core.Market;
 using JalteTo.Core.Settings;
-using JalteTo.Core.Stock;
-using JalteTo.Core.Stock.Scorecards;
 
 namespace JalteTo.App.Dashboard
 {

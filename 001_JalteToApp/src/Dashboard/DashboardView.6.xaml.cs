@@ -5,16 +5,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using JalteTo.App.Alerts;
 using JalteTo.App.Commentary;
 using JalteTo.App.Services;
-using JalteTo.App.Helpers;
-using JalteTo.Core.Alerts;
 using JalteTo.Core.Display;
-using JalteTo.Core.ExitRules;
 using JalteTo.Core.Market;
-using JalteTo.Core.Models;
-using JalteTo.Core.Services;
 using JalteTo.Core.Settings;
 
 namespace JalteTo.App.Dashboard;

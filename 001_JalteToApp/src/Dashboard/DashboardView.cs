@@ -20,7 +20,6 @@ using JalteTo.Core.Commentary;
 using JalteTo.Core.Diagnostics;
 using JalteTo.Core.Files;
 using JalteTo.Core.Market;
-using JalteTo.Core.Scanner;
 using JalteTo.Core.Settings;
 
 namespace JalteTo.App.Dashboard

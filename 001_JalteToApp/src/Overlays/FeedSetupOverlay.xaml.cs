@@ -10,7 +10,6 @@ using JalteTo.Core.Market;
 using JalteTo.Core.Connections;
 using JalteTo.Core.Display;
 using JalteTo.Core.Settings;
-using JalteTo.Core.Workspace;
 
 namespace JalteTo.App.Overlays;
 
