@@ -102,6 +102,7 @@ public partial class App : Application
             MessageBox.Show(ex.Message, "Paddle configuration",
                 MessageBoxButton.OK, MessageBoxImage.Error);
             // Exits with code -1 before any connection or license service is created.
+            StartupUri = null;
             Shutdown(-1);
             return;
         }
