@@ -113,7 +113,6 @@ public static partial class DashboardTheme
     {
         var ink = DarkCardText || ThemeColor.IsLight(_card) ? "#1B2330" : "#E8EEF5";
         Brush("Brush.TickerCard", _card);
-        Brush("Brush.Card", _card);
         Brush("Brush.CardInk", ink);
         Brush("Brush.CardInkMuted", ink, 160);
         Brush("Brush.CardBorder", ink, 40);
@@ -127,8 +126,8 @@ public static partial class DashboardTheme
         if (ThemeColor.TryParse(_emptyText, out _, out _, out _)) Brush("Brush.IndicatorEmptyText", _emptyText);
         else Brush("Brush.IndicatorEmptyText", ink, 160);
         Brush("Brush.IndicatorEmptyBorder", ink, 50);
-        Brush("Brush.ChangeIdle", ink, 60);
-        Brush("Brush.TickerIdle", ink, 60);
+        Brush("Brush.ChangeIdle", ink, 160);
+        Brush("Brush.TickerIdle", ink, 160);
         PublishPalette();
         Changed?.Invoke();
     }
