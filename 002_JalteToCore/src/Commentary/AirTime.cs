@@ -35,7 +35,7 @@ public static class AirTime
     /// <summary>
     /// Only Light, Normal and Busy have a budget; any other value gives null.
     /// </summary>
-    public static (int Min, double Secs)? Budget(TalkBudget b) => b switch
+    public static (int Min, double gap)? Budget(TalkBudget b) => b switch
     {
         TalkBudget.Light => (20, 45),
         TalkBudget.Normal => (35, 25),

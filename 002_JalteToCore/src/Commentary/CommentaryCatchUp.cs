@@ -11,6 +11,17 @@ public enum Speaker
     Max,
 
     Riley,
+
+    /// <summary>Other names the hub and the Play-by-Play pickers use for the two voices.</summary>
+    Host = Max,
+    Anchor = Max,
+    Man = Max,
+    Gloss = Max,
+    RedundantBackup = Max,
+    Nova = Riley,
+    Alex = Riley,
+    Woman = Riley,
+    Analyst = Riley,
 }
 
 /// <summary>How a long miss is heard once the host is back.</summary>
@@ -21,4 +32,6 @@ public enum CatchUpStyle
 
     /// <summary>Every clip that was missed, in order.</summary>
     OneAtATime,
+
+    One = OneAtATime,
 }

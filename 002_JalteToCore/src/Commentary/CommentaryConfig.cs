@@ -13,6 +13,9 @@ public enum Chattiness
 
     /// <summary>A little more.</summary>
     Lively,
+
+    /// <summary>The fewest lines, e.g. while a single voice has a queue.</summary>
+    Quiet,
 }
 
 /// <summary>
@@ -33,4 +36,11 @@ public enum CommentaryLayoutMode
 
     /// <summary>The full two-card layout, side by side.</summary>
     Column,
+
+    /// <summary>The dashboard's own commentary layouts: ticker cards, the board, the big board,
+    /// or the commentary feed alone.</summary>
+    Tickers,
+    Board,
+    BigBoard,
+    Commentary,
 }

@@ -9,6 +9,8 @@ public enum AirMode
     WhenQuiet,
     RoundupOnly,
     Never,
+    /// <summary>Another name for Always.</summary>
+    On = Always,
 }
 
 /// <summary>
@@ -25,6 +27,8 @@ public enum AnnounceVoice
     Alternate,
     Max,
     Riley,
+    MaxOnly = Max,
+    NovaOnly = Riley,
 }
 
 /// <summary>
@@ -42,6 +46,10 @@ public enum ChartLayout
     Auto,
     Daily,
     Split,
+    /// <summary>The names the chart picker uses: the daily backdrop, the split for a chosen arc.</summary>
+    DailyAndToday = Auto,
+    DailyOnly = Daily,
+    TodayThenDaily = Split,
 }
 
 /// <summary>
@@ -92,6 +100,37 @@ public enum CommentKind
     Gap,
     Replay,
     CycleNote,
+    // Price moves, Watching through Invalidated: a catch-up replays them only when CatchUpMoves is on.
+    Watching,
+    Breakout,
+    Squeeze,
+    BreakVWAP,
+    LoseVWAP,
+    AboveVwap,
+    BelowVwap,
+    NewHigh,
+    NewLow,
+    BigMoveUp,
+    Surge,
+    Plunge,
+    GapAtOpen,
+    BounceUp,
+    BounceDown,
+    FailedBreakout,
+    FailedBreakdown,
+    Invalidated,
+
+    // The kinds the App's hub and Play-by-Play emit.
+    AbandonArmed, AboutToHit, ArcComplete, ArcExpired, ArcHit, ArcMiss, ArcNear, ArcNearFail,
+    ArcReset, ArcResult, ArcWatch, Around, BoardChip, BoardSummary, BounceHit, BounceMiss,
+    BuzzSpoken, Calendar, ChartShown, CoachCue, Convergence, CubeBuild, CubeExpired, CubePhase,
+    CubeTimeUp, DemoNote, Earnings, FillerMove, FuturesRead, GreenLight, Headline, Hit,
+    IndicatorChip, IndicatorHalfway, Lesson, LevelComplete, LevelFailed, LevelTimeout, Loss, MarketNote,
+    MicLine, Milestone, MilestoneTimeLow, Miss, NewsHighlight, NewsInsight, OperatorNote, Outcome,
+    OutcomeMiss, Pin, PostMortem, PostMortemMiss, PreSessionNote, PremarketMovers, Queued, ReplayPoint,
+    RoundUp, SessionEnd, SessionStart, SetupArmed, SetupExpired, SetupNearFail, SetupNearTarget, SetupTimeUp,
+    Slider, SocialPost, Strike, SuperBounce, SuperMilestone, Target, TargetHalf, TickUp,
+    TrapBail, TrapGrade, TrapSummary, Win,
 }
 
 public enum DayPhase
@@ -101,6 +140,8 @@ public enum DayPhase
     Midday,
     Close,
     After,
+    /// <summary>Weekends, holidays and overnight.</summary>
+    Closed,
 }
 
 /// <summary>
@@ -112,6 +153,15 @@ public enum EmotionMode
     Tags,
     Off,
     Sounds,
+    SmallSounds = Speed,
+    EngineTags = Tags,
+    RecordedSounds = Sounds,
+    Ignore = Off,
+    /// <summary>Human on the local engines; the Server reads the tags itself.</summary>
+    Dynamic,
+    Human,
+    Calm,
+    Flat,
 }
 
 public enum HostIntroMode
@@ -145,6 +195,9 @@ public enum NewsSliderMode
     Off,
     BigStories,
     AllStories,
+    BigStory = BigStories,
+    All = AllStories,
+    StorySlider = AllStories,
 }
 
 public enum OverlayLook
@@ -171,13 +224,28 @@ public enum PlayCalls
     Results,
     ResultsAndSetups,
     Everything,
+    ResultsOnly = Results,
+    Setups = ResultsAndSetups,
+    All = Everything,
 }
 
+/// <summary>
+/// The Play-by-Play plan. Focus is the base plan (Free, Solo and Analyst are its names in the
+/// panels), Desk adds the full calls (FullPbp), Floor adds Creator Studio and two voices
+/// (Studio, Multi). Booth is the advanced card the plans window shows between Desk and Floor.
+/// </summary>
 public enum PlayPlan
 {
     Focus,
     Desk,
+    Booth,
     Floor,
+    Free = Focus,
+    Solo = Focus,
+    Analyst = Focus,
+    FullPbp = Desk,
+    Studio = Floor,
+    Multi = Floor,
 }
 
 public enum PriceMode
@@ -185,6 +253,11 @@ public enum PriceMode
     Live,
     Hidden,
     Delayed,
+    /// <summary>Numbers are spoken only here, and only when live prices are allowed.</summary>
+    Auto = Live,
+    Off = Hidden,
+    /// <summary>Every tick goes to the overlay.</summary>
+    Tick,
 }
 
 public enum RecBlink
@@ -192,6 +265,8 @@ public enum RecBlink
     Blink,
     Slow,
     Steady,
+    None,
+    Off = None,
 }
 
 public enum RecPillStyle
@@ -205,6 +280,7 @@ public enum RoundupMode
     PlayByPlay,
     Roundups,
     Auto,
+    Off,
 }
 
 public enum ScreenName
@@ -212,6 +288,8 @@ public enum ScreenName
     Ticker,
     Name,
     Both,
+    OwnName = Name,
+    NameAndTicker = Both,
 }
 
 /// <summary>
@@ -232,12 +310,16 @@ public enum SliderKind
     SetupsToday,
     ConvergenceToday,
     CycleCharts,
+    Snapshot,
+    Hot, Premarket, MarketMover, Movers, Profile, Profile3, Setups, Cubes, Convergence, Hits,
+    Beats3, Moments, Term, Ceo, Story, StoryMoat, TrendingNews, TrendingWinners,
 }
 
 public enum SliderPlacement
 {
     Source,
     CentreStage,
+    OwnPage,
 }
 
 /// <summary>
@@ -249,6 +331,7 @@ public enum SpeechEngine
     Windows,
     Piper,
     Server,
+    Off = None,
 }
 
 /// <summary>
@@ -270,6 +353,11 @@ public enum TrapKind
     StopRunHigh,
     AbsorbBuy,
     AbsorbSell,
+    BreakoutFailed = FailedBreakout,
+    BearTrap = FailedBreakdown,
+    UpperBoundary,
+    BrkdayFake,
+    FirstHourFlush,
 }
 
 public enum VoiceChannels

@@ -10,9 +10,9 @@ public sealed record VideoPostInput
     /// Defaults to an empty list rather than null, so readers can enumerate Tickers, Events and
     /// Chapters without null checks when an initializer omits them.
     /// </summary>
-    public IReadOnlyList<(string Symbol, string Bias)> Tickers { get; init; } = Array.Empty<(string, string)>();
+    public IReadOnlyList<(string Ticker, string Name)> Tickers { get; init; } = Array.Empty<(string, string)>();
     public IReadOnlyList<CommentEvent> Events { get; init; } = Array.Empty<CommentEvent>();
-    public IReadOnlyList<(int Index, string Title, string Description)> Chapters { get; init; } = Array.Empty<(int, string, string)>();
+    public IReadOnlyList<(int Part, string At, string Title)> Chapters { get; init; } = Array.Empty<(int, string, string)>();
     /// <summary>
     /// Defaults to one part when not set.
     /// </summary>
