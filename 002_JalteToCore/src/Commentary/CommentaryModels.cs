@@ -146,6 +146,27 @@ public sealed class CommentaryVoice
     public EmotionMode Emotion { get; set; }
     public string FallbackVoice { get; set; } = "";
 
+    /// <summary>A voice stored as Windows with this set speaks through Piper.</summary>
+    public bool Piper { get; set; }
+    /// <summary>The gain the voice is played at, 1 = as made.</summary>
+    public double Volume { get; set; } = 1.0;
+
+    /// <summary>The voice card's delivery and look, as the Voices tab edits them.</summary>
+    public string Rate { get; set; } = "";
+    public string Pitch { get; set; } = "";
+    public string Pace { get; set; } = "";
+    public string Energy { get; set; } = "";
+    public string Ear { get; set; } = "";
+    public string Mouth { get; set; } = "";
+
+    /// <summary>Which presenters the colour bar follows: <see cref="FocusAll"/>, <see cref="FocusBoth"/>,
+    /// <see cref="FocusNone"/>, or this presenter alone, with <see cref="Companion"/> naming it.</summary>
+    public string Focus { get; set; } = FocusAll;
+    public string Companion { get; set; } = "";
+    public const string FocusAll = "all";
+    public const string FocusBoth = "both";
+    public const string FocusNone = "none";
+
     /// <summary>
     /// This role under a different emotion — same everything else. A CLONE, never a
     /// mutation of the original.
