@@ -10,4 +10,14 @@ public enum CryptoFeedMode
     Backup,
     Stalled,
     Paused,
+
+    // Other names the app uses for the same modes: Coinbase is the live primary feed, the backup
+    // prices come from the backup client, and a feed with no prices is stalled.
+    Primary = Live,
+    Coinbase = Live,
+    BackupPrices = Backup,
+    Binance = Backup,
+    NoPrices = Stalled,
+    Waiting = Paused,
+    Btc = Paused,
 }

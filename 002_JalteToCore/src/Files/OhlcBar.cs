@@ -12,4 +12,4 @@ public readonly record struct OhlcBar(
     decimal Low,
     decimal Close,
     decimal Volume,
-    decimal? Vwap);
+    decimal? Vwap = null);

@@ -90,7 +90,7 @@ public sealed class AlpacaNewsClient
                 // The summary may carry HTML — strip tags for the feed card's one-line blurb.
                 Summary: StripTags(S("summary")),
                 Source: source.Length > 0 ? char.ToUpperInvariant(source[0]) + source[1..] : "news",
-                CreatedAt: created,
+                At: created,
                 Symbols: symbols,
                 Url: S("url")));
         }

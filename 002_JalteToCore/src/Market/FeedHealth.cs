@@ -176,7 +176,7 @@ public sealed class FeedHealth
             DateTimeOffset? newestAt = null;
             foreach (var q in got.Values)
             {
-                if (q.At is not { } at) continue;
+                if (q.PriceAt is not { } at) continue;
                 if (newestAt is null || at > newestAt.Value) newestAt = at;
             }
 

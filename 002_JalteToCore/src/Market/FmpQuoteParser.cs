@@ -81,7 +81,8 @@ public static class FmpQuoteParser
         // zero.
         decimal? change = TryDecimal(item, out decimal actual, "change") ? actual : null;
         decimal? previous = TryDecimal(item, out decimal close, "previousClose", "previousclose", "prevclose") ? close : null;
-        found[symbol] = new LiveQuote(price, change, previous, QuoteTime.Read(item, false, "timestamp"), null);
+        // A change without a previous close still yields the day's move: the close is price less change.
+        found[symbol] = new LiveQuote(price, null, previous ?? (price - change), QuoteTime.Read(item, false, "timestamp"), null);
     }
 
     /// <summary>

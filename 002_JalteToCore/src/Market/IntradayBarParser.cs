@@ -115,12 +115,12 @@ public static class IntradayBarParser
         {
             var onDay = OnDay(source, exp);
             if (onDay.Count == 0)
-                return new ChartBars(Array.Empty<OhlcBar>(), exp, IsCurrentDay: true);
+                return new ChartBars(Array.Empty<OhlcBar>(), exp, IsToday: true);
             var session = RegularSession(onDay, exp);
             // Fewer than two regular-session bars is too few to draw a line. In that case the
             // whole Eastern day is shown, including extended hours.
-            var render = session.Count >= 2 ? session : onDay;
-            return new ChartBars(render, exp, IsCurrentDay: true);
+            var shown = session.Count >= 2 ? session : onDay;
+            return new ChartBars(shown, exp, IsToday: true);
         }
 
         var byDay = new SortedDictionary<DateOnly, List<OhlcBar>>();
@@ -152,14 +152,14 @@ public static class IntradayBarParser
             pick = byDay.Keys.Last();
 
         if (pick is null)
-            return new ChartBars(Array.Empty<OhlcBar>(), null, IsCurrentDay: false);
+            return new ChartBars(Array.Empty<OhlcBar>(), null, IsToday: false);
 
         var rows = byDay[pick.Value].OrderBy(b => b.Time).ToList();
         var sessionBars = RegularSession(rows, pick);
         var render = sessionBars.Count >= 2 ? sessionBars : rows;
-        // IsCurrentDay compares against the Eastern date of easternNow. That date assumes
+        // IsToday compares against the Eastern date of easternNow. That date assumes
         // easternNow already carries Eastern wall time.
-        return new ChartBars(render, pick, IsCurrentDay: pick == today);
+        return new ChartBars(render, pick, IsToday: pick == today);
     }
 
     /// <summary>Alpaca v2 /bars JSON. Returns bars and optional next_page_token (single-symbol responses).</summary>

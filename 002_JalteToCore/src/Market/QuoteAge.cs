@@ -23,6 +23,12 @@ public enum QuoteFreshness
     Closed,
     /// <summary>Nothing ticking — a saved value on screen.</summary>
     Saved,
+
+    // Other names the app uses for the same states.
+    Fresh = Live,
+    Warn = Delayed,
+    Stale = Delayed,
+    Unknown = Saved,
 }
 
 /// <summary>
