@@ -48,7 +48,7 @@ public sealed partial class CommentaryHub : IDisposable
                         DateTimeOffset.UtcNow.AddHours(-16), _cts?.Token ?? CancellationToken.None);
                     // Items tagged with more than four symbols are left out. The oldest are
                     // remembered first so the newest end up last; nine are kept.
-                    foreach (var n in seeded.News.Where(n => n.Symbols.Count <= 4)
+                    foreach (var n in seeded.Items.Where(n => n.Symbols.Count <= 4)
                                                  .OrderBy(n => n.At).TakeLast(9))
                         RememberNews(n.Symbols.FirstOrDefault(s => watched.Contains(s))
                             ?? n.Symbols.FirstOrDefault() ?? "",
@@ -144,7 +144,7 @@ public sealed partial class CommentaryHub : IDisposable
                         losers2 ? MoverList.Losers : MoverList.Actives,
                         _cts?.Token ?? CancellationToken.None);
                     // A non-null source is logged as a note.
-                    if (listed.MoversSource is { } why) Note($"Slider market-wide list: {why}");
+                    if (listed.Status is { } why) Note($"Slider market-wide list: {why}");
                     // Marks whole-market rows that are also on the board; the ★ hint appears only
                     // on the actives slide.
                     var boardSet = new HashSet<string>(boardTickers, StringComparer.OrdinalIgnoreCase);

@@ -146,10 +146,8 @@ public sealed partial class CommentaryWindow : Window
         box.ToolTip = "Eastern time, 24-hour (e.g. 9:30 or 15:00)";
         box.LostFocus += (_, _) =>
         {
-            // TryTime fills this by ref; the zero default is only used when parsing fails, and
-            // then nothing is saved.
-            var time = default(TimeSpan);
-            if (SchedulePlan.TryTime(box.Text, ref time))
+            // Nothing is saved when the text doesn't parse.
+            if (SchedulePlan.TryTime(box.Text, out var time))
             {
                 set(time.ToString(@"hh\:mm", CultureInfo.InvariantCulture));
                 ScheduleChanged();

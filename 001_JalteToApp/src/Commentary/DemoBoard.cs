@@ -353,7 +353,7 @@ internal sealed class DemoBoard : ICommentarySource
 
     public IReadOnlyList<SetupHit> CommentaryHits() => _hits;
     public IReadOnlyList<SetupDefinition> CommentarySetups() => [Push, Breakdown, Bounce];
-    public IReadOnlyList<(ConvergenceRun run, ConvergenceCube cube)> CommentaryRuns() => _runs;
+    public IReadOnlyList<(ConvergenceRun Run, ConvergenceCube? Cube)> CommentaryRuns() => _runs;
 
     /// <summary>The cast the script runs on.</summary>
     public IReadOnlyList<string> Tickers => _tickers;
@@ -407,7 +407,7 @@ internal sealed class DemoBoard : ICommentarySource
     public IReadOnlyList<string> CommentaryBoardTickers() =>
         _tickers.Concat(_others).Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();
 
-    public Task<(IReadOnlyList<MarketMover> Movers, string? Error)> CommentaryMoversAsync(
+    public Task<(IReadOnlyList<MarketMover> Movers, string? Status)> CommentaryMoversAsync(
         MoverList list, System.Threading.CancellationToken token)
     {
         // Losers reuses the same rows with the percent sign flipped.
@@ -430,7 +430,7 @@ internal sealed class DemoBoard : ICommentarySource
         new("RTY", "RTYUSD", 2244.1m, -1.2m, System.DateTime.UtcNow.AddMinutes(-10), "yahoo"),
     };
 
-    public Task<(IReadOnlyList<NewsItem> Items, string? Error)> CommentaryNewsAsync(
+    public Task<(IReadOnlyList<NewsItem> Items, string? Status)> CommentaryNewsAsync(
         System.Collections.Generic.IReadOnlyList<string> symbols, System.DateTimeOffset since, System.Threading.CancellationToken token)
         => Task.FromResult<(IReadOnlyList<NewsItem>, string?)>((System.Array.Empty<NewsItem>(), null));
 
@@ -502,7 +502,7 @@ internal sealed class DemoBoard : ICommentarySource
     }
 
     public void SetCommentaryFeed(ICommentarySource? feed) => _live.SetCommentaryFeed(feed);
-    public (double Left, double Right, double Top, double Bottom)? CommentaryStage() => _live.CommentaryStage();
+    public (double X, double Y, double W, double H)? CommentaryStage() => _live.CommentaryStage();
     public void SetCommentaryOnAir(bool onAir) => _live.SetCommentaryOnAir(onAir);
     public void SetCommentaryCardInfo(System.Collections.Generic.IReadOnlyList<(string Ticker, string Name)> tickers, bool prices, bool cycle, int hitRows) => _live.SetCommentaryCardInfo(tickers, prices, cycle, hitRows);
 

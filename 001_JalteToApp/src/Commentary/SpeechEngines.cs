@@ -1,3 +1,4 @@
+using System.IO;
 using JalteTo.Core.Commentary;
 using System.Net.Http.Json;
 using System.Speech.Synthesis;
@@ -299,5 +300,34 @@ public sealed class SpeechEngines
             default:
                 return "off (text only)";
         }
+    }
+
+    /// <summary>The voice pack beside the app: its folder of Piper voice files.</summary>
+    public static PackFolder VoicePack { get; } = new(Path.Combine(ChatterboxPack.Folder, "piper"));
+
+    /// <summary>The bundled Piper voices (one .onnx file each), by name.</summary>
+    public static IReadOnlyList<(string Voice, string Model)> AvailablePackVoices() => VoicePack.Voices();
+
+    /// <summary>
+    /// The loudness a voice plays at: Piper voices come out quieter than the Windows and server
+    /// voices, so they get a fixed lift; the others play as made.
+    /// </summary>
+    public static double VolumeBoost(CommentaryVoice v) =>
+        v.Engine == SpeechEngine.Piper || v is { Engine: SpeechEngine.Windows, Piper: true } ? 1.4 : 1.0;
+
+    /// <summary>A folder of Piper voice files.</summary>
+    public sealed class PackFolder(string folder)
+    {
+        public string Folder => folder;
+
+        public IReadOnlyList<(string Voice, string Model)> Voices() =>
+            Directory.Exists(folder)
+                ? Directory.EnumerateFiles(folder, "*.onnx", SearchOption.AllDirectories)
+                    .Select(f => (Path.GetFileNameWithoutExtension(f), f)).OrderBy(x => x.Item1).ToList()
+                : [];
+
+        /// <summary>The voice file for a bundled voice name; empty when the pack lacks it.</summary>
+        public string FindVoice(string name) =>
+            Voices().FirstOrDefault(x => string.Equals(x.Voice, name.Trim(), StringComparison.OrdinalIgnoreCase)).Model ?? "";
     }
 }
