@@ -111,8 +111,7 @@ public sealed record TrapLevel(string Name, decimal Price);
 public sealed record TrapSignal(TrapKind Kind, TrapLevel Level, decimal Extreme, decimal Price, int FromIndex, int ToIndex, decimal VolumeX)
 {
     /// <summary>True when the trap favours buyers (shorts were caught below a level).</summary>
-    public bool Bullish => Kind is TrapKind.FailedBreakdown or TrapKind.StopRunLow or TrapKind.AbsorbBuy
-        or TrapKind.BrkdayFake or TrapKind.FirstHourFlush;
+    public bool Bullish => Kind is TrapKind.FailedBreakdown or TrapKind.StopRunLow or TrapKind.AbsorbBuy;
     public string Label => Kind switch
     {
         TrapKind.FailedBreakout => "Failed breakout",
@@ -121,9 +120,6 @@ public sealed record TrapSignal(TrapKind Kind, TrapLevel Level, decimal Extreme,
         TrapKind.StopRunHigh => "Stop run over the high",
         TrapKind.AbsorbBuy => "Selling absorbed",
         TrapKind.AbsorbSell => "Buying absorbed",
-        TrapKind.UpperBoundary => "Rejected at the top",
-        TrapKind.BrkdayFake => "Fake breakdown",
-        TrapKind.FirstHourFlush => "First-hour flush",
         _ => Kind.ToString(),
     };
     public string Badge => "⚠ " + Label;

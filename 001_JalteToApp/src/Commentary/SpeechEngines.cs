@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using JalteTo.Core.Commentary;
 using System.Net.Http.Json;
 using System.Speech.Synthesis;
