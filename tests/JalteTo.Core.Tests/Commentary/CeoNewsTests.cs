@@ -8,7 +8,7 @@ public class CeoNewsTests
     private static readonly DateTimeOffset Now = new(2026, 3, 10, 12, 0, 0, TimeSpan.Zero);
 
     private static NewsItem News(string id, string headline, string[] symbols, double hoursAgo = 1, string summary = "")
-        => new(id, headline, summary, "benzinga", Now.AddHours(-hoursAgo), symbols, "https://news/" + id);
+        => new(long.Parse(id), headline, summary, "benzinga", Now.AddHours(-hoursAgo), symbols, "https://news/" + id);
 
     [Fact]
     public void Ceo_posts_found_in_the_news_are_added_once_with_their_quote()
