@@ -7,13 +7,22 @@ public enum ConvergenceCounting
 {
     Together,
     Accumulate,
+    /// <summary>The App's name for Accumulate.</summary>
+    Order = Accumulate,
 }
 
+/// <summary>
+/// The App also names Up as Long, Down as Short and Neutral as Either or Both.
+/// </summary>
 public enum ConvergenceDirection
 {
     Up,
     Neutral,
     Down,
+    Long = Up,
+    Short = Down,
+    Either = Neutral,
+    Both = Neutral,
 }
 
 /// <summary>
@@ -25,6 +34,20 @@ public enum ConvergencePhase
     L2,
     L3,
     Done,
+    /// <summary>Held off until the run is reset; the step engine never sets it.</summary>
+    AwaitingReset,
+    // The App's names for the same phases.
+    Layer1 = L1,
+    Layer2 = L2,
+    Step = L2,
+    L1ToL2 = L2,
+    StructureStop = L2,
+    Layer3 = L3,
+    Armed = L3,
+    Confirm = L3,
+    WaitingConfirm = L3,
+    Pinned = Done,
+    Holding = Done,
 }
 
 public enum ConvergenceStatus
@@ -35,6 +58,26 @@ public enum ConvergenceStatus
     Miss,
     Expired,
     TimedOut,
+    /// <summary>The App's own states; the step engine never sets them.</summary>
+    NoSetup,
+    InPlay,
+    // The App's names for the same states.
+    Pending = Wait,
+    Watch = Wait,
+    Building = Wait,
+    Pinned = Pin,
+    Armed = Pin,
+    Standing = Pin,
+    Open = Pin,
+    Complete = Pin,
+    Achieved = Hit,
+    HitTarget = Hit,
+    Target = Hit,
+    Failed = Miss,
+    Missed = Miss,
+    HitStop = Miss,
+    MissUnanswered = TimedOut,
+    Void = Expired,
 }
 
 /// <summary>
@@ -47,6 +90,19 @@ public enum CycleFilter
     NotAgainst,
     MinScore,
     MaxScore,
+    /// <summary>The long score is at least the short one.</summary>
+    BullCycle,
+    /// <summary>The short score is above the long one.</summary>
+    BearCycle,
+    // The App's names for the same filters.
+    Off = Ignore,
+    Any = Ignore,
+    Confirmed = Friendly,
+    Early = NotAgainst,
+    AtLeast = MinScore,
+    ScoreAtLeast = MinScore,
+    AtMost = MaxScore,
+    ScoreBelow = MaxScore,
 }
 
 public enum DiscoverCategory
@@ -68,6 +124,7 @@ public enum FailoverChange
     None,
     ToBackup,
     ToPrimary,
+    UsingBackup = ToBackup,
 }
 
 public enum MarketFilter
@@ -75,6 +132,7 @@ public enum MarketFilter
     Ignore,
     Up,
     Down,
+    Any = Ignore,
 }
 
 public enum MoverList
@@ -82,6 +140,7 @@ public enum MoverList
     Gainers,
     Losers,
     Active,
+    Actives = Active,
 }
 
 public enum SetupBias
@@ -89,13 +148,23 @@ public enum SetupBias
     Bull,
     Neutral,
     Bear,
+    Bullish = Bull,
+    Bearish = Bear,
 }
 
+/// <summary>
+/// The App also names Up as Long or Bull and Down as Short, Bear or Below.
+/// </summary>
 public enum SetupDirection
 {
     Up,
     Neutral,
     Down,
+    Long = Up,
+    Bull = Up,
+    Short = Down,
+    Bear = Down,
+    Below = Down,
 }
 
 /// <summary>
@@ -109,12 +178,17 @@ public enum SetupEvalPeriod
     Hour2,
     Hour4,
     EndOfDay,
+    // The App's names: a scalp is judged over 15 minutes, an intraday setup over the default hour.
+    Scalp = Min15,
+    Intraday = Hour1,
+    Day = EndOfDay,
 }
 
 public enum SetupHighlightMode
 {
     Row,
     Text,
+    TextColor = Text,
 }
 
 public enum SetupRowLayout
@@ -122,6 +196,7 @@ public enum SetupRowLayout
     Auto,
     OneLine,
     TwoLines,
+    TwoLine = TwoLines,
 }
 
 public enum SetupStatus
@@ -130,4 +205,18 @@ public enum SetupStatus
     Hit,
     Miss,
     Expired,
+    // The App's names for the same states.
+    Open = Active,
+    Live = Active,
+    Pin = Active,
+    InProgress = Active,
+    LivePnl = Active,
+    Triggered = Active,
+    Beyond = Active,
+    HitTarget = Hit,
+    Target = Hit,
+    Missed = Miss,
+    Failed = Miss,
+    HitStop = Miss,
+    TimedOut = Expired,
 }
