@@ -129,11 +129,11 @@ public static class ConvergenceRecipe
                 Faces = s?.Faces ?? new(),
             }).ToList(),
             Links = c.Links ?? new(), WindowMinutes = c.WindowMinutes,
-            Counting = Enum.IsDefined(typeof(ConvergenceCounting), c.Counting) ? c.Counting : ConvergenceCounting.Simultaneous,
+            Counting = Enum.IsDefined(typeof(ConvergenceCounting), c.Counting) ? c.Counting : ConvergenceCounting.Together,
             OneLevelPerTick = c.OneLevelPerTick,
             Direction = Enum.IsDefined(typeof(ConvergenceDirection), c.Direction) ? c.Direction : ConvergenceDirection.Up,
             ExpectedPct = c.ExpectedPct, FailPct = c.FailPct, EvalMinutes = c.EvalMinutes, Rearm = c.Rearm,
-            Market = Enum.IsDefined(typeof(MarketFilter), c.Market) ? c.Market : MarketFilter.Both,
+            Market = Enum.IsDefined(typeof(MarketFilter), c.Market) ? c.Market : MarketFilter.Ignore,
             Cycle = CycleBoard.Normalize(c.Cycle), CycleMin = c.CycleMin, StartTime = c.StartTime, StopTime = c.StopTime,
             ChainSetups = SanitizeChain(c),
         };

@@ -167,8 +167,8 @@ public static class SetupRecipe
         => a.Direction == b.Direction
            && a.Market == b.Market
            && a.Cycle == b.Cycle
-           // The cycle minimum only counts for the AM and PM cycles.
-           && ((a.Cycle is not (Market.CycleFilter.AM or Market.CycleFilter.PM)) || a.CycleMin == b.CycleMin)
+           // The cycle minimum only counts for the score cycles (at least, below).
+           && ((a.Cycle is not (Market.CycleFilter.MinScore or Market.CycleFilter.MaxScore)) || a.CycleMin == b.CycleMin)
            && a.ExpectedMovePct == b.ExpectedMovePct
            && a.FailurePct == b.FailurePct
            && a.EvaluationPeriod == b.EvaluationPeriod

@@ -60,7 +60,7 @@ public sealed class ConvergenceRun
     [JsonIgnore]
     public bool IsCascade => this.L1ToL3 is { } d && d.TotalSeconds < CascadeSeconds;
     /// <summary>판독 완료/실패/만료 여부.</summary>
-    public bool IsResult => Status is ConvergenceStatus.Done or ConvergenceStatus.Failed or ConvergenceStatus.TimedOut;
+    public bool IsResult => Status is ConvergenceStatus.Hit or ConvergenceStatus.Miss or ConvergenceStatus.TimedOut;
 
     /// <summary>결과 시각이 마감 이후인 런을 재확인한다. 트리거·실패가·폭이 하나라도 없으면 의심으로 본다.
     /// 그 외에는 트리거×(1+폭%)를 실패가와 비교한다 — 목표가 없거나 트리거 이상이면 상승(`> 실패가`),

@@ -143,7 +143,7 @@ public static class ConvergenceSetupFaces
             if (string.IsNullOrWhiteSpace(h.SetupId) || string.IsNullOrWhiteSpace(h.Ticker)) continue;
             string? id = null;
             // A pending setup becomes a fired face with no time limit.
-            if (h.Status == SetupStatus.Pending) id = Fired(h.SetupId);
+            if (h.Status == SetupStatus.Active) id = Fired(h.SetupId);
             else if (h.Status == SetupStatus.Hit && h.ResolvedAt is { } resolved)
             {
                 // Setups that no active cube holds fall back to 30 minutes.

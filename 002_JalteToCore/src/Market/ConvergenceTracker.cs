@@ -413,7 +413,7 @@ public sealed class ConvergenceTracker
         }
 
         // The window is measured from L1, so L2 and L3 must both land within WindowMinutes of L1.
-        if (r.Phase != ConvergencePhase.Start && r.L1At is { } l1at && (t - l1at).TotalMinutes > cube.WindowMinutes)
+        if (r.Phase != ConvergencePhase.L1 && r.L1At is { } l1at && (t - l1at).TotalMinutes > cube.WindowMinutes)
         {
             log("exp", $"EXP — L3 not reached within {cube.WindowMinutes} min of L1");
             // Reset clears the marks, so they are copied first and put back for display.
@@ -425,7 +425,7 @@ public sealed class ConvergenceTracker
             return;
         }
 
-        if (r.Phase == ConvergencePhase.Start)
+        if (r.Phase == ConvergencePhase.L1)
         {   // L1 starts independently of final completion: it needs only fresh, enabled,
             // stock-active, open, scored, direction-aligned Core evidence.
             if (!mayStart || cube.Top is null || !active.Contains(cube.Top)

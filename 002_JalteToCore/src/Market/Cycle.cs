@@ -111,6 +111,23 @@ public static class Cycle
         return bars;
     }
 
+    /// <summary>A reference symbol's cycle (the market or a sector) from its saved bars, using only
+    /// days before <paramref name="before"/> when given; null without a file or enough bars.</summary>
+    public static CycleInfo? AnalyzeRef(string dataRoot, string symbol, DateOnly? before)
+    {
+        try
+        {
+            var path = RefPath(dataRoot, symbol);
+            if (!File.Exists(path)) return null;
+            var bars = HistoricalBars.ReadCsv(path);
+            return Analyze(before is { } cut ? bars.Where(b => DateOnly.FromDateTime(b.Date) < cut).ToList() : bars);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// Days, weeks and months from daily bars; null when there are too few bars.
     /// </summary>
@@ -325,9 +342,9 @@ public static class Cycle
             retrace = top > from ? Math.Round((top - last) / (top - from), 3) : null;
             // A null retrace fails the >= 0.2 test, so the trend is then decided by the close
             // against the average.
-            trend = retrace >= 0.2m ? (last < from ? CycleTrend.Base : CycleTrend.Bounce)
-                : avg is { } upTrendAvg && last >= upTrendAvg ? CycleTrend.Rising
-                : CycleTrend.Bounce;
+            trend = retrace >= 0.2m ? (last < from ? CycleTrend.Broken : CycleTrend.PullbackUp)
+                : avg is { } upTrendAvg && last >= upTrendAvg ? CycleTrend.Up
+                : CycleTrend.PullbackUp;
         }
         else if (down)
         {
@@ -344,9 +361,9 @@ public static class Cycle
             // Mirror of the up case. From 120 down to bottom 100 with last close 105 gives 5 / 20
             // = 0.25.
             retrace = from > bottom ? Math.Round((last - bottom) / (from - bottom), 3) : null;
-            trend = retrace >= 0.2m ? (last > from ? CycleTrend.Base : CycleTrend.Rally)
-                : avg is { } downTrendAvg && last <= downTrendAvg ? CycleTrend.Falling
-                : CycleTrend.Rally;
+            trend = retrace >= 0.2m ? (last > from ? CycleTrend.Reclaim : CycleTrend.BounceDown)
+                : avg is { } downTrendAvg && last <= downTrendAvg ? CycleTrend.Down
+                : CycleTrend.BounceDown;
         }
         return new CycleFrame
         {

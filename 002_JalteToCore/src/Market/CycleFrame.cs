@@ -81,6 +81,8 @@ public sealed class CycleFrame
             CycleTrend.Sideways => "Sideways",
             CycleTrend.BounceDown => "Bounce in downtrend",
             CycleTrend.Down => "Downtrend",
+            CycleTrend.Broken => "Uptrend broken",
+            CycleTrend.Reclaim => "Downtrend reclaimed",
             _ => "Not enough data"
         };
 

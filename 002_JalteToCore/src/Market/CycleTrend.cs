@@ -16,5 +16,12 @@ public enum CycleTrend
     PullbackUp = 2,
     Sideways = 3,
     BounceDown = 4,
-    Down = 5
+    Down = 5,
+    /// <summary>An uptrend whose pullback fell under the leg's start.</summary>
+    Broken = 6,
+    /// <summary>A downtrend whose bounce rose over the leg's start.</summary>
+    Reclaim = 7,
+    // The App's names for the same trends.
+    Pullback = PullbackUp,
+    Bounce = BounceDown
 }

@@ -297,7 +297,7 @@ public sealed class SetupTracker
     {
         var pills = SetupConditionIds.Catalog
             .Where(c => setup.Conditions.Contains(c.Id) && active.Contains(c.Id))
-            .Select(c => c.Filter);
+            .Select(c => c.Label);
         return string.Join(" ", pills);
     }
 
