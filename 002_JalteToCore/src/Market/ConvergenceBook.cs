@@ -22,9 +22,9 @@ public sealed class ConvergenceBook
 
     public List<ConvergenceCube> Cubes { get; set; } = new();
     /// <summary>How many runs the widget lists; 0 = all.</summary>
-    public int DisplayRows { get; set; }
-    /// <summary>The widget's status filter ("" = all).</summary>
-    public string DisplayStatus { get; set; } = "";
+    public int DisplayRows { get; set; } = 50;
+    /// <summary>The widget's status filter key ("all" = every run).</summary>
+    public string DisplayStatus { get; set; } = "all";
     /// <summary>No new cube starts before this Eastern time (HH:mm).</summary>
     public string StartEt { get; set; } = "09:45";
     /// <summary>No new cube starts from this Eastern time on (HH:mm).</summary>
