@@ -22,7 +22,7 @@ public static class SessionSlicePlan
     public const int MaxLength = 60;
 
     /// <summary>Now on the New York clock (offset −05:00 or −04:00).</summary>
-    public static DateTimeOffset EasternNow() => TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, SessionSlicePlanEastern.Zone);
+    public static DateTimeOffset EasternNow() => TimeZoneInfo.ConvertTime(SimClock.Now ?? DateTimeOffset.UtcNow, SessionSlicePlanEastern.Zone);
 
     /// <summary>A trading day, from the open up to (not including) <paramref name="stopMinutes"/> after midnight, Eastern.</summary>
     public static bool InPriceActionWindow(DateTimeOffset et, int stopMinutes)
