@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Controls;
+using JalteTo.App.Connectivity;
 using JalteTo.App.Services;
 using Microsoft.Web.WebView2.Wpf;
 using MC = JalteTo.Core.Configuration.ModeConfiguration;

@@ -4,6 +4,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using JalteTo.App.Connectivity;
 using JalteTo.App.Services;
 using JalteTo.Core.License;
 
