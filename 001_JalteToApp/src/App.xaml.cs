@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Threading;
+using JalteTo.App.Connectivity;
 using JalteTo.App.Services;
 using JalteTo.Core.Connections;
 using JalteTo.Core.Display;

@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
 using JalteTo.App.Commentary;
+using JalteTo.App.Connectivity;
 using JalteTo.App.Services;
 using JalteTo.Core.Commentary;
 using JalteTo.Core.Community;

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using JalteTo.App.Commentary;
+using JalteTo.App.Connectivity;
 using JalteTo.App.Services;
 using JalteTo.Core.Community;
 using JalteTo.Core.Display;

@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using JalteTo.App.Connectivity;
 using JalteTo.App.Services;
 using JalteTo.Core.Community;
 using JalteTo.Core.Display;
