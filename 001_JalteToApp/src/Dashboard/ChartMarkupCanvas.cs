@@ -152,6 +152,43 @@ public sealed class ChartMarkupCanvas : Canvas
         Changed();
     }
 
+    /// <summary>The drawing in its stored form; setting it loads a saved drawing.</summary>
+    public List<MarkData> Marks
+    {
+        get => Export();
+        set => Import(value);
+    }
+
+    /// <summary>The selected mark in its stored form, or null.</summary>
+    public MarkData? Selected => _selected is null ? null : Export()[_marks.IndexOf(_selected)];
+
+    /// <summary>Clear the drawing; false when there was nothing to remove.</summary>
+    public bool Clear()
+    {
+        if (_marks.Count == 0) return false;
+        ClearMarks();
+        return true;
+    }
+
+    /// <summary>Give the selected mark a new color.</summary>
+    public void RecolorSelected(Color color)
+    {
+        if (_selected is null) return;
+        _selected.Color = color;
+        InvalidateVisual();
+        Changed();
+    }
+
+    /// <summary>Commit what is still pending before a save: an open note is kept as if focus had
+    /// left it, and an unfinished drag is dropped.</summary>
+    public void Flush()
+    {
+        foreach (var box in Children.OfType<TextBox>().ToList())
+            box.RaiseEvent(new KeyboardFocusChangedEventArgs(Keyboard.PrimaryDevice, System.Environment.TickCount, box, null)
+                { RoutedEvent = LostKeyboardFocusEvent });
+        _draft = null;
+    }
+
     private void OnDown(object sender, MouseButtonEventArgs e)
     {
         if (Current == Tool.None) return;

@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 using JalteTo.Core.Files;
 using JalteTo.Core.Historical;
 using JalteTo.Core.Market;
-using JalteTo.Core.Scoring;
 
 namespace JalteTo.App.Dashboard;
 

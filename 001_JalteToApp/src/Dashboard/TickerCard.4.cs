@@ -14,7 +14,6 @@ using Color = System.Windows.Media.Color;
 using WpfPanel = System.Windows.Controls.Panel;
 using JalteTo.Core.Display;
 using JalteTo.Core.Files;
-using JalteTo.Core.Health;
 using JalteTo.Core.Market;
 
 namespace JalteTo.App.Dashboard

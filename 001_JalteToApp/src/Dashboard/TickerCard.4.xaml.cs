@@ -201,7 +201,7 @@ namespace JalteTo.App.Dashboard
             {
                 // The sector chart is labelled by its ticker, not the word "Sector".
                 var label = k == "Sector" ? (_snap?.Cycle?.SectorSymbol ?? "Sector") : k;
-                var b = Tool(label, "Show " + label, 62);
+                var b = MakeToggleButton(label, "Show " + label, 62);
                 var kk = k;
                 b.Click += (_, _) => { current = kk; render(); };
                 frameButtons[k] = b;
@@ -211,9 +211,9 @@ namespace JalteTo.App.Dashboard
             var tools = new System.Collections.Generic.Dictionary<ChartMarkupCanvas.Tool, System.Windows.Controls.Button>();
             void addTool(ChartMarkupCanvas.Tool t, string label, string tip)
             {
-                var b = Tool(label, tip, 30);
+                var b = MakeToggleButton(label, tip, 30);
                 tools[t] = b;
-                b.Click += (_, _) => markup.Tool = t;
+                b.Click += (_, _) => markup.Current = t;
                 bar.Children.Add(b);
             }
             addTool(ChartMarkupCanvas.Tool.Select, "⬉", "Select: move, or Delete a drawing");
@@ -227,7 +227,7 @@ namespace JalteTo.App.Dashboard
             markup.ToolChanged += t =>
             {
                 foreach (var kv in tools)
-                    MarkActive(kv.Value, kv.Key == t
+                    PaintToggle(kv.Value, kv.Key == t
                         || (kv.Key == ChartMarkupCanvas.Tool.Select && markup.Selected is not null));
             };
             bar.Children.Add(Divider());
@@ -263,25 +263,25 @@ namespace JalteTo.App.Dashboard
             markup.PenColor = swatches[0].Item2;
             // Start with the first colour ringed, or nothing looks selected at all.
             swatches[0].Item1.BorderBrush = System.Windows.Media.Brushes.White;
-            var undoBtn = Tool("↶", "Undo the last drawing (Ctrl+Z)", 30);
+            var undoBtn = MakeToggleButton("↶", "Undo the last drawing (Ctrl+Z)", 30);
             undoBtn.Click += (_, _) => markup.Undo();
             bar.Children.Add(undoBtn);
-            var wipe = Tool("Clear", "Remove every drawing on this chart", 52);
+            var wipe = MakeToggleButton("Clear", "Remove every drawing on this chart", 52);
             // A save happens only when Clear reports that something was actually removed.
             wipe.Click += (_, _) => { if (markup.Clear()) SaveMarkup(current, markup.Marks); };
             bar.Children.Add(wipe);
 
             bar.Children.Add(Divider());
             System.Windows.Controls.Button zoneToggle, volToggle, avgToggle;
-            zoneToggle = Tool("Z", "Show / hide the 38–62% zone", 30);
-            volToggle = Tool("▮", "Show / hide volume", 30);
-            avgToggle = Tool("~", "Show / hide the average", 30);
-            zoneToggle.Click += (_, _) => { showZone = !showZone; MarkActive(zoneToggle, showZone); render(); };
-            volToggle.Click += (_, _) => { showVolume = !showVolume; MarkActive(volToggle, showVolume); render(); };
-            avgToggle.Click += (_, _) => { showAvg = !showAvg; MarkActive(avgToggle, showAvg); render(); };
-            MarkActive(zoneToggle, true);
-            MarkActive(volToggle, true);
-            MarkActive(avgToggle, true);
+            zoneToggle = MakeToggleButton("Z", "Show / hide the 38–62% zone", 30);
+            volToggle = MakeToggleButton("▮", "Show / hide volume", 30);
+            avgToggle = MakeToggleButton("~", "Show / hide the average", 30);
+            zoneToggle.Click += (_, _) => { showZone = !showZone; PaintToggle(zoneToggle, showZone); render(); };
+            volToggle.Click += (_, _) => { showVolume = !showVolume; PaintToggle(volToggle, showVolume); render(); };
+            avgToggle.Click += (_, _) => { showAvg = !showAvg; PaintToggle(avgToggle, showAvg); render(); };
+            PaintToggle(zoneToggle, true);
+            PaintToggle(volToggle, true);
+            PaintToggle(avgToggle, true);
             bar.Children.Add(zoneToggle);
             bar.Children.Add(volToggle);
             bar.Children.Add(avgToggle);
@@ -351,13 +351,13 @@ namespace JalteTo.App.Dashboard
             // This runs before the first render so the button for the starting chart is
             // highlighted from the start.
             foreach (var (k, b) in frameButtons)
-                MarkActive(b, k == current);
+                PaintToggle(b, k == current);
 
             void render()
             {
                 var f = FrameFor(current);
                 foreach (var (k, b) in frameButtons)
-                    MarkActive(b, k == current);
+                    PaintToggle(b, k == current);
                 titleText.Text = TickerName + " · " + f.Title;
                 subText.Text = CycleShareLine(current);
                 // Switching charts loads from disk instead of keeping marks in memory. The last
@@ -367,7 +367,7 @@ namespace JalteTo.App.Dashboard
                 // finds no Canvas and shrinks the drawing layer to zero size, and nothing can be
                 // drawn on an empty chart.
                 candleHost.Content = f.Frame is { Bars.Count: > 0 } fb
-                    ? JalteTo.App.CandleChart.Render(fb, f.Zone, f.LowerHigh,
+                    ? JalteTo.App.CandleChart.Render(fb, f.Zone, f.Level,
                         showZone, showVolume, showAvg)
                     : (System.Windows.UIElement)CycleDetail(f);
                 volumeHost.Content = f.Frame is { Bars.Count: > 0 } fv && showVolume

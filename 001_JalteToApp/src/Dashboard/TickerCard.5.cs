@@ -39,7 +39,7 @@ public partial class TickerCard : UserControl
     private readonly List<(IndicatorBlock Block, Panel Home, int Index, string Title)> _newMoved = new();
 
     private readonly HashSet<FrameworkElement> _lazyTipWired = new();
-    private readonly Dictionary<FrameworkElement, (string Help, object Detail)> _iconTips = new();
+    private readonly Dictionary<FrameworkElement, (string Tip, object Content)> _iconTips = new();
 
     private readonly Dictionary<string, IndicatorBlock> _blocks = new(StringComparer.OrdinalIgnoreCase);
     private string _changeBrush = "Brush.ChangeIdle";

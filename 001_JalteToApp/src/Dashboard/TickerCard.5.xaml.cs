@@ -512,7 +512,7 @@ public partial class TickerCard : UserControl
         decimal? atPrice = _last ?? (bars.Count > 0 ? bars[^1].Close : null);
 
         var (vsr, bbr, wicks, session) = SessionLiveChips.Evaluate(
-            bars, hour, _pattern.Phase != MarketPhase.Closed, atPrice, _failedRetail);
+            bars, hour, _pattern.Phase != PatternPhase.None, atPrice, _failedRetail);
         SetLive("VS", vsr);
         SetLive("BB", bbr);
         SetLive("WM", wicks);

@@ -128,7 +128,7 @@ public partial class TickerCard
         public void AddTool(ChartMarkupCanvas.Tool tool, string glyph, string tip)
         {
             // The tip tells the user how to leave a tool, because clicking a tool only arms it.
-            var button = GlyphButton(glyph, tip + " · right-click the chart or Esc to stop", 30);
+            var button = MakeToggleButton(glyph, tip + " · right-click the chart or Esc to stop", 30);
             button.Click += (_, _) =>
             {
                 // Clicking the armed tool again disarms it. Focus moves to the canvas so that
@@ -143,7 +143,7 @@ public partial class TickerCard
         public void OnToolSelected(ChartMarkupCanvas.Tool selected)
         {
             foreach (var (tool, button) in Tools)
-                SetTabAccent(button, tool == selected);
+                PaintToggle(button, tool == selected);
         }
 
         public void OnUndo(object sender, RoutedEventArgs e) => Markup.Undo();
@@ -153,21 +153,21 @@ public partial class TickerCard
         public void OnZoneToggle(object sender, RoutedEventArgs e)
         {
             ShowZone = !ShowZone;
-            SetTabAccent(ZoneToggle, ShowZone);
+            PaintToggle(ZoneToggle, ShowZone);
             Render();
         }
 
         public void OnVolumeToggle(object sender, RoutedEventArgs e)
         {
             ShowVolume = !ShowVolume;
-            SetTabAccent(VolToggle, ShowVolume);
+            PaintToggle(VolToggle, ShowVolume);
             Render();
         }
 
         public void OnAvgToggle(object sender, RoutedEventArgs e)
         {
             ShowAvg = !ShowAvg;
-            SetTabAccent(AvgToggle, ShowAvg);
+            PaintToggle(AvgToggle, ShowAvg);
             Render();
         }
 
@@ -230,7 +230,7 @@ public partial class TickerCard
             Session.Card.SaveMarkup(Session.Current, Session.Markup.Export());
             Session.Current = FrameKey;
             foreach (var (key, button) in Session.FrameButtons)
-                SetTabAccent(button, key == Session.Current);
+                PaintToggle(button, key == Session.Current);
             // Marks for the new frame load before Render draws it.
             Session.LoadMarkup();
             Session.Render();
@@ -462,7 +462,7 @@ public partial class TickerCard
 
         public void AddTool(ChartMarkupCanvas.Tool tool, object icon, string tip)
         {
-            var button = IconButton(icon, tip + " · right-click the chart or Esc to stop", 0);
+            var button = MakeBarButton(icon, tip + " · right-click the chart or Esc to stop", 0);
             button.Click += (_, _) =>
             {
                 Markup.Current = Markup.Current == tool ? ChartMarkupCanvas.Tool.None : tool;

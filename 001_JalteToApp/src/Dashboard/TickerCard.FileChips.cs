@@ -39,11 +39,14 @@ public partial class TickerCard
 
     private void SetProfileChip(string id, decimal? level, decimal? last, decimal? atr, string? source, int hour)
     {
-        var chip = new LiveChip { Label = id, Fill = FileColors.Profile(last, level, id, atr) };
-        // Only a slice-sourced chip gets the slice profile's time; for any other source the tip
-        // relies on the snapshot's ProfileAt and file.
-        chip.Tip = FileColors.ProfileChipTip(id, level, last, atr, source, source == "slice" ? _sessionProfileAt : null,
-            _snap?.ProfileAt, _snap?.ProfileFile, hour);
+        var chip = new LiveChip
+        {
+            Label = id, Fill = FileColors.Profile(last, level, id, atr),
+            // Only a slice-sourced chip gets the slice profile's time; for any other source the tip
+            // relies on the snapshot's ProfileAt and file.
+            Tip = FileColors.ProfileChipTip(id, level, last, atr, source, source == "slice" ? _sessionProfileAt : null,
+                _snap?.ProfileAt, _snap?.ProfileFile, hour),
+        };
         SetLive(id, chip);
     }
 
@@ -107,7 +110,7 @@ public partial class TickerCard
         PatternPills next = EngulfPattern.Evaluate(bars, _pattern, new PatternGates(false, wash));
         // The assignment sits in the condition, so _failedRetail is set on every call, including
         // false when no pattern phase is active; NamedIcons and the icon trace read it later.
-        if (_failedRetail = next.Phase != PatternPhase.None && SessionLiveChips.FailedRetail(bars, hour))
+        if (_failedRetail = next.Phase != PatternPhase.None && SessionLiveChips.FailedRetail(bars, hour, true))
             next = EngulfPattern.Evaluate(bars, next, new PatternGates(true, wash));
         PaintPattern(next);
     }
@@ -326,7 +329,7 @@ public partial class TickerCard
     {
         // At least six bars are required even if Th.WrMinBars is lower.
         int size = _sessionPrepared.Count, need = Math.Max(6, Th.WrMinBars);
-        decimal? wr = size < need ? null : SessionBars.WilliamsR(_sessionPrepared, close: close);
+        decimal? wr = size < need ? null : SessionBars.WilliamsR(_sessionPrepared, closeOverride: close);
         if (wr is null)
         {
             PaintWilliams(null);

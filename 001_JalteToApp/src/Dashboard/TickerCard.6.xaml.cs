@@ -280,5 +280,5 @@ public partial class TickerCard : UserControl
     }
 
     private sealed record MarkupFrame(
-        CycleFrame Frame, string Title, string Span, (decimal Low, decimal High)? Zone, decimal? Level, string Note);
+        CycleFrame? Frame, string Title, string Span, (decimal Low, decimal High)? Zone = null, decimal? Level = null, string? Note = null);
 }

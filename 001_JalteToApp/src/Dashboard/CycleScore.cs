@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using JalteTo.Core.Market;
+
+namespace JalteTo.App.Dashboard;
+
+/// <summary>
+/// Today's daily cycle check for a stock: a long and a short score out of 100 from the three
+/// frames, where the price sits against the 38–62% zone, the market and the earnings date. The
+/// parts and reasons shown are the better side's. A guide, not a prediction.
+/// </summary>
+public static class CycleScore
+{
+    /// <summary>Score both sides against the current price.</summary>
+    public static CycleVerdict Compute(CycleInfo c, decimal? last, DateOnly? earnings, DateOnly today, decimal? marketPct)
+    {
+        var up = Side(c, last, earnings, today, marketPct, true);
+        var down = Side(c, last, earnings, today, marketPct, false);
+        bool longBest = up.Score >= down.Score;
+        var best = longBest ? up : down;
+        return new CycleVerdict
+        {
+            Long = up.Score,
+            Short = down.Score,
+            AgainstLong = c.BigDown,
+            AgainstShort = c.BigUp,
+            FailLevel = longBest ? c.HigherLow : c.LowerHigh,
+            Parts = best.Parts,
+            Reasons = best.Reasons,
+        };
+    }
+
+    /// <summary>The plain-English trio: "months uptrend · weeks pullback in uptrend · days sideways".</summary>
+    public static string Trio(CycleInfo c) =>
+        "Months " + Word(c.Months) + " · weeks " + Word(c.Weeks) + " · days " + Word(c.Days);
+
+    private static string Word(CycleFrame? f) => f is null ? "n/a" : f.Label.ToLowerInvariant();
+
+    private static (int Score, List<CyclePart> Parts, List<CycleReason> Reasons) Side(
+        CycleInfo c, decimal? last, DateOnly? earnings, DateOnly today, decimal? marketPct, bool up)
+    {
+        var parts = new List<CyclePart>();
+        var reasons = new List<CycleReason>();
+        void Add(string name, string group, int points, int max, string title, string detail)
+        {
+            parts.Add(new CyclePart(name, points, max));
+            char mark = points >= max * 0.7 ? '✓' : points >= max * 0.4 ? '!' : '✗';
+            reasons.Add(new CycleReason(mark, title, detail, group));
+        }
+
+        string side = up ? "long" : "short";
+        foreach (var (f, name, max) in new[] { (c.Months, "Months", 15), (c.Weeks, "Weeks", 30), (c.Days, "Days", 20) })
+        {
+            int pts = Frame(f, up, name == "Days") * max / 100;
+            Add(name, "Trend", pts, max, name + ": " + (f?.Label ?? "not enough history"),
+                f is null ? "Counted as neutral." : (f.Note() is { Length: > 0 } n ? n : f.Label) + " · fits " + side + " " + pts + "/" + max);
+        }
+
+        int zone;
+        string zoneText;
+        if (last is not { } p || c.ZoneLow is not { } lo || c.ZoneHigh is not { } hi)
+            (zone, zoneText) = (5, "No zone or price to place yet.");
+        else if (c.InZone(p))
+            (zone, zoneText) = (c.ZoneUp == up ? 15 : 5, "Price " + Money(p) + " is inside the 38–62% zone " + Money(lo) + "–" + Money(hi) + ".");
+        else if (c.DailyAtr is { } atr && atr > 0m && Math.Min(Math.Abs(p - lo), Math.Abs(p - hi)) <= atr)
+            (zone, zoneText) = (8, "Price " + Money(p) + " is within one daily ATR of the zone " + Money(lo) + "–" + Money(hi) + ".");
+        else
+            (zone, zoneText) = (0, "Price " + Money(p) + " is away from the zone " + Money(lo) + "–" + Money(hi) + ".");
+        Add("Zone", "Price", zone, 15, "Zone", zoneText);
+
+        int frames = c.Market is null ? 3 : (up ? c.Market.BigUp : c.Market.BigDown) ? 6 : (up ? c.Market.BigDown : c.Market.BigUp) ? 0 : 3;
+        int day = marketPct is not { } m ? 2 : (up ? m >= 0m : m <= 0m) ? 4 : 0;
+        Add("Market", "Context", frames + day, 10, "Market",
+            "SPY weekly " + Word(c.Market?.Weeks) + (marketPct is { } mp ? " · today " + mp.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture) + "%" : ""));
+
+        int? days = earnings is { } e ? e.DayNumber - today.DayNumber : null;
+        int earn = days is >= 0 and <= 3 ? 0 : days is >= 0 and <= 10 ? 5 : 10;
+        Add("Earnings", "Context", earn, 10, "Earnings",
+            days is >= 0 ? "Earnings in " + days + " day(s): event risk." : "No earnings in the next days.");
+
+        int score = 0;
+        foreach (var part in parts) score += part.Points;
+        return (Math.Clamp(score, 0, 100), parts, reasons);
+    }
+
+    /// <summary>A frame's fit for the side, in percent: the full trend 100, its pullback 75 (the
+    /// daily pullback is the entry, so 100 there), sideways or missing 40, the other side 0.</summary>
+    private static int Frame(CycleFrame? f, bool up, bool daily)
+    {
+        if (f is null || f.Trend == CycleTrend.Sideways) return 40;
+        if (f.Trend == (up ? CycleTrend.Up : CycleTrend.Down)) return daily ? 80 : 100;
+        if (f.Trend == (up ? CycleTrend.PullbackUp : CycleTrend.BounceDown)) return daily ? 100 : 75;
+        return f.UpSide || f.DownSide ? 0 : 40;
+    }
+
+    private static string Money(decimal v) => "$" + v.ToString("0.00", CultureInfo.InvariantCulture);
+}
+
+/// <summary>
+/// The cycle model's convergence signals (the cy_* ids of <see cref="SetupConditionIds"/>):
+/// slow states read off the frames, and events read off this session's range against the
+/// daily levels.
+/// </summary>
+public static class CycleSignals
+{
+    private static readonly HashSet<string> States = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "cy_aligned_up", "cy_aligned_down", "cy_weekly_pullback", "cy_weekly_bounce", "cy_compression",
+        "cy_quiet_pullback", "cy_heavy_selloff", "cy_sector_up", "cy_sector_down", "cy_spy_up", "cy_spy_down", "cy_leading",
+    };
+
+    /// <summary>A slow state (usually already on in the morning), not an event of the session.</summary>
+    public static bool IsState(string? id) => id is not null && States.Contains(id);
+
+    /// <summary>Add the cycle signals in force to the set.</summary>
+    public static void Add(HashSet<string> s, CycleInfo c, decimal? last, decimal? sessionLow, decimal? sessionHigh)
+    {
+        void If(bool on, string id) { if (on) s.Add(id); }
+        If(c.AlignedUp, "cy_aligned_up");
+        If(c.AlignedDown, "cy_aligned_down");
+        If(c.Weeks?.Trend == CycleTrend.PullbackUp, "cy_weekly_pullback");
+        If(c.Weeks?.Trend == CycleTrend.BounceDown, "cy_weekly_bounce");
+        If(c.Compression, "cy_compression");
+        If(c.Weeks?.Trend == CycleTrend.PullbackUp && c.PullbackVolumeRatio < 0.7m, "cy_quiet_pullback");
+        If(c.Weeks?.DownSide == true && c.PullbackVolumeRatio > 1.5m, "cy_heavy_selloff");
+        If(c.Sector?.BigUp == true, "cy_sector_up");
+        If(c.Sector?.BigDown == true, "cy_sector_down");
+        If(c.Market?.BigUp == true, "cy_spy_up");
+        If(c.Market?.BigDown == true, "cy_spy_down");
+        If(c.VsSectorPct > 0m && c.BigUp, "cy_leading");
+        if (last is not { } p) return;
+        // Events: this session crossed a daily level.
+        If(c.Sma20 is { } ma && sessionLow < ma && p > ma && c.BigUp, "cy_reclaim20_up");
+        If(c.Sma20 is { } ma2 && sessionHigh > ma2 && p < ma2 && c.BigDown, "cy_lose20_down");
+        If(c.HigherLow is { } hl && sessionLow >= hl && c.DailyAtr is { } atr && sessionLow - hl <= atr * 0.5m && p > hl, "cy_hold_hl");
+        If(c.PrevHigh is { } ph && p > ph && sessionLow <= ph, "cy_break_yh");
+        If(c.PrevLow is { } pl && p < pl && sessionHigh >= pl, "cy_break_yl");
+        if (c.Compression && c.DailyBars.Count > 0)
+        {
+            var day = c.DailyBars[^1];
+            If(p > day.High, "cy_squeeze_up");
+            If(p < day.Low, "cy_squeeze_down");
+        }
+    }
+}
