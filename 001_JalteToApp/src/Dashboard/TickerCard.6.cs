@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using JalteTo.App.Commentary;
+using JalteTo.App.Connectivity;
 using JalteTo.App.Overlays;
 using JalteTo.App.Services;
 using JalteTo.Core.Community;

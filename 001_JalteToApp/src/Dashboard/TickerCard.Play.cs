@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using JalteTo.App.Commentary;
+using JalteTo.App.Connectivity;
 using JalteTo.App.Services;
 using JalteTo.Core.Display;
 using JalteTo.Core.Files;
