@@ -26,6 +26,7 @@ public static class CycleScore
             AgainstLong = c.BigDown,
             AgainstShort = c.BigUp,
             FailLevel = longBest ? c.HigherLow : c.LowerHigh,
+            Label = CycleVerdict.Band(best.Score) switch { 2 => "Fits " + (longBest ? "long" : "short"), 1 => "Mixed", _ => "Weak" },
             Parts = best.Parts,
             Reasons = best.Reasons,
         };
@@ -37,16 +38,16 @@ public static class CycleScore
 
     private static string Word(CycleFrame? f) => f is null ? "n/a" : f.Label.ToLowerInvariant();
 
-    private static (int Score, List<CyclePart> Parts, List<CycleReason> Reasons) Side(
+    private static (int Score, List<(string Name, int Points, int Max)> Parts, List<(string Group, char Mark, string Title, string Detail)> Reasons) Side(
         CycleInfo c, decimal? last, DateOnly? earnings, DateOnly today, decimal? marketPct, bool up)
     {
-        var parts = new List<CyclePart>();
-        var reasons = new List<CycleReason>();
+        var parts = new List<(string Name, int Points, int Max)>();
+        var reasons = new List<(string Group, char Mark, string Title, string Detail)>();
         void Add(string name, string group, int points, int max, string title, string detail)
         {
-            parts.Add(new CyclePart(name, points, max));
+            parts.Add((name, points, max));
             char mark = points >= max * 0.7 ? '✓' : points >= max * 0.4 ? '!' : '✗';
-            reasons.Add(new CycleReason(mark, title, detail, group));
+            reasons.Add((group, mark, title, detail));
         }
 
         string side = up ? "long" : "short";
