@@ -14,7 +14,7 @@ public sealed class CycleVerdict
     public decimal? FailLevel { get; init; }
     public string Label { get; init; } = "";
     public IReadOnlyList<(string Name, int Points, int Max)> Parts { get; init; } = [];
-    public IReadOnlyList<(string Group, string Mark, string Title)> Reasons { get; init; } = [];
+    public IReadOnlyList<(string Group, char Mark, string Title, string Detail)> Reasons { get; init; } = [];
 
     /// <summary>The better side's score.</summary>
     public int Best => Math.Max(Long, Short);
