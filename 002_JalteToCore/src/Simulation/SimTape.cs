@@ -200,7 +200,7 @@ public sealed class SimTape
             { (Ticker, t.Price, SignalSet(t.Signals)) };
             var now = t.At; var nowTz = TimeOnly.FromTimeSpan(now.TimeOfDay);
             for (int v = 0; v < versions.Count; v++)
-                trackers[v].Sync(batch, books[v], now, 2000, seenAt: SessionClose, zoneTime: nowTz, signalsAt: null);
+                trackers[v].Sync(batch, books[v], now, 2000, sessionClose: SessionClose, etClock: nowTz, running: null);
         }
 
         // The session is over: whatever is still open is judged once more as of just past the close.
@@ -245,9 +245,9 @@ public sealed class SimTape
                       realized = Core.Market.SetupEvaluation.MovePct(h.TriggerPrice, h.FailPrice) ?? realized; }
                 }
                 rows.Add(new SimRow(versions[v].Id, Ticker, Day, isCheck,
-                    Result: result, MovePct: realized, Long: h.Direction != Core.Market.SetupDirection.Down,
+                    Status: result, RealizedPct: realized, Up: h.Direction != Core.Market.SetupDirection.Down,
                     TriggeredAt: h.TriggeredAt, ResolvedAt: h.ResolvedAt, Cycle: h.Cycle, Market: h.Market,
-                    QualityNote: racedMove)
+                    SameMinute: racedMove)
                     // The original's rows carry the signals that held at trigger.
                     { On = versions[v].IsOriginal ? OnAt(h.TriggeredAt) : null });
             }

@@ -487,7 +487,7 @@ public static class DemoSwings
 
     /// <summary>Daily candles from the h1 walk, keyed for the bucket grid: the ET
     /// trading-day open for stocks, 00:00 UTC for crypto.</summary>
-    static List<OhlcBar> Daily(List<OhlcBar> h1, bool isCrypto)
+    static List<OhlcBar> Daily(IReadOnlyList<OhlcBar> h1, bool isCrypto)
     {
         var days = new List<OhlcBar>();
         foreach (var g in h1.GroupBy(b => isCrypto

@@ -95,7 +95,7 @@ public static class SwingMath
     }
 
     /// <summary>ADX (Wilder-geglaettet, Default 14): (ADX, +DI, -DI). Warmup ~2n.</summary>
-    public static (decimal?[] adx, decimal?[] plus, decimal?[] minus) Adx(IReadOnlyList<OhlcBar> bars, int n = 14)
+    public static (decimal?[] Adx, decimal?[] Plus, decimal?[] Minus) Adx(IReadOnlyList<OhlcBar> bars, int n = 14)
     {
         int c = bars.Count;
         var adx = new decimal?[c]; var plus = new decimal?[c]; var minus = new decimal?[c];
@@ -131,7 +131,7 @@ public static class SwingMath
     }
 
     /// <summary>MACD (12/26/9 Default): (MACD-Linie, Signal-Linie).</summary>
-    public static (decimal?[] macd, decimal?[] signal) Macd(IReadOnlyList<OhlcBar> bars, int fast = 12, int slow = 26, int signal = 9)
+    public static (decimal?[] Line, decimal?[] Signal) Macd(IReadOnlyList<OhlcBar> bars, int fast = 12, int slow = 26, int signal = 9)
     {
         int c = bars.Count;
         var macd = new decimal?[c]; var sig = new decimal?[c];

@@ -4,7 +4,7 @@ namespace JalteTo.Core.Swing;
 
 /// <summary>Seri zincirindeki tek bir olay.</summary>
 public sealed record SwingEvent(DateTimeOffset At, string Symbol, string CubeId, string CubeName,
-                                string Kind, string Text, decimal? Price, decimal? MovePct);
+                                string Kind, string Text, decimal? Price, decimal? MovePct = null);
 
 /// <summary>Seri yaşam döngüsünün kalıcı durumu (swing_runs.json). Null/eksik alanlar
 /// yüklemede güvenli şekilde tamamlanır.</summary>

@@ -354,7 +354,7 @@ public sealed class SwingTracker
     }
 
     /// <summary>L3 levels from the map: target and fail as percents of the entry, or as ATR multiples.</summary>
-    internal static (decimal Target, decimal Fail) Levels(SwingCube cube, decimal entry, decimal? atr)
+    internal static (decimal Target, decimal Invalidate) Levels(SwingCube cube, decimal entry, decimal? atr)
     {
         // Any direction other than Down is priced as a long.
         var up = cube.Direction != SwingDirection.Down;
