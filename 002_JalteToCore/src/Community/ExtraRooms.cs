@@ -1,4 +1,5 @@
 using System.Linq;
+using JalteTo.Core.Display;
 
 namespace JalteTo.Core.Community;
 
@@ -15,7 +16,7 @@ public static class ExtraRooms
     public static readonly string[] Tiers = { CommunityTiers.Member, CommunityTiers.Contributor, CommunityTiers.Trader, CommunityTiers.Pro };
 
     // Feed item kinds: a room of that name could never be read back as itself.
-    static readonly string[] Reserved = { DiscussionTags.Stocks, DiscussionTags.Notices, DiscussionTags.User, DiscussionTags.Me, "notices" };
+    static readonly string[] Reserved = { DiscussionTags.Stocks, DiscussionTags.Notices, DiscussionTags.Usernames, DiscussionTags.MyUsername, "notices" };
 
     /// <summary>
     /// Strips everything but a–z and 0–9 after lowercasing, so " My-Room! " becomes "myroom".

@@ -1,3 +1,4 @@
+using JalteTo.Core.Market;
 using JalteTo.Core.Settings;
 
 namespace JalteTo.Core.Display;

@@ -6,4 +6,4 @@ public sealed record PaletteEntry(string Key, string Label, string Default);
 /// <summary>
 /// Ids is a separate array from the keys in Entries.
 /// </summary>
-public sealed record PaletteGroup(string Id, string Title, string Hint, IReadOnlyList<PaletteEntry> Entries, string[] Ids);
+public sealed record PaletteGroup(string Id, string Title, string Hint, IReadOnlyList<PaletteEntry> Entries, params string[] Ids);

@@ -89,7 +89,7 @@ public static class TickerSnapshotLoader
 
         var correlations = new Dictionary<string, CorrelationRow>(StringComparer.OrdinalIgnoreCase);
 
-        var weeklyHorizon = TickerDayFiles.FindLatestWeekFile(dataRoot, ticker, "horizon_historical.csv", day, latestOverall: true);
+        var weeklyHorizon = TickerDayFiles.FindLatestWeekFile(dataRoot, ticker, "horizon_historical.csv", day, alsoTickerRoot: true);
         var weeklyRows = SimpleCsv.ReadRows(weeklyHorizon);
         DateTime? horizonAt = null;
         string? horizonFile = null;
@@ -221,7 +221,7 @@ public static class TickerSnapshotLoader
             dailyPath = NewestExisting([
                 Path.Combine(dataRoot, ticker, "horizon_daily.csv"),
                 TickerDayFiles.FindLatestFile(dataRoot, ticker, "horizon_daily.csv"),
-                TickerDayFiles.FindLatestWeekFile(dataRoot, ticker, "horizon_daily.csv", day, latestOverall: false),
+                TickerDayFiles.FindLatestWeekFile(dataRoot, ticker, "horizon_daily.csv", day, alsoTickerRoot: false),
             ]);
         }
         var horizonDaily = SimpleCsv.ReadRows(dailyPath);
@@ -332,7 +332,7 @@ public static class TickerSnapshotLoader
 
         var weeklyHorizonPath = NewestExisting([
             Path.Combine(dataRoot, ticker, "horizon_weekly.csv"),
-            TickerDayFiles.FindLatestWeekFile(dataRoot, ticker, "horizon_weekly.csv", day, latestOverall: false),
+            TickerDayFiles.FindLatestWeekFile(dataRoot, ticker, "horizon_weekly.csv", day, alsoTickerRoot: false),
         ]);
         var weeklyHorizonRows = SimpleCsv.ReadRows(weeklyHorizonPath);
         // When this file has rows, the weekly stamp moves to it, replacing the analysis file's

@@ -8,7 +8,7 @@ public readonly record struct HistoricalDailyBar(
     decimal Low,
     decimal Close,
     decimal Volume,
-    decimal? AdjClose)
+    decimal? AdjClose = null)
 {
     /// <summary>
     /// Returns use the adjusted close when present, otherwise the raw close, so splits and
