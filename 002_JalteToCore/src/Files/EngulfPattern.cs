@@ -5,7 +5,7 @@ namespace JalteTo.Core.Files;
 /// <summary>
 /// The engulf pattern on session-slice bars. EN: a bar whose body wraps the prior, opposite body.
 /// P1 and P2: later closes through the engulf high (bull) or low (bear) on at least 1.25× the
-/// engulf bar's volume; weaker breaks only paint P1 yellow. Without P2 the pattern clears after
+/// engulf bar's volume; weaker breaks leave P1 waiting (yellow). Without P2 the pattern clears after
 /// <see cref="Th.EnTimeoutBars"/> bars. FR or wash gates clear it, and the engulf it held does not
 /// re-arm.
 /// </summary>
@@ -31,7 +31,7 @@ public static class EngulfPattern
             {
                 if (i - engulf > Th.EnTimeoutBars)
                 {
-                    state = PatternPills.Idle with { Blocked = bars[engulf].Time, Tip = "Timed out before P2." };
+                    state = PatternPills.Idle with { Blocked = blocked, Tip = "Timed out before P2." };
                     engulf = -1;
                 }
                 else
@@ -40,8 +40,6 @@ public static class EngulfPattern
                     bool through = state.Side == EngulfSide.Bullish ? bars[i].Close > e.High : bars[i].Close < e.Low;
                     if (through && bars[i].Volume >= e.Volume * StrongVolume)
                         state = state with { Phase = state.Phase == PatternPhase.EngulfDetected ? PatternPhase.SetupWaiting : PatternPhase.SetupComplete };
-                    else if (through)
-                        state = state with { WeakBreak = true };
                     continue;
                 }
             }
@@ -73,7 +71,7 @@ public static class EngulfPattern
         var at = p.EngulfAt is { } t ? " at " + t.ToString("HH:mm") : "";
         return p.Phase switch
         {
-            PatternPhase.EngulfDetected => $"{side} engulf{at}. P1 waiting for a strong break" + (p.WeakBreak ? " (weak break so far)." : "."),
+            PatternPhase.EngulfDetected => $"{side} engulf{at}. P1 waiting for a strong break.",
             PatternPhase.SetupWaiting => $"{side} engulf{at}. P1 confirmed; P2 waiting.",
             _ => $"{side} engulf{at}. P1 and P2 confirmed. Setup complete.",
         };

@@ -2,7 +2,7 @@ namespace JalteTo.Core.Files;
 
 /// <summary>
 /// The EN · P1 · P2 pills of the engulf pattern: the phase and side, each pill's label and fill
-/// (built-in colours; the card palette maps them), and one tip for all three. EngulfAt is the
+/// (built-in colours; the card palette maps them; P1 is yellow while it waits), and one tip for all three. EngulfAt is the
 /// engulf bar the state follows; engulf bars at or before Blocked never re-arm.
 /// </summary>
 public sealed record PatternPills
@@ -19,8 +19,6 @@ public sealed record PatternPills
     public string Tip { get; init; } = "No engulf in the current slice bars.";
     public DateTimeOffset? EngulfAt { get; init; }
     public DateTimeOffset? Blocked { get; init; }
-    /// <summary>A break through the engulf bar happened without the volume to count (yellow P1).</summary>
-    public bool WeakBreak { get; init; }
 
     private string SideFill => Side == EngulfSide.Bullish ? Bull : Bear;
     public string EnLabel => "EN";
@@ -28,6 +26,6 @@ public sealed record PatternPills
     public string P2Label => "P2";
     public string EnFill => Phase == PatternPhase.None ? Off : SideFill;
     public string P1Fill => Phase is PatternPhase.SetupWaiting or PatternPhase.SetupComplete ? SideFill
-        : Phase == PatternPhase.EngulfDetected && WeakBreak ? Weak : Off;
+        : Phase == PatternPhase.EngulfDetected ? Weak : Off;
     public string P2Fill => Phase == PatternPhase.SetupComplete ? SideFill : Off;
 }

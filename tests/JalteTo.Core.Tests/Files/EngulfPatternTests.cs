@@ -10,7 +10,7 @@ public class EngulfPatternTests
     {
         var bars = new List<OhlcBar>
         {
-            new(T0, 10.0m, 10.2m, 9.9m, 10.1m, 100, null),
+            new(T0, 10.2m, 10.25m, 10.1m, 10.15m, 100, null),
             new(T0, 10.1m, 10.15m, 9.75m, 9.8m, 100, null),   // down bar
             new(T0, 9.7m, 10.35m, 9.65m, 10.3m, 200, null),   // bullish engulf, high 10.35
         };
