@@ -82,11 +82,11 @@ public sealed class HeaderStyle
     }
 
     /// <summary>Missing or unreadable → the built-in look (an empty style).</summary>
-    public static HeaderStyle Load(string? dataRoot)
+    public static HeaderStyle Load(string dataRoot)
     {
         try
         {
-            var path = FilePath(dataRoot ?? "");
+            var path = FilePath(dataRoot);
             return File.Exists(path) ? JsonSerializer.Deserialize<HeaderStyle>(File.ReadAllText(path), Json) ?? new() : new();
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
@@ -95,10 +95,9 @@ public sealed class HeaderStyle
         }
     }
 
-    public void Save(string? dataRoot)
+    public void Save(string dataRoot)
     {
-        var root = dataRoot ?? "";
-        if (root.Length > 0) Directory.CreateDirectory(root);
-        File.WriteAllText(FilePath(root), JsonSerializer.Serialize(this, Json));
+        Directory.CreateDirectory(dataRoot);
+        File.WriteAllText(FilePath(dataRoot), JsonSerializer.Serialize(this, Json));
     }
 }

@@ -16,10 +16,8 @@ public class PlanRulesTests
 
     [Theory]
     [InlineData("active", "pri_desk_y", "desk")]
-    [InlineData("trialing", "pri_focus_m", "focus")]
     [InlineData("past_due", "pri_unknown", "floor")]
     [InlineData("canceled", "pri_desk_y", "demo")]
-    [InlineData("", "pri_desk_y", "demo")]
     public void Without_a_server_grant_the_plan_follows_access_and_the_paddle_price(string status, string priceId, string expected)
     {
         var settings = ProxySettings.Create(

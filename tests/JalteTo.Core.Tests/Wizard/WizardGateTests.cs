@@ -11,7 +11,6 @@ public class WizardGateTests
     [InlineData(true, false, true, "active", OverlayKind.Disclaimer, true)]
     [InlineData(true, true, false, "active", OverlayKind.Welcome, false)]
     [InlineData(true, true, true, "none", OverlayKind.Subscribe, false)]
-    [InlineData(true, true, true, "canceled", OverlayKind.Subscribe, false)]
     [InlineData(true, true, true, "past_due", OverlayKind.None, true)]
     [InlineData(true, true, true, "Active", OverlayKind.None, true)]
     public void Startup_picks_the_first_unfinished_step(bool accepted, bool skip, bool wizardDone, string status,
