@@ -5,7 +5,7 @@ namespace JalteTo.Core.Paddle;
 /// <summary>
 /// The purchase settings shipped with the install: the Paddle environment ("sandbox" or
 /// "production"), the client-side token for Paddle.js, and the price id of each plan and billing
-/// interval, keyed "focus_monthly", "desk_annual", ….
+/// interval, keyed in lower case "focus_monthly", "desk_annual", … (paddle.json in the install).
 /// </summary>
 public sealed class PaddleOptions
 {
@@ -22,7 +22,7 @@ public sealed class PaddleOptions
     /// </summary>
     public string? PriceIdFor(string plan, bool annual = false)
     {
-        var key = (plan ?? "").Trim();
+        var key = (plan ?? "").Trim().ToLowerInvariant();
         if (!Prices.TryGetValue(key, out var id) || string.IsNullOrWhiteSpace(id))
             Prices.TryGetValue(key + (annual ? "_annual" : "_monthly"), out id);
         return string.IsNullOrWhiteSpace(id) ? null : id.Trim();
