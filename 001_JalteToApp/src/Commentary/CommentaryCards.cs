@@ -102,6 +102,8 @@ public sealed class NewsWatch
     public string Ticker { get; init; } = "";
     public decimal? Price { get; init; }
     public DateTimeOffset At { get; init; }
+    /// <summary>Set once the price's reaction has been called.</summary>
+    public bool Reacted { get; set; }
 }
 
 /// <summary>A price level a trap can form at.</summary>

@@ -11,7 +11,12 @@ public readonly record struct CommentaryChartBar(
     decimal H,
     decimal L,
     decimal C,
-    decimal? Vwap);
+    decimal? Vwap,
+    decimal V = 0)
+{
+    /// <summary>The bar's time, as <see cref="T"/> holds it.</summary>
+    public long Time => T;
+}
 
 /// <summary>
 /// Daily and Today are separate bar lists; every nullable level or score may be absent.

@@ -48,7 +48,7 @@ public sealed partial class CommentaryHub : IDisposable
     {
         if (step == 0) { FuturesLine(DateTimeOffset.Now, RecNow); MarketStrip(true); }
         else if (_demoBoard is { Tickers.Count: > 0 } b) PremarketMover(b.Tickers[Math.Min(2, b.Tickers.Count - 1)],
-            DateTimeOffset.Now, RecNow, atOpen: true);
+            DateTimeOffset.Now, RecNow, force: true);
     }
 
     /// <summary>Starts counting the show's numbers for the session just opened.</summary>
@@ -268,7 +268,7 @@ public sealed partial class CommentaryHub : IDisposable
             if (et >= next.Start.AddMinutes(-2) && et < next.Start && _precheckedFor != next.Start)
             {
                 _precheckedFor = next.Start;
-                _ = PrecheckAsync(s, next);
+                _ = PreflightAsync(s, next);
             }
             // Nothing starts before the start time or in the final minute of the session.
             if (et < next.Start || et >= next.End.AddMinutes(-1)) return;

@@ -112,7 +112,7 @@ public sealed partial class CommentaryHub : IDisposable
 
     // A bumper's running length: pick its track now, say how long it runs, remember when to stop holding the voices.
     // Returns null when there's no track to play.
-    public async Task<TimeSpan?> PlaySegmentMusicAsync(bool intro, string sessionName, string sessionChoice, string? sub = null)
+    public async Task<TimeSpan?> PlaySegmentMusicAsync(bool intro, string sessionName, string? sessionChoice = null, string? sub = null)
     {
         // Returns before picking a track, so nothing is held or broadcast when no slider or stage
         // view is connected.

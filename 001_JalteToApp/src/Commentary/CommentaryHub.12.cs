@@ -282,7 +282,7 @@ namespace JalteTo.App.Commentary
         }
         private static string VoiceKey(Speaker s) => s == Speaker.Max ? "max" : "riley";
         /// <summary>The other voice chuckles after a funny line, now and then, when a recorded chuckle exists.</summary>
-        private (CommentLine line, int? avatar, string name)? ReactionFor(CommentLine line)
+        private (CommentLine line, (string Avatar, string Talk) avatar, string name)? ReactionFor(CommentLine line)
         {
             // Reactions need two voices. They are spaced at least 30 seconds apart, or further if
             // the settings ask for it.

@@ -219,7 +219,7 @@ public sealed partial class CommentaryHub : IDisposable
                     : _s.Priority.Select(t => t.Ticker).Take(4).ToList();
                 // Here every ticker adds a slide, whatever the result.
                 foreach (var t in tickers)
-                    slides.Add(await ProfileSlideAsync(t));
+                    slides.Add(await CompanyFactsAsync(t));
                 break;
             }
             case SliderKind.Setups:

@@ -249,7 +249,7 @@ public sealed partial class CommentaryHub : IDisposable
         {
             // Logged under the session lock so the event is not interleaved with other session
             // writes.
-            _session?.LogEvent(new CommentEvent { Kind = CommentKind.Slider, Ticker = "", At = DateTimeOffset.Now, Rec = RecNow, Detail = "slider: " + title }, false);
+            _session?.LogEvent(new CommentEvent { Kind = CommentKind.Slider, Ticker = "", At = DateTimeOffset.Now, Rec = RecNow, Detail = "slider: " + title });
         }
 
         if (_s.SingleVoice.HasValue)

@@ -490,7 +490,7 @@ public sealed partial class CommentaryHub : IDisposable
             // The wrap-up voices and its slider go first, so the closing music never talks over
             // the report.
             await WaitForSliderAsync(TimeSpan.FromSeconds(30));
-            if (await PlaySegmentMusicAsync(false, "Test Session", afterText: "Thanks for watching") is { } length)
+            if (await PlaySegmentMusicAsync(false, "Test Session", sub: "Thanks for watching") is { } length)
             { await Task.Delay(length + TimeSpan.FromSeconds(1)); }
             else
                 Note("Test session: no closing music (no outro_… track in the music folder, or the Slider / Overlay B source isn't connected).");
@@ -505,7 +505,7 @@ public sealed partial class CommentaryHub : IDisposable
     {
         var e = new CommentEvent { Kind = CommentKind.DemoNote, Ticker = ticker, At = DateTimeOffset.Now, Rec = RecNow, Detail = detail };
         var offHours = SessionSlicePlan.EasternNow().ToString("HH:mm", Inv);
-        foreach (CommentLine line in _director.LinesFor(e, _s)) Enqueue(line, RecNow, offHours, writeMarker: true);
+        foreach (CommentLine line in _director.LinesFor(e, _s)) Enqueue(line, RecNow, offHours);
     }
 
     /// <summary>

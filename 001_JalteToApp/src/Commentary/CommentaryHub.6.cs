@@ -53,7 +53,7 @@ public sealed partial class CommentaryHub : IDisposable
     /// Updates an arc's card and broadcasts it to every client.
     /// </summary>
     void SendCard(CommentArc arc, string state, string label,
-        decimal? price, DateTimeOffset? closeAt, string? sub = null)
+        decimal? price, DateTimeOffset? closeAt = null, string? sub = null)
     {
         var c = Card(arc.ArcId);
         if (arc.IsCube)
@@ -355,7 +355,7 @@ public sealed partial class CommentaryHub : IDisposable
         var known = _runState.TryGetValue(key, out var prev);
         _runState[key] = (run.Phase, run.Status);
         // Only status transitions of already-known runs, after priming, produce commentary.
-        if (!known || prev.now == run.Status || !_primed) return;
+        if (!known || prev.Status == run.Status || !_primed) return;
         if (run.Status == ConvergenceStatus.Complete && fw.CubeComplete)
             Spotlight(run.Ticker, $"{cube.Glyph} {cube.Name} complete", now);
         else if ((run.Status == ConvergenceStatus.Target && fw.CubeComplete)

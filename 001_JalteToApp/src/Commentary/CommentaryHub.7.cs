@@ -15,7 +15,7 @@ namespace JalteTo.App.Commentary;
 public sealed partial class CommentaryHub : IDisposable
 {
     // Shows a chart on the overlay, or returns why it didn't.
-    private string? ShowChart(string ticker, string badge, CommentArc? arc, bool important, bool cycle = false, bool force = false,
+    private string? ShowChart(string ticker, string badge, CommentArc? arc = null, bool important = false, bool cycle = false, bool force = false,
         TrapSignal? trap = null, IReadOnlyList<OhlcBar>? trapBars = null, string? result = null, bool resultGood = true,
         int? seconds = null)
     {
@@ -79,7 +79,7 @@ public sealed partial class CommentaryHub : IDisposable
             }, Json));
         // The chart is logged whether or not a server received it.
         lock (_sessionLock)
-            _session?.LogEvent(new CommentEvent { Kind = CommentKind.ChartShown, Ticker = ticker, At = now, Rec = RecNow, Detail = "chart: " + badge }, false);
+            _session?.LogEvent(new CommentEvent { Kind = CommentKind.ChartShown, Ticker = ticker, At = now, Rec = RecNow, Detail = "chart: " + badge });
         return null;
     }
 

@@ -72,7 +72,7 @@ public sealed partial class CommentaryHub : IDisposable
         var recap = new CommentEvent { Kind = CommentKind.Recap, Ticker = "", At = now, Rec = RecNow, Detail = "recap" };
         var lines = new List<CommentLine>();
         if (resolved.Count == 0)
-            Speak(Speaker.Anchor, $"Quiet {window}: nothing finished on the watch list.", $"Quick look back: a quiet {window}, nothing finished on the watch list.");
+            SayDirect(Speaker.Anchor, $"Quiet {window}: nothing finished on the watch list.", $"Quick look back: a quiet {window}, nothing finished on the watch list.");
         else
         {
             var said = Plural(hits.Count, "hit") + (misses.Count > 0 ? " and " + Plural(misses.Count, "miss") : "");
@@ -81,7 +81,7 @@ public sealed partial class CommentaryHub : IDisposable
             // null; that null is the test for leaving out the best clause.
             var bestText = best.Ticker is null ? "" : $" Best: {TickerLabel(best.Ticker)} {best.Setup} {Pct(best.RealizedPct!.Value)}{(best.Took is { } b ? $" in {Dur(b)}" : "")}.";
             var bestSay = best.Ticker is null ? "" : $" The best was {SayTicker(best.Ticker)}'s {best.Setup}, {JalteTo.Core.Commentary.Speak.Pct(best.RealizedPct!.Value)}{(best.Took is { } bs ? $" in {JalteTo.Core.Commentary.Speak.Minutes(bs)}" : "")}.";
-            Speak(Speaker.Anchor, $"Last {window}: {said}.{bestText}", $"Quick look back at the last {window}: {said}.{bestSay}");
+            SayDirect(Speaker.Anchor, $"Last {window}: {said}.{bestText}", $"Quick look back at the last {window}: {said}.{bestSay}");
             // The best result is left out of the also-hit list by ticker and setup together, so
             // another setup on the same ticker can still be named.
             var alsoHit = hits.Where(h => h.Ticker != best.Ticker || h.Setup != best.Setup).Select(h => h.Ticker).Distinct(StringComparer.OrdinalIgnoreCase).Take(3).ToList();
@@ -92,7 +92,7 @@ public sealed partial class CommentaryHub : IDisposable
                          + (alsoMiss.Count > 0 ? $" Missed: {string.Join(", ", alsoMiss.Select(TickerLabel))}." : "");
                 var restSay = (alsoHit.Count > 0 ? $"Also hitting: {JoinSaid(alsoHit.Select(SayTicker).ToList())}." : "")
                             + (alsoMiss.Count > 0 ? $" Misses on {JoinSaid(alsoMiss.Select(SayTicker).ToList())}." : "");
-                Speak(Speaker.Analyst, rest.Trim(), restSay.Trim());
+                SayDirect(Speaker.Analyst, rest.Trim(), restSay.Trim());
             }
         }
         // Count recap events the director already skipped before this summary is added, so the

@@ -75,7 +75,7 @@ public sealed partial class CommentaryHub : IDisposable
             return "Add some tickers to the dashboard first: Play-by-Play follows the board.";
         // A fresh start clears any mute left from the last run.
         _muteUntil = DateTimeOffset.MinValue;
-        var err = await StartAsync(run, announce: false, hostingChanged: false);
+        var err = await StartAsync(run, announce: false, record: false);
         if (err == null)
             Note($"Play-by-Play ({PlayFeatures.Name(p.Plan)}"
                  + (p.TestPlan != null && PlayByPlaySettings.TestingAllowed ? ", testing" : "")
@@ -266,7 +266,7 @@ public sealed partial class CommentaryHub : IDisposable
         _demo = true;
         _playDemo = true;
         _muteUntil = DateTimeOffset.MinValue;
-        var err = await StartAsync(run, announce: true, hostingChanged: false);
+        var err = await StartAsync(run, announce: true, record: false);
         // A failed start puts every demo flag back and points _board at the live source again, so
         // a later live start does not read made-up prices.
         if (err != null) { _board = _source; _demoBoard = null; _demo = false; _playDemo = false; return err; }
@@ -446,8 +446,8 @@ public sealed partial class CommentaryHub : IDisposable
                     + (cue.Move is { } mp ? $" {Speak.ShowPct(mp)}" : "");
         var name = cue.Name.Length > 0 ? cue.Name : "Around the board";
         // ShowChart returns null on success, so true means the picture went up.
-        return ShowChart(cue.Ticker, name, arc, live: true, showBoxes: false, showCallouts: true,
-            badge: title, badgeWin: cue.IsHit, seconds: CommentaryHub.PlayChartSeconds) == null;
+        return ShowChart(cue.Ticker, name, arc, true, force: true, result: title, resultGood: cue.IsHit,
+            seconds: CommentaryHub.PlayChartSeconds) == null;
     }
 
     /// <summary>One ticker's arcs right now, for the player's right-click menu.</summary>

@@ -281,3 +281,17 @@ public static class ProfileHttp
 
     public static Task<string> GetStringAsync(string url, CancellationToken ct) => Http.GetStringAsync(url, ct);
 }
+
+/// <summary>The session-snapshot slide: the board's ticker bar picture, with the snapshot saved for the website.</summary>
+public static class SliderSlides
+{
+    public static List<object> Build(CommentarySettings s, string dataRoot, string? tickerImg, Func<object, string> save)
+    {
+        var snapshot = new
+        {
+            type = "snapshot", at = DateTimeOffset.Now, tickers = s.Tickers.Select(t => t.Ticker).ToList(), image = tickerImg,
+        };
+        save(snapshot);
+        return tickerImg == null ? [] : [snapshot];
+    }
+}

@@ -205,7 +205,7 @@ public sealed partial class CommentaryWindow : Window
     {
         _schedChecks.Text = "Checking…";
         // The await lets "Checking…" appear before the results replace it.
-        _schedChecks.Text = string.Join(Environment.NewLine, await _hub.PrecheckAsync(_s, null));
+        _schedChecks.Text = string.Join(Environment.NewLine, await _hub.PreflightAsync(_s, null));
     }
 
     private async void DryRun_Click(object sender, RoutedEventArgs e) => await DemoAsync(true);

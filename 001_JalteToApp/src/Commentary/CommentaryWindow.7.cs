@@ -81,7 +81,7 @@ public sealed partial class CommentaryWindow : Window
     }
 
     /// <summary>Pieces of the sounds group whose labels each row holds.</summary>
-    private sealed class SoundsGroup(TextBlock counts, SoundBank bank, CommentaryWindow w)
+    private sealed class SoundsParts(TextBlock counts, SoundBank bank, CommentaryWindow w)
     {
         public TextBlock status = null!;
 

@@ -605,9 +605,8 @@ internal sealed class DemoBoard : ICommentarySource
         // The daily series ends at the first intraday open, so the two charts join.
         var (daily, pdh, pdl, pmh) = Daily(ticker, bars[0].O);
         return new CommentaryChartData(ticker, daily, bars.ToList(),
-            Last: daily[^1].C, Pdh: pdh, Pdl: pdl, Pmh: pmh, PreLast: null,
-            BandPercent: 72, VwapVisible: true, VwapMode: "Long-friendly", VwapArrow: "↑",
-            Cycle: "pullback ↑", Structure: "↑");
+            PrevClose: daily[^1].C, ZoneLow: pdh, ZoneHigh: pdl, HigherLow: pmh, LowerHigh: null,
+            Score: 72, ScoreUp: true, ScoreLabel: "Long-friendly", Months: "pullback ↑", Weeks: "↑", Days: "↑");
     }
 
     private sealed class State
