@@ -181,7 +181,7 @@ public sealed partial class CommentaryHub : IDisposable
     /// and OBS is set up), the voice queue and the one-second tick. Returns the reason when it
     /// can't start.
     /// </summary>
-    private async Task<string?> StartAsync(CommentarySettings s, bool announce, bool record, string suffix, bool stream)
+    public async Task<string?> StartAsync(CommentarySettings s, bool announce, bool record, string suffix, bool stream)
     {
         if (Running) return null;
         _s = s;
@@ -193,8 +193,8 @@ public sealed partial class CommentaryHub : IDisposable
         }
         _cts = new CancellationTokenSource();
         lock (_sessionLock)
-            _session = new ShowSession(Path.Combine(CommentarySettings.FolderFor(_dataRoot), "sessions",
-                DateTimeOffset.Now.ToString("yyyy-MM-dd_HHmm", Inv) + (_demo ? "_test" : suffix)));
+            _session = new ShowSession(Path.Combine(CommentarySettings.FolderFor(_dataRoot),
+                DateTimeOffset.Now.ToString("yyyyMMdd_HHmmss", Inv) + (_demo ? "_test" : suffix)));
         _stats = new SessionStats { Kind = _demo ? "test" : _active != null ? "scheduled" : "manual", Name = _demo ? "Test Session" : "Commentary", Start = _session.Started };
         _work = Channel.CreateUnbounded<Func<CancellationToken, Task>>(new UnboundedChannelOptions { SingleReader = true });
         _ = RunWorkAsync(_work.Reader, _cts.Token);
@@ -659,6 +659,53 @@ public sealed partial class CommentaryHub : IDisposable
         }
     }
 
+    /// <summary>How many overlay pages are connected; null while the server isn't started.</summary>
+    public int? OverlayClients => _server?.Clients;
+
+    /// <summary>Arms the schedule again with the settings as they are now (after a change).</summary>
+    public void ResetSchedule()
+    {
+        DisarmSchedule();
+        ArmSchedule();
+    }
+
+    /// <summary>The hosts' shown names changed: the overlay gets the new names at once.</summary>
+    public void ApplyNames()
+    {
+        SyncIdleSettings();
+        _server?.Broadcast(ConfigJson());
+        _server?.Broadcast(AvatarsJson());
+    }
+
+    /// <summary>The Announcements tab's "Hear it": speaks the announcement (with an intro when asked) through the speakers now.</summary>
+    public async Task HearAnnouncementAsync(string text, bool useIntro)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return;
+        SyncIdleSettings();
+        var said = (useIntro && _s.AnnounceUseIntros ? Announcements.Intro(_s, _rng, _recentIntros) + " " : "") + text.Trim();
+        var (wav, error) = await SpeakLineAsync(VoiceFor(Speaker.Max), Speaker.Max, Pronounce.Spoken(said, _s.Pronunciations), CancellationToken.None);
+        if (error != null) Note("Announcement preview: " + error);
+        if (wav != null) await PlayWavAsync(wav, CancellationToken.None);
+    }
+
+    /// <summary>The CEO-news button: the last three days' news for the watch list and board, scanned for CEO posts now.</summary>
+    public async Task<string> ScanCeoNewsNowAsync(CommentarySettings s)
+    {
+        var symbols = s.Tickers.Select(t => t.Ticker.Trim().ToUpperInvariant()).Where(t => t.Length > 0)
+            .Concat(_source.CommentaryBoardTickers()).Distinct(StringComparer.OrdinalIgnoreCase).Take(50).ToList();
+        if (symbols.Count == 0) return CeoNewsStatus = "CEO news: no tickers on the watch list or board.";
+        using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+        try
+        {
+            var (items, error) = await _source.CommentaryNewsAsync(symbols, DateTimeOffset.UtcNow.AddDays(-3), cts.Token);
+            if (error != null) return CeoNewsStatus = "CEO news: " + error;
+            CeoNewsStatus = null;
+            ScanCeoNews(s, items);
+            return CeoNewsStatus ??= $"CEO news: nothing new in {items.Count} headlines.";
+        }
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { return CeoNewsStatus = "CEO news: " + e.Message; }
+    }
+
     // ── avatars ───────────────────────────────────────────────────────────
 
     private readonly Dictionary<string, AvatarCatalog> _catalogs = new(StringComparer.OrdinalIgnoreCase);
@@ -741,8 +788,9 @@ public sealed partial class CommentaryHub : IDisposable
     // ── the session folder ────────────────────────────────────────────────
 
     /// <summary>
-    /// One show's folder: events.jsonl (every event), transcript.txt (every line said) and the
-    /// lines' audio, numbered.
+    /// One show's folder (yyyyMMdd_HHmmss with the session's slug, as the Report tab reads it):
+    /// events.csv (every event), transcript.txt (every line said) and the lines' audio, numbered;
+    /// session.json holds the numbers.
     /// </summary>
     private sealed class ShowSession
     {
@@ -750,6 +798,7 @@ public sealed partial class CommentaryHub : IDisposable
         {
             Folder = folder;
             Directory.CreateDirectory(folder);
+            Append("events.csv", "rec,date,time,ticker,type,what,price,move,kind");
         }
 
         public string Folder { get; }
@@ -761,7 +810,30 @@ public sealed partial class CommentaryHub : IDisposable
         public int Part { get; set; } = 1;
         public int Lines { get; private set; }
 
-        public void LogEvent(CommentEvent e) => Append("events.jsonl", JsonSerializer.Serialize(e, Json));
+        /// <summary>One events.csv row: the report counts rows by their type column.</summary>
+        public void LogEvent(CommentEvent e)
+        {
+            var type = e.Kind switch
+            {
+                CommentKind.BuildUp => "BuildUp",
+                CommentKind.SetupArmed or CommentKind.Pin => "SetupPin",
+                CommentKind.Hit => "SetupHit",
+                CommentKind.Miss => "SetupMiss",
+                CommentKind.SetupExpired => "SetupExp",
+                CommentKind.CubeBuild => "CubeStart",
+                CommentKind.CubeComplete => "CubeComplete",
+                CommentKind.CubeHit => "CubeHit",
+                CommentKind.CubeMiss => "CubeMiss",
+                CommentKind.FailedBreakout or CommentKind.FailedBreakdown => "Trap",
+                CommentKind.Slider or CommentKind.ChartShown => "Recap",
+                _ => e.Kind.ToString(),
+            };
+            var at = e.At.ToLocalTime();
+            string Q(string? x) => "\"" + (x ?? "").Replace("\"", "\"\"") + "\"";
+            Append("events.csv", string.Join(",", e.Rec?.ToString(@"hh\:mm\:ss", Inv) ?? "", at.ToString("yyyy-MM-dd", Inv),
+                at.ToString("HH:mm:ss", Inv), Q(e.Ticker), type, Q(e.Detail ?? e.Name), e.Price?.ToString(Inv) ?? "",
+                e.MovePct?.ToString(Inv) ?? "", e.Kind));
+        }
 
         public void Capture(CommentLine line, string voice, byte[]? audio)
         {

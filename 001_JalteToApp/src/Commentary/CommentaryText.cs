@@ -267,6 +267,13 @@ public static class KokoroTts
     public static bool IsVoiceId(string? id) => id != null && Regex.IsMatch(id.Trim(), "^[abefhijpz][fm]_[a-z]+$");
 }
 
+/// <summary>The Chatterbox speech server defaults (an OpenAI-style endpoint run on this PC).</summary>
+public static class ChatterboxTts
+{
+    public const string DefaultUrl = "http://localhost:8004/v1/audio/speech";
+    public const string DefaultModel = "chatterbox";
+}
+
 /// <summary>The voice pack installed beside the app: Piper and its bundled voices.</summary>
 public static class ChatterboxPack
 {
@@ -293,5 +300,50 @@ public static class SliderSlides
         };
         save(snapshot);
         return tickerImg == null ? [] : [snapshot];
+    }
+}
+
+/// <summary>
+/// Finds the X accounts of the CEOs behind a list of tickers: the known accounts for them, each
+/// looked up once on X to be sure it exists, merged into the accounts already listed.
+/// </summary>
+public static class XCeoAccounts
+{
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+
+    /// <summary>What the last lookup found, for the note under the box.</summary>
+    public static string? LastResult { get; private set; }
+
+    /// <summary>
+    /// Looks the tickers (space separated) up and returns how many accounts were checked and the
+    /// merged account list; an empty list when nothing was added.
+    /// </summary>
+    public static async Task<(int Checked, string Added)> AddAsync(string current, string tickers, string bearer)
+    {
+        var (known, unknown) = XHandles.Suggest(tickers.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        var before = XAccount.Parse(current);
+        var fresh = known.Where(k => !before.Any(b => string.Equals(b.Handle, k.Handle, StringComparison.OrdinalIgnoreCase))).ToList();
+        if (fresh.Count == 0 || string.IsNullOrWhiteSpace(bearer))
+        {
+            LastResult = string.IsNullOrWhiteSpace(bearer) ? "Paste your X bearer token first." : "Nothing new: the known accounts are listed already.";
+            return (0, "");
+        }
+        var client = new XPostsClient(Http, bearer);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var found = new List<XAccount>();
+        string? err = null;
+        foreach (var a in fresh)
+        {
+            try
+            {
+                var (id, _, e) = await client.LookupAsync(a.Handle, cts.Token);
+                if (id != null) found.Add(a);
+                err ??= e;
+            }
+            catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { err ??= e.Message; break; }
+        }
+        LastResult = $"Found {found.Count} of {fresh.Count} accounts on X." + (unknown.Count > 0 ? " No known account for: " + string.Join(", ", unknown.Take(20)) + "." : "")
+            + (err != null ? " (" + err + ")" : "");
+        return (fresh.Count, found.Count == 0 ? "" : XAccount.Format(XHandles.Merge(before, found)));
     }
 }

@@ -82,8 +82,6 @@ public sealed partial class CommentaryWindow : Window
         var windowsVoices = SpeechEngines.WindowsVoices();
         // Editable: an installed (bundled) Piper voice or a Kokoro voice id (am_michael / bm_george) can be typed too.
         var voice = new ComboBox { Width = 240, IsEditable = true, Text = v.Voice };
-        voice.LostFocus += (_, _) => VoicePicked();
-        voice.SelectionChanged += (_, _) => VoicePicked(voice.SelectedItem as string);
         var piperExe = Field(220, v.PiperExe);
         piperExe.LostFocus += (_, _) => { v.PiperExe = piperExe.Text; SaveSettings(); };
         var piperModel = Field(220, v.PiperModel);
@@ -129,6 +127,8 @@ public sealed partial class CommentaryWindow : Window
         // Sets the starting visibility for the stored engine. After this, only the engine picker
         // and VoicePicked call it.
         ShowEngineRows();
+        voice.LostFocus += (_, _) => VoicePicked();
+        voice.SelectionChanged += (_, _) => VoicePicked(voice.SelectedItem as string);
         var emotion = Pick(new (string, EmotionMode)[]
         {
             ("Small sounds and pace (any engine)", EmotionMode.SmallSounds),
@@ -330,7 +330,7 @@ public sealed partial class CommentaryWindow : Window
             onAir.ToolTip = "Queues it for the next quiet moment of live commentary (counts for today)";
             // The queue line is refreshed right away so TODAY shows the queued announcement
             // without a full re-render.
-            onAir.Click += (_, _) => { _hub.AnnounceNow(a); _annNext.Text = _hub.AnnouncementQueueLine; };
+            onAir.Click += (_, _) => { _hub.AnnounceNow(a); _annNext.Text = _hub.NextAnnouncementText(_s); };
             var delete = SmallButton("✕");
             delete.ToolTip = "Delete this announcement";
             delete.Click += (_, _) =>

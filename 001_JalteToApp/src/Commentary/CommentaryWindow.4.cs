@@ -256,7 +256,7 @@ public sealed partial class CommentaryWindow : Window
             _s.XAuto = true;
             SaveSettings();
             _xStatus.Text = "Asking X…";
-            _xStatus.Text = await _hub.CheckXNowAsync(_s);
+            _xStatus.Text = await _hub.CheckXAsync(_s, false);
             RenderCeoPosts();
         };
 

@@ -36,7 +36,7 @@ public sealed partial class CommentaryWindow
   /// <summary>
   /// Labels paired with seconds; 60 s reads as "1 min".
   /// </summary>
-  static readonly (string, int)[] Gaps =
+  static readonly (string Label, int Seconds)[] Gaps =
   [
     ("15 s", 15), ("30 s", 30), ("45 s", 45), ("1 min", 60),
     ("2 min", 120), ("3 min", 180), ("5 min", 300), ("10 min", 600),
@@ -87,24 +87,25 @@ public sealed partial class CommentaryWindow
     // something to point at.
     bank.EnsureFolders();
     var counts = Text("", Muted, 11.5);
-    ShowSoundCounts(bank, counts);
-    var open = SmallButton("Open sounds folder");
-    open.Click += (_, _) => OpenSoundsFolder(bank);
-    var again = SmallButton("Check again");
-    again.Click += (_, _) => ShowSoundCounts(bank, counts);
     var status = Text("", Muted, 11.5);
+    var parts = new SoundsParts(counts, bank, this) { status = status };
+    parts.RefreshCounts();
+    var open = SmallButton("Open sounds folder");
+    open.Click += parts.OpenFolder;
+    var again = SmallButton("Check again");
+    again.Click += parts.MakeFolders;
     return Group("LAUGHS AND REACTIONS (recorded sounds)",
       Help("Put short recorded sounds in the sounds folder, one subfolder per voice: sounds\\max and sounds\\riley. Name them by what they are: laugh_01.wav, laugh_02.wav, chuckle_01.wav, sigh_01.wav, gasp_01.wav (WAV only, 0.4–1.5 s, silence trimmed). Use the same voice as the speaking voice so they blend in.",
         "Set a voice card's Emotion cues to \"Recorded sounds\": where a line has [laughs], [chuckles], [sighs] or [gasps] (lines written by Ollama), that voice's recorded sound is spliced into the line, matched to its loudness, never the same file twice in a row. No file for it: the typed sound (\"Ha!\").",
         "The other host's chuckle: after a funny line (a laugh in it, or now and then in banter) the other host gives a short chuckle from their folder before the next line. Their avatar switches to its laughing look."),
       Form(
         ("Laugh at most", Pick(new[] { ("Once a minute per voice", 60), ("Every 2 min per voice", 120), ("Every 5 min per voice", 300), ("Every 30 s per voice", 30) },
-          _s.SoundCueMinSeconds, v => _s.SoundCueMinSeconds = v, 220)),
+          _s.SoundCueMinSeconds, parts.SetGap, 220)),
         ("Other host", Line(
-          Check("Chuckles after a funny line", _s.ReactionChuckles, v => _s.ReactionChuckles = v),
+          Check("Chuckles after a funny line", _s.ReactionChuckles, parts.SetReact),
           Pick(new[] { ("at most every 1 min", 60), ("at most every 2 min", 120), ("at most every 5 min", 300) },
-            _s.ReactionMinSeconds, v => _s.ReactionMinSeconds = v, 170)))),
-      Line(open, again, SoundTestButton(bank, Speaker.Max, status), SoundTestButton(bank, Speaker.Riley, status)),
+            _s.ReactionMinSeconds, parts.SetReactGap, 170)))),
+      Line(open, again, parts.Test(Speaker.Max), parts.Test(Speaker.Riley)),
       counts,
       status);
   }

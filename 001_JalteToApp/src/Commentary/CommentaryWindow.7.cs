@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using JalteTo.App.Overlays;
 using JalteTo.Core.Commentary;
 
 namespace JalteTo.App.Commentary;

@@ -20,7 +20,7 @@ public sealed partial class CommentaryWindow : Window
     private readonly SpeechEngines _speech;
     private readonly StackPanel _tabBar;
     private readonly ContentControl _pane;
-    private readonly Dictionary<string, (Border tab, TextBlock label, UIElement view)> _tabs = new();
+    private readonly Dictionary<string, (Border Tab, TextBlock Label, UIElement Content)> _tabs = new();
     private readonly ContentControl _watchTable;
     private readonly TextBlock _watchCount;
     private readonly TextBox _logBox;
@@ -285,7 +285,8 @@ public sealed partial class CommentaryWindow : Window
             AvatarsChanged();
         };
         var cardHost = new Border { Margin = new Thickness(0, 6, 0, 0) };
-        var voiceBox = Pick(new[] { ($"Same as the {personaName} voice card", false), ("Its own voice", true) },
+        ComboBox voiceBox = null!;
+        voiceBox = Pick(new[] { ($"Same as the {personaName} voice card", false), ("Its own voice", true) },
             pv?.OwnVoice ?? false, ApplyPackVoice, 230);
         // The order matters here: store the entry, save, notify the hub, then rebuild the set list
         // and finally this card. That way the rebuilt views read the saved choice.
