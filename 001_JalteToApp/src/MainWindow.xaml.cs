@@ -319,12 +319,12 @@ public partial class MainWindow : Window
         var startup = WizardGate.StartupOverlay(settings);
         // Even when the wizard gate would open the dashboard, a run without a completed Paddle
         // answer goes to Subscribe first.
-        if (startup == OverlayKind.Dashboard && !_paddleChecked)
+        if (startup == OverlayKind.None && !_paddleChecked)
         {
             startup = OverlayKind.Subscribe;
         }
 
-        if (startup == OverlayKind.Dashboard)
+        if (startup == OverlayKind.None)
         {
             ShowDashboardUnlocked();
             return;
@@ -392,11 +392,11 @@ public partial class MainWindow : Window
         var next = WizardGate.ContinueAfterDisclaimer(settings);
         // This is the same Paddle gate as at startup. Accepting the disclaimer never skips
         // Subscribe when no license answer was received.
-        if (next == OverlayKind.Dashboard && !_paddleChecked)
+        if (next == OverlayKind.None && !_paddleChecked)
         {
             next = OverlayKind.Subscribe;
         }
-        if (next == OverlayKind.Dashboard)
+        if (next == OverlayKind.None)
         {
             ShowDashboardUnlocked();
             return;
@@ -1365,8 +1365,8 @@ public partial class MainWindow : Window
         // Outdated and MustUpdate both show the badge. Only the wording says whether the update is
         // required.
         Dashboard.ShowUpdateAvailable(
-            state == VersionState.Outdated || state == VersionState.MustUpdate,
-            state == VersionState.MustUpdate ? "Update required — open About" : "Update available — open About");
+            state == VersionState.UpdateAvailable || state == VersionState.UpdateRequired,
+            state == VersionState.UpdateRequired ? "Update required — open About" : "Update available — open About");
     }
 
     private void OpenAbout(string tab = "about")

@@ -311,11 +311,11 @@ namespace JalteTo.App.Dashboard
                 && sm.Label.StartsWith("PRE", StringComparison.OrdinalIgnoreCase)) s.Add("pre");
 
             // A pattern still in Candidate phase does not count as an engulfing signal.
-            if (_pattern.Side == EngulfSide.Bull && _pattern.Phase != PatternPhase.Candidate) s.Add("en_bull");
-            if (_pattern.Side == EngulfSide.Bear && _pattern.Phase != PatternPhase.Candidate) s.Add("en_bear");
+            if (_pattern.Side == EngulfSide.Bullish && _pattern.Phase != PatternPhase.EngulfDetected) s.Add("en_bull");
+            if (_pattern.Side == EngulfSide.Bearish && _pattern.Phase != PatternPhase.EngulfDetected) s.Add("en_bear");
             // ConvictionBreak adds both p1 and p2, so p2 always comes with p1.
-            if (_pattern.Phase is PatternPhase.PriceBreak or PatternPhase.ConvictionBreak) s.Add("p1");
-            if (_pattern.Phase == PatternPhase.ConvictionBreak) s.Add("p2");
+            if (_pattern.Phase is PatternPhase.SetupWaiting or PatternPhase.SetupComplete) s.Add("p1");
+            if (_pattern.Phase == PatternPhase.SetupComplete) s.Add("p2");
 
             // bag family
             if (HasGlyph("accumBag", "👜", "💼") || HasGlyph("bagholder") || HasGlyph("secureBag"))

@@ -453,10 +453,10 @@ public partial class TickerCard : UserControl
         // decoded stamp wins only when its cadence is known; otherwise the fixed table decides by
         // the current Eastern hour.
         ChipCadence cadence = (_blocks.TryGetValue(id == "PC" ? "WC" : id, out var live)
-                               && ChipTip.Decode(live.RawTip) is { Cadence: not ChipCadence.Unknown } stamp)
+                               && ChipTip.Decode(live.RawTip) is { Cadence: not ChipCadence.None } stamp)
             ? stamp.Cadence
             : IndicatorHelp.CadenceFor(id, hour);
-        if (cadence == ChipCadence.Unknown)
+        if (cadence == ChipCadence.None)
             HelpBadgeRow.Visibility = Visibility.Collapsed;
         else
         {

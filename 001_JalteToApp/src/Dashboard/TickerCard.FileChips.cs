@@ -80,7 +80,7 @@ public partial class TickerCard
         // chip — daily file, hourly snapshot, wall-clock dwell, state read — keeps its own timestamp and
         // nothing else. Updated is the one place the age line may come from.
         ChipTip? t = ChipTip.Decode(tip);
-        if (t is null || t.Cadence != ChipCadence.Session) return tip;
+        if (t is null || t.Cadence != ChipCadence.Live) return tip;
         // Outside live hours the values are last session's. Say so —
         // otherwise the recompute moment reads as live data and a daytime glance trusts a stale level.
         if (!IsCrypto && !StockFeedLive)
