@@ -23,11 +23,12 @@ public sealed class PlayByPlaySettings
         _ => PlayPlan.Focus,
     };
 
-    /// <summary>A plan preview; it counts only while <see cref="TestingAllowed"/>.</summary>
+    /// <summary>A plan preview; it counts only while <see cref="TestingAllowed"/>, and never above
+    /// the licensed plan.</summary>
     public PlayPlan? TestPlan { get; set; }
 
     /// <summary>The plan in force.</summary>
-    [JsonIgnore] public PlayPlan Plan => TestPlan is { } t && TestingAllowed ? t : Licensed;
+    [JsonIgnore] public PlayPlan Plan => TestPlan is { } t && TestingAllowed && t <= Licensed ? t : Licensed;
 
     public bool SetupDone { get; set; }
     public Speaker Voice { get; set; } = Speaker.Riley;

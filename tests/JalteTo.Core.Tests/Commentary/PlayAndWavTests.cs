@@ -17,15 +17,17 @@ public class PlayByPlaySettingsTests
         => Assert.Equal(plan, PlayByPlaySettings.FromLicenseId(id));
 
     [Fact]
-    public void A_saved_plan_preview_counts_only_while_testing_is_allowed()
+    public void A_saved_plan_preview_counts_only_while_testing_is_allowed_and_never_above_the_licence()
     {
-        var play = new PlayByPlaySettings { TestPlan = PlayPlan.Floor };
+        var play = new PlayByPlaySettings { TestPlan = PlayPlan.Focus };
         PlayByPlaySettings.Licensed = PlayByPlaySettings.FromLicenseId("desk");
         try
         {
             Assert.Equal(PlayPlan.Desk, play.Plan);
             PlayByPlaySettings.TestingAllowed = true;
-            Assert.Equal(PlayPlan.Floor, play.Plan);
+            Assert.Equal(PlayPlan.Focus, play.Plan);
+            play.TestPlan = PlayPlan.Floor;
+            Assert.Equal(PlayPlan.Desk, play.Plan);
         }
         finally { PlayByPlaySettings.TestingAllowed = false; PlayByPlaySettings.Licensed = PlayPlan.Focus; }
     }
