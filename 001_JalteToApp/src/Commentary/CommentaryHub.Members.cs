@@ -283,8 +283,8 @@ public sealed partial class CommentaryHub : IDisposable
             PollOverlay(now);
             PollInsights(now, rec);
             ReleaseOverdue(now);
-            if (VoiceMutedNow()) _director.Clear();
-            else Pump(now, rec, et);
+            // A mute silences the audio only (see PullAudioAsync); the lines still go on screen.
+            Pump(now, rec, et);
             // The first pass only records what the board already shows; changes count from the next.
             _primed = true;
         }
@@ -705,6 +705,40 @@ public sealed partial class CommentaryHub : IDisposable
         }
         catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { return CeoNewsStatus = "CEO news: " + e.Message; }
     }
+
+    // ── Play-by-Play controls ─────────────────────────────────────────────
+
+    /// <summary>The dashboard's ▶ Start: Play-by-Play with the saved settings; a refusal goes to the log.</summary>
+    public void PlayStart() => _ = PlayStartAsync();
+
+    private async Task PlayStartAsync()
+    {
+        if (await StartPlayByPlayAsync(ScheduleSettings()) is { } error) Note("Play-by-Play: " + error);
+    }
+
+    /// <summary>The dashboard's ■ Stop, with the reason for the log.</summary>
+    public void PlayStop(string reason)
+    {
+        Note("Play-by-Play stopped: " + reason + ".");
+        _ = StopAsync();
+    }
+
+    /// <summary>Mutes the voice for a while (the board still runs).</summary>
+    public void PlayMute(TimeSpan span) => MuteAndNotify(span);
+
+    /// <summary>Ends a mute at once.</summary>
+    public void PlayUnmute() => MuteAndNotify(TimeSpan.Zero);
+
+    /// <summary>The menu's demo: made-up prices, the same voice.</summary>
+    public void PlayDemoStart() => _ = PlayDemoStartAsync();
+
+    private async Task PlayDemoStartAsync()
+    {
+        if (await PlayDemoAsync(ScheduleSettings()) is { } error) Note("Play-by-Play demo: " + error);
+    }
+
+    /// <summary>Ends the demo.</summary>
+    public void PlayDemoStop() => StopPlayDemo();
 
     // ── avatars ───────────────────────────────────────────────────────────
 
