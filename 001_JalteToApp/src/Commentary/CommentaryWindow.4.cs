@@ -312,6 +312,13 @@ public sealed partial class CommentaryWindow : Window
         }
         var panel = new StackPanel();
         panel.Children.Add(Line(ButtonFor(_s.Tickers), ButtonFor(null)));
+        // The free suggestions: the accounts the app already knows for the tickers, with no lookup.
+        var suggest = new AccountSuggestions(this) { accounts = accounts, note = note };
+        var fromWatch = SmallButton("Known accounts: watch list");
+        fromWatch.Click += suggest.FromWatchList;
+        var fromBoard = SmallButton("Known accounts: board");
+        fromBoard.Click += suggest.FromBoard;
+        panel.Children.Add(Line(fromWatch, fromBoard));
         panel.Children.Add(note);
         return panel;
     }

@@ -719,6 +719,10 @@ public sealed partial class CommentaryWindow : Window
         show.Click += async (_, _) => { SaveSettings(); await _hub.ApplyCommentaryLayout(_s, _s.Layout != CommentaryLayoutMode.Off); };
         var hide = SmallButton("Back to the dashboard");
         hide.Click += async (_, _) => await _hub.ApplyCommentaryLayout(_s, false);
+        var display = new DisplaySettings { w = this, previewNote = Text("", Muted, 11.5), title = Field(320, _s.SessionTitle) };
+        display.title.LostFocus += display.SetCustom;
+        var preview = SmallButton("Preview a chart");
+        preview.Click += display.PreviewChart;
         return new StackPanel
         {
             Children =
@@ -732,6 +736,8 @@ public sealed partial class CommentaryWindow : Window
                             Check("Outlines", _s.LayoutOutlines, v => _s.LayoutOutlines = v))),
                         ("Side panes", Line(Check("Hits only", _s.LayoutHitsOnly, v => _s.LayoutHitsOnly = v),
                             Pick(new[] { ("3 rows", 3), ("4 rows", 4) }, _s.LayoutHitRows, v => _s.LayoutHitRows = v, 90))))),
+                Group("ON THE OVERLAY",
+                    Form(("Session title", display.title), ("Chart", Line(preview, display.previewNote)))),
             },
         };
     }
