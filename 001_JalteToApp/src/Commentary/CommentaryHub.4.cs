@@ -428,7 +428,7 @@ public sealed partial class CommentaryHub
                 if (bullets.Count == 0) return;
                 // The card is updated on the UI thread. If there is no application, for example at
                 // shutdown, the bullets are dropped.
-                System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => { card.Bullets = bullets; ShowInfo(card); });
+                System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => { card.Bullets = bullets; NewsBullets(card.Ticker, card.Headline, bullets); ShowInfo(card); });
             }
             catch (Exception e) when (e is HttpRequestException
                 or OperationCanceledException or JsonException or InvalidOperationException or UriFormatException) { }

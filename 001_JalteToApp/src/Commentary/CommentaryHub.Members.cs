@@ -31,6 +31,7 @@ public sealed partial class CommentaryHub : IDisposable
     {
         _source = source;
         _board = source;
+        Current = this;
         _dataRoot = dataRoot;
         _ui = ui;
         _s = CommentarySettings.Load(dataRoot);
@@ -47,6 +48,7 @@ public sealed partial class CommentaryHub : IDisposable
         _server = null;
         _obs?.Dispose();
         _obs = null;
+        if (Current == this) Current = null;
     }
 
     // ── shared constants ──────────────────────────────────────────────────
@@ -195,13 +197,17 @@ public sealed partial class CommentaryHub : IDisposable
         lock (_sessionLock)
             _session = new ShowSession(Path.Combine(CommentarySettings.FolderFor(_dataRoot),
                 DateTimeOffset.Now.ToString("yyyyMMdd_HHmmss", Inv) + (_demo ? "_test" : suffix)));
-        _stats = new SessionStats { Kind = _demo ? "test" : _active != null ? "scheduled" : "manual", Name = _demo ? "Test Session" : "Commentary", Start = _session.Started };
+        StartStats();
         _work = Channel.CreateUnbounded<Func<CancellationToken, Task>>(new UnboundedChannelOptions { SingleReader = true });
         _ = RunWorkAsync(_work.Reader, _cts.Token);
         _primed = false;
         _local.Restart();
+        ClearOverlayState();
+        ResetInsights();
         ResetCharts();
         LoadFiller();
+        WarmOllama();
+        await ShowLayoutFirstAsync();
         if (s.ObsControlRecording || s.ObsSync) await ConnectObsAsync(record, stream);
         _tick = new DispatcherTimer(DispatcherPriority.Background, _ui) { Interval = TimeSpan.FromSeconds(1) };
         _tick.Tick += (_, _) => Tick();
@@ -325,13 +331,23 @@ public sealed partial class CommentaryHub : IDisposable
         catch (OperationCanceledException) { }
     }
 
-    /// <summary>Makes the line's audio with its speaker's voice; null with the voice off or muted.</summary>
+    /// <summary>
+    /// Makes the line's audio with its speaker's voice (null with the voice off or muted), then
+    /// lets the line's held visuals go up and tells the Play-by-Play player.
+    /// </summary>
     private async Task<byte[]?> PullAudioAsync(CommentLine line)
     {
         _pulled = null;
-        if (!_s.VoiceOn || VoiceMutedNow() || string.IsNullOrWhiteSpace(line.Spoken)) return null;
-        var (wav, error) = await SpeakLineAsync(VoiceFor(line.Speaker), line.Speaker, line.Spoken, _cts?.Token ?? CancellationToken.None);
-        if (error != null) Note("Voice: " + error);
+        byte[]? wav = null;
+        if (_s.VoiceOn && !VoiceMutedNow() && !string.IsNullOrWhiteSpace(line.Spoken))
+        {
+            string? error;
+            (wav, error) = await SpeakLineAsync(VoiceFor(line.Speaker), line.Speaker, line.Spoken, _cts?.Token ?? CancellationToken.None);
+            if (error != null) Note("Voice: " + error);
+        }
+        // The line is about to start: its held cards and charts go up, and the player hears of it.
+        ReleaseWhenSpoken(line.Event, DateTimeOffset.Now);
+        RaisePlayCue(line, ShownName(line.Speaker), wav);
         return _pulled = wav;
     }
 
@@ -626,7 +642,12 @@ public sealed partial class CommentaryHub : IDisposable
     {
         foreach (var h in _board.CommentaryHits())
         {
-            if (h.PreStart || Watch(h.Ticker) is null) continue;
+            if (h.PreStart) continue;
+            if (Watch(h.Ticker) is null)
+            {
+                if (_s.FillerFor(h.Ticker) is { } fw) FillerRow(h, fw, now, rec);
+                continue;
+            }
             var known = _hitState.TryGetValue(h.RowId, out var before);
             _hitState[h.RowId] = h.Status;
             if (known && before == h.Status) continue;
