@@ -436,6 +436,8 @@ public sealed partial class CommentaryWindow : Window
                 ("Filler stories", Line(Check("Prepared news in quiet stretches", _s.FillerNews, v => _s.FillerNews = v),
                     Pick(Ints(new[] { 5, 8, 10, 15 }), _s.FillerCount, v => _s.FillerCount = v, 70))))));
         root.Children.Add(PricesGroup());
+        root.Children.Add(Group("YOUR PHRASES", Text(PhraseStatus(PhraseBook.Load(_dataRoot)), Soft, 12),
+            Text("Edit " + PhraseBook.PathFor(_dataRoot) + " to put your own wording in the lines.", Muted, 11.5)));
         return root;
     }
 
@@ -458,6 +460,9 @@ public sealed partial class CommentaryWindow : Window
             "And it's on 1.8 times normal volume, with the market green. Good company to fire in.", "af_bella"));
         root.Children.Add(cards.Panel);
         root.Children.Add(new Border { Height = 12 });
+        root.Children.Add(Group("TIMING",
+            MsSlider("Pause before each line", _s.VoiceLeadInMs, v => _s.VoiceLeadInMs = v, "Silence before a line starts, so its first word isn't clipped"),
+            MsSlider("Pause after each line", _s.VoiceTailMs, v => _s.VoiceTailMs = v, "Silence after a line, before the next one")));
         root.Children.Add(SoundsGroup());
         root.Children.Add(AvatarsGroup());
         root.Children.Add(AvatarPacksGroup());
@@ -610,7 +615,11 @@ public sealed partial class CommentaryWindow : Window
         foreach (var _ in sch.Sessions) g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        for (int c = 0; c < sch.Sessions.Count; c++) AddToGrid(g, 0, c + 1, Text(sch.Sessions[c].Title, Muted, 11, false));
+        for (int c = 0; c < sch.Sessions.Count; c++)
+        {
+            var hs = sch.Sessions[c];
+            AddToGrid(g, 0, c + 1, Check(hs.Title, hs.Enabled, v => HostSessionEnabled_Changed(hs, v)));
+        }
         AddToGrid(g, 0, sch.Sessions.Count + 1, Text("Total", Muted, 11, false));
         int row = 1;
         foreach (var a in _s.Announcements.Where(x => !string.IsNullOrWhiteSpace(x.Text)))
@@ -661,7 +670,9 @@ public sealed partial class CommentaryWindow : Window
         var root = new StackPanel();
         root.Children.Add(Group("STATUS", _chkCommentary, _chkPages, _chkObs, _diag));
         root.Children.Add(Group("BROWSER SOURCES FOR OBS",
-            Help("Add each address as a Browser source in OBS (Sources → + → Browser). The access code in each address keeps other people on your network out."),
+            Steps("In OBS: Sources → + → Browser.", "Paste an address below and size the source like the area it covers.",
+                "Start commentary (or the test session): the sources fill in."),
+            Help("The access code in each address keeps other people on your network out."),
             _urls));
         _obsPassword.LostFocus += (_, _) => { _s.ObsPasswordEncrypted = SecretProtector.Protect(_obsPassword.Password); SaveSettings(); };
         root.Children.Add(Group("OBS",
