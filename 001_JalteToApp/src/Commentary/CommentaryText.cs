@@ -18,21 +18,22 @@ public static class Emotion
     public static string Strip(string text) => Regex.Replace(Cue.Replace(text, ""), @"\s{2,}", " ").Trim();
 
     /// <summary>
-    /// The text an engine is given and the speed factor that goes with it. Human reads the cues
-    /// as short sounds ("Ha!") and speeds up a touch on an exclamation; Calm slows a little; Tags
-    /// and Sounds keep the cues for the engine or the sound splice; the rest drop them.
+    /// The text an engine is given and the speed factor that goes with it. Human and small sounds
+    /// read the cues as short sounds ("Ha!") and speed up a touch on an exclamation (recorded
+    /// sounds fall back to the same typed sound); engine tags hand the cues on as &lt;laugh&gt;
+    /// and the like; Calm slows a little; the rest drop them.
     /// </summary>
     public static (string Text, double Factor) ForVoice(string text, EmotionMode mode)
     {
         text = Normalize(text);
         return mode switch
         {
-            EmotionMode.Human => (Regex.Replace(Cue.Replace(text, m => m.Value switch
+            EmotionMode.Human or EmotionMode.Speed or EmotionMode.Sounds => (Regex.Replace(Cue.Replace(text, m => m.Value switch
             {
                 "[laughs]" => "Ha!", "[chuckles]" => "Heh.", "[sighs]" => "Hmm.", _ => "Oh!",
             }), @"\s{2,}", " ").Trim(), text.Contains('!') ? 1.05 : 1.0),
+            EmotionMode.Tags or EmotionMode.Dynamic => (Cue.Replace(text, m => "<" + m.Groups[1].Value.TrimEnd('s') + ">"), 1.0),
             EmotionMode.Calm => (Strip(text), 0.95),
-            EmotionMode.Tags or EmotionMode.Sounds or EmotionMode.Dynamic => (text, 1.0),
             _ => (Strip(text), 1.0),
         };
     }
