@@ -293,7 +293,9 @@ public sealed partial class CommentaryWindow : Window
     {
         var running = _hub.Running;
         _startButton.Content = running ? "Stop commentary" : "Start commentary";
-        _startNoRecButton.IsEnabled = _startStreamButton.IsEnabled = !running;
+        var studio = PlayByPlaySettings.Licensed >= PlayPlan.Floor;
+        _startButton.IsEnabled = studio;
+        _startNoRecButton.IsEnabled = _startStreamButton.IsEnabled = studio && !running;
         _testButton.IsEnabled = _recapButton.IsEnabled = running;
         _demoButton.Content = _demoProgress.Length > 0 ? _demoProgress : "Test session";
         _chkCommentary.Text = running ? "● Commentary running" : "○ Commentary stopped";
@@ -395,22 +397,23 @@ public sealed partial class CommentaryWindow : Window
     // ── plan and tabs ─────────────────────────────────────────────────────
 
     /// <summary>
-    /// Below the studio plan the header and footer stay, and a bar says the studio's extras
-    /// (recording, streaming, the schedule) come with the plan; the licence decides, not the file.
+    /// Creator Studio's shows come with the Floor plan (the licence decides, not the file): below
+    /// it the settings stay editable, the start buttons are off, and a bar over the footer says so.
     /// </summary>
     private void ApplyPlanTabs(TextBlock header, Border footer)
     {
         var studio = PlayByPlaySettings.Licensed >= PlayPlan.Floor;
-        _startButton.IsEnabled = _startStreamButton.IsEnabled = studio;
+        _startButton.IsEnabled = _startNoRecButton.IsEnabled = _startStreamButton.IsEnabled = _demoButton.IsEnabled = studio;
         _studioBar = new Border
         {
             Visibility = studio ? Visibility.Collapsed : Visibility.Visible,
             Background = Frozen("#2A2113"), BorderBrush = Frozen("#6B5423"), BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(16, 0, 16, 8),
-            Child = Text("Recording, streaming and the schedule come with the Floor plan. The test session works on every plan.", Soft, 12),
+            CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 0, 0, 8),
+            Child = Text("Creator Studio's shows (live commentary, recording, streaming, the schedule and the test session) come with the Floor plan. "
+                + "The settings can be prepared here on any plan.", Soft, 12),
         };
         DockPanel.SetDock(_studioBar, Dock.Top);
-        if (header.Parent is null && footer.Parent is null) header.Tag = _studioBar;
+        if (footer.Child is DockPanel bar) bar.Children.Insert(0, _studioBar);
     }
 
     private UIElement LinesTab()
