@@ -930,7 +930,7 @@ public partial class ManageConvergenceOverlay : UserControl
             // input never remains on screen.
             minBox.Text = cube.CycleMin.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
-        ApplyScoreVisibility(cube.Cycle);
+        ApplyScoreVisibility(cube.Cycle ?? CycleFilter.Off);
         // the typed score commits on Enter / leaving the box, not per keystroke
         minBox.LostKeyboardFocus += (_, __) => CommitScore();
         minBox.KeyDown += (_, k) => { if (k.Key == Key.Enter) CommitScore(); };

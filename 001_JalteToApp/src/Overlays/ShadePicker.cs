@@ -61,7 +61,7 @@ public partial class ShadePicker : UserControl
     {
         hex = ThemeColor.Normalize(hex, Hex);
         ThemeColor.TryParse(hex, out int r, out int g, out int b);
-        ThemeColor.ToHsv(r, g, b, ref _hue, ref _sat, ref _val);
+        ThemeColor.ToHsv(r, g, b, out _hue, out _sat, out _val);
         // Refresh raises ColorChanged only while this flag is set, so it is cleared straight
         // after.
         _notify = notify;
@@ -99,7 +99,7 @@ public partial class ShadePicker : UserControl
             for (int x = 0; x < 256; x++)
             {
                 double s = x / 255.0;
-                ThemeColor.FromHsv(_hue, s, v, ref r, ref g, ref b);
+                ThemeColor.FromHsv(_hue, s, v, out r, out g, out b);
                 int i = (y * 256 + x) * 4;
                 // Bgra32 stores each pixel as blue, green, red, alpha, so the channels are written
                 // in reverse order with alpha fixed at 255.
