@@ -32,11 +32,11 @@ public sealed record PlanResult(IReadOnlyList<PlanPart> Parts, Fit Overall, stri
 /// Add-ons count on top of the app, since both run at once.</summary>
 public static class PlanFit
 {
-    public static string Label(Fit f) => f switch { Fit.Good => "GOOD FIT", Fit.Tight => "WILL RUN SLOWER", _ => "SHORT" };
+    public static string Label(Fit f) => f switch { Fit.Good => "GOOD FIT", Fit.Slower => "WILL RUN SLOWER", _ => "TOO LITTLE" };
 
-    private static Fit Grade(bool good, bool slower) => good ? Fit.Good : slower ? Fit.Tight : Fit.Shortfall;
+    private static Fit Grade(bool good, bool slower) => good ? Fit.Good : slower ? Fit.Slower : Fit.No;
 
-    private static int Rank(Fit f) => f == Fit.Good ? 0 : f == Fit.Tight ? 1 : 2;
+    private static int Rank(Fit f) => f == Fit.Good ? 0 : f == Fit.Slower ? 1 : 2;
 
     private static Fit Worst(IEnumerable<Fit> fits) => fits.DefaultIfEmpty(Fit.Good).MaxBy(Rank);
 
@@ -45,14 +45,14 @@ public static class PlanFit
     private static string Gb(double? v) => v is null ? "unknown" : v.Value.ToString("0.#") + " GB";
 
     private static FitLine Ram(PcSpecs p, double good, double ok) =>
-        new("Memory", $"{ok:0}–{good:0} GB", Gb(p.RamGb), p.RamGb is { } r ? Grade(r >= good - 0.5, r >= ok - 0.5) : Fit.Tight);
+        new("Memory", $"{ok:0}–{good:0} GB", Gb(p.RamGb), p.RamGb is { } r ? Grade(r >= good - 0.5, r >= ok - 0.5) : Fit.Slower);
 
     private static FitLine Cores(PcSpecs p, int good, int ok) =>
-        new("Processor", $"{ok}–{good} cores", p.Cores?.ToString() ?? "unknown", p.Cores is { } c ? Grade(c >= good, c >= ok) : Fit.Tight);
+        new("Processor", $"{ok}–{good} cores", p.Cores?.ToString() ?? "unknown", p.Cores is { } c ? Grade(c >= good, c >= ok) : Fit.Slower);
 
     private static FitLine Vram(PcSpecs p, double good, double ok, bool optional) =>
         new("Graphics memory", $"{ok:0}–{good:0} GB video", p.Gpu is { Shared: false } g ? Gb(g.DedicatedGb) : "shared",
-            p.Gpu is { Shared: false } d ? Grade(d.DedicatedGb >= good - 0.5, d.DedicatedGb >= ok - 0.5) : Fit.Shortfall, optional);
+            p.Gpu is { Shared: false } d ? Grade(d.DedicatedGb >= good - 0.5, d.DedicatedGb >= ok - 0.5) : Fit.No, optional);
 
     /// <summary>The stock app: memory, processor, screen, internet and disk.</summary>
     public static PlanPart App(PcSpecs p)
@@ -62,10 +62,10 @@ public static class PlanFit
             Ram(p, 16, 8),
             Cores(p, 6, 4),
             new("Screen space", "1280–1600 wide", p.SpaceW is int w ? $"{w}×{p.SpaceH}" : "unknown",
-                p.SpaceW is int sw ? Grade(sw >= 1600 && p.SpaceH >= 900, sw >= 1280) : Fit.Tight),
+                p.SpaceW is int sw ? Grade(sw >= 1600 && p.SpaceH >= 900, sw >= 1280) : Fit.Slower),
             new("Internet", "under 150–400 ms", p.NetMs is int ms ? $"{ms} ms" : "not measured",
-                p.NetMs is int m ? Grade(m < 150, m < 400) : Fit.Tight),
-            new("Disk", "2–40 GB free", Gb(p.DiskFreeGb), p.DiskFreeGb is { } d ? Grade(d >= 40, d >= 2) : Fit.Tight),
+                p.NetMs is int m ? Grade(m < 150, m < 400) : Fit.Slower),
+            new("Disk", "2–40 GB free", Gb(p.DiskFreeGb), p.DiskFreeGb is { } d ? Grade(d >= 40, d >= 2) : Fit.Slower),
         };
         return new PlanPart("JalteTo", "The board, setups, convergence, swings, trades and reports.", Worst(lines), lines,
             p.DiskFreeGb is < 40 ? "History files grow with the board; keep room for them." : null);
@@ -84,26 +84,26 @@ public static class PlanFit
             var llm = new List<FitLine>
             {
                 Ram(p, 16, 12), Vram(p, 8, 4, optional: false),
-                new("Ollama", "installed and running", p.Ollama == OllamaState.Responding ? "running" : "not running",
-                    p.Ollama == OllamaState.Responding ? Fit.Good : Fit.Tight, Optional: true),
+                new("Ollama", "installed and running", p.Ollama == OllamaState.Running ? "running" : "not running",
+                    p.Ollama == OllamaState.Running ? Fit.Good : Fit.Slower, Optional: true),
             };
             parts.Add(new PlanPart("Advanced commentary", "Lines written by a local language model.", Worst(llm), llm,
-                p.Ollama == OllamaState.Responding ? null : "Install Ollama to write lines on this PC."));
+                p.Ollama == OllamaState.Running ? null : "Install Ollama to write lines on this PC."));
         }
         if (plan == PlayPlan.Floor)
         {
             var studio = new List<FitLine>
             {
                 Ram(p, 32, 16), Cores(p, 8, 6), Vram(p, 8, 6, optional: false),
-                new("OBS Studio", "installed", p.Obs ? "running" : "not running", p.Obs ? Fit.Good : Fit.Tight, Optional: true),
-                new("WebView2", "installed", p.WebView2 ?? "missing", p.WebView2 != null ? Fit.Good : Fit.Shortfall),
+                new("OBS Studio", "installed", p.Obs ? "running" : "not running", p.Obs ? Fit.Good : Fit.Slower, Optional: true),
+                new("WebView2", "installed", p.WebView2 ?? "missing", p.WebView2 != null ? Fit.Good : Fit.No),
             };
             parts.Add(new PlanPart("Creator Studio", "Stream your own market show through OBS.", Worst(studio), studio));
         }
         var overall = Worst(parts.Select(x => x.Fit));
         var weak = parts.Skip(1).SelectMany(x => x.Lines).Concat(app.Lines).Where(l => !l.Optional && l.Fit == overall).Select(l => l.What).Distinct().ToList();
         var why = overall == Fit.Good ? "Everything this plan runs fits this PC."
-            : $"{string.Join(", ", weak)} {(overall == Fit.Tight ? "will slow it down" : "falls short")} when everything runs together.";
+            : $"{string.Join(", ", weak)} {(overall == Fit.Slower ? "will slow it down" : "falls short")} when everything runs together.";
         return new PlanResult(parts, overall, why);
     }
 }
@@ -156,7 +156,10 @@ public static class SystemCheck
 
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         var net = await TimeAsync(http, "https://financialmodelingprep.com/");
-        var ollama = await TimeAsync(http, "http://localhost:11434/api/tags") is null ? OllamaState.Unknown : OllamaState.Responding;
+        // Ollama answers on its local port when it runs; otherwise its install folder tells the rest.
+        var ollama = await TimeAsync(http, "http://localhost:11434/api/tags") is not null ? OllamaState.Running
+            : File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Ollama", "ollama.exe"))
+                ? OllamaState.InstalledNotRunning : OllamaState.NotInstalled;
         bool obs = Process.GetProcessesByName("obs64").Length + Process.GetProcessesByName("obs32").Length > 0;
 
         return new PcSpecs(ram, ramFree, Environment.ProcessorCount, cpu?.Trim() ?? "",

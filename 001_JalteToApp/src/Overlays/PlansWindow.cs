@@ -192,7 +192,7 @@ public sealed class PlansWindow : Window
 
         yield return Tile("ADD-ON TOOLS",
             p.WebView2 != null ? "WebView2 ✓" : "WebView2 –",
-            $"Ollama {(p.Ollama == OllamaState.Unknown ? "(not running)" : p.Ollama == OllamaState.Responding ? "✓" : "–")} · OBS {(p.Obs ? "✓" : "–")}",
+            $"Ollama {(p.Ollama == OllamaState.InstalledNotRunning ? "(not running)" : p.Ollama == OllamaState.Running ? "✓" : "–")} · OBS {(p.Obs ? "✓" : "–")}",
             p.WebView2 != null ? Up : Warn);
     }
 
@@ -371,7 +371,7 @@ public sealed class PlansWindow : Window
         var (ink, wash) = f switch
         {
             Fit.Good => (Up, Frozen("#1F2BD4A4")),
-            Fit.Tight => (Warn, Frozen("#1FE8B04B")),
+            Fit.Slower => (Warn, Frozen("#1FE8B04B")),
             _ => (Down, Frozen("#1FFF5E6C"))
         };
         return new Border
@@ -385,7 +385,7 @@ public sealed class PlansWindow : Window
     private static Ellipse Dot(Fit f, bool optional) => new()
     {
         Width = 8, Height = 8, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center,
-        Fill = f == Fit.Good ? Up : (f == Fit.Tight || optional) ? Warn : Down
+        Fill = f == Fit.Good ? Up : (f == Fit.Slower || optional) ? Warn : Down
     };
 
     private static StackPanel Lines(IEnumerable<FitLine> lines, bool showHas)
@@ -453,10 +453,10 @@ public sealed class PlansWindow : Window
         };
     }
 
-    internal static Brush FitBrush(Fit f) => f == Fit.Tight ? Warn : f == Fit.Good ? Up : Down;
+    internal static Brush FitBrush(Fit f) => f == Fit.Slower ? Warn : f == Fit.Good ? Up : Down;
     /// <summary>
     /// A single pair of thresholds maps to three grades. The good test is checked first, so it wins
     /// even when slower is false.
     /// </summary>
-    internal static Fit Grade(bool good, bool slower) => good ? Fit.Good : slower ? Fit.Tight : Fit.Shortfall;
+    internal static Fit Grade(bool good, bool slower) => good ? Fit.Good : slower ? Fit.Slower : Fit.No;
 }
