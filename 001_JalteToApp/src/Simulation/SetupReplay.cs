@@ -379,7 +379,7 @@ public sealed class SetupReplay()
                     }
                     drop = signals;
                     if (card.RefreshCycle() is CycleVerdict v)
-                    { cl = v.Long; cs = v.Short; aL = v.AgainstLong; aS = v.AgainstShort; cycles[ticker] = v; }
+                    { cl = v.Long; cs = v.Short; aL = v.AgainstLong == true; aS = v.AgainstShort == true; cycles[ticker] = v; }
                     else cycles.Remove(ticker);
                 }
                 ticks.Add(new SimTick(t, p, drop, marketNow, cl, cs, aL, aS));
