@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -18,10 +19,14 @@ public partial class AboutOverlay : UserControl
 {
     private AboutContext? _context;
     private string? _downloadUrl;
+    private string? _updateFeed;
 
     public event Action? Closed;
     public event Action? OpenMessages;
     public event Action<VersionState>? VersionChecked;
+
+    /// <summary>Saves and releases the licence seat before an update restarts the app.</summary>
+    public Func<Task>? PrepareForUpdate { get; set; }
 
     public AboutOverlay()
     {
@@ -74,6 +79,7 @@ public partial class AboutOverlay : UserControl
             var info = await client.VersionAsync();
             var state = info is null ? VersionState.Unknown : VersionCheck.Compare(AppInfo.Version, info);
             _downloadUrl = info?.DownloadUrl;
+            _updateFeed = info?.UpdateFeed;
             UpdateText.Text = state switch
             {
                 VersionState.UpToDate => "You have the latest version.",
@@ -82,7 +88,8 @@ public partial class AboutOverlay : UserControl
                 _ => "Couldn't check for updates right now.",
             };
             DownloadButton.Visibility = state is VersionState.UpdateAvailable or VersionState.UpdateRequired
-                                        && !string.IsNullOrWhiteSpace(_downloadUrl) ? Visibility.Visible : Visibility.Collapsed;
+                                        && (!string.IsNullOrWhiteSpace(_downloadUrl) || !string.IsNullOrWhiteSpace(_updateFeed))
+                ? Visibility.Visible : Visibility.Collapsed;
             VersionChecked?.Invoke(state);
         }
         catch (Exception ex) when (ex is OperationCanceledException or System.Net.Http.HttpRequestException)
@@ -95,7 +102,40 @@ public partial class AboutOverlay : UserControl
         }
     }
 
-    private void Download_Click(object sender, RoutedEventArgs e) => OpenUrl(_downloadUrl);
+    /// <summary>An installed copy with an update feed downloads the update, saves and frees the seat,
+    /// then restarts into it; otherwise the download page opens.</summary>
+    private async void Download_Click(object sender, RoutedEventArgs e)
+    {
+        var manager = string.IsNullOrWhiteSpace(_updateFeed) ? null : new Velopack.UpdateManager(_updateFeed);
+        if (manager is not { IsInstalled: true })
+        {
+            OpenUrl(_downloadUrl);
+            return;
+        }
+        DownloadButton.IsEnabled = false;
+        try
+        {
+            UpdateText.Text = "Looking for the update…";
+            if (await manager.CheckForUpdatesAsync() is not { } update)
+            {
+                UpdateText.Text = "No update to install from the update feed.";
+                return;
+            }
+            UpdateText.Text = "Downloading the update…";
+            await manager.DownloadUpdatesAsync(update);
+            UpdateText.Text = "Saving and restarting…";
+            if (PrepareForUpdate is { } prepare) await prepare();
+            manager.ApplyUpdatesAndRestart(update);
+        }
+        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or IOException or InvalidOperationException)
+        {
+            UpdateText.Text = "The update didn't download: " + ex.Message;
+        }
+        finally
+        {
+            DownloadButton.IsEnabled = true;
+        }
+    }
 
     private void Folder_Click(object sender, RoutedEventArgs e)
     {
