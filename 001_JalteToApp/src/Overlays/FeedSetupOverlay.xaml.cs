@@ -23,7 +23,7 @@ public partial class FeedSetupOverlay : UserControl
         InitializeComponent();
     }
 
-    private HeaderNoticeKind _kind = HeaderNoticeKind.Alpaca;
+    private HeaderNoticeKind _kind = HeaderNoticeKind.SetupAlpaca;
     private bool _busy;
 
     public event Action? Closed;
@@ -37,17 +37,17 @@ public partial class FeedSetupOverlay : UserControl
         _settings = settings;
         // Any kind other than Tiingo or Tradier falls back to Alpaca, so the overlay always shows
         // exactly one feed's fields.
-        _kind = kind == HeaderNoticeKind.Tiingo || kind == HeaderNoticeKind.Tradier
-            ? kind : HeaderNoticeKind.Alpaca;
+        _kind = kind == HeaderNoticeKind.SetupTiingo || kind == HeaderNoticeKind.SuggestTradier
+            ? kind : HeaderNoticeKind.SetupAlpaca;
         _busy = false;
         // Reset leftover status and busy state from a previous opening.
         StatusText.Text = "";
         StatusText.Foreground = (Brush)FindResource("Brush.Muted");
         SaveButton.IsEnabled = true;
 
-        bool alpaca = _kind == HeaderNoticeKind.Alpaca;
-        bool tiingo = _kind == HeaderNoticeKind.Tiingo;
-        bool tradier = _kind == HeaderNoticeKind.Tradier;
+        bool alpaca = _kind == HeaderNoticeKind.SetupAlpaca;
+        bool tiingo = _kind == HeaderNoticeKind.SetupTiingo;
+        bool tradier = _kind == HeaderNoticeKind.SuggestTradier;
         AlpacaCopy.Visibility = Show(alpaca);
         AlpacaFields.Visibility = Show(alpaca);
         AlpacaLag.Visibility = Show(alpaca);
@@ -135,7 +135,7 @@ public partial class FeedSetupOverlay : UserControl
         // only inside the test methods.
         if (_busy || _settings == null) return;
 
-        if (_kind == HeaderNoticeKind.Alpaca)
+        if (_kind == HeaderNoticeKind.SetupAlpaca)
         {
             string key = AlpacaKeyBox.Password.Trim();
             string secret = AlpacaSecretBox.Password.Trim();
@@ -152,7 +152,7 @@ public partial class FeedSetupOverlay : UserControl
             _settings.AlpacaSecretKey = secret;
             if (UseRealtimeBox.IsChecked == true) SetExclusive("alpaca");
         }
-        else if (_kind == HeaderNoticeKind.Tradier)
+        else if (_kind == HeaderNoticeKind.SuggestTradier)
         {
             string token = TradierBox.Password.Trim();
             if (token.Length == 0)
