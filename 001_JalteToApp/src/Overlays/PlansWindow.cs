@@ -4,6 +4,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using JalteTo.App.Commentary;
 using JalteTo.App.Services;
 using JalteTo.App.Windows;
 using JalteTo.Core.Commentary;
