@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using JalteTo.App.Services;
 using JalteTo.App.Simulation;
 using JalteTo.Core.Market;
 using JalteTo.Core.Simulation;
@@ -26,7 +27,8 @@ public sealed class SetupLabView : UserControl
     private SetupBook _book = new();
     private IReadOnlyList<string> _tickers = [];
     private string _dataRoot = "";
-    private int? _interval;
+    private string _sessionDate = "";
+    private int? _unitBudget;
     private Action<SetupDefinition>? _addCopy;
     private CancellationTokenSource? _cts;
     private string? _reportPath;
@@ -60,15 +62,16 @@ public sealed class SetupLabView : UserControl
     }
 
     /// <summary>Points the lab at the book's setups (selecting <paramref name="selectedId"/>), the
-    /// board's tickers, the data folder and the bar interval. <paramref name="addCopy"/> takes a
-    /// version applied as a copy.</summary>
-    public void Open(SetupBook book, IReadOnlyList<string> tickers, string dataRoot, int? interval,
+    /// board's tickers, today's session date (yyyyMMdd) and the plan's unit budget.
+    /// <paramref name="addCopy"/> takes a version applied as a copy. The data folder is the app's.</summary>
+    public void Open(SetupBook book, IReadOnlyList<string> tickers, string sessionDate, int? unitBudget,
         Action<SetupDefinition> addCopy, string? selectedId)
     {
         _book = book;
         _tickers = tickers;
-        _dataRoot = dataRoot;
-        _interval = interval;
+        _sessionDate = sessionDate;
+        _unitBudget = unitBudget;
+        _dataRoot = Application.Current is App { AppSettings: { } settings } ? DataFolder.Resolve(settings) : "";
         _addCopy = addCopy;
         if (Running) return;
         _setups.ItemsSource = book.Setups.ToList();
@@ -98,7 +101,7 @@ public sealed class SetupLabView : UserControl
             int checkCount = Math.Max(1, days.Count / 3);
             var check = days.Skip(days.Count - checkCount).ToHashSet();
             var train = days.Take(days.Count - checkCount).ToList();
-            var replay = new SetupReplay { DataRoot = _dataRoot, Interval = _interval, Schedule = _book };
+            var replay = new SetupReplay { DataRoot = _dataRoot, Schedule = _book };
             var tapes = await replay.TapesAsync(_tickers, days, progress, _cts.Token);
             SimVariations.ResetNumbers();
             var versions = new List<SimVersion> { new() { Def = def } };
@@ -121,7 +124,8 @@ public sealed class SetupLabView : UserControl
             Directory.CreateDirectory(Path.GetDirectoryName(_reportPath)!);
             File.WriteAllText(_reportPath, html);
             _report.IsEnabled = true;
-            _status.Text = $"{train.Count} training days, {check.Count} check days, {ranked.Count(r => r.Label == SimScoring.Suggested)} suggested.";
+            _status.Text = $"{train.Count} training days, {check.Count} check days (session {_sessionDate}), " +
+                           $"{ranked.Count(r => r.Label == SimScoring.Suggested)} suggested.";
         }
         catch (OperationCanceledException)
         {
@@ -155,6 +159,8 @@ public sealed class SetupLabView : UserControl
                     copy.Active = false;
                     add(copy);
                     apply.IsEnabled = false;
+                    _status.Text = $"Added \"{copy.Name}\" switched off" +
+                        (_unitBudget is { } budget ? $"; switching it on uses 4 of your {budget} units." : ".");
                 };
                 DockPanel.SetDock(apply, Dock.Right);
                 row.Children.Add(apply);
