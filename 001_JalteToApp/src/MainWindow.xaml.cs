@@ -148,6 +148,7 @@ public partial class MainWindow : Window
         AboutPanel.OpenMessages += () => { CloseAbout(); OpenNews(); };
         Dashboard.OpenNews += id => OpenNews(id);
         AboutPanel.VersionChecked += ApplyVersionState;
+        AboutPanel.PrepareForUpdate = PrepareForUpdateAsync;
         CommunityPanel.OpenLibrary += () => OpenLibrary("setup");
         SetupsPanel.OpenLibrary += () =>
         {
@@ -1425,8 +1426,8 @@ public partial class MainWindow : Window
             community,
             Dashboard.DataRoot,
             PlanName: plan?.Name,
-            TickerCount: uncapped,
-            CommunityHandle: Dashboard.CommunityUsername), tab);
+            Tickers: uncapped,
+            Username: Dashboard.CommunityUsername), tab);
     }
 
     private void CloseAbout()

@@ -200,6 +200,13 @@ public sealed class CommunityClient
     public Task<DmResponse> DmSettingsAsync(string? allow, List<string> hidden) =>
         PostAsync("dm/settings", c => new DmSettingsRequest(c.AppId, c.Token, c.Epoch, allow!, hidden), DmResponse.Fail);
 
+    // ---- support -------------------------------------------------------------
+
+    public Task<SupportResponse> SendSupportAsync(string category, string summary, string details,
+        SupportDiagnostics diagnostics, string errorLog) =>
+        PostAsync("support/send", c => new SupportSendRequest(c.AppId, c.Token, c.Epoch, category, summary, details, diagnostics, errorLog),
+            SupportResponse.Fail);
+
     private async Task<T> PostAsync<T>(string route, Func<(string AppId, string Token, long Epoch), object> body,
         Func<string, string, T> fail, CancellationToken ct = default)
     {

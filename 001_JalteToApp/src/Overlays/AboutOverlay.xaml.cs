@@ -144,9 +144,9 @@ public partial class AboutOverlay : UserControl
 
     private void Messages_Click(object sender, RoutedEventArgs e) => OpenMessages?.Invoke();
 
-    /// <summary>Checks the form, copies the request with its diagnostics (and the log tail when
-    /// ticked) to the clipboard and opens the support page to paste it into.</summary>
-    private void Support_Click(object sender, RoutedEventArgs e)
+    /// <summary>Checks the form and sends the request with its diagnostics (and the log tail when
+    /// ticked); when it can't be sent, copies it to the clipboard and opens the support page.</summary>
+    private async void Support_Click(object sender, RoutedEventArgs e)
     {
         var category = (CategoryBox.SelectedItem as SupportCategory)?.Key ?? "";
         if (SupportRules.Problem(category, SummaryBox.Text, DetailsBox.Text) is { } problem)
@@ -154,17 +154,32 @@ public partial class AboutOverlay : UserControl
             SupportText.Text = problem;
             return;
         }
+        var log = LogBox.IsChecked == true && AppInfo.ErrorLogTail() is { Length: > 0 } tail ? SupportRules.Tail(tail) : "";
+        var diagnostics = new SupportDiagnostics(AppInfo.Version, AppInfo.Windows, AppInfo.DotNet,
+            _context?.PlanText ?? "", _context?.Tickers, _context?.Username ?? "");
+        SupportText.Text = "";
+        if (App.Current.Community is { } community)
+        {
+            SupportText.Text = "Sending…";
+            var sent = await community.SendSupportAsync(category, SummaryBox.Text.Trim(), DetailsBox.Text.Trim(), diagnostics, log);
+            if (sent.IsOk)
+            {
+                SupportText.Text = "Sent. The reply comes to your messages.";
+                return;
+            }
+            SupportText.Text = sent.Message ?? "The request could not be sent.";
+        }
         var text = new StringBuilder()
             .AppendLine(SupportCategories.Label(category) + ": " + SummaryBox.Text.Trim())
             .AppendLine(DetailsBox.Text.Trim())
             .AppendLine()
             .AppendLine($"Version {AppInfo.Version} ({AppInfo.Build}) · {AppInfo.Windows} · {AppInfo.DotNet}")
             .AppendLine($"Plan: {_context?.PlanText} · {_context?.LicenseText} · {_context?.CommunityText}");
-        if (LogBox.IsChecked == true && AppInfo.ErrorLogTail() is { Length: > 0 } log)
-            text.AppendLine().AppendLine("Error log:").AppendLine(SupportRules.Tail(log));
+        if (log.Length > 0)
+            text.AppendLine().AppendLine("Error log:").AppendLine(log);
         Clipboard.SetText(text.ToString());
         OpenUrl(LicenseEndpoint.ApiBase + "/community/support");
-        SupportText.Text = "The details are on the clipboard. Paste them into the support page.";
+        SupportText.Text = (SupportText.Text + " The details are on the clipboard. Paste them into the support page.").Trim();
     }
 
     private void Refresh_Click(object sender, RoutedEventArgs e) => RefreshPerf();

@@ -1,9 +1,11 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using JalteTo.App.Connectivity;
+using JalteTo.App.Dashboard;
 using JalteTo.App.Services;
 using JalteTo.Core.Community;
 using JalteTo.Core.Display;
@@ -668,7 +670,7 @@ public partial class LibraryOverlay : UserControl
             }
             return ConvergenceIndicators.Label(id);
         }
-        string Group(List<int> g) => string.Join(" or ", g.Select(i =>
+        string Group(IReadOnlyList<int> g) => string.Join(" or ", g.Select(i =>
         {
             var s = cube.Sets[i];
             return $"{s.EffectiveRequired} of {string.Join(", ", s.Filled.Select(f => Face(s.Face(f))))}";
@@ -677,7 +679,7 @@ public partial class LibraryOverlay : UserControl
         var arrow = cube.Direction == ConvergenceDirection.Up ? "↑" : cube.Direction == ConvergenceDirection.Down ? "↓" : "↕";
         var at = cube.StartTime is null && cube.StopTime is null ? ""
             : $" · {(cube.StartTime is not null ? SetupSchedule.Label(cube.StartTime) : "start")}–{(cube.StopTime is not null ? SetupSchedule.Label(cube.StopTime) : "stop")}";
-        return $"L1 {Face(cube.Top)}{string.Concat(steps)} → L3 {Face(cube.Bottom)} · {arrow} {cube.ExpectedPct.ToString("0.0#", CultureInfo.InvariantCulture)}% in {cube.EvalMinutes} min{(cube.FailPct > 0 ? $" · fail {cube.FailPct.ToString("0.0#", CultureInfo.InvariantCulture)}%" : "")}{(cube.Market == default ? "" : $" · {MarketMood.Label(cube.Market)}")}{(cube.Cycle == default ? "" : $" · {CycleBoard.Short(cube.Cycle, cube.CycleMin)}")}{at}{(cube.ChainSetups is { Count: > 0 } ch ? $" · brings setup{(ch.Count == 1 ? " " : "s ")}{string.Join(", ", ch.Select(x => x.Name))}" : "")}";
+        return $"L1 {Face(cube.Top)}{string.Concat(steps)} → L3 {Face(cube.Bottom)} · {arrow} {cube.ExpectedPct.ToString("0.0#", CultureInfo.InvariantCulture)}% in {cube.EvalMinutes} min{(cube.FailPct > 0 ? $" · fail {cube.FailPct.ToString("0.0#", CultureInfo.InvariantCulture)}%" : "")}{(cube.Market == default ? "" : $" · {MarketMood.Label(cube.Market)}")}{(cube.Cycle == default ? "" : $" · {CycleBoard.Short(cube.Cycle ?? CycleFilter.Off, cube.CycleMin)}")}{at}{(cube.ChainSetups is { Count: > 0 } ch ? $" · brings setup{(ch.Count == 1 ? " " : "s ")}{string.Join(", ", ch.Select(x => x.Name))}" : "")}";
     }
 
     /// <summary>The description as shared (trimmed).</summary>
