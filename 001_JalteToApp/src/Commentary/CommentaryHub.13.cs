@@ -262,7 +262,7 @@ public sealed partial class CommentaryHub : IDisposable
                     {
                         ticker = h.Ticker, name = h.SetupName, glyph = h.Glyph,
                         since = h.TriggeredAt.ToOffset(et.Offset).ToString("h:mm", CultureInfo.InvariantCulture),
-                        move = h.LivePrice is { } now && h.EntryPrice is decimal entry && entry > 0
+                        move = h.CurrentPrice is { } now && h.TriggerPrice is decimal entry && entry > 0
                             ? Math.Round((h.Direction == SetupDirection.Down ? entry - now : now - entry) / entry * 100m, 2)
                             : (decimal?)null
                     })

@@ -67,23 +67,26 @@ public sealed partial class CommentaryHub : IDisposable
             {
                 string json = await OllamaJsonAsync(url, model, prompt1, 0.9);
                 using var doc = JsonDocument.Parse(json);
-                var lines = new List<CommentLine>();
+                var lines = 0;
                 foreach (CommentKind kind in beats)
                 {
                     // Beats the model left out are skipped; their moments keep the scripted lines.
                     if (!doc.RootElement.TryGetProperty(Beat(kind), out JsonElement node)) continue;
+                    var said = new Dictionary<Speaker, string>();
                     foreach (Speaker who in new[] { Speaker.Max, Speaker.Riley })
                     {
                         if (!node.TryGetProperty(who == Speaker.Max ? "max" : "riley", out JsonElement v)) continue;
                         string text = Clean(Str(v), emo);
-                        // Prepared lines may be said twice before they expire; banter lines only
-                        // once.
-                        if (text.Length > 0) lines.Add(new CommentLine { Content = text, Role = RoleFor(kind, who), Speaker = who, Repeat = 2, ExpiresAt = expires });
+                        if (text.Length > 0) said[who] = text;
                     }
+                    // A beat without a Max line keeps its scripted lines; Riley's may be empty.
+                    if (!said.TryGetValue(Speaker.Max, out var max)) continue;
+                    _director.Prepare(arcId, kind, max, said.GetValueOrDefault(Speaker.Riley, ""), expires);
+                    lines += said.Count;
                 }
                 // These counters are updated from the background task without interlocking, unlike
                 // the failure count.
-                LlmPrepared += lines.Count; _director.Prepared(arcId, lines);
+                LlmPrepared += lines;
             }
             catch (Exception ex) { Interlocked.Increment(ref _llmFails); Note("Local LLM unavailable (" + ex.Message.Split('\n')[0] + "): scripted lines used."); }
             finally { LlmDone(); }
@@ -134,29 +137,22 @@ public sealed partial class CommentaryHub : IDisposable
                 using var doc = JsonDocument.Parse(json);
                 if (doc.RootElement.TryGetProperty("turns", out var turns) && turns.ValueKind == JsonValueKind.Array)
                 {
-                    var lines = new List<CommentLine>();
-                    int order = 0;
+                    var lines = new List<(Speaker Speaker, string Text)>();
                     foreach (JsonElement t in turns.EnumerateArray())
                     {
                         string who = Str(t.GetProperty("who")).ToLowerInvariant();
                         string text = Clean(Str(t.GetProperty("text")), emo);
-                        // Empty turns are skipped and do not advance order; at most four turns are
-                        // kept even if the model sends more.
-                        if (text.Length == 0 || order >= 4) continue;
-                        lines.Add(new CommentLine
-                        {
-                            Content = text, Role = CommentRole.RileyReaction, Speaker = who.StartsWith("r") ? Speaker.Riley : Speaker.Max,
-                            Repeat = 1, ExpiresAt = DateTimeOffset.Now.AddMinutes(2),
-                            Facts = new CommentaryFacts { ArcStart = e.At, Rec = e.Rec, EndSeconds = e.Elapsed },
-                            After = TimeSpan.FromMilliseconds(360.0 * order)
-                        });
-                        order++;
+                        // Empty turns are skipped; at most four turns are kept even if the model
+                        // sends more.
+                        if (text.Length == 0 || lines.Count >= 4) continue;
+                        lines.Add((who.StartsWith("r") ? Speaker.Riley : Speaker.Max, text));
                     }
                     if (lines.Count > 0)
                     {
-                        _ = StreamSegmentAsync(SegmentMusic.OriginalCaption(SegmentMusic.Style.Banter), TaskEx.Move(lines));
+                        // The exchange airs in the next quiet beat, or retires after two minutes.
+                        _director.AddBanter(e, lines, DateTimeOffset.Now.AddMinutes(2));
                         LlmBanter++;
-                        foreach (var l in lines) if (Regex.IsMatch(l.Content, "\\[[a-z ]+\\]")) LlmCues++;
+                        foreach (var l in lines) if (Regex.IsMatch(l.Text, "\\[[a-z ]+\\]")) LlmCues++;
                     }
                 }
             }

@@ -519,7 +519,7 @@ public sealed partial class CommentaryHub : IDisposable
             // Moves under 0.05% either way are read as "flat".
             parts.Add(name + (Math.Abs(pctv) < 0.05m ? " flat" : (pctv > 0 ? " up " : " down ") + Math.Abs(pctv).ToString("0.0", CultureInfo.InvariantCulture) + "%"));
             var age = QuoteAge.Describe(Stamp(q.AsOf), DateTimeOffset.Now, q.Source,
-                YahooMarketQuoteClient.SymbolFor(folder), extended: true);
+                YahooMarketQuoteClient.SymbolFor(folder), marketOpen: true);
             // The badge carries the oldest series' age, so one stale series is not hidden behind a
             // fresh one.
             oldest = oldest == null ? age : QuoteAge.Older(oldest, age);

@@ -420,19 +420,6 @@ public sealed partial class CommentaryHub : IDisposable
         return string.IsNullOrWhiteSpace(v.ShownName) ? PresenterNames.Default(who) : v.ShownName.Trim();
     }
 
-    /// <summary>Streams a short conversation with the music caption on screen: each line in turn, after its pause.</summary>
-    private async Task StreamSegmentAsync(string caption, List<CommentLine> lines)
-    {
-        _server?.Broadcast(JsonSerializer.Serialize(new { type = "caption", text = caption }, Json));
-        var et = SessionSlicePlan.EasternNow().ToString("HH:mm", Inv);
-        foreach (var line in lines)
-        {
-            if (!Running) return;
-            if (line.After > TimeSpan.Zero) await Task.Delay(line.After);
-            Enqueue(line, RecNow, et);
-        }
-    }
-
     /// <summary>Writes a spoken line to the session's transcript, with its audio when there is some.</summary>
     private void CaptureLine(CommentLine line, CommentaryVoice voice, byte[]? audio)
     {
@@ -500,9 +487,6 @@ public sealed partial class CommentaryHub : IDisposable
     /// <summary>The overlay chart's bar index for a minute bar's index in the day; null when the chart lacks it.</summary>
     private static int? IndexOfTime(IReadOnlyList<CommentaryChartBar> today, int index)
         => index >= 0 && index < today.Count ? index : null;
-
-    /// <summary>The role of a line in a model's conversation.</summary>
-    private static CommentRole RoleFor(CommentKind kind, Speaker who) => who == Speaker.Max ? CommentRole.Lead : CommentRole.RileyReaction;
 
     /// <summary>A made-up event on an arc, for the Test button.</summary>
     private static CommentEvent TestEvent(string ticker, CommentArc arc, CommentKind kind, decimal price, string? detail) => new()

@@ -80,13 +80,6 @@ public static class CommentExplainers
     };
 }
 
-/// <summary>The role a line plays in a conversation.</summary>
-public enum CommentRole
-{
-    Lead,
-    RileyReaction,
-}
-
 /// <summary>Names and card columns of the dashboard's commentary layouts.</summary>
 public static class CommentaryLayouts
 {
@@ -221,33 +214,6 @@ public static class SliderPlacements
         SliderPlacement.OwnPage => "Its own page (a separate Browser source in OBS)",
         _ => "The Slider source in OBS",
     };
-}
-
-/// <summary>Captions for the music under a segment.</summary>
-public static class SegmentMusic
-{
-    public enum Style { Intro, Outro, Banter }
-
-    /// <summary>The caption that credits the segment's original music.</summary>
-    public static string OriginalCaption(Style style) => style switch
-    {
-        Style.Intro => "♪ Original intro music",
-        Style.Outro => "♪ Original outro music",
-        _ => "♪ Original music",
-    };
-}
-
-/// <summary>Small task helpers.</summary>
-public static class TaskEx
-{
-    /// <summary>Hands the list's items over as a new list and empties the old one, so the caller can
-    /// go on filling it while a background task reads the copy.</summary>
-    public static List<T> Move<T>(List<T> items)
-    {
-        var moved = new List<T>(items);
-        items.Clear();
-        return moved;
-    }
 }
 
 /// <summary>Which lines ask for a sound cue.</summary>
