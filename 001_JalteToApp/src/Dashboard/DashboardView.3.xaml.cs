@@ -105,7 +105,7 @@ public partial class DashboardView : UserControl, ICommentarySource
         private bool _clCycle = true;
         private int _clHitRows = 3;
         private readonly Dictionary<string, CommentaryTickerCard> _clCards = new(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<ScrollViewer, (ScrollBarVisibility, ScrollBarVisibility)> _clScrollBars = new();
+        private readonly Dictionary<ScrollViewer, (ScrollBarVisibility V, ScrollBarVisibility H)> _clScrollBars = new();
         private readonly List<FrameworkElement> _clBlanks = new();
         private HashSet<string> _clTickers = new(StringComparer.OrdinalIgnoreCase);
         private int _clAvatar = 500;
@@ -199,7 +199,7 @@ public partial class DashboardView : UserControl, ICommentarySource
         private int _savedConvergenceVersion = -1;
         private int _renderedConvergenceVersion = -1;
         private readonly ObservableCollection<SetupRow> _setupRows = new();
-        private readonly Dictionary<string, (string, SetupRow)> _setupRowCache = new(StringComparer.Ordinal);
+        private readonly Dictionary<string, (string Fingerprint, SetupRow Row)> _setupRowCache = new(StringComparer.Ordinal);
 
         private void PruneDailyFiles(IAppSettings settings)
         {

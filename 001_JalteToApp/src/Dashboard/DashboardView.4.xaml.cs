@@ -14,6 +14,8 @@ using JalteTo.Core.Files;
 using JalteTo.Core.License;
 using JalteTo.Core.Settings;
 using JalteTo.Core.Market;
+using JalteTo.Core.Historical;
+using JalteTo.App.Services;
 
 namespace JalteTo.App.Dashboard;
 
@@ -195,7 +197,7 @@ public partial class DashboardView : UserControl, ICommentarySource
 
         // Carry what the bars just said onto the setups, driven off this input rather than the
         // 60-second snapshot cycle.
-        RefreshSetups(notify: false);
+        RefreshSetups(quiet: true);
     }
 
     /// <summary>The session slice the patterns and divergences are graded on — one source of truth.</summary>
@@ -255,7 +257,7 @@ public partial class DashboardView : UserControl, ICommentarySource
             _sourceFrom = "";
             BuildCryptoCards(crypto);
             PaintStatChipTips();
-            RefreshSetups(notify: false);
+            RefreshSetups(quiet: true);
             return;
         }
 
@@ -314,7 +316,7 @@ public partial class DashboardView : UserControl, ICommentarySource
         _sourceFrom             = "File";
         BuildCryptoCards(crypto);
         PaintStatChipTips();
-        RefreshSetups(notify: false);
+        RefreshSetups(quiet: true);
     }
 
     /// <summary>

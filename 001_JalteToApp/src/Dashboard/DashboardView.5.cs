@@ -356,10 +356,10 @@ namespace JalteTo.App.Dashboard
             ShowNotice(UpdateNotice, due.Contains(HeaderNoticeKind.Update));
             UpdateNotice.Meta = UpdateRequired ? "Required" : null;
             UpdateNotice.SetResourceReference(NoticePill.AccentProperty, UpdateRequired ? "Notice.Red" : "Notice.Amber");
-            ShowNotice(AlpacaNotice, due.Contains(HeaderNoticeKind.Alpaca));
-            ShowNotice(TiingoNotice, due.Contains(HeaderNoticeKind.Tiingo));
+            ShowNotice(AlpacaNotice, due.Contains(HeaderNoticeKind.SetupAlpaca));
+            ShowNotice(TiingoNotice, due.Contains(HeaderNoticeKind.SetupTiingo));
             ShowNotice(PromoteNotice, due.Contains(HeaderNoticeKind.Promote));
-            ShowNotice(TradierNotice, due.Contains(HeaderNoticeKind.Tradier));
+            ShowNotice(TradierNotice, due.Contains(HeaderNoticeKind.SuggestTradier));
             ApplyKeysChip();
         }
 

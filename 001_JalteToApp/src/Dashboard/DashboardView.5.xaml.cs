@@ -412,14 +412,21 @@ public partial class DashboardView : UserControl, ICommentarySource
         ReloadHeaderStyle();
     }
 
+    // The setup-card status filter: cycle order + the glyph + tooltip each state
+    // shows on the chip.
     private static readonly (string Key, SetupStatus? Filter, CycleOption Option)[] StatusFilters =
-    {
-        ("all", null, new("all", "All",    "#D1D5DB")),
-        ("pin", SetupStatus.Pin, new("pin",  "Pin",    "#F2C94C")),
-        ("hit", SetupStatus.Hit, new("hit",  "Hits",   "#3DDC84")),
-        ("miss", SetupStatus.Miss,new("miss", "No hit", "#FF9E9E")),
-        ("expired", SetupStatus.Expired, new("expired", "Expired", "#C9A6FF")),
-    };
+    [
+        ("all", null, new CycleOption("all", "All statuses",
+            "M7.2,5 A2.2,2.2 0 1 1 2.8,5 A2.2,2.2 0 1 1 7.2,5 Z M13.2,5 A2.2,2.2 0 1 1 8.8,5 A2.2,2.2 0 1 1 13.2,5 Z " +
+            "M7.2,11 A2.2,2.2 0 1 1 2.8,11 A2.2,2.2 0 1 1 7.2,11 Z M13.2,11 A2.2,2.2 0 1 1 8.8,11 A2.2,2.2 0 1 1 13.2,11 Z")),
+        ("pin", SetupStatus.Pin, new CycleOption("pin", "PIN (in progress)",
+            "M13.8,8 A5.8,5.8 0 1 1 2.2,8 A5.8,5.8 0 1 1 13.8,8 Z M8,4.8 L8,8 L10.2,9.6")),
+        ("hit", SetupStatus.Hit, new CycleOption("hit", "HIT", "M3.2,8.4 L6.2,11.4 L12.8,4.6")),
+        ("miss", SetupStatus.Miss, new CycleOption("miss", "MISS (failure level crossed)",
+            "M4,4 L12,12 M12,4 L4,12")),
+        ("expired", SetupStatus.Expired, new CycleOption("expired", "EXP (window ended, no HIT)",
+            "M4.5,2 L11.5,2 M4.5,14 L11.5,14 M5,2 C5,5.5 11,6 11,8 C11,10 5,10.5 5,14 M11,2 C11,5.5 5,6 5,8 C5,10 11,10.5 11,14"))
+    ];
 
     private void FillSetupFilter()
     {
@@ -442,8 +449,8 @@ public partial class DashboardView : UserControl, ICommentarySource
         Setups.DisplayStatus = WidgetFilters.Status(Setups.DisplayStatus,
             StatusFilters.Select(f => f.Key));
         // Rows are stored as a count where 0 means all; any other value maps to the "50" pill.
-        SetupRowsChip.Select(Setups.DisplayRows == 0 ? "all" : "50", notify: false);
-        SetupStatusChip.Select(Setups.DisplayStatus, notify: false);
+        SetupRowsChip.Select(Setups.DisplayRows == 0 ? "all" : "50", raise: false);
+        SetupStatusChip.Select(Setups.DisplayStatus, raise: false);
         // Selecting with notify off doesn't raise Changed, so the status filter used for rendering
         // is set here by hand.
         _statusFilter = StatusFilters.First(f => f.Key == SetupStatusChip.Key).Filter;
@@ -554,15 +561,15 @@ public partial class DashboardView : UserControl, ICommentarySource
         else
         {
             // Each slot falls back to its widget default on its own.
-            var titleFont = Brush(style.HeaderFont);
-            var backFill = Brush(style.HeaderBackground);
-            var accentFill = Brush(style.HeaderAccent);
+            var titleFont = BrushOrNull(style.HeaderFont);
+            var backFill = BrushOrNull(style.HeaderBackground);
+            var accentFill = BrushOrNull(style.HeaderAccent);
             back = backFill ?? System.Windows.Media.Brushes.Transparent;
             ink = titleFont ?? TryFindResource("Brush.CardInk") as Brush ?? System.Windows.Media.Brushes.White;
             muted = titleFont is not null
                 ? Alpha(titleFont.Color, 160)                                   // explicit ink → this look
                 : TryFindResource("Brush.CardInkMuted") as Brush ?? System.Windows.Media.Brushes.Gray;
-            accent = (accentFill ?? Brush("#3DDC84")!).Color;
+            accent = (accentFill ?? BrushOrNull("#3DDC84")!).Color;
             // The divider rule is only drawn when the user picked a header fill or accent; with
             // pure defaults it stays transparent.
             rule = backFill is not null || accentFill is not null;
@@ -582,7 +589,7 @@ public partial class DashboardView : UserControl, ICommentarySource
         // without one the body keeps the themed card background.
         SolidColorBrush? bodyBrush = null, inkBrush = null;
         // In match-top mode the body fill is ignored and falls back to the themed card background.
-        if (!style.HeaderMatchTop && Brush(style.BodyBackground) is { } body)
+        if (!style.HeaderMatchTop && BrushOrNull(style.BodyBackground) is { } body)
         {
             SetupBodyBorder.Background = body;
             bodyBrush = body;
@@ -600,7 +607,7 @@ public partial class DashboardView : UserControl, ICommentarySource
         // The body text color: the chosen font color, else the readable ink for
         // the chosen fill, else the theme's. The Setups.* keys are shared by all
         // three panes.
-        var font = Brush(style.FontColor) ?? inkBrush;
+        var font = BrushOrNull(style.FontColor) ?? inkBrush;
         // Precedence: explicit font color, then the readable ink for a custom body fill, then the
         // theme's card ink, then white.
         Resources["Setups.Ink"] = font ?? TryFindResource("Brush.CardInk") as Brush ?? System.Windows.Media.Brushes.White;

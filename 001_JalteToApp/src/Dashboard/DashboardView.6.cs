@@ -282,11 +282,11 @@ namespace JalteTo.App.Dashboard
             // one click from the pill.
             p.Children.Add(Rule());
             // Reports need a live show and are greyed out during the demo.
-            p.Children.Add(MenuItem("📊  Hits report (Setups & Convergence)", () => _ = PlayReportAsync(hub.PlayHitsReportAsync), on && !demo));
-            p.Children.Add(MenuItem("🏁  Scoreboard", () => _ = PlayReportAsync(hub.PlayScoreboardAsync), on && !demo));
-            p.Children.Add(MenuItem(demo ? "■  Stop the demo" : "▶  Demo (made-up prices)", () => hub.PlayDemoStart(), !creator || demo));
-            p.Children.Add(MenuItem("⚙  Play-by-Play settings…", () => OpenSettingsTab?.Invoke(TabAccount), true));
-            p.Children.Add(MenuItem("🎬  Creator Studio…", OpenCreatorStudioOrUpsell, true));
+            p.Children.Add(PlayMenuItem("📊  Hits report (Setups & Convergence)", () => _ = PlayReportAsync(hub.PlayHitsReportAsync), on && !demo));
+            p.Children.Add(PlayMenuItem("🏁  Scoreboard", () => _ = PlayReportAsync(hub.PlayScoreboardAsync), on && !demo));
+            p.Children.Add(PlayMenuItem(demo ? "■  Stop the demo" : "▶  Demo (made-up prices)", () => hub.PlayDemoStart(), !creator || demo));
+            p.Children.Add(PlayMenuItem("⚙  Play-by-Play settings…", () => OpenSettingsTab?.Invoke(TabAccount), true));
+            p.Children.Add(PlayMenuItem("🎬  Creator Studio…", OpenCreatorStudioOrUpsell, true));
 
             var shell = new Border { Child = p };
             shell.SetResourceReference(Border.BackgroundProperty, "Hdr.PillBack");

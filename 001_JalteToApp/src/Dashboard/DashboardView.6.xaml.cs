@@ -361,7 +361,7 @@ public partial class DashboardView : UserControl, ICommentarySource
                     MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
             _setupTracker.ClearRows(ids);
         }
-        RefreshSetups(preserveSelection: false);
+        RefreshSetups();
     }
 
     void ManageSetups_Click(object sender, RoutedEventArgs e) => ManageSetups?.Invoke();
@@ -420,6 +420,6 @@ public partial class DashboardView : UserControl, ICommentarySource
         // under the cursor.
         if (SetupList.SelectedItem is not SetupRow row) return;
         _setupTracker.Delete(row.RowId);
-        RefreshSetups(preserveSelection: false);
+        RefreshSetups();
     }
 }

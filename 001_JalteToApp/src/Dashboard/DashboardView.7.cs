@@ -356,7 +356,7 @@ namespace JalteTo.App.Dashboard
             // The feed actually fetched from is preferred, so a backup cycle is logged under the
             // backup's name.
             if (settings.CompareRealtimeFeeds) await LogRealtimeCompareAsync(settings, http, symbols, quotesFrom ?? feed, live, token);
-            RefreshSetups(pollCompleted: true); // last-trade prices just landed — tiles moving, pattern badges.
+            RefreshSetups(); // last-trade prices just landed — tiles moving, pattern badges.
 
             // Cards without session bars redraw their pattern on the pattern's own interval.
             var pi = PatternInterval(settings);

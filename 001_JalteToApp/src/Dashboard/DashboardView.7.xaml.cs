@@ -217,22 +217,6 @@ public partial class DashboardView : UserControl, ICommentarySource
 
     private static readonly TimeSpan MarketChipInterval = TimeSpan.FromSeconds(60);
 
-    // The setup-card status filter: cycle order + the glyph + tooltip each state
-    // shows on the chip.
-    private static readonly (string Key, SetupStatus? Value, CycleOption Opt)[] StatusFilters =
-    [
-        ("all", null, new CycleOption("all", "All statuses",
-            "M7.2,5 A2.2,2.2 0 1 1 2.8,5 A2.2,2.2 0 1 1 7.2,5 Z M13.2,5 A2.2,2.2 0 1 1 8.8,5 A2.2,2.2 0 1 1 13.2,5 Z " +
-            "M7.2,11 A2.2,2.2 0 1 1 2.8,11 A2.2,2.2 0 1 1 7.2,11 Z M13.2,11 A2.2,2.2 0 1 1 8.8,11 A2.2,2.2 0 1 1 13.2,11 Z")),
-        ("pin", SetupStatus.InProgress, new CycleOption("pin", "PIN (in progress)",
-            "M13.8,8 A5.8,5.8 0 1 1 2.2,8 A5.8,5.8 0 1 1 13.8,8 Z M8,4.8 L8,8 L10.2,9.6")),
-        ("hit", SetupStatus.Hit, new CycleOption("hit", "HIT", "M3.2,8.4 L6.2,11.4 L12.8,4.6")),
-        ("miss", SetupStatus.Miss, new CycleOption("miss", "MISS (failure level crossed)",
-            "M4,4 L12,12 M12,4 L4,12")),
-        ("expired", SetupStatus.TimedOut, new CycleOption("expired", "EXP (window ended, no HIT)",
-            "M4.5,2 L11.5,2 M4.5,14 L11.5,14 M5,2 C5,5.5 11,6 11,8 C11,10 5,10.5 5,14 M11,2 C11,5.5 5,6 5,8 C5,10 11,10.5 11,14"))
-    ];
-
     private static readonly TimeZoneInfo Eastern =
         TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using System.Net.Http;
 using System.Windows;
@@ -84,13 +85,13 @@ public partial class DashboardView : UserControl, ICommentarySource
         if (!sync)
         {
             BackgroundSave.Queue("convergence",
-                () => ConvergenceSession.Save(root, day, snapshot));
+                () => ConvergenceSession.Write(root, day, snapshot));
             return;
         }
 
         try
         {
-            ConvergenceSession.Save(root, day, snapshot);
+            ConvergenceSession.Write(root, day, snapshot);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -476,7 +477,7 @@ public partial class DashboardView : UserControl, ICommentarySource
             if (!_setupRowCache.TryGetValue(hit.RowId, out var cached) || cached.Fingerprint != fingerprint)
             {
                 var row = new SetupRow(hit, definition, shown, shareAt);
-                row.ShareFactory = () => AppHost.Instance.NewShareButton(hit);
+                row.ShareFactory = new SetupShareCell { row = row, view = this }.BuildShareButton;
                 cached = (fingerprint, row);
             }
 

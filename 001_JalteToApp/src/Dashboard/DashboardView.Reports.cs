@@ -134,7 +134,7 @@ public partial class DashboardView
         {
             // Loading with no close prices scores only what the session files already settled.
             // Rows still open stay open on the card instead of being resolved at a price.
-            DailyReport report = DailyReport.Load(DataRoot, today, closePrices: null);
+            DailyReport report = DailyReport.Load(DataRoot, today, closes: null);
             ReportDaySummary summary = report.Summary(saved);
             card.Row("Today", today.ToString("ddd MMM d", CultureInfo.InvariantCulture) +
                 (saved ? " · saved" : " · builds at 4:05 PM ET"));

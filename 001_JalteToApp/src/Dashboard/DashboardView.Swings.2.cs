@@ -132,7 +132,7 @@ public partial class DashboardView : UserControl, ICommentarySource
                 _swingAway = [.. events.Where(e => e.Kind is "hit" or "miss" or "exp" or "unknown")];
             }
             AppendSwingHistory(events);
-            SaveSwingState(sync: false);
+            SaveSwingState();
             LogEvent($"swings check: {forEngine.Count} symbols, {events.Count} events, {tracker.Open.Count} open, "
                 + $"{(int)(DateTime.UtcNow - started).TotalMilliseconds} ms"
                 + (error is { Length: > 0 } ? " · " + error : ""));
@@ -202,7 +202,7 @@ public partial class DashboardView : UserControl, ICommentarySource
         var ev = SwingRuns.Dismiss(run.Key, DateTimeOffset.Now, SwingCubes.Cubes);
         if (ev is not null) AppendSwingHistory([ev]);
         LogEvent($"swing dismissed: {run.Symbol} · {run.CubeName}");
-        SaveSwingState(sync: false);
+        SaveSwingState();
         RenderSwings();
     }
 
@@ -268,7 +268,9 @@ public partial class DashboardView : UserControl, ICommentarySource
         // dialog and any open larger window.
         System.Windows.Window? dialogRef = null;
         System.Windows.Window? larger = null;
-        RebuildPreview(now, series, ink, muted, line, cube);
+        var ctx = new SwingPostContext { run = run, cube = cube, series = series, now = now, toolbarHost = toolbarHost,
+            ink = ink, muted = muted, line = line, preview = preview, view = this, askHelp = askHelp };
+        ctx.RefreshPreview();
         body.Children.Add(toolbarHost);
         body.Children.Add(preview);
         body.Children.Add(new System.Windows.Controls.TextBlock
@@ -398,10 +400,12 @@ public partial class DashboardView : UserControl, ICommentarySource
 
         // The count, status and post button are recomputed on every tip edit and attach toggle,
         // and once now for the initial state.
-        box.TextChanged += (_, _) => RefreshSwingShare();
-        attach.Checked += (_, _) => RefreshSwingShare();
-        attach.Unchecked += (_, _) => RefreshSwingShare();
-        RefreshSwingShare();
+        (ctx.attach, ctx.box, ctx.factsText, ctx.count, ctx.points, ctx.hit, ctx.status, ctx.danger) = (attach, box, factsText, count, points, hit, status, danger);
+        (ctx.includeCube, ctx.post, ctx.community, ctx.room, ctx.markRow, ctx.postLabel) = (includeCube, post, community, room, markRow, postLabel);
+        box.TextChanged += ctx.Box_TextChanged;
+        attach.Checked += ctx.Option_Checked;
+        attach.Unchecked += ctx.Option_Unchecked;
+        ctx.RefreshCount();
 
         var dialog = new System.Windows.Window
         {
@@ -413,9 +417,9 @@ public partial class DashboardView : UserControl, ICommentarySource
             Owner = System.Windows.Window.GetWindow(this), ShowInTaskbar = false,
         };
         dialog = Overlays.WizardWindow.Apply(dialog);
-        dialogRef = dialog;
+        ctx.dialogRef = ctx.dialog = dialog;
         var busy = false;
-        post.Click += async (_, _) => await PostSwingShareAsync(run, series, hit, askHelp);
+        post.Click += ctx.Post_Click;
         // Ctrl+Enter posts even while the tip box has focus.
         box.KeyDown += (_, k) =>
         {
@@ -429,7 +433,7 @@ public partial class DashboardView : UserControl, ICommentarySource
         var posted = dialog.ShowDialog() == true;
         // A larger preview window may still be open when the dialog closes; it is closed here so
         // it isn't left behind.
-        larger?.Close(); // don't strand the larger view open
+        ctx.larger?.Close(); // don't strand the larger view open
         LogEvent("swing share dialog closed" + (posted ? " (posted)" : ""));
         // Rows are refreshed only after a successful post.
         if (posted) SwingsView.RefreshRows();

@@ -52,8 +52,8 @@ namespace JalteTo.App.Dashboard
                 var spot = (decimal?)SwingPriceNow(run.Symbol, run.IsCrypto) ?? run.Last;
                 SwingAddPosition?.Invoke(run.Symbol, run.IsCrypto, spot);
             };
-            SwingsView.HelpRequested += run => ShowSwingShare(run, help: true);
-            SwingsView.ShareRequested += run => ShowSwingShare(run, help: false);
+            SwingsView.HelpRequested += run => ShowSwingShare(run, askHelp: true);
+            SwingsView.ShareRequested += run => ShowSwingShare(run, askHelp: false);
             SwingsView.SharedAt = SharedAt;
             SwingsView.DismissRequested += DismissSwing;
             // Filters persist only for the real book; demo filter changes are never written.
@@ -369,7 +369,7 @@ namespace JalteTo.App.Dashboard
 
         // The live price: the stock quote, or the crypto product's price; null when there is none.
         private Nullable<decimal> SwingPriceNow(string symbol, bool isCrypto) =>
-            !isCrypto ? PriceFor(symbol) : CryptoPriceFor(symbol).price;
+            !isCrypto ? PriceFor(symbol) : CryptoPriceFor(symbol).Price;
 
         // The live client, else the application's shared one, else a static fallback.
         private HttpClient SwingHttp()
@@ -386,7 +386,7 @@ namespace JalteTo.App.Dashboard
         // The stock tickers when any active, ready cube applies to stocks, the crypto
         // products when any applies to crypto, then every open run's symbol — each once.
         // needBtc/needSpx report whether any such cube uses the BTC or SPX signals.
-        private List<(string symbol, bool isCrypto)> SwingSymbolsNeeded(out bool needBtc, out bool needSpx)
+        private List<(string Symbol, bool isCrypto)> SwingSymbolsNeeded(out bool needBtc, out bool needSpx)
         {
             var active = SwingCubes.Cubes.Where(c => c.Active && c.IsReady).ToList();
             var anyCrypto = active.Any(c => c.AppliesToSymbol(true));

@@ -478,7 +478,7 @@ namespace JalteTo.App.Dashboard
     /// <summary>Remembers the active commentary feed, unless it is this board itself.</summary>
     void ICommentarySource.SetCommentaryFeed(ICommentarySource? feed)
         => _clFeed = ReferenceEquals(feed, this) ? null : feed;
-    void ICommentarySource.SetCommentaryCardInfo(IReadOnlyList<(string Ticker, string Level)> tickers,
+    void ICommentarySource.SetCommentaryCardInfo(IReadOnlyList<(string Ticker, string Name)> tickers,
                                                  bool prices, bool cycle, int hitRows)
     {
         _clList = tickers.ToList();

@@ -92,7 +92,7 @@ public partial class DashboardView
         if (el is null) return;
         // The placeholder must be a real ToolTip, otherwise ToolTipOpening never fires for an
         // element with no tooltip and the lazy content is never built.
-        if (el.ToolTip is not ToolTip)
+        if (el.ToolTip is not System.Windows.Controls.ToolTip)
         {
             el.ToolTip = new ToolTip { Content = "" };
         }
