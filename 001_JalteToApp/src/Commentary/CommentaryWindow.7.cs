@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using JalteTo.App.Overlays;
 using JalteTo.Core.Commentary;
 
 namespace JalteTo.App.Commentary;
@@ -81,7 +82,7 @@ public sealed partial class CommentaryWindow : Window
     }
 
     /// <summary>Pieces of the sounds group whose labels each row holds.</summary>
-    private sealed class SoundsGroup(TextBlock counts, SoundBank bank, CommentaryWindow w)
+    private sealed class SoundsParts(TextBlock counts, SoundBank bank, CommentaryWindow w)
     {
         public TextBlock status = null!;
 
