@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -34,7 +33,7 @@ public partial class DashboardView
     private DispatcherTimer? _extTimer;
     private DateTimeOffset _barsPausedUntil;
     private DateOnly? _reportFocusDay;
-    private ReportsSettings? _reportsOptions;
+    private ReportsOptions? _reportsOptions;
     private readonly HashSet<PrepareKind> _prepRunning = new();
 
     #region Diaries
@@ -54,39 +53,13 @@ public partial class DashboardView
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
-    /// <summary>The poll diary: one CSV row per quote or bar fetch, under the data folder's logs.</summary>
-    private static class Polls
-    {
-        public static string? DataFolder { get; set; }
-
-        public static void Poll(DateTimeOffset at, string feed, string outcome, long ms, int asked, int got, int fresh,
-            DateTimeOffset? newest, bool stalled, string? note)
-        {
-            if (string.IsNullOrWhiteSpace(DataFolder)) return;
-            try
-            {
-                var dir = Path.Combine(DataFolder, "logs");
-                Directory.CreateDirectory(dir);
-                var file = Path.Combine(dir, "polls_" + at.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".csv");
-                var row = string.Join(",", at.ToString("HH:mm:ss", CultureInfo.InvariantCulture), feed, outcome,
-                    ms.ToString(CultureInfo.InvariantCulture), asked.ToString(CultureInfo.InvariantCulture),
-                    got.ToString(CultureInfo.InvariantCulture), fresh.ToString(CultureInfo.InvariantCulture),
-                    newest?.ToString("HH:mm:ss", CultureInfo.InvariantCulture) ?? "", stalled ? "stalled" : "",
-                    "\"" + (note ?? "").Replace("\"", "'") + "\"");
-                if (!File.Exists(file)) File.AppendAllText(file, "time,feed,outcome,ms,asked,got,fresh,newest,stalled,note" + Environment.NewLine);
-                File.AppendAllText(file, row + Environment.NewLine);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-        }
-    }
-
     private void EnsurePollLog() => Polls.DataFolder = string.IsNullOrWhiteSpace(DataRoot) ? null : DataRoot;
 
     private void LogPoll(string feed, string outcome, Stopwatch watch, int asked, IReadOnlyDictionary<string, LiveQuote> live, string? note)
     {
         var newest = live.Values.Select(q => q.PriceAt).Where(t => t.HasValue).Max();
         Polls.Poll(DateTimeOffset.Now, feed, outcome, watch.ElapsedMilliseconds, asked, live.Count,
-            live.Values.Count(q => q.Price > 0m), newest, _feedHealth.Stalled, note);
+            live.Count(kv => kv.Value.Price > 0m && (!_livePrices.TryGetValue(kv.Key, out var p) || p != kv.Value.Price)), newest, _feedHealth.Stalled, note);
     }
 
     private void LogBars(string outcome, Stopwatch watch, int asked, int got, string? note)
@@ -472,34 +445,8 @@ public partial class DashboardView
 
     #region Reports
 
-    /// <summary>The daily report's options (reports.json in the data folder).</summary>
-    private sealed class ReportsSettings
-    {
-        public bool AutoBuild { get; set; } = true;
-        public string? AutoBuilt { get; set; }
-        public int KeepDays { get; set; } = 60;
-        public string? LastSeen { get; set; }
-        public string? NoticeDone { get; set; }
-
-        public static ReportsSettings Load(string? dataRoot)
-        {
-            try
-            {
-                var path = Path.Combine(dataRoot ?? "", "reports.json");
-                return !string.IsNullOrWhiteSpace(dataRoot) && File.Exists(path)
-                    ? JsonSerializer.Deserialize<ReportsSettings>(File.ReadAllText(path)) ?? new() : new();
-            }
-            catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { return new(); }
-        }
-
-        public void Save(string? dataRoot)
-        {
-            if (string.IsNullOrWhiteSpace(dataRoot)) return;
-            File.WriteAllText(Path.Combine(dataRoot, "reports.json"), JsonSerializer.Serialize(this));
-        }
-    }
-
-    private ReportsSettings ReportsOptions => _reportsOptions ??= ReportsSettings.Load(DataRoot);
+    /// <summary>The daily report's options, read once from the data folder.</summary>
+    private ReportsOptions ReportsOptions => _reportsOptions ??= ReportsOptions.Load(DataRoot ?? "");
 
     private void Reports_Click(object sender, RoutedEventArgs e) => OpenReports?.Invoke();
 
