@@ -449,8 +449,8 @@ public partial class DashboardView : UserControl, ICommentarySource
         Setups.DisplayStatus = WidgetFilters.Status(Setups.DisplayStatus,
             StatusFilters.Select(f => f.Key));
         // Rows are stored as a count where 0 means all; any other value maps to the "50" pill.
-        SetupRowsChip.Select(Setups.DisplayRows == 0 ? "all" : "50", raise: false);
-        SetupStatusChip.Select(Setups.DisplayStatus, raise: false);
+        SetupRowsChip.Select(Setups.DisplayRows == 0 ? "all" : "50", notify: false);
+        SetupStatusChip.Select(Setups.DisplayStatus, notify: false);
         // Selecting with notify off doesn't raise Changed, so the status filter used for rendering
         // is set here by hand.
         _statusFilter = StatusFilters.First(f => f.Key == SetupStatusChip.Key).Filter;

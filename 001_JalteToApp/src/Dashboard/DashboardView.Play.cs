@@ -38,7 +38,7 @@ public partial class DashboardView
         _pbpNav.MouseLeftButtonUp += (_, e) =>
         {
             e.Handled = true;
-            if (_commentary?.PlayDemoRunning == true) _commentary.PlayDemoStop();
+            if (_commentary?.PlayDemoRunning == true) _commentary.StopPlayDemo();
             else OpenPlayMenu();
         };
         (NavPill.Child as Panel)?.Children.Add(_pbpNav);
@@ -46,7 +46,7 @@ public partial class DashboardView
         {
             // Ctrl+Shift+P starts or stops the show; Esc ends the demo.
             if (e.Key == Key.P && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift)) { e.Handled = true; _ = PlayToggleAsync(); }
-            else if (e.Key == Key.Escape && _commentary?.PlayDemoRunning == true) { e.Handled = true; _commentary.PlayDemoStop(); }
+            else if (e.Key == Key.Escape && _commentary?.PlayDemoRunning == true) { e.Handled = true; _commentary.StopPlayDemo(); }
         };
         Loaded += (_, _) => BuildPlayLayer();
         _pbpTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => PlayTick(), Dispatcher);
@@ -98,15 +98,21 @@ public partial class DashboardView
     }
 
     /// <summary>Start or stop the show (Ctrl+Shift+P and the menu's button).</summary>
-    public Task PlayToggleAsync()
+    public async Task PlayToggleAsync()
     {
         var hub = PlayHub();
-        if (hub.PlayDemoRunning) hub.PlayDemoStop();
-        else if (hub.PlayRunning) hub.PlayStop("you turned it off");
+        if (hub.PlayDemoRunning) hub.StopPlayDemo();
+        else if (hub.PlayRunning) hub.Stop();
         else if (hub.Running) PlayError("Play-by-Play is hidden while a Creator Studio show runs.", "Creator Studio is live");
-        else hub.PlayStart();
+        else await PlayStartAsync();
         PlayTick();
-        return Task.CompletedTask;
+    }
+
+    /// <summary>Starts the show on the board; a refusal (an empty board) shows as a toast.</summary>
+    private async Task PlayStartAsync()
+    {
+        _pbpCaptionClosed = false;
+        if (await PlayHub().StartPlayByPlayAsync(PlaySettings()) is { } error) ShowPlayToast(error);
     }
 
     private void PlayError(string text, string title) =>
