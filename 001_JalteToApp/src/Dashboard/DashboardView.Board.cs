@@ -439,6 +439,11 @@ public partial class DashboardView
         ReportNotice.Click += (_, _) => { _reportFocusDay = _reportNoticeDay; OpenReports?.Invoke(); };
         PrepCryptoChip.Click += PrepCryptoChip_Click;
         LazyTip(PrepCryptoChip, () => _cryptoBuildTip ?? new ChipTip { Title = CryptoDailyBuild.Label });
+        // A closed update notice stays away this session; a closed reminder for a week.
+        UpdateNotice.CloseClick += (_, _) => { _updateNoticeDismissed = true; RefreshHeaderNotices(); };
+        foreach (var (pill, kind) in new[] { (AlpacaNotice, HeaderNoticeKind.SetupAlpaca), (TiingoNotice, HeaderNoticeKind.SetupTiingo),
+                     (PromoteNotice, HeaderNoticeKind.Promote), (TradierNotice, HeaderNoticeKind.SuggestTradier) })
+            pill.CloseClick += (_, _) => { Notices.Hide(kind, DateTimeOffset.UtcNow); RefreshHeaderNotices(); };
     }
 
     #endregion

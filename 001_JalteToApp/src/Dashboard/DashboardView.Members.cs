@@ -188,7 +188,6 @@ public partial class DashboardView
     private bool _pbpWebReady;
     private bool _pbpWebLoading;
     private string? _pbpWebUrl;
-    private bool _pbpStageShown;
     private bool _pbpSliderShown;
 
     /// <summary>The crypto settings the board runs with, for the Boards editor.</summary>

@@ -195,7 +195,6 @@ public partial class DashboardView
     private void ShowStageFor(double seconds, bool slider)
     {
         if (!_pbpWebReady || _pbpWeb == null) return;
-        _pbpStageShown = true;
         _pbpSliderShown = slider;
         _pbpWeb.Visibility = Visibility.Visible;
         _pbpChartAt = DateTimeOffset.Now;
@@ -212,7 +211,6 @@ public partial class DashboardView
     private void CloseStageChart()
     {
         if (_pbpWeb != null) _pbpWeb.Visibility = Visibility.Collapsed;
-        _pbpStageShown = false;
         _pbpSliderShown = false;
     }
 
