@@ -384,6 +384,8 @@ public partial class DashboardView : UserControl, ICommentarySource
         SetupList.PreviewMouseRightButtonUp += SetupList_RightDown;
         SetupList.ItemTemplate = SetupRowTemplate();
         SetupList.Resources.Add("SetupRowCompactTemplate", SetupRowTemplate());
+        SetupList.Resources.Add("SetupRowOneLine", SetupRowTemplate());
+        SetupList.Resources.Add("SetupRowTwoLine", SetupRowTemplate());
 
         DockPanel.SetDock(SetupEmptyLabel, Dock.Top);
         SetupBody.Children.Add(SetupEmptyLabel);
@@ -449,6 +451,7 @@ public partial class DashboardView : UserControl, ICommentarySource
         glyph.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(SetupGlyph_Click));
         var ticker = new FrameworkElementFactory(typeof(TextBlock));
         ticker.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(SetupTicker_Click));
+        ticker.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(SetupRow.Ticker)));
         var status = new FrameworkElementFactory(typeof(Border));
         status.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(SetupStatus_Click));
 

@@ -48,7 +48,7 @@ public partial class DashboardView
             if (e.Key == Key.P && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift)) { e.Handled = true; _ = PlayToggleAsync(); }
             else if (e.Key == Key.Escape && _commentary?.PlayDemoRunning == true) { e.Handled = true; _commentary.StopPlayDemo(); }
         };
-        Loaded += (_, _) => BuildPlayLayer();
+        BuildPlayLayer();
         _pbpTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => PlayTick(), Dispatcher);
         _pbpTimer.Start();
     }
