@@ -210,7 +210,7 @@ public partial class DashboardView
 
     private void CloseStageChart()
     {
-        if (_pbpWeb != null) _pbpWeb.Visibility = Visibility.Collapsed;
+        if (_pbpWeb != null) _pbpWeb.Visibility = Visibility.Hidden;
         _pbpSliderShown = false;
     }
 
@@ -226,7 +226,7 @@ public partial class DashboardView
             {
                 _pbpWeb = new Microsoft.Web.WebView2.Wpf.WebView2
                 {
-                    Visibility = Visibility.Collapsed, IsHitTestVisible = false, DefaultBackgroundColor = System.Drawing.Color.Transparent,
+                    Visibility = Visibility.Hidden, IsHitTestVisible = false, DefaultBackgroundColor = System.Drawing.Color.Transparent,
                     Margin = new Thickness(60, 40, 60, 90),
                 };
                 Panel.SetZIndex(_pbpWeb, 1);
