@@ -264,10 +264,8 @@ public partial class DashboardView : UserControl, ICommentarySource
             HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled,
             Margin = new System.Windows.Thickness(0, 0, 0, 6),
         };
-        // Declared before the preview is built so the preview and larger view code can reach the
-        // dialog and any open larger window.
-        System.Windows.Window? dialogRef = null;
-        System.Windows.Window? larger = null;
+        // The post context is made before the preview is built so the preview and larger view code
+        // can reach the dialog and any open larger window.
         var ctx = new SwingPostContext { run = run, cube = cube, series = series, now = now, toolbarHost = toolbarHost,
             ink = ink, muted = muted, line = line, preview = preview, view = this, askHelp = askHelp };
         ctx.RefreshPreview();
