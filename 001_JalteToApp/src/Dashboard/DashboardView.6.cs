@@ -241,8 +241,8 @@ namespace JalteTo.App.Dashboard
             var row = new UniformGrid { Rows = 1, Margin = new Thickness(0, 10, -6, 0) };
             // The button is disabled during a Creator Studio show. The demo check comes first, so
             // Stop ends the demo rather than a live show.
-            row.Children.Add(PlayBtn(demo ? "■ Stop Demo" : on ? "■ Stop" : "▶ Start", () => { if (demo) hub.StopPlayDemo(); else if (creator) PlayError("Play-by-Play is hidden while a Creator Studio show runs.", "Creator Studio is live"); else if (on) hub.Stop(); else _ = PlayStartAsync(); }, enabled: !creator, active: !on && !demo));
-            row.Children.Add(PlayBtn(muted ? "🔊 Unmute" : "🔇 Mute 15m", () => { if (muted) hub.MuteAndNotify(TimeSpan.Zero); else hub.MuteAndNotify(TimeSpan.FromMinutes(15)); }, enabled: on, active: false));
+            row.Children.Add(PlayBtn(demo ? "■ Stop Demo" : on ? "■ Stop" : "▶ Start", () => { if (demo) hub.PlayDemoStop(); else if (creator) PlayError("Play-by-Play is hidden while a Creator Studio show runs.", "Creator Studio is live"); else if (on) hub.PlayStop("you turned it off"); else hub.PlayStart(); }, enabled: !creator, active: !on && !demo));
+            row.Children.Add(PlayBtn(muted ? "🔊 Unmute" : "🔇 Mute 15m", () => { if (muted) hub.PlayUnmute(); else hub.PlayMute(TimeSpan.FromMinutes(15)); }, enabled: on, active: false));
             row.Children.Add(PlayBtn("⏭ Skip", hub.SkipCurrent, enabled: on, active: false));
             p.Children.Add(row);
 
@@ -284,7 +284,7 @@ namespace JalteTo.App.Dashboard
             // Reports need a live show and are greyed out during the demo.
             p.Children.Add(PlayMenuItem("📊  Hits report (Setups & Convergence)", () => _ = PlayReportAsync(hub.PlayHitsReportAsync), on && !demo));
             p.Children.Add(PlayMenuItem("🏁  Scoreboard", () => _ = PlayReportAsync(hub.PlayScoreboardAsync), on && !demo));
-            p.Children.Add(PlayMenuItem(demo ? "■  Stop the demo" : "▶  Demo (made-up prices)", () => { if (demo) hub.StopPlayDemo(); else _ = PlayDemoAsync(); }, !creator || demo));
+            p.Children.Add(PlayMenuItem(demo ? "■  Stop the demo" : "▶  Demo (made-up prices)", () => hub.PlayDemoStart(), !creator || demo));
             p.Children.Add(PlayMenuItem("⚙  Play-by-Play settings…", () => OpenSettingsTab?.Invoke(TabAccount), true));
             p.Children.Add(PlayMenuItem("🎬  Creator Studio…", OpenCreatorStudioOrUpsell, true));
 

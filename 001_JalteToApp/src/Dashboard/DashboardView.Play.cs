@@ -38,7 +38,7 @@ public partial class DashboardView
         _pbpNav.MouseLeftButtonUp += (_, e) =>
         {
             e.Handled = true;
-            if (_commentary?.PlayDemoRunning == true) _commentary.StopPlayDemo();
+            if (_commentary?.PlayDemoRunning == true) _commentary.PlayDemoStop();
             else OpenPlayMenu();
         };
         (NavPill.Child as Panel)?.Children.Add(_pbpNav);
@@ -46,7 +46,7 @@ public partial class DashboardView
         {
             // Ctrl+Shift+P starts or stops the show; Esc ends the demo.
             if (e.Key == Key.P && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift)) { e.Handled = true; _ = PlayToggleAsync(); }
-            else if (e.Key == Key.Escape && _commentary?.PlayDemoRunning == true) { e.Handled = true; _commentary.StopPlayDemo(); }
+            else if (e.Key == Key.Escape && _commentary?.PlayDemoRunning == true) { e.Handled = true; _commentary.PlayDemoStop(); }
         };
         BuildPlayLayer();
         _pbpTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => PlayTick(), Dispatcher);
@@ -60,6 +60,8 @@ public partial class DashboardView
         _pbpHooked = _commentary;
         _commentary.PlaySpoken += OnPlayCue;
         _commentary.PlayChanged += PlayTick;
+        // Captions closed with ✕ come back when the show next starts.
+        _commentary.PlayChanged += () => { if (_commentary?.PlayRunning != true) _pbpCaptionClosed = false; };
         _commentary.PlayChartShown += seconds => ShowStageFor(seconds, slider: false);
         _commentary.PlaySliderShown += seconds => ShowStageFor(seconds, slider: true);
     }
@@ -98,21 +100,15 @@ public partial class DashboardView
     }
 
     /// <summary>Start or stop the show (Ctrl+Shift+P and the menu's button).</summary>
-    public async Task PlayToggleAsync()
+    public Task PlayToggleAsync()
     {
         var hub = PlayHub();
-        if (hub.PlayDemoRunning) hub.StopPlayDemo();
-        else if (hub.PlayRunning) hub.Stop();
+        if (hub.PlayDemoRunning) hub.PlayDemoStop();
+        else if (hub.PlayRunning) hub.PlayStop("you turned it off");
         else if (hub.Running) PlayError("Play-by-Play is hidden while a Creator Studio show runs.", "Creator Studio is live");
-        else await PlayStartAsync();
+        else hub.PlayStart();
         PlayTick();
-    }
-
-    /// <summary>Starts the show on the board; a refusal (an empty board) shows as a toast.</summary>
-    private async Task PlayStartAsync()
-    {
-        _pbpCaptionClosed = false;
-        if (await PlayHub().StartPlayByPlayAsync(PlaySettings()) is { } error) ShowPlayToast(error);
+        return Task.CompletedTask;
     }
 
     private void PlayError(string text, string title) =>
