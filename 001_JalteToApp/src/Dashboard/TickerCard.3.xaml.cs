@@ -16,8 +16,6 @@ using System.Windows.Shapes;
 using JalteTo.App.Services;
 using JalteTo.Core.Diagnostics;
 using JalteTo.Core.Historical;
-using JalteTo.Core.Level2.Order.Model;
-using JalteTo.Core.Level2;
 using JalteTo.Core.Market;
 using JalteTo.Core.Trades;
 using Velopack;

@@ -33,6 +33,8 @@ public sealed class HeaderStyle
     /// <summary>Instrument folders shown as market chips, in order. Empty shows the defaults.</summary>
     public List<string> MarketSymbols { get; set; } = [];
     public MarketDisplay MarketDisplay { get; set; }
+    /// <summary>The toolbar shows its icons without their labels.</summary>
+    public bool ToolbarIconsOnly { get; set; }
 
     /// <summary>The style the header paints with; replaced whole, never edited in place.</summary>
     public static HeaderStyle Current { get; set; } = new();
@@ -43,6 +45,14 @@ public sealed class HeaderStyle
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         PropertyNameCaseInsensitive = true
     };
+
+    /// <summary>A copy whose edits don't reach this style.</summary>
+    public HeaderStyle Clone()
+    {
+        var c = (HeaderStyle)MemberwiseClone();
+        c.MarketSymbols = [.. MarketSymbols];
+        return c;
+    }
 
     public static string FilePath(string dataRoot) => Path.Combine(dataRoot, "header_style.json");
 

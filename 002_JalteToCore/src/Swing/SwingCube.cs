@@ -88,6 +88,10 @@ public sealed class SwingCube
         return steps;
     }
 
+    /// <summary>Whether any of the cube's conditions reads the given building block.</summary>
+    public bool Uses(string id) =>
+        new[] { Top, Bottom }.Concat(Sets.SelectMany(s => s.Conditions)).Any(c => c?.Id == id);
+
     public SwingCube Clone()
     {
         var c = (SwingCube)MemberwiseClone();
