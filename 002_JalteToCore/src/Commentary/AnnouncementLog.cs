@@ -90,5 +90,12 @@ public sealed class AnnouncementLog
         list.Add(play);
     }
 
+    /// <summary>Forgets every play of <paramref name="id"/>, on every day.</summary>
+    public void Remove(string id)
+    {
+        foreach (var day in Days.Keys.ToList())
+            if (Days[day].RemoveAll(p => p.Id == id) > 0 && Days[day].Count == 0) Days.Remove(day);
+    }
+
     public sealed record Play(string Id, DateTimeOffset At, string Text);
 }

@@ -353,11 +353,11 @@ public enum TrapKind
     StopRunHigh,
     AbsorbBuy,
     AbsorbSell,
-    BreakoutFailed = FailedBreakout,
-    BearTrap = FailedBreakdown,
     UpperBoundary,
     BrkdayFake,
     FirstHourFlush,
+    BreakoutFailed = FailedBreakout,
+    BearTrap = FailedBreakdown,
 }
 
 public enum VoiceChannels

@@ -56,4 +56,12 @@ public sealed class PlayByPlaySettings
     public bool QuietHours { get; set; }
     public string QuietFrom { get; set; } = "12:00";
     public string QuietTo { get; set; } = "13:30";
+
+    /// <summary>Whether the Eastern time <paramref name="et"/> falls inside the quiet hours, when
+    /// they are on; a span that passes midnight counts too.</summary>
+    public bool IsQuiet(DateTimeOffset et) =>
+        QuietHours
+        && TimeOnly.TryParse(QuietFrom, System.Globalization.CultureInfo.InvariantCulture, out var from)
+        && TimeOnly.TryParse(QuietTo, System.Globalization.CultureInfo.InvariantCulture, out var to)
+        && TimeOnly.FromDateTime(et.DateTime).IsBetween(from, to);
 }
