@@ -139,7 +139,7 @@ public static class ConvergenceCard
 			{
 				// A set with no mark is "not needed" when any other set in the same step has a
 				// mark; that peer's number is shown one-based.
-				var step = steps.FindIndex(s2 => s2.Contains(i));
+				var step = steps.ToList().FindIndex(s2 => s2.Contains(i));
 				if ((step >= 0 ? r.Marks.FirstOrDefault(m => m.Set is int k && steps[step].Contains(k)) : null) is { } protectedBy)
 				{
 					// same-step peer resolved first: this path wasn't needed.

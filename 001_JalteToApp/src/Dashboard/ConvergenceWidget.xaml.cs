@@ -29,7 +29,7 @@ public partial class ConvergenceWidget : UserControl
     [
         ("all", null, new CycleOption("all", "All statuses",
             "M7.2,5 A2.2,2.2 0 1 1 2.8,5 A2.2,2.2 0 1 1 7.2,5 Z M13.2,5 A2.2,2.2 0 1 1 8.8,5 A2.2,2.2 0 1 1 13.2,5 Z M7.2,11 A2.2,2.2 0 1 1 2.8,11 A2.2,2.2 0 1 1 7.2,11 Z M13.2,11 A2.2,2.2 0 1 1 8.8,11 A2.2,2.2 0 1 1 13.2,11 Z")),
-        ("wait", ConvergenceStatus.Wait, new CycleOption("wait", "WAIT (L1 met, building)", "M13.8,8 A5.8,5.8 0 1 1 2.2,8 A5.8,5.8 0 1 1 13.8,8 Z", recolor: true)),
+        ("wait", ConvergenceStatus.Wait, new CycleOption("wait", "WAIT (L1 met, building)", "M13.8,8 A5.8,5.8 0 1 1 2.2,8 A5.8,5.8 0 1 1 13.8,8 Z", Dashed: true)),
         ("pin", ConvergenceStatus.Pin, new CycleOption("pin", "PIN (in progress)", "M13.8,8 A5.8,5.8 0 1 1 2.2,8 A5.8,5.8 0 1 1 13.8,8 Z M8,4.8 L8,8 L10.2,9.6")),
         ("hit", ConvergenceStatus.Hit, new CycleOption("hit", "HIT", "M3.2,8.4 L6.2,11.4 L12.8,4.6")),
         ("miss", ConvergenceStatus.Miss, new CycleOption("miss", "MISS (failure level crossed)", "M4,4 L12,12 M12,4 L4,12")),
@@ -41,8 +41,8 @@ public partial class ConvergenceWidget : UserControl
     /// with the Setup Convergence page.</summary>
     internal static readonly CycleOption[] RowCycle =
     [
-        new("50", "Last 50", Key: "50"),
-        new("all", "All (up to Entries to keep)", Key: "ALL"),
+        new("50", "Last 50", Text: "50"),
+        new("all", "All (up to Entries to keep)", Text: "ALL"),
     ];
 
     private ConvergenceBook? _book;
@@ -752,9 +752,9 @@ public partial class ConvergenceWidget : UserControl
         var shareCol = !canShare
             ? ShareButton.Build(ShareButton.Kind.None, muted, null, null)
             : whenPosted is { } posted
-                ? ShareButton.Build(ShareButton.Kind.SharedAlready, muted, "Posted to " + (isHit ? "#Setups" : "#Help") + " at " + posted.ToLocalTime().ToString("h:mm tt", CultureInfo.InvariantCulture), null)
+                ? ShareButton.Build(ShareButton.Kind.Done, muted, "Posted to " + (isHit ? "#Setups" : "#Help") + " at " + posted.ToLocalTime().ToString("h:mm tt", CultureInfo.InvariantCulture), null)
                 : ShareButton.Build(
-                    isHit ? ShareButton.Kind.HitUp : ShareButton.Kind.RunUp,
+                    isHit ? ShareButton.Kind.Hit : ShareButton.Kind.Help,
                     isHit ? Hex(_style.HitColor, "#3DDC84") : ShareButton.HelpBrush(),
                     isHit ? "Share this HIT to #Setups with a tip" : "Ask #Help about this " + r.Status switch { ConvergenceStatus.Miss => "MISS", ConvergenceStatus.MissUnanswered => "EXP (target not reached in time)", _ => "expired cube" },
                     () => ShareRequested?.Invoke(cube, r));

@@ -79,9 +79,9 @@ namespace JalteTo.App.Dashboard {
 
         /// <summary>
         /// Selects a stop by key, falling back to the default stop. Raises Changed only when
-        /// <paramref name="raise"/> is set.
+        /// <paramref name="notify"/> is set.
         /// </summary>
-        public void Select(string? key, bool raise = false) {
+        public void Select(string? key, bool notify = false) {
             int i = FindIndex(key ?? DefaultKey);
             // An unknown key falls back to the default stop, and to stop 0 when the default is
             // unknown too, so Index stays in range for a non-empty list.
@@ -89,9 +89,9 @@ namespace JalteTo.App.Dashboard {
             // Compared before Index is overwritten; a right-click on a chip already at its default
             // leaves changed false and raises Changed only when Lit.
             var changed = i != Index;
-            Index = i; Paint(animate: raise);
-            if (raise && changed) Changed?.Invoke(this);
-            else if (raise && Lit) {
+            Index = i; Paint(animate: notify);
+            if (notify && changed) Changed?.Invoke(this);
+            else if (notify && Lit) {
                 // Nothing visible changed (clicking the already-current state again), but
                 // a Lit chip's consumer still needs to know the click happened.
                 Changed?.Invoke(this);
@@ -185,7 +185,7 @@ namespace JalteTo.App.Dashboard {
                 var t = new ScaleTransform(1, 1, 16, 14);
                 RenderTransform = t;
                 // Each click pops the chip from 86% to full size over 180 ms; only painting with
-                // animate set does this, so programmatic Select without raise stays still.
+                // animate set does this, so programmatic Select without notify stays still.
                 var a = new DoubleAnimation(0.86, 1.0, TimeSpan.FromMilliseconds(180));
                 t.BeginAnimation(ScaleTransform.ScaleXProperty, a);
                 t.BeginAnimation(ScaleTransform.ScaleYProperty, a);
@@ -246,10 +246,10 @@ namespace JalteTo.App.Dashboard {
         /// Wraps past the last stop back to the first: with 3 stops at Index 2, (2 + 1) % 3 = 0.
         /// With no stops it selects the default key, so the empty list never reaches the modulo.
         /// </summary>
-        private void OnChipLeftClick(object sender, System.Windows.Input.MouseButtonEventArgs e) { e.Handled = true; LastWasReset = false; Select(_options.Count == 0 ? DefaultKey : _options[(Index + 1) % _options.Count].Key, raise: true); }
+        private void OnChipLeftClick(object sender, System.Windows.Input.MouseButtonEventArgs e) { e.Handled = true; LastWasReset = false; Select(_options.Count == 0 ? DefaultKey : _options[(Index + 1) % _options.Count].Key, notify: true); }
         /// <summary>
         /// LastWasReset is set before Select so a Changed handler can already read it.
         /// </summary>
-        private void OnChipRightClick(object sender, System.Windows.Input.MouseButtonEventArgs e) { e.Handled = true; LastWasReset = true; Select(DefaultKey, raise: true); }
+        private void OnChipRightClick(object sender, System.Windows.Input.MouseButtonEventArgs e) { e.Handled = true; LastWasReset = true; Select(DefaultKey, notify: true); }
     }
 }

@@ -34,7 +34,7 @@ public static class HeaderIcons
         var style = ProfileIconStyle.Current;
         var def = ProfileIconStyle.Def(key);
         string glyph = style.GlyphFor(key);
-        string meaning = def is null ? key : def.Label + " — " + def.Description;
+        string meaning = def is null ? key : def.Label + " — " + def.When;
         return new HeaderIcon
         {
             Key = key, Glyph = glyph, Color = style.ColorFor(key),

@@ -334,7 +334,7 @@ public static class SwingChart
         {
             int index = IndexAt(mark.At);
             // A mark without a positive price uses its bar's close.
-            decimal markPrice = mark.Price is > 0 ? mark.Price.Value : bars[index].Close;
+            decimal markPrice = mark.Price > 0 ? mark.Price : bars[index].Close;
             // The first mark on a bar gets stack 0. Each later mark on the same bar shifts one
             // step further.
             int stack; stacks.TryGetValue(index, out stack); stacks[index] = stack + 1;

@@ -1,3 +1,8 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Input;
+using System.Windows.Documents;
 using System.Globalization;
 using JalteTo.Core.Community;
 using JalteTo.Core.Crypto;
@@ -1057,7 +1062,7 @@ public partial class SwingsWidget : UserControl
                     at.ToLocalTime().ToString("h:mm tt", CultureInfo.InvariantCulture),
                 null)
             : ShareButton.Build(
-                hit ? ShareButton.Kind.Share : ShareButton.Kind.Help,
+                hit ? ShareButton.Kind.Hit : ShareButton.Kind.Help,
                 hit ? Hex(_style.HitColor, "#3DDC84") : ShareButton.HelpBrush(),
                 hit
                     ? "Share this HIT to #Swings"
