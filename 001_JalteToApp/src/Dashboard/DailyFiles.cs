@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 
 namespace JalteTo.App.Dashboard;
 
@@ -8,7 +9,7 @@ namespace JalteTo.App.Dashboard;
 /// Drops the dated day files older than the keep window: the per-ticker day folders
 /// (<c>{TICKER}/data/{yyyyMMdd}/</c>) and the dated logs in the data root
 /// (<c>signals_yyyyMMdd.csv</c>, <c>feed_health_yyyyMMdd.csv</c>, <c>polls_yyyyMMdd.csv</c>, …).
-/// Week folders and undated files are left alone; 0 days keeps everything.
+/// Week folders, undated files and each ticker's newest day are left alone; 0 days keeps everything.
 /// </summary>
 public static class DailyFiles
 {
@@ -22,8 +23,13 @@ public static class DailyFiles
         {
             var data = Path.Combine(dir, "data");
             if (!Directory.Exists(data)) continue;
-            foreach (var day in Directory.EnumerateDirectories(data))
-                if (Dated(Path.GetFileName(day)) is { } d && d < cutoff && Try(() => Directory.Delete(day, true))) removed++;
+            // The newest day folder stays whatever its age: it may hold the only copy of the
+            // files the builds wrote (historical_data.csv and the like).
+            var days = Directory.EnumerateDirectories(data)
+                .Select(day => (Path: day, Day: Dated(Path.GetFileName(day))))
+                .Where(x => x.Day is not null).OrderBy(x => x.Day).ToList();
+            foreach (var (day, d) in days.Take(days.Count - 1))
+                if (d < cutoff && Try(() => Directory.Delete(day, true))) removed++;
         }
         foreach (var file in Directory.EnumerateFiles(dataRoot))
         {

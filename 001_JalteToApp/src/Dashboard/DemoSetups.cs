@@ -43,7 +43,7 @@ public static class DemoSetups
     {
         trigger = Math.Round(trigger, 2);
         var (above, below) = SetupTarget.Compute(trigger, dir, movePct);
-        var hit = SetupHit.Restore(new SetupHitRecord
+        return SetupHit.Restore(new SetupHitRecord
         {
             SetupId = "demo:" + name.ToLowerInvariant().Replace(' ', '-'), SetupName = name, Glyph = glyph, Color = color,
             Ticker = ticker, TriggerPrice = trigger, TriggeredAt = at, Direction = dir, ExpectedMovePct = movePct,
@@ -52,6 +52,5 @@ public static class DemoSetups
             Status = status, StoppedOut = status == "miss", CurrentPrice = price,
             RealizedPct = SetupEvaluation.MovePct(trigger, price), ResolvedAt = resolved, Demo = true,
         });
-        return hit;
     }
 }
