@@ -29,7 +29,7 @@ public partial class ConvergenceWidget : UserControl
     [
         ("all", null, new CycleOption("all", "All statuses",
             "M7.2,5 A2.2,2.2 0 1 1 2.8,5 A2.2,2.2 0 1 1 7.2,5 Z M13.2,5 A2.2,2.2 0 1 1 8.8,5 A2.2,2.2 0 1 1 13.2,5 Z M7.2,11 A2.2,2.2 0 1 1 2.8,11 A2.2,2.2 0 1 1 7.2,11 Z M13.2,11 A2.2,2.2 0 1 1 8.8,11 A2.2,2.2 0 1 1 13.2,11 Z")),
-        ("wait", ConvergenceStatus.Wait, new CycleOption("wait", "WAIT (L1 met, building)", "M13.8,8 A5.8,5.8 0 1 1 2.2,8 A5.8,5.8 0 1 1 13.8,8 Z", Dashed: true)),
+        ("wait", ConvergenceStatus.Wait, new CycleOption("wait", "WAIT (L1 met, building)", "M13.8,8 A5.8,5.8 0 1 1 2.2,8 A5.8,5.8 0 1 1 13.8,8 Z")),
         ("pin", ConvergenceStatus.Pin, new CycleOption("pin", "PIN (in progress)", "M13.8,8 A5.8,5.8 0 1 1 2.2,8 A5.8,5.8 0 1 1 13.8,8 Z M8,4.8 L8,8 L10.2,9.6")),
         ("hit", ConvergenceStatus.Hit, new CycleOption("hit", "HIT", "M3.2,8.4 L6.2,11.4 L12.8,4.6")),
         ("miss", ConvergenceStatus.Miss, new CycleOption("miss", "MISS (failure level crossed)", "M4,4 L12,12 M12,4 L4,12")),
