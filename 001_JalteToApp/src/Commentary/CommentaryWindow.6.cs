@@ -146,10 +146,8 @@ public sealed partial class CommentaryWindow : Window
         box.ToolTip = "Eastern time, 24-hour (e.g. 9:30 or 15:00)";
         box.LostFocus += (_, _) =>
         {
-            // TryTime fills this by ref; the zero default is only used when parsing fails, and
-            // then nothing is saved.
-            var time = default(TimeSpan);
-            if (SchedulePlan.TryTime(box.Text, ref time))
+            // Nothing is saved when the text doesn't parse.
+            if (SchedulePlan.TryTime(box.Text, out var time))
             {
                 set(time.ToString(@"hh\:mm", CultureInfo.InvariantCulture));
                 ScheduleChanged();
@@ -207,7 +205,7 @@ public sealed partial class CommentaryWindow : Window
     {
         _schedChecks.Text = "Checking…";
         // The await lets "Checking…" appear before the results replace it.
-        _schedChecks.Text = string.Join(Environment.NewLine, await _hub.PrecheckAsync(_s, null));
+        _schedChecks.Text = string.Join(Environment.NewLine, await _hub.PreflightAsync(_s, null));
     }
 
     private async void DryRun_Click(object sender, RoutedEventArgs e) => await DemoAsync(true);
