@@ -396,6 +396,24 @@ public sealed partial class CommentaryWindow : Window
 
     // ── plan and tabs ─────────────────────────────────────────────────────
 
+    /// <summary>Shows a plan or Play-by-Play change made outside the window: the plan bar and the
+    /// footer buttons.</summary>
+    public void RefreshPlayTab()
+    {
+        if (_studioBar != null)
+            _studioBar.Visibility = PlayByPlaySettings.Licensed >= PlayPlan.Floor ? Visibility.Collapsed : Visibility.Visible;
+        RefreshStatus();
+    }
+
+    /// <summary>Brings the Control Room to the front, on its first tab.</summary>
+    public void ShowControlRoom()
+    {
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Show();
+        Activate();
+        SelectTab("Watch list");
+    }
+
     /// <summary>
     /// Creator Studio's shows come with the Floor plan (the licence decides, not the file): below
     /// it the settings stay editable, the start buttons are off, and a bar over the footer says so.

@@ -72,6 +72,9 @@ public sealed class CommunityClient
         _session = session;
     }
 
+    /// <summary>The room chart markups are posted to; null without a seat, when nothing can be posted.</summary>
+    public string? Pool => _session.Credentials is null ? null : "mark";
+
     private sealed record Signed(string ApplicationId, string Token, long Epoch);
     private sealed record UsernameRequest(string ApplicationId, string Token, long Epoch, string? Username);
     private sealed record IdRequest(string ApplicationId, string Token, long Epoch, string Id);

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using JalteTo.Core.Crypto;
 using JalteTo.Core.Display;
+using JalteTo.Core.Files;
 using JalteTo.App.Services;
 
 namespace JalteTo.App.Dashboard;

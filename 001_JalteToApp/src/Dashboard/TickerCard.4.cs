@@ -358,9 +358,8 @@ namespace JalteTo.App.Dashboard
                     if (HitCounter.ContainsGlyph(r.Value, glyph)) return true;
                 return false;
             }
-            decimal? GProfile(string key) =>
-                _snap?.Correlations.TryGetValue(key, out var r) == true
-                    ? FileColors.ParseNumber(r.Value) : null;
+            // The profile conditions read the chip's file colour (near / beyond), not its number.
+            string? GProfile(string key) => _rawFills.GetValueOrDefault(key);
         }
     }
 }

@@ -354,7 +354,7 @@ public partial class TickerCard : UserControl
             return IndicatorHelp.CurrentPattern(id, _pattern);
 
         if (string.Equals(id, "STB", StringComparison.OrdinalIgnoreCase))
-            return IndicatorHelp.CurrentColumn("Stability", FileColors.Stability(_snap?.Ratings ?? new()).header);
+            return IndicatorHelp.CurrentColumn("Stability", FileColors.Stability(_snap?.Ratings ?? new Dictionary<string, string>()).Tip);
 
         if (string.Equals(id, "ERN", StringComparison.OrdinalIgnoreCase))
         {

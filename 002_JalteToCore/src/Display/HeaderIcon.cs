@@ -19,7 +19,7 @@ public sealed class HeaderIcon
 public sealed class NamedIconResult
 {
     public Dictionary<string, HeaderIcon?> Slots { get; init; } = new(StringComparer.OrdinalIgnoreCase);
-    public IReadOnlySet<string> Fired { get; init; } = new HashSet<string>();
+    public HashSet<string> Fired { get; init; } = new();
 }
 
 /// <summary>The named icon slots on a card, in gutter order.</summary>
