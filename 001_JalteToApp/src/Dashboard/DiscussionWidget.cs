@@ -256,6 +256,9 @@ namespace JalteTo.App.Dashboard
                     : JoinPanel.Visibility == Visibility.Visible)) return;
 
             _member = member;
+            // Attach runs before the board knows its data folder, so the hidden list is read here,
+            // before the first sync below sends it to the server.
+            if (member) HiddenMembers.Load(_dataFolder?.Invoke());
             // Private messages and polling stay off while the demo is up, even for a member.
             SetupMessages(member && !_demoFeed);
             if (_demoFeed && !member)
