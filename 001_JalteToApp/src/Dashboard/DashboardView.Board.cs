@@ -184,13 +184,18 @@ public partial class DashboardView
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
-            var bars = await new IntradayBarClient(ExtHttp).FetchManyAsync(symbols, s, cts.Token).ConfigureAwait(true);
+            // Read from 04:00 ET: the client's default start is the open, which holds no pre-open bars.
+            var client = new IntradayBarClient(ExtHttp);
+            var feed = IntradayBarClient.FeedName(s) ?? "";
+            var from = MarketClock.EtAt(et, TimeOnly.FromTimeSpan(Premarket.Start));
             var day = DateOnly.FromDateTime(et.DateTime);
-            foreach (var (ticker, list) in bars)
+            foreach (var ticker in symbols)
             {
-                var prev = _cards.FirstOrDefault(c => string.Equals(c.TickerName, ticker, StringComparison.OrdinalIgnoreCase))?.PremarketPrevClose();
-                if (Premarket.Summarize(ticker, Premarket.Filter(list, day), prev, IntradayBarClient.FeedName(s) ?? "") is { } snap)
-                    _premarket[ticker] = snap;
+                var list = (await client.FetchSinceAsync(ticker, s, feed, from, cts.Token).ConfigureAwait(true)).Bars;
+                var cards = _cards.Where(c => string.Equals(c.TickerName, ticker, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (Premarket.Summarize(ticker, Premarket.Filter(list, day), cards.FirstOrDefault()?.PremarketPrevClose(), feed) is not { } snap) continue;
+                _premarket[ticker] = snap;
+                foreach (var card in cards) card.ApplyPremarket(snap, et);
             }
         }
         catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException) { }
@@ -222,6 +227,7 @@ public partial class DashboardView
             card.SetCryptoMode(product, _crypto.DayLabel);
             card.TradeRequested += c => OpenTrade?.Invoke(c);
             card.ChatRequested += c => OpenTickerChat?.Invoke(c.TickerName);
+            card.ForceChartRequested += ForceCryptoChartAsync;
             card.ChatActivity = Discussion.TickerActivity;
             card.SetChatVisible(_communityMember);
             CryptoHost.Children.Add(card);
