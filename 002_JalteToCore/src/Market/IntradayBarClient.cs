@@ -47,11 +47,23 @@ public sealed class IntradayBarClient
     public static DateTimeOffset SessionOpen(DateTimeOffset easternNow) =>
         Display.MarketClock.EtAt(easternNow, SessionSlicePlan.OpenStart);
 
-    /// <summary>The whole of today's session for one ticker from the chosen feed; empty when it gave nothing.</summary>
+    /// <summary>
+    /// The open of the latest session that has begun: today's from the open on a trading day, else
+    /// the last trading day's, so a fetch before the open or on a closed day reads that session.
+    /// </summary>
+    public static DateTimeOffset LatestSessionOpen(DateTimeOffset easternNow)
+    {
+        var today = DateOnly.FromDateTime(easternNow.DateTime);
+        var day = SessionDateFor(easternNow) ?? today.AddDays(-1);
+        while (!MarketCalendar.IsTradingDay(day)) day = day.AddDays(-1);
+        return Display.MarketClock.EtAt(easternNow, SessionSlicePlan.OpenStart, day.DayNumber - today.DayNumber);
+    }
+
+    /// <summary>The whole of the latest session (see <see cref="LatestSessionOpen"/>) for one ticker from the chosen feed; empty when it gave nothing.</summary>
     public async Task<IReadOnlyList<OhlcBar>> FetchAsync(string ticker, IAppSettings settings, CancellationToken cancellationToken = default) =>
         (await FetchSinceAsync(ticker, settings, FeedName(settings) ?? "", null, cancellationToken).ConfigureAwait(false)).Bars;
 
-    /// <summary>Today's session per ticker, one request after another; tickers without bars are absent.</summary>
+    /// <summary>The latest session per ticker, one request after another; tickers without bars are absent.</summary>
     public async Task<IReadOnlyDictionary<string, IReadOnlyList<OhlcBar>>> FetchManyAsync(
         IReadOnlyList<string> symbols, IAppSettings settings, CancellationToken cancellationToken = default)
     {
@@ -66,13 +78,13 @@ public sealed class IntradayBarClient
     }
 
     /// <summary>
-    /// One ticker's bars from <paramref name="since"/> (the session open when null) on the named
+    /// One ticker's bars from <paramref name="since"/> (the latest session's open when null) on the named
     /// feed. Bars stamped before the start are dropped; an unknown feed or a missing key gives no answer.
     /// </summary>
     public async Task<BarFetch<IReadOnlyList<OhlcBar>>> FetchSinceAsync(
         string ticker, IAppSettings settings, string feed, DateTimeOffset? since, CancellationToken cancellationToken = default)
     {
-        var start = since ?? SessionOpen(SessionSlicePlan.EasternNow());
+        var start = since ?? LatestSessionOpen(SessionSlicePlan.EasternNow());
         if (feed == "Alpaca")
         {
             var many = await FetchAlpacaManyAsync([ticker], settings.AlpacaApiKey, settings.AlpacaSecretKey, start, cancellationToken).ConfigureAwait(false);

@@ -35,4 +35,12 @@ public class CalendarTests
     [InlineData("2026-04-03T11:00:00", false)]   // Good Friday
     public void Price_action_window_runs_from_the_open_to_the_stop_on_trading_days(string eastern, bool inside) =>
         Assert.Equal(inside, SessionSlicePlan.InPriceActionWindow(new DateTimeOffset(DateTime.Parse(eastern), TimeSpan.FromHours(-5)), 960));
+
+    [Theory]
+    [InlineData("2026-03-02T10:00:00", "2026-03-02")]   // in session: today's
+    [InlineData("2026-03-02T08:00:00", "2026-02-27")]   // before the open: Friday's
+    [InlineData("2026-04-04T12:00:00", "2026-04-02")]   // Saturday after Good Friday
+    public void Bars_are_read_from_the_latest_session_that_has_opened(string eastern, string session) =>
+        Assert.Equal(DateOnly.Parse(session).ToDateTime(new TimeOnly(9, 30)),
+            IntradayBarClient.LatestSessionOpen(new DateTimeOffset(DateTime.Parse(eastern), TimeSpan.FromHours(-5))).DateTime);
 }
