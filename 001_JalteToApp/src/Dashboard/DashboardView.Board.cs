@@ -163,13 +163,15 @@ public partial class DashboardView
     #region Pre-market
 
     /// <summary>Pre-market prices: inside the configured window the board's minute bars are read
-    /// and summarized per ticker for the commentary's pre-market slide.</summary>
+    /// and summarized per ticker for the cards' PM chip and the commentary's pre-market slide.</summary>
     private void StartExtendedHours()
     {
         _extTimer?.Stop();
         var s = _boardSettings;
         if (s == null || !s.RealtimeFetchEnabled || !s.PremarketFetchEnabled) return;
-        _extTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(PremarketWindow.ClampPoll(s.PremarketPollSeconds)) };
+        // The honest interval: one request per symbol off Alpaca, so large boards ask less often.
+        var poll = PremarketWindow.EffectivePoll(s.PremarketPollSeconds, BoardSymbols().Count, IntradayBarClient.FeedName(s) == "Alpaca");
+        _extTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(poll) };
         _extTimer.Tick += async (_, _) => await PollPremarketAsync();
         _extTimer.Start();
     }
@@ -184,7 +186,7 @@ public partial class DashboardView
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
-            // Read from 04:00 ET: the client's default start is the open, which holds no pre-open bars.
+            // Read from 04:00 ET: the client's default start is a session open, which holds no pre-open bars.
             var client = new IntradayBarClient(ExtHttp);
             var feed = IntradayBarClient.FeedName(s) ?? "";
             var from = MarketClock.EtAt(et, TimeOnly.FromTimeSpan(Premarket.Start));
