@@ -163,13 +163,15 @@ public partial class DashboardView
     #region Pre-market
 
     /// <summary>Pre-market prices: inside the configured window the board's minute bars are read
-    /// and summarized per ticker for the commentary's pre-market slide.</summary>
+    /// and summarized per ticker for the cards' PM chip and the commentary's pre-market slide.</summary>
     private void StartExtendedHours()
     {
         _extTimer?.Stop();
         var s = _boardSettings;
         if (s == null || !s.RealtimeFetchEnabled || !s.PremarketFetchEnabled) return;
-        _extTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(PremarketWindow.ClampPoll(s.PremarketPollSeconds)) };
+        // The honest interval: one request per symbol off Alpaca, so large boards ask less often.
+        var poll = PremarketWindow.EffectivePoll(s.PremarketPollSeconds, BoardSymbols().Count, IntradayBarClient.FeedName(s) == "Alpaca");
+        _extTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(poll) };
         _extTimer.Tick += async (_, _) => await PollPremarketAsync();
         _extTimer.Start();
     }
@@ -184,13 +186,18 @@ public partial class DashboardView
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
-            var bars = await new IntradayBarClient(ExtHttp).FetchManyAsync(symbols, s, cts.Token).ConfigureAwait(true);
+            // Read from 04:00 ET: the client's default start is a session open, which holds no pre-open bars.
+            var client = new IntradayBarClient(ExtHttp);
+            var feed = IntradayBarClient.FeedName(s) ?? "";
+            var from = MarketClock.EtAt(et, TimeOnly.FromTimeSpan(Premarket.Start));
             var day = DateOnly.FromDateTime(et.DateTime);
-            foreach (var (ticker, list) in bars)
+            foreach (var ticker in symbols)
             {
-                var prev = _cards.FirstOrDefault(c => string.Equals(c.TickerName, ticker, StringComparison.OrdinalIgnoreCase))?.PremarketPrevClose();
-                if (Premarket.Summarize(ticker, Premarket.Filter(list, day), prev, IntradayBarClient.FeedName(s) ?? "") is { } snap)
-                    _premarket[ticker] = snap;
+                var list = (await client.FetchSinceAsync(ticker, s, feed, from, cts.Token).ConfigureAwait(true)).Bars;
+                var cards = _cards.Where(c => string.Equals(c.TickerName, ticker, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (Premarket.Summarize(ticker, Premarket.Filter(list, day), cards.FirstOrDefault()?.PremarketPrevClose(), feed) is not { } snap) continue;
+                _premarket[ticker] = snap;
+                foreach (var card in cards) card.ApplyPremarket(snap, et);
             }
         }
         catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException) { }
@@ -222,6 +229,7 @@ public partial class DashboardView
             card.SetCryptoMode(product, _crypto.DayLabel);
             card.TradeRequested += c => OpenTrade?.Invoke(c);
             card.ChatRequested += c => OpenTickerChat?.Invoke(c.TickerName);
+            card.ForceChartRequested += ForceCryptoChartAsync;
             card.ChatActivity = Discussion.TickerActivity;
             card.SetChatVisible(_communityMember);
             CryptoHost.Children.Add(card);
