@@ -222,6 +222,12 @@ public partial class PaddleCheckoutDialog : Window
 
     private static void AppendProbe(string line)
     {
+        try
+        {
+            File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "JalteTo", "checkout-debug.log"), $"{DateTime.Now:HH:mm:ss}  {line}{Environment.NewLine}");
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
     private void CloseSoon()

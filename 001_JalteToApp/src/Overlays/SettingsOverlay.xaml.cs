@@ -194,6 +194,7 @@ public partial class SettingsOverlay : UserControl
             }
             s.Save();
             DialogPalette.Apply(s.DialogTheme);
+            ApplyLook(s);
             if (_dataRoot.Length > 0) SettingsSnapshot.WriteCopy(_dataRoot, s);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -347,6 +348,7 @@ public partial class SettingsOverlay : UserControl
         try
         {
             AppearanceSession.Write(t, _dataRoot, _settings);
+            ApplyLook(_settings);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -360,6 +362,40 @@ public partial class SettingsOverlay : UserControl
         DiscussionTagPreview?.Invoke();
         Status($"Applied \"{t.Name}\".", ok: true);
         Saved?.Invoke();
+    }
+
+    /// <summary>Keeps the look in effect (settings and the header, card and setups sidecars) as a
+    /// template of the typed name in appearance_templates.json; a built-in's name is refused.</summary>
+    private void SaveScheme_Click(object sender, RoutedEventArgs e)
+    {
+        var name = SchemeNameBox.Text.Trim();
+        if (_settings is not { } s || _dataRoot.Length == 0 || name.Length == 0) return;
+        var book = AppearanceTemplateBook.Load(_dataRoot);
+        if (book.Find(name) is { BuiltIn: true }) { Status($"\"{name}\" is a built-in scheme; pick another name.", ok: false); return; }
+        book.Upsert(new AppearanceTemplate
+        {
+            Name = name, WindowColor = s.DashboardBackground, CardColor = s.TickerCardBackground, DarkCardText = s.DarkCardText,
+            BoldTickerName = s.BoldTickerName, BoldDailyChange = s.BoldDailyChange, PriceChangeWeight = s.PriceChangeWeight,
+            PriceChangeHeight = s.PriceChangeHeight, TickerHeight = s.TickerHeight, EmptyChipFill = s.EmptyChipFill,
+            EmptyChipText = s.EmptyChipText, SectionStocksText = s.SectionStocksText, SectionCryptoText = s.SectionCryptoText,
+            BoldColumnTitles = s.BoldColumnTitles, ShowHoverTooltips = s.ShowHoverTooltips, CardSideGap = s.CardSideGap,
+            CardRowGap = s.CardRowGap, PriceHighlightColors = s.PriceHighlightColors, DiscussionTagColors = s.DiscussionTagColors,
+            Header = HeaderStyle.Load(_dataRoot), Card = CardPalette.Load(_dataRoot), Setups = SetupWidgetStyle.Load(_dataRoot),
+        });
+        try
+        {
+            book.Save(_dataRoot);
+            s.AppearanceTemplateName = name;
+            s.Save();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Status("Couldn't save the scheme: " + ex.Message, ok: false);
+            return;
+        }
+        SchemeCombo.ItemsSource = book.All.ToList();
+        SchemeCombo.SelectedItem = book.Find(name);
+        Status($"Saved \"{name}\".", ok: true);
     }
 
     private void SchemeLibrary_Click(object sender, RoutedEventArgs e) => OpenLibrary?.Invoke("appearance");
@@ -382,6 +418,7 @@ public partial class SettingsOverlay : UserControl
     {
         if (_loading || _settings is null) return;
         _settings.PriceHighlightColors = PriceHighlightBox.Text.Trim();
+        PriceHighlights.Current = PriceHighlights.Decode(_settings.PriceHighlightColors);
         PriceHighlightPreview?.Invoke();
     }
 
@@ -389,6 +426,7 @@ public partial class SettingsOverlay : UserControl
     {
         if (_loading || _settings is null) return;
         _settings.DiscussionTagColors = TagColorsBox.Text.Trim();
+        DiscussionTags.Apply(_settings.DiscussionTagColors);
         DiscussionTagPreview?.Invoke();
     }
 
@@ -453,6 +491,7 @@ public partial class SettingsOverlay : UserControl
         try
         {
             var note = SettingsSnapshot.RestoreBackup(dialog.FileName, _dataRoot, _settings);
+            ApplyLook(_settings);
             Load(_settings, _fmp!, _tradier!);
             Status(note, ok: true);
             Saved?.Invoke();
@@ -484,6 +523,27 @@ public partial class SettingsOverlay : UserControl
     private void Close_Click(object sender, RoutedEventArgs e) => Closed?.Invoke();
 
     // ------------------------------------------------------------------ helpers
+
+    /// <summary>Puts the saved look on the live windows, as App.OnStartup does at launch (the
+    /// palette and header sidecars, chip and section colours, highlights, tags and the theme).</summary>
+    private void ApplyLook(IAppSettings s)
+    {
+        if (_dataRoot.Length > 0)
+        {
+            CardPalette.Current = CardPalette.Load(_dataRoot);
+            HeaderStyle.Current = HeaderStyle.Load(_dataRoot);
+        }
+        DashboardTheme.SetPriceChangeWeight(s.PriceChangeWeight);
+        DashboardTheme.SetPriceChangeHeight(s.PriceChangeHeight);
+        DashboardTheme.SetTickerHeight(s.TickerHeight);
+        DashboardTheme.SetEmptyChipColors(s.EmptyChipFill, s.EmptyChipText);
+        DashboardTheme.SetSectionColors(s.SectionStocksText, s.SectionCryptoText);
+        PriceHighlights.Current = PriceHighlights.Decode(s.PriceHighlightColors);
+        DiscussionTags.Apply(s.DiscussionTagColors);
+        DashboardTheme.SetIconColors(s.WidgetIconColors);
+        DashboardTheme.Apply(s.DashboardBackground, s.TickerCardBackground, s.DarkCardText, s.CardSideGap, s.CardRowGap,
+            s.BoldTickerName, s.BoldDailyChange, s.BoldColumnTitles, s.ShowHoverTooltips, s.DashboardLayout);
+    }
 
     private static string Int(int v) => v.ToString(CultureInfo.InvariantCulture);
 
