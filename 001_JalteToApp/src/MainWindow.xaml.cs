@@ -34,6 +34,7 @@ public partial class MainWindow : Window
     private bool _seatReleased;
     private int _sessionTickerLimit;
     private bool _recordingDisclaimer;
+    private bool _prepareOnReveal;
     private ShareLibrary? _library;
     private DispatcherTimer? _libraryTimer;
     private bool _libraryPolling;
@@ -73,12 +74,10 @@ public partial class MainWindow : Window
         Disclaimer.ExitRequested += () => Close();
         Wizard.Finished += () =>
         {
+            // Fill the History tab behind the swapping spinner, once RevealDashboard has loaded the
+            // board (the seat may still be starting here).
+            _prepareOnReveal = Wizard.BuildsRequested;
             ShowDashboardUnlocked();
-            if (Wizard.BuildsRequested)
-            {
-                // Fill the History tab behind the swapping spinner.
-                Dashboard.RunAllPrepareInBackground();
-            }
         };
         Wizard.OpenCheckout += OpenCheckout;
         Wizard.ResetSubscription += ResetSubscriptionForTest;
@@ -1006,6 +1005,11 @@ public partial class MainWindow : Window
         // current board.
         Dashboard.Discussion.TickersChanged();   // just join: the feed follows the board
         Dashboard.Discussion.Resume();
+        if (_prepareOnReveal)
+        {
+            _prepareOnReveal = false;
+            Dashboard.RunAllPrepareInBackground();
+        }
     }
 
     // ---- Community ---------------------------------------------------------
