@@ -9,9 +9,11 @@ namespace JalteTo.Core.Wizard;
 /// </summary>
 public static class WizardGate
 {
-    /// <summary>The disclaimer first unless it was accepted and "don't ask again" was ticked.</summary>
+    /// <summary>The disclaimer first unless it was accepted and "don't ask again" was ticked, and
+    /// the acceptance on record (DisclaimerAckFile) isn't of a different disclaimer version.</summary>
     public static OverlayKind StartupOverlay(IAppSettings settings) =>
         settings.DisclaimerAccepted && settings.SkipDisclaimer
+        && DisclaimerAckFile.Load().Version is null or DisclaimerInfo.Version
             ? ContinueAfterDisclaimer(settings)
             : OverlayKind.Disclaimer;
 
