@@ -74,9 +74,13 @@ public partial class MainWindow : Window
         Disclaimer.ExitRequested += () => Close();
         Wizard.Finished += () =>
         {
-            // Fill the History tab behind the swapping spinner, once RevealDashboard has loaded the
-            // board (the seat may still be starting here).
-            _prepareOnReveal = Wizard.BuildsRequested;
+            _prepareOnReveal = false;
+            if (Wizard.BuildsRequested)
+            {
+                // Fill the History tab behind the swapping spinner. RevealDashboard starts them once
+                // the board is loaded, since the seat may still be starting here.
+                _prepareOnReveal = true;
+            }
             ShowDashboardUnlocked();
         };
         Wizard.OpenCheckout += OpenCheckout;
