@@ -34,6 +34,7 @@ public partial class MainWindow : Window
     private bool _seatReleased;
     private int _sessionTickerLimit;
     private bool _recordingDisclaimer;
+    private bool _prepareOnReveal;
     private ShareLibrary? _library;
     private DispatcherTimer? _libraryTimer;
     private bool _libraryPolling;
@@ -73,12 +74,14 @@ public partial class MainWindow : Window
         Disclaimer.ExitRequested += () => Close();
         Wizard.Finished += () =>
         {
-            ShowDashboardUnlocked();
+            _prepareOnReveal = false;
             if (Wizard.BuildsRequested)
             {
-                // Fill the History tab behind the swapping spinner.
-                Dashboard.RunAllPrepareInBackground();
+                // Fill the History tab behind the swapping spinner. RevealDashboard starts them once
+                // the board is loaded, since the seat may still be starting here.
+                _prepareOnReveal = true;
             }
+            ShowDashboardUnlocked();
         };
         Wizard.OpenCheckout += OpenCheckout;
         Wizard.ResetSubscription += ResetSubscriptionForTest;
@@ -1006,6 +1009,11 @@ public partial class MainWindow : Window
         // current board.
         Dashboard.Discussion.TickersChanged();   // just join: the feed follows the board
         Dashboard.Discussion.Resume();
+        if (_prepareOnReveal)
+        {
+            _prepareOnReveal = false;
+            Dashboard.RunAllPrepareInBackground();
+        }
     }
 
     // ---- Community ---------------------------------------------------------
