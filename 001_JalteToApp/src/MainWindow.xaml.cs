@@ -813,6 +813,9 @@ public partial class MainWindow : Window
         // polling.
         TickerChatPanel.StopPolling();
         TickerChatPanel.Visibility = Visibility.Hidden;
+        MailPanel.StopPolling();
+        MailPanel.Visibility = Visibility.Hidden;
+        LibraryPanel.Visibility = Visibility.Hidden;
         // This returns before ShowLicenseChecking, which would hide Wizard and Checkout. Skipping
         // it lets an in-progress subscribe or checkout flow keep control.
         if (Wizard.Visibility == Visibility.Visible ||

@@ -37,7 +37,7 @@ public partial class DashboardView
     // Drag-and-drop format for moving a widget between the side columns.
     private const string WidgetFormat = "JalteTo.Widget";
     // The Settings tab that holds the account's Play-by-Play panel.
-    private const string TabAccount = "Account";
+    private const string TabAccount = "Play-by-Play";
 
     // Settings and clients the live feed runs with; the board settings are the last ones loaded.
     private IAppSettings? _boardSettings;
