@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using JalteTo.App.Dashboard;
+using JalteTo.Core.Market;
 using JalteTo.Core.Reports;
 
 namespace JalteTo.App.Overlays;
@@ -42,7 +43,7 @@ public partial class ReportsOverlay : UserControl
             StatusText.Text = "No data folder yet.";
             return;
         }
-        var today = DateOnly.FromDateTime(DateTime.Now);
+        var today = EtToday();
         var days = DailyReport.Days(root, 30).ToList();
         if (!days.Contains(today)) days.Insert(0, today);
         foreach (var day in days.OrderByDescending(d => d))
@@ -55,6 +56,9 @@ public partial class ReportsOverlay : UserControl
         var pick = focusDay is { } f && days.Contains(f) ? f : days.Max();
         DayList.SelectedItem = DayList.Items.OfType<ListBoxItem>().First(i => (DateOnly)i.Tag == pick);
     }
+
+    /// <summary>Today in Eastern, the day the session files and reports are named by.</summary>
+    private static DateOnly EtToday() => DateOnly.FromDateTime(SessionSlicePlan.EasternNow().DateTime);
 
     private DateOnly? SelectedDay => (DayList.SelectedItem as ListBoxItem)?.Tag as DateOnly?;
 
@@ -131,7 +135,7 @@ public partial class ReportsOverlay : UserControl
         if (_dashboard is null || SelectedDay is not { } day) return;
         try
         {
-            _dashboard.BuildReport(day, resolveAtClose: day < DateOnly.FromDateTime(DateTime.Now));
+            _dashboard.BuildReport(day, resolveAtClose: day < EtToday());
             StatusText.Text = "Report saved.";
             Load(_dashboard, _member, day);
         }
