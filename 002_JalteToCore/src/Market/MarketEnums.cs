@@ -1,4 +1,18 @@
+using System.Reflection;
+
 namespace JalteTo.Core.Market;
+
+/// <summary>
+/// An enum value under the engine's own (first declared) name, lowercased. The App's alias names
+/// share the values, and ToString may pick an alias ("hitStop" for <see cref="SetupStatus.Miss"/>),
+/// which the session files and the daily report don't read.
+/// </summary>
+public static class EnumNames
+{
+    public static string Canon<T>(T value) where T : struct, Enum =>
+        (typeof(T).GetFields(BindingFlags.Public | BindingFlags.Static)
+            .FirstOrDefault(f => value.Equals(f.GetValue(null)))?.Name ?? value.ToString()).ToLowerInvariant();
+}
 
 /// <summary>
 /// Whether convergence levels must hold together or may build up over time.

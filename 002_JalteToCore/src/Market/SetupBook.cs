@@ -317,7 +317,7 @@ public sealed class SetupHit
         Direction = Direction, ExpectedMovePct = ExpectedMovePct, EvaluationPeriod = EvaluationPeriod,
         TargetAbove = TargetAbove, TargetBelow = TargetBelow, FailPrice = FailPrice,
         Deadline = Deadline, ThresholdsUsed = ThresholdsUsed,
-        Status = Status.ToString().ToLowerInvariant(), StoppedOut = StoppedOut,
+        Status = EnumNames.Canon(Status), StoppedOut = StoppedOut,
         CurrentPrice = CurrentPrice, RealizedPct = RealizedPct, ResolvedAt = ResolvedAt,
         PreStart = PreStart, Demo = Demo, BestPct = BestPct, LongBestPct = LongBestPct,
         LongDeadline = LongDeadline, WatchDone = WatchDone,

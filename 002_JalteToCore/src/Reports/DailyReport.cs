@@ -351,7 +351,8 @@ public sealed class DailyReport
             return;
         foreach (var r in runs.EnumerateArray())
         {
-            var status = Str(r, "status").ToLowerInvariant();
+            var status = Enum.TryParse<ConvergenceStatus>(Str(r, "status"), true, out var named)
+                ? EnumNames.Canon(named) : Str(r, "status").ToLowerInvariant();
             // Timed-out runs, and misses that LooksTimedOut judges to be timeouts, count as EXP.
             if (status == "timedout"
                 || (status == "miss" && ConvergenceRun.LooksTimedOut(Time(r, "resultAt"), Time(r, "deadline"),

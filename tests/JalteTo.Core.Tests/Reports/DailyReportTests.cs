@@ -1,3 +1,4 @@
+using JalteTo.Core.Market;
 using JalteTo.Core.Reports;
 
 namespace JalteTo.Core.Tests.Reports;
@@ -74,5 +75,24 @@ public class DailyReportTests
         Assert.Empty(report.Setups);
         Assert.Equal(2, report.Runs.Count);
         Assert.Contains("AMD", report.RenderHtml(Array.Empty<ReportDaySummary>()));
+    }
+    [Fact]
+    public void A_stopped_setup_and_a_pinned_run_saved_by_the_engine_read_back_as_a_miss_and_an_open_run()
+    {
+        var dir = MadeDay("[]");
+        var miss = SetupHit.Restore(new SetupHitRecord
+        {
+            SetupId = "s1", SetupName = "Fade", Ticker = "QQQ", TriggerPrice = 100m, Status = "miss", StoppedOut = true,
+            TriggeredAt = new DateTimeOffset(2026, 12, 9, 10, 5, 0, TimeSpan.FromHours(-5)),
+            Deadline = new DateTimeOffset(2026, 12, 9, 11, 5, 0, TimeSpan.FromHours(-5)),
+            ResolvedAt = new DateTimeOffset(2026, 12, 9, 10, 30, 0, TimeSpan.FromHours(-5)),
+        });
+        SetupSessionLog.Save(dir, Day, [miss.ToRecord()]);
+        ConvergenceSession.Write(dir, Day, new ConvergenceSession { Runs = { new ConvergenceRunRecord { Ticker = "META", CubeId = "cb1", Status = ConvergenceStatus.Pin } } });
+
+        var report = DailyReport.Load(dir, Day);
+
+        Assert.Equal("miss", Assert.Single(report.Setups).Status);
+        Assert.Equal((0, 1), (report.OpenSetups, report.OpenRuns));
     }
 }
