@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using JalteTo.App.Dashboard;
 using JalteTo.App.Services;
 using JalteTo.App.Simulation;
 using JalteTo.Core.Market;
@@ -160,7 +161,7 @@ public sealed class SetupLabView : UserControl
                     add(copy);
                     apply.IsEnabled = false;
                     _status.Text = $"Added \"{copy.Name}\" switched off" +
-                        (_unitBudget is { } budget ? $"; switching it on uses 4 of your {budget} units." : ".");
+                        (_unitBudget is { } budget ? $"; switching it on uses {ActivityUnits.SetupCost} of your {budget} units." : ".");
                 };
                 DockPanel.SetDock(apply, Dock.Right);
                 row.Children.Add(apply);
