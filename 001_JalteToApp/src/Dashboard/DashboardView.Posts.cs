@@ -237,7 +237,7 @@ public partial class DashboardView
             SetupStatus.Miss => SetupPost.MissLine(hitRow.Ticker, hitRow.SetupName, trigger, realized, move, hitRow.StoppedOut,
                 hitRow.FailPrice?.ToString("0.00", CultureInfo.InvariantCulture) ?? "—", at, pin),
             SetupStatus.Expired => SetupPost.ExpLine(hitRow.Ticker, hitRow.SetupName, trigger, realized, move, at, pin),
-            _ => SetupPost.Line(hitRow.Ticker, hitRow.SetupName, trigger, realized, pin, hitRow.Status.ToString().ToUpperInvariant(), move, at),
+            _ => SetupPost.Line(hitRow.Ticker, hitRow.SetupName, trigger, realized, pin, EnumNames.Canon(hitRow.Status).ToUpperInvariant(), move, at),
         };
         var def = Setups.Setups.FirstOrDefault(s => s.Id == hitRow.SetupId);
         var state = new SetupPostState

@@ -945,7 +945,7 @@ public partial class LibraryOverlay : UserControl
             result = source switch
             {
                 SetupDefinition s => SafeLoad(() => DailyReport.SetupSnapshot(_dataRoot, s.Id, s.Name, today), new JalteTo.Core.Community.CubeResultsSnapshot()),
-                ConvergenceCube c => SafeLoad(() => DailyReport.CubeSnapshot(_dataRoot, c.Id, c.Direction.ToString().ToLowerInvariant(), today), new JalteTo.Core.Community.CubeResultsSnapshot()),
+                ConvergenceCube c => SafeLoad(() => DailyReport.CubeSnapshot(_dataRoot, c.Id, EnumNames.Canon(c.Direction), today), new JalteTo.Core.Community.CubeResultsSnapshot()),
                 SwingCube s => SafeLoad(() => SwingResults.Snapshot(_dataRoot, s.Id, today), new JalteTo.Core.Community.CubeResultsSnapshot()),
                 _ => new JalteTo.Core.Community.CubeResultsSnapshot(),
             };
