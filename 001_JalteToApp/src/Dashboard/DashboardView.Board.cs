@@ -355,10 +355,19 @@ public partial class DashboardView
         var http = _liveHttp ?? ExtHttp;
         try
         {
-            // Daily files have no build job of their own here; the historical build writes them.
-            var result = kind == PrepareKind.Weekly
-                ? await WeeklyBuildJob.RunAsync(DataRoot, settings.HorizonTicks, settings.FmpApiKey, http, report).ConfigureAwait(true)
-                : await HistoricalBuildJob.RunAsync(DataRoot, settings.HorizonTicks, settings.FmpApiKey, http, report).ConfigureAwait(true);
+            // Each packet has its own build job; the Daily build writes horizon_daily.csv and its run log.
+            var result = kind switch
+            {
+                PrepareKind.Daily => await DailyBuildJob.RunAsync(DataRoot, settings.HorizonTicks, settings.FmpApiKey, http, report).ConfigureAwait(true),
+                PrepareKind.Weekly => await WeeklyBuildJob.RunAsync(DataRoot, settings.HorizonTicks, settings.FmpApiKey, http, report,
+                    options: new WeeklyBuildOptions
+                    {
+                        AccountEmail = settings.AccountEmail, TradierToken = settings.TradierToken, AlpacaApiKey = settings.AlpacaApiKey,
+                        AlpacaSecretKey = settings.AlpacaSecretKey, TiingoToken = settings.TiingoToken,
+                        QuoteFeed = settings.UseAlpacaRealtime ? "alpaca" : settings.UseTiingoRealtime ? "tiingo" : settings.UseTradier ? "tradier" : "",
+                    }).ConfigureAwait(true),
+                _ => await HistoricalBuildJob.RunAsync(DataRoot, settings.HorizonTicks, settings.FmpApiKey, http, report).ConfigureAwait(true),
+            };
             if (result.Failed > 0 && result.Wrote == 0) _autoFailure[kind] = result.Message;
             else _autoFailure.Remove(kind);
             LogEvent("prepare " + kind + ": wrote " + result.Wrote + ", failed " + result.Failed);
