@@ -775,13 +775,13 @@ public sealed partial class CommentaryHub : IDisposable
         AvatarsChanged?.Invoke();
     }
 
-    /// <summary>The picture a line's speaker shows: the set's open-mouth picture and its talk clip.</summary>
+    /// <summary>Which host's picture talks for a line ("max" or "riley", as the avatar views name them) and its talk clip, else the open-mouth picture.</summary>
     private (string Avatar, string Talk) AvatarForLine(CommentLine line)
     {
         _lastTalk = DateTimeOffset.Now;
         _idleSent = false;
         var set = SetFor(line.Speaker);
-        return (set.Pack, set.Set is { } s ? s.Videos?.Talk.FirstOrDefault() ?? s.Open : "");
+        return (VoiceKey(line.Speaker), set.Set is { } s ? s.Videos?.Talk.FirstOrDefault() ?? s.Open : "");
     }
 
     private (string Pack, AvatarSet? Set) SetFor(Speaker who)
