@@ -272,6 +272,8 @@ public sealed partial class CommentaryHub : IDisposable
             }
             // Nothing starts before the start time or in the final minute of the session.
             if (et < next.Start || et >= next.End.AddMinutes(-1)) return;
+            // Scheduled shows are Creator Studio's, which comes with the Floor plan only.
+            if (PlayByPlaySettings.Licensed < PlayPlan.Floor) return;
 
             // A Play-by-Play stream that's already going stops for the session.
             if (PlayRunning)

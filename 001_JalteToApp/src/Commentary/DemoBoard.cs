@@ -605,7 +605,7 @@ internal sealed class DemoBoard : ICommentarySource
         // The daily series ends at the first intraday open, so the two charts join.
         var (daily, pdh, pdl, pmh) = Daily(ticker, bars[0].O);
         return new CommentaryChartData(ticker, daily, bars.ToList(),
-            PrevClose: daily[^1].C, ZoneLow: pdh, ZoneHigh: pdl, HigherLow: pmh, LowerHigh: null,
+            PrevClose: daily[^1].C, ZoneLow: pdl, ZoneHigh: pdh, HigherLow: pmh, LowerHigh: null,
             Score: 72, ScoreUp: true, ScoreLabel: "Long-friendly", Months: "pullback ↑", Weeks: "↑", Days: "↑");
     }
 
