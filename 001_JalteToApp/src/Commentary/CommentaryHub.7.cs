@@ -77,6 +77,8 @@ public sealed partial class CommentaryHub : IDisposable
                 seconds = seconds ?? Math.Clamp(_s.ChartSeconds, 5, 60), result, resultGood,
                 trap = trap != null && trapBars != null && data.Today.Count >= 5 ? TrapPayload(trap, trapBars, data.Today, P) : null,
             }, Json));
+        // Play-by-Play's single voice: the dashboard's stage shows the chart page for as long as the chart stays up.
+        if (_s.SingleVoice != null) { var shown = seconds ?? Math.Clamp(_s.ChartSeconds, 5, 60); _ui.InvokeAsync(() => PlayChartShown?.Invoke(shown)); }
         // The chart is logged whether or not a server received it.
         lock (_sessionLock)
             _session?.LogEvent(new CommentEvent { Kind = CommentKind.ChartShown, Ticker = ticker, At = now, Rec = RecNow, Detail = "chart: " + badge });

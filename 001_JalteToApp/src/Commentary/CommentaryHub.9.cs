@@ -202,7 +202,7 @@ public sealed partial class CommentaryHub : IDisposable
     public event Action<double>? PlaySliderShown;
 
     /// <summary>
-    /// This is null whenever the chart URL is null. It only swaps the view parameter.
+    /// This is null whenever the chart URL is null. The stage page shows the sliders too, so it is the same page.
     /// </summary>
     public string? PlaySliderUrl => PlayChartUrl?.Replace("view=chart", "view=slider", StringComparison.Ordinal);
 
@@ -427,9 +427,10 @@ public sealed partial class CommentaryHub : IDisposable
         while (_closedArcs.Count > 40) _closedArcs.Remove(_closedArcs.Keys.First());
     }
 
-    /// <summary>The overlay's chart page, or null when the studio or its server is not running.</summary>
+    /// <summary>The overlay's stage page (charts, and the sliders, which need a stage or slider page connected), or null
+    /// when the studio or its server is not running.</summary>
     public string? PlayChartUrl => Running && _server != null
-        ? $"http://localhost:{_s.OverlayPort.ToString(CultureInfo.InvariantCulture)}/overlay?view=chart&k={_s.AccessCode}"
+        ? $"http://localhost:{_s.OverlayPort.ToString(CultureInfo.InvariantCulture)}/overlay?view=stage&k={_s.AccessCode}"
         : null;
 
     /// <summary>Point the picture at the cue's ticker and arc, with a HIT or MISS
