@@ -255,14 +255,21 @@ public sealed partial class CommentaryHub : IDisposable
     /// <summary>Connects to OBS and starts recording or streaming when asked and allowed.</summary>
     private async Task ConnectObsAsync(bool record, bool stream)
     {
-        _obs ??= new ObsClient();
+        // A client's socket connects only once, so a link that failed or closed gets a fresh client.
+        if (_obs is { Connected: false }) { _obs.Dispose(); _obs = null; }
+        if (_obs == null)
+        {
+            _obs = new ObsClient();
+            _obs.RecordState += (on, paused) => { _obsRecording = on; _obsPaused = paused; _everRecorded |= on; };
+            _obs.StreamState += on => { _obsStreaming = on; if (on && _session != null) _session.Streamed = true; };
+            _obs.FileChanged += path => Note("OBS saved the recording: " + path);
+            _obs.Disconnected += reason => Note("OBS: " + reason);
+        }
         if (!_obs.Connected && await _obs.ConnectAsync(_s.ObsHost, _s.ObsPort, SecretProtector.Unprotect(_s.ObsPasswordEncrypted)) is { } error)
         {
             Note("OBS: " + error);
             return;
         }
-        _obs.RecordState += (on, paused) => { _obsRecording = on; _obsPaused = paused; _everRecorded |= on; };
-        _obs.StreamState += on => { _obsStreaming = on; if (on && _session != null) _session.Streamed = true; };
         if (record && _s.ObsControlRecording && await _obs.RequestAsync("StartRecord") is { } recErr) Note("OBS recording: " + recErr);
         if (stream && StreamingConsent.TodayChoice == "stream" && await _obs.RequestAsync("StartStream") is { } streamErr) Note("OBS stream: " + streamErr);
     }
