@@ -320,6 +320,8 @@ namespace JalteTo.App.Commentary
                 _server!.Broadcast(JsonSerializer.Serialize(new { type = "delivery", tag = d.Tag, transitionMs = d.TransitionMs }, Json));
                 await d.Play(ct).ConfigureAwait(false);
             });
+            // The other host's chuckle follows the line as its own unlogged job.
+            if (reaction is { } r) Enqueue(r.line, rec, etText, log: false);
         }
 
         /// <summary>Prices run fifteen minutes behind, one minute in the demo.</summary>
