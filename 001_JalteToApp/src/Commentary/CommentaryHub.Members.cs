@@ -358,11 +358,28 @@ public sealed partial class CommentaryHub : IDisposable
         return _pulled = wav;
     }
 
-    /// <summary>The delivery of the audio just made: it plays through the speakers and holds the queue until it ends.</summary>
+    /// <summary>
+    /// The delivery of the audio just made, holding the queue until it ends: a studio show's voices
+    /// play in the overlay's audio pages (OBS hears them there) while one is connected and they
+    /// aren't set to play through the speakers; otherwise, and always for Play-by-Play, through
+    /// the speakers.
+    /// </summary>
     private Task<Delivery> DispatchAsync(Speaker who, string tag)
     {
         var wav = _pulled;
+        if (wav != null && _s.SingleVoice == null && !_s.PlayThroughSpeakers && _server is { } server
+            && server.ClientViews.Any(v => v.StartsWith("voice ", StringComparison.Ordinal) || v is "all" or "lines"))
+            return Task.FromResult(new Delivery(tag, 250, ct => PlayOnPagesAsync(server, who, wav, ct)));
         return Task.FromResult(new Delivery(tag, 250, ct => wav == null ? Task.CompletedTask : PlayWavAsync(wav, ct)));
+    }
+
+    /// <summary>Hands one WAV to the overlay's audio pages as a clip and waits while it plays.</summary>
+    private async Task PlayOnPagesAsync(OverlayServer server, Speaker who, byte[] wav, CancellationToken ct)
+    {
+        var length = WavPcm.Duration(wav);
+        lock (_audioLock) _audioUntil = DateTimeOffset.Now + length;
+        server.Broadcast(JsonSerializer.Serialize(new { type = "audio", who = VoiceKey(who), url = server.AddClip(wav) }, Json));
+        try { await Task.Delay(length, ct); } catch (OperationCanceledException) { }
     }
 
     /// <summary>Plays one WAV to the end (or until the show stops).</summary>
