@@ -360,7 +360,7 @@ public sealed partial class CommentaryHub : IDisposable
 
     /// <summary>
     /// The delivery of the audio just made, holding the queue until it ends: a studio show's voices
-    /// play in the overlay's audio pages (OBS hears them there) while one is connected and they
+    /// play in the overlay's pages (OBS hears them there) while an audio page is connected and they
     /// aren't set to play through the speakers; otherwise, and always for Play-by-Play, through
     /// the speakers.
     /// </summary>
@@ -368,7 +368,7 @@ public sealed partial class CommentaryHub : IDisposable
     {
         var wav = _pulled;
         if (wav != null && _s.SingleVoice == null && !_s.PlayThroughSpeakers && _server is { } server
-            && server.ClientViews.Any(v => v.StartsWith("voice ", StringComparison.Ordinal) || v is "all" or "lines"))
+            && server.ClientViews.Any(v => v.StartsWith("voice ", StringComparison.Ordinal)))
             return Task.FromResult(new Delivery(tag, 250, ct => PlayOnPagesAsync(server, who, wav, ct)));
         return Task.FromResult(new Delivery(tag, 250, ct => wav == null ? Task.CompletedTask : PlayWavAsync(wav, ct)));
     }
