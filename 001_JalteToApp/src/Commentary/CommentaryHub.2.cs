@@ -311,7 +311,10 @@ namespace JalteTo.App.Commentary
             // captured, dispatched and played. Nothing plays when _work is null.
             _work?.Writer.TryWrite(async ct =>
             {
-                _server!.Broadcast(JsonSerializer.Serialize(new { type = "line", ticker = line.Event.Ticker, shown = Shown(line.Event.Ticker), time = etText, voice = voiceNow, avatar = avatarSet.Avatar, avatarSet.Talk, reaction, text = line.Display }, Json));
+                var lineJson = JsonSerializer.Serialize(new { type = "line", ticker = line.Event.Ticker, shown = Shown(line.Event.Ticker), time = etText, voice = voiceNow, avatar = avatarSet.Avatar, avatarSet.Talk, reaction, text = line.Display }, Json);
+                _server!.Broadcast(lineJson);
+                // A page that joins later gets the latest line with its snapshot.
+                _ = _ui.InvokeAsync(() => { _lineJson.Clear(); _lineJson.Add(lineJson); });
                 var tag = line.Speaker == JalteTo.Core.Commentary.Speaker.Max ? " maxfemale highest" : line.Speaker == JalteTo.Core.Commentary.Speaker.Nova ? " brittneyxml rate80 lowest" : "";
                 var pulled = _audioPull != null ? await _audioPull(line).ConfigureAwait(false) : null;
                 // Unlogged lines are still captured when audio was pulled for them.

@@ -19,7 +19,7 @@ public sealed partial class CommentaryHub : IDisposable
         // The clear message goes out before local state is reset, so the overlay drops any
         // scoreboard still on screen.
         _server?.Broadcast("{\"t\":\"score\",\"clear\":true}");
-        _held.Clear(); _heldCharts.Clear(); _cardInfo.Clear(); _fillerHist.Clear();
+        _held.Clear(); _heldCharts.Clear(); _cardInfo.Clear(); _fillerHist.Clear(); _lineJson.Clear();
         // Resetting the chart times to MinValue means the next chart is never held back by an old
         // timer.
         _spot = null; _info = null; _slotSig = ""; _lastChart = _chartUntil = DateTimeOffset.MinValue;
