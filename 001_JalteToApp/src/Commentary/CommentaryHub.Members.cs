@@ -241,6 +241,8 @@ public sealed partial class CommentaryHub : IDisposable
         _stats = null;
         _director.Clear();
         ClearStage();
+        // The commentary layout the start put up comes down with the show.
+        if (_layoutByUs) { _layoutByUs = false; await ApplyCommentaryLayout(_s, false); }
         _demo = _playDemo = false;
         _board = _source;
         _demoBoard = null;
