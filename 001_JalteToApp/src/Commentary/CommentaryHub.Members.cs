@@ -241,6 +241,8 @@ public sealed partial class CommentaryHub : IDisposable
         _stats = null;
         _director.Clear();
         ClearStage();
+        // The commentary layout the start put up comes down with the show.
+        if (_layoutByUs) { _layoutByUs = false; await ApplyCommentaryLayout(_s, false); }
         _demo = _playDemo = false;
         _board = _source;
         _demoBoard = null;
@@ -255,14 +257,21 @@ public sealed partial class CommentaryHub : IDisposable
     /// <summary>Connects to OBS and starts recording or streaming when asked and allowed.</summary>
     private async Task ConnectObsAsync(bool record, bool stream)
     {
-        _obs ??= new ObsClient();
+        // A client's socket connects only once, so a link that failed or closed gets a fresh client.
+        if (_obs is { Connected: false }) { _obs.Dispose(); _obs = null; }
+        if (_obs == null)
+        {
+            _obs = new ObsClient();
+            _obs.RecordState += (on, paused) => { _obsRecording = on; _obsPaused = paused; _everRecorded |= on; };
+            _obs.StreamState += on => { _obsStreaming = on; if (on && _session != null) _session.Streamed = true; };
+            _obs.FileChanged += path => Note("OBS saved the recording: " + path);
+            _obs.Disconnected += reason => Note("OBS: " + reason);
+        }
         if (!_obs.Connected && await _obs.ConnectAsync(_s.ObsHost, _s.ObsPort, SecretProtector.Unprotect(_s.ObsPasswordEncrypted)) is { } error)
         {
             Note("OBS: " + error);
             return;
         }
-        _obs.RecordState += (on, paused) => { _obsRecording = on; _obsPaused = paused; _everRecorded |= on; };
-        _obs.StreamState += on => { _obsStreaming = on; if (on && _session != null) _session.Streamed = true; };
         if (record && _s.ObsControlRecording && await _obs.RequestAsync("StartRecord") is { } recErr) Note("OBS recording: " + recErr);
         if (stream && StreamingConsent.TodayChoice == "stream" && await _obs.RequestAsync("StartStream") is { } streamErr) Note("OBS stream: " + streamErr);
     }
@@ -351,11 +360,28 @@ public sealed partial class CommentaryHub : IDisposable
         return _pulled = wav;
     }
 
-    /// <summary>The delivery of the audio just made: it plays through the speakers and holds the queue until it ends.</summary>
+    /// <summary>
+    /// The delivery of the audio just made, holding the queue until it ends: a studio show's voices
+    /// play in the overlay's pages (OBS hears them there) while an audio page is connected and they
+    /// aren't set to play through the speakers; otherwise, and always for Play-by-Play, through
+    /// the speakers.
+    /// </summary>
     private Task<Delivery> DispatchAsync(Speaker who, string tag)
     {
         var wav = _pulled;
+        if (wav != null && _s.SingleVoice == null && !_s.PlayThroughSpeakers && _server is { } server
+            && server.ClientViews.Any(v => v.StartsWith("voice ", StringComparison.Ordinal)))
+            return Task.FromResult(new Delivery(tag, 250, ct => PlayOnPagesAsync(server, who, wav, ct)));
         return Task.FromResult(new Delivery(tag, 250, ct => wav == null ? Task.CompletedTask : PlayWavAsync(wav, ct)));
+    }
+
+    /// <summary>Hands one WAV to the overlay's audio pages as a clip and waits while it plays.</summary>
+    private async Task PlayOnPagesAsync(OverlayServer server, Speaker who, byte[] wav, CancellationToken ct)
+    {
+        var length = WavPcm.Duration(wav);
+        lock (_audioLock) _audioUntil = DateTimeOffset.Now + length;
+        server.Broadcast(JsonSerializer.Serialize(new { type = "audio", who = VoiceKey(who), url = server.AddClip(wav) }, Json));
+        try { await Task.Delay(length, ct); } catch (OperationCanceledException) { }
     }
 
     /// <summary>Plays one WAV to the end (or until the show stops).</summary>
@@ -775,13 +801,13 @@ public sealed partial class CommentaryHub : IDisposable
         AvatarsChanged?.Invoke();
     }
 
-    /// <summary>The picture a line's speaker shows: the set's open-mouth picture and its talk clip.</summary>
+    /// <summary>Which host's picture talks for a line ("max" or "riley", as the avatar views name them) and its talk clip, else the open-mouth picture.</summary>
     private (string Avatar, string Talk) AvatarForLine(CommentLine line)
     {
         _lastTalk = DateTimeOffset.Now;
         _idleSent = false;
         var set = SetFor(line.Speaker);
-        return (set.Pack, set.Set is { } s ? s.Videos?.Talk.FirstOrDefault() ?? s.Open : "");
+        return (VoiceKey(line.Speaker), set.Set is { } s ? s.Videos?.Talk.FirstOrDefault() ?? s.Open : "");
     }
 
     private (string Pack, AvatarSet? Set) SetFor(Speaker who)
