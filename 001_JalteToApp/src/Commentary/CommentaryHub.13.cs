@@ -283,7 +283,7 @@ public sealed partial class CommentaryHub : IDisposable
                 var shownRuns = runs.OrderByDescending(x => x.Run.ResultAt ?? x.Run.TriggerAt ?? x.Run.L1At).Take(9).Select(x => new
                 {
                     ticker = x.Run.Ticker, name = x.Cube.Name, glyph = x.Cube.Glyph,
-                    status = x.Run.Status.ToString().ToLowerInvariant(),
+                    status = EnumNames.Canon(x.Run.Status),
                     move = x.Run.MovePct, when = x.Run.ResultAt ?? x.Run.TriggerAt ?? x.Run.L1At
                 }).ToList();
                 var open = runs.Count(x => x.Run.Status == ConvergenceStatus.Open);
