@@ -407,7 +407,8 @@ public sealed partial class CommentaryHub : IDisposable
     /// </summary>
     private async Task<(byte[]? Wav, string? Error)> SpeakLineAsync(CommentaryVoice voice, Speaker who, string text, CancellationToken ct)
     {
-        if (voice.Emotion != EmotionMode.RecordedSounds) return await _speech.SpeakAsync(voice, text, ct);
+        // The other host's chuckle (a line of the cue alone) comes from their sounds folder whatever their card says.
+        if (voice.Emotion != EmotionMode.RecordedSounds && text.Trim() != "[chuckles]") return await _speech.SpeakAsync(voice, text, ct);
         var key = VoiceKey(who);
         var match = System.Text.RegularExpressions.Regex.Match(Emotion.Normalize(text), @"\[(laughs|chuckles|sighs|gasps)\]");
         var files = match.Success ? Sounds.Files(key, match.Groups[1].Value) : [];
