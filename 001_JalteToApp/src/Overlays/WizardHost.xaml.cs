@@ -217,36 +217,21 @@ public partial class WizardHost : UserControl
 
     private async void TestFmp_Click(object sender, RoutedEventArgs e)
     {
-        if (_fmp is null) return;
-        FmpTestButton.IsEnabled = false;
-        StatusText.Text = "Testing FMP…";
-        try
-        {
-            var result = await _fmp.TestAsync(FmpBox.Password.Trim());
-            StatusText.Text = result.Message;
-        }
-        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or TaskCanceledException)
-        {
-            StatusText.Text = "Could not reach FMP.";
-        }
-        finally { FmpTestButton.IsEnabled = true; }
+        if (_fmp is not null) await TestKeyAsync(FmpTestButton, "FMP", () => _fmp.TestAsync(FmpBox.Password.Trim()));
     }
 
     private async void TestTradier_Click(object sender, RoutedEventArgs e)
     {
-        if (_tradier is null) return;
-        TradierTestButton.IsEnabled = false;
-        StatusText.Text = "Testing Tradier…";
-        try
-        {
-            var result = await _tradier.TestAsync(TradierBox.Password.Trim());
-            StatusText.Text = result.Message;
-        }
-        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or TaskCanceledException)
-        {
-            StatusText.Text = "Could not reach Tradier.";
-        }
-        finally { TradierTestButton.IsEnabled = true; }
+        if (_tradier is not null) await TestKeyAsync(TradierTestButton, "Tradier", () => _tradier.TestAsync(TradierBox.Password.Trim()));
+    }
+
+    /// <summary>Runs one key test with its button off; the testers answer every failure with a message.</summary>
+    private async Task TestKeyAsync(Button button, string name, Func<Task<JalteTo.Core.Connections.ConnectionTestResult>> test)
+    {
+        button.IsEnabled = false;
+        StatusText.Text = $"Testing {name}…";
+        try { StatusText.Text = (await test()).Message; }
+        finally { button.IsEnabled = true; }
     }
 
     private void ResetSubscription_Click(object sender, RoutedEventArgs e) => ResetSubscription?.Invoke();
