@@ -49,6 +49,8 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
+        // Velopack's install/update hooks run first (they may exit the process).
+        Velopack.VelopackApp.Build().Run();
         // Only one JalteTo may run at a time: a second launch hands over to the
         // running instance and exits.
         if (!SingleInstance.TryClaim(out _singleInstance))

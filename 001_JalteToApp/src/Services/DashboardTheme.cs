@@ -128,6 +128,10 @@ public static partial class DashboardTheme
         Brush("Brush.IndicatorEmptyBorder", ink, 50);
         Brush("Brush.ChangeIdle", ink, 160);
         Brush("Brush.TickerIdle", ink, 160);
+        // The notice pills' accents: red for a failure or a required update, amber for a warning.
+        Brush("Notice.Red", "#E5484D");
+        Brush("Notice.Amber", "#E0A100");
+        Brush("Notice.Teal", "#2EC4B6");
         PublishPalette();
         Changed?.Invoke();
     }
