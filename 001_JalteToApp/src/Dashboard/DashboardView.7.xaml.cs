@@ -449,11 +449,18 @@ public partial class DashboardView : UserControl, ICommentarySource
     {
         var glyph = new FrameworkElementFactory(typeof(Border));
         glyph.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(SetupGlyph_Click));
+        var glyphText = new FrameworkElementFactory(typeof(TextBlock));
+        glyphText.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(SetupRow.Glyph)));
+        glyph.AppendChild(glyphText);
         var ticker = new FrameworkElementFactory(typeof(TextBlock));
         ticker.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(SetupTicker_Click));
         ticker.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(SetupRow.Ticker)));
         var status = new FrameworkElementFactory(typeof(Border));
         status.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(SetupStatus_Click));
+        var statusText = new FrameworkElementFactory(typeof(TextBlock));
+        statusText.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(SetupRow.StatusText)));
+        statusText.SetBinding(TextBlock.ForegroundProperty, new System.Windows.Data.Binding(nameof(SetupRow.StatusBrush)));
+        status.AppendChild(statusText);
 
         var row = new FrameworkElementFactory(typeof(DockPanel));
         row.AppendChild(glyph);

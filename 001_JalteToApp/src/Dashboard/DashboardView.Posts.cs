@@ -41,12 +41,19 @@ public partial class DashboardView
                 ShareButton.Kind.Help => "Ask #Help about this setup",
                 _ => "",
             };
+            // The status cell: the label the status filter uses, the move so far, in the style's colour.
+            StatusText = (hit.Status switch { SetupStatus.Hit => "HIT", SetupStatus.Miss => "MISS", SetupStatus.Expired => "EXP", _ => "PIN" })
+                + (hit.RealizedPct is { } pct ? " " + pct.ToString("+0.0;-0.0", CultureInfo.InvariantCulture) + "%" : "");
+            StatusBrush = HexBrush(style.ColorFor(hit.Status));
         }
 
         public SetupHit Hit { get; }
         public SetupDefinition? Definition { get; }
         public string RowId => Hit.RowId;
         public string Ticker => Hit.Ticker;
+        public string? Glyph => Definition?.Glyph ?? Hit.Glyph;
+        public string StatusText { get; }
+        public Brush StatusBrush { get; }
         public ShareButton.Kind ShareKind { get; }
         public Brush ShareBrush { get; }
         public string ShareTip { get; }
