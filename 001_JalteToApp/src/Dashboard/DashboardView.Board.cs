@@ -282,6 +282,7 @@ public partial class DashboardView
             _cryptoBuildRunning = false;
             PrepCryptoChip.Spinning = false;
             PrepCryptoChip.Progress = double.NaN;
+            _cryptoLevels.Clear();   // the build wrote new levels.json files
             RepaintCryptoCards();
             CheckCryptoBuild();
             PaintCryptoTipBuild();
