@@ -229,7 +229,6 @@ public partial class DashboardView : UserControl, ICommentarySource
             _notices = null;
             PruneDailyFiles(settings);
             RefreshHeaderNotices();
-            CheckPrepareDue();
             SetSetupsCollapsed(settings.SetupsCollapsed);
             Discussion.SetCollapsed(settings.DiscussionCollapsed);
             ConvergenceView.SetCollapsed(settings.ConvergenceCollapsed);
@@ -266,6 +265,8 @@ public partial class DashboardView : UserControl, ICommentarySource
             ApplyLayout(settings.DashboardLayout);
             FillSetupFilter();
             ShowWatchlistCards(settings);
+            // The Prepare chips are checked once the tickers are known; an empty list is never due.
+            CheckPrepareDue();
             ApplyMarketQuotes(MarketQuoteFiles.Load(MarketQuoteFiles.CandidateRoots(DataFolder.Resolve(settings, null))));
             ApplyHeaderHoverTips();
             ArmCommentarySchedule();

@@ -331,6 +331,21 @@ public partial class DashboardView
                 chip.Click += async (_, _) => await RunPrepareAsync(kind, automatic: false);
                 LazyTip(chip, () => _prepTips.TryGetValue(kind, out var tip) ? tip : new ChipTip { Title = PrepareSchedule.Label(kind) });
             }
+            // Switched on in Settings, a due packet runs by itself once per due-episode, as the
+            // crypto build does; a later check in the same episode leaves the chip to the user.
+            var settings = _liveSettings ?? _boardSettings;
+            bool auto = kind switch
+            {
+                PrepareKind.Daily => settings?.AutoBuildDaily == true && PrepareSchedule.IsWeekday(now, MarketClock.Eastern),
+                PrepareKind.Weekly => settings?.AutoBuildWeekly == true,
+                _ => settings?.AutoBuildHistory == true,
+            };
+            string key = due.DueSince.ToString("O", CultureInfo.InvariantCulture) + "|" + due.UnranCount.ToString(CultureInfo.InvariantCulture);
+            if (auto && _autoTried.GetValueOrDefault(kind) != key)
+            {
+                _autoTried[kind] = key;   // one shot per due-episode
+                _ = RunPrepareAsync(kind, automatic: true);
+            }
         }
     }
 
@@ -383,6 +398,7 @@ public partial class DashboardView
             _prepRunning.Remove(kind);
             chip.Spinning = false;
             chip.Progress = double.NaN;
+            ReloadBoard();   // the cards take the files the build wrote
             CheckPrepareDue();
         }
     }
