@@ -39,6 +39,9 @@ public static class IntradayBarParser
         {
         }
 
+        // Tradier's "time" is an offset-less Eastern wall time: re-stamp it as ReadFmpChart does.
+        for (var i = 0; i < list.Count; i++)
+            list[i] = list[i] with { Time = new DateTimeOffset(list[i].Time.DateTime, MarketClock.Eastern.GetUtcOffset(list[i].Time.DateTime)) };
         // Bars come back oldest first. Ties keep no guaranteed order because List.Sort is
         // unstable.
         list.Sort((a, b) => a.Time.CompareTo(b.Time));

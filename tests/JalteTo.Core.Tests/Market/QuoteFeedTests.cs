@@ -1,5 +1,6 @@
 using System.Net;
 using JalteTo.Core.Market;
+using JalteTo.Core.Tests.Settings;
 
 namespace JalteTo.Core.Tests.Market;
 
@@ -30,5 +31,17 @@ public class QuoteFeedTests
         var q = quotes["SP500"];
         Assert.Equal((5821.25m, -12.5m, "fmp"), (q.Price, q.Change, q.Source));
         Assert.Single(handler.Urls);
+    }
+
+    [Fact]
+    public async Task Tradier_bars_are_eastern_times_whatever_the_machines_zone()
+    {
+        const string body = """{"series":{"data":[{"time":"2026-03-02T09:30:00","open":1,"high":2,"low":1,"close":2,"volume":10},""" +
+            """{"time":"2026-03-02T09:31:00","open":2,"high":2,"low":2,"close":2},{"time":"2026-03-02T10:30:00","open":2,"high":3,"low":2,"close":3}]}}""";
+        var open = new DateTimeOffset(2026, 3, 2, 9, 30, 0, TimeSpan.FromHours(-5));
+        var fetch = await new IntradayBarClient(new HttpClient(new StubHandler(HttpStatusCode.OK, body)))
+            .FetchSinceAsync("AAPL", ProxySettings.Create(("TradierToken", "token")), "Tradier", open);
+
+        Assert.Equal([open, open.AddMinutes(1), open.AddHours(1)], fetch.Bars.Select(b => b.Time));
     }
 }
