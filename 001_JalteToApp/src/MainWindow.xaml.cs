@@ -676,6 +676,11 @@ public partial class MainWindow : Window
         // New market data providers / ticker cap apply without a restart.
         Dashboard.RestartPriceTimer(App.Current.AppSettings, App.Current.Http);
         Dashboard.ReloadSetupStyle();
+        // Unsaved price-highlight and tag previews go back to the saved colours.
+        PriceHighlights.Current = PriceHighlights.Decode(App.Current.AppSettings.PriceHighlightColors);
+        DiscussionTags.Apply(App.Current.AppSettings.DiscussionTagColors);
+        Dashboard.RepaintPriceHighlights();
+        Dashboard.Discussion.Repaint();
         Dashboard.RefreshKeysChip(App.Current.AppSettings);
         Dashboard.RefreshHeaderNotices();
     }

@@ -417,16 +417,14 @@ public partial class SettingsOverlay : UserControl
     private void PriceHighlight_Changed(object sender, TextChangedEventArgs e)
     {
         if (_loading || _settings is null) return;
-        _settings.PriceHighlightColors = PriceHighlightBox.Text.Trim();
-        PriceHighlights.Current = PriceHighlights.Decode(_settings.PriceHighlightColors);
+        PriceHighlights.Current = PriceHighlights.Decode(PriceHighlightBox.Text.Trim());
         PriceHighlightPreview?.Invoke();
     }
 
     private void TagColors_Changed(object sender, TextChangedEventArgs e)
     {
         if (_loading || _settings is null) return;
-        _settings.DiscussionTagColors = TagColorsBox.Text.Trim();
-        DiscussionTags.Apply(_settings.DiscussionTagColors);
+        DiscussionTags.Apply(TagColorsBox.Text.Trim());
         DiscussionTagPreview?.Invoke();
     }
 
@@ -473,7 +471,7 @@ public partial class SettingsOverlay : UserControl
         try
         {
             var files = SettingsSnapshot.CreateBackup(dialog.FileName, _dataRoot, _settings, BackupSecretsBox.IsChecked == true);
-            Status($"Backed up the settings and {files.Count} data files.", ok: true);
+            Status($"Backed up the settings and {files.Count(f => f != SettingsSnapshot.BackupSettingsEntry)} data files.", ok: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
