@@ -892,13 +892,14 @@ public sealed partial class CommentaryHub : IDisposable
                 CommentKind.CubeMiss => "CubeMiss",
                 CommentKind.FailedBreakout or CommentKind.FailedBreakdown => "Trap",
                 CommentKind.Slider or CommentKind.ChartShown => "Recap",
-                _ => e.Kind.ToString(),
+                // The engine's own name: ToString may pick one of the App's aliases.
+                _ => EnumNames.Name(e.Kind),
             };
             var at = e.At.ToLocalTime();
             string Q(string? x) => "\"" + (x ?? "").Replace("\"", "\"\"") + "\"";
             Append("events.csv", string.Join(",", e.Rec?.ToString(@"hh\:mm\:ss", Inv) ?? "", at.ToString("yyyy-MM-dd", Inv),
                 at.ToString("HH:mm:ss", Inv), Q(e.Ticker), type, Q(e.Detail ?? e.Name), e.Price?.ToString(Inv) ?? "",
-                e.MovePct?.ToString(Inv) ?? "", e.Kind));
+                e.MovePct?.ToString(Inv) ?? "", EnumNames.Name(e.Kind)));
         }
 
         public void Capture(CommentLine line, string voice, byte[]? audio)

@@ -552,7 +552,7 @@ public sealed class CommentTemplates
         { Kind: CommentKind.DayLow } => "a new day low",
         { Kind: CommentKind.BigMove } => "a fast move",
         { Kind: CommentKind.ChipOn } => e.Name.ToLowerInvariant() + " on",
-        _ => e.Kind.ToString(),
+        _ => Market.EnumNames.Name(e.Kind),
     };
 
     /// <summary>

@@ -424,7 +424,8 @@ public sealed class CommentaryDirector
     /// moves only when catch-up moves are on, signals only when catch-up signals are on.</summary>
     private static bool CatchUpIncludes(CommentKind k, CommentarySettings s)
         => s.AirFor(k) != AirMode.Never &&
-           (!(k is >= CommentKind.Watching and <= CommentKind.Invalidated) || s.CatchUpMoves) &&
+           (!(k is >= CommentKind.Watching and <= CommentKind.Invalidated or CommentKind.VwapUp or CommentKind.VwapDown
+                 or CommentKind.DayHigh or CommentKind.DayLow or CommentKind.BigMove) || s.CatchUpMoves) &&
            (k != CommentKind.ChipOn || s.CatchUpSignals);
 
     // ---- prepared speech ----
@@ -599,7 +600,7 @@ public sealed class CommentaryDirector
         CommentKind.Absorption => "heavy volume going nowhere",
         CommentKind.News => "a headline",
         CommentKind.NewsReaction => "reacting to its headline",
-        _ => m.Kind.ToString()
+        _ => Market.EnumNames.Name(m.Kind)
     };
 
     /// <summary>Names naturally joined — "A and B" or "A, B and C".</summary>

@@ -100,37 +100,36 @@ public enum CommentKind
     Gap,
     Replay,
     CycleNote,
-    // Price moves, Watching through Invalidated: a catch-up replays them only when CatchUpMoves is on.
+    // Price moves, Watching through Invalidated (and VwapUp, VwapDown, DayHigh, DayLow, BigMove):
+    // a catch-up replays them only when CatchUpMoves is on.
     Watching,
     Breakout,
     Squeeze,
-    BreakVWAP,
-    LoseVWAP,
-    AboveVwap,
-    BelowVwap,
-    NewHigh,
-    NewLow,
-    BigMoveUp,
-    Surge,
-    Plunge,
-    GapAtOpen,
     BounceUp,
     BounceDown,
-    FailedBreakout,
-    FailedBreakdown,
     Invalidated,
 
-    // The kinds the App's hub and Play-by-Play emit.
-    AbandonArmed, AboutToHit, ArcComplete, ArcExpired, ArcHit, ArcMiss, ArcNear, ArcNearFail,
-    ArcReset, ArcResult, ArcWatch, Around, BoardChip, BoardSummary, BounceHit, BounceMiss,
-    BuzzSpoken, Calendar, ChartShown, CoachCue, Convergence, CubeBuild, CubeExpired, CubePhase,
-    CubeTimeUp, DemoNote, Earnings, FillerMove, FuturesRead, GreenLight, Headline, Hit,
-    IndicatorChip, IndicatorHalfway, Lesson, LevelComplete, LevelFailed, LevelTimeout, Loss, MarketNote,
-    MicLine, Milestone, MilestoneTimeLow, Miss, NewsHighlight, NewsInsight, OperatorNote, Outcome,
-    OutcomeMiss, Pin, PostMortem, PostMortemMiss, PreSessionNote, PremarketMovers, Queued, ReplayPoint,
-    RoundUp, SessionEnd, SessionStart, SetupArmed, SetupExpired, SetupNearFail, SetupNearTarget, SetupTimeUp,
-    Slider, SocialPost, Strike, SuperBounce, SuperMilestone, Target, TargetHalf, TickUp,
-    TrapBail, TrapGrade, TrapSummary, Win,
+    // The App's own kinds: labels, logs and visual sync; the engine has no line for them.
+    ArcComplete, ArcExpired, ArcHit, ArcMiss, ArcReset, ArcResult, ArcWatch, Around,
+    BoardChip, BoardSummary, BounceHit, BounceMiss, BuzzSpoken, Calendar, ChartShown, CoachCue,
+    Convergence, Earnings, Lesson, LevelComplete, LevelFailed, LevelTimeout, Loss, MarketNote,
+    MicLine, Milestone, NewsHighlight, NewsInsight, OperatorNote, Outcome, OutcomeMiss, PostMortem,
+    PostMortemMiss, PreSessionNote, Queued, ReplayPoint, SessionEnd, SessionStart, Slider, Strike,
+    SuperBounce, SuperMilestone, TrapBail, TrapGrade, TrapSummary, Win,
+
+    // The App's names for the events the engine speaks.
+    SetupArmed = SetupPin, Pin = SetupPin, Hit = SetupHit, Target = SetupHit, Miss = SetupMiss,
+    SetupExpired = SetupExp, SetupTimeUp = SetupExp, CubeBuild = CubeStart, CubePhase = CubeLevel,
+    CubeExpired = CubeExp, CubeTimeUp = CubeExp, AbandonArmed = Halfway, IndicatorHalfway = Halfway,
+    TargetHalf = Halfway, ArcNear = NearTarget, SetupNearTarget = NearTarget, ArcNearFail = NearFail,
+    SetupNearFail = NearFail, MilestoneTimeLow = TimeLow, AboutToHit = BuildUp, TickUp = BuildUp,
+    AboveVwap = VwapUp, BreakVWAP = VwapUp, BelowVwap = VwapDown, LoseVWAP = VwapDown,
+    NewHigh = DayHigh, NewLow = DayLow, Plunge = DayLow, BigMoveUp = BigMove, Surge = BigMove,
+    FillerMove = BigMove, IndicatorChip = ChipOn, GreenLight = ChipOn, FailedBreakout = Trap,
+    FailedBreakdown = Trap, GapAtOpen = Gap, FuturesRead = Futures, PremarketMovers = Premarket,
+    Headline = News, SocialPost = Buzz, DemoNote = Recap,
+    /// <summary>The director's minute roundup (Name "roundup").</summary>
+    RoundUp = Rollup,
 }
 
 public enum DayPhase

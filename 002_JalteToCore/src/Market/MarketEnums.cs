@@ -9,9 +9,12 @@ namespace JalteTo.Core.Market;
 /// </summary>
 public static class EnumNames
 {
-    public static string Canon<T>(T value) where T : struct, Enum =>
-        (typeof(T).GetFields(BindingFlags.Public | BindingFlags.Static)
-            .FirstOrDefault(f => value.Equals(f.GetValue(null)))?.Name ?? value.ToString()).ToLowerInvariant();
+    public static string Canon<T>(T value) where T : struct, Enum => Name(value).ToLowerInvariant();
+
+    /// <summary>The engine's own (first declared) name, as declared.</summary>
+    public static string Name<T>(T value) where T : struct, Enum =>
+        typeof(T).GetFields(BindingFlags.Public | BindingFlags.Static)
+            .FirstOrDefault(f => value.Equals(f.GetValue(null)))?.Name ?? value.ToString();
 }
 
 /// <summary>

@@ -34,6 +34,30 @@ public class CommentaryDirectorTests
     }
 
     [Fact]
+    public void The_hubs_own_kind_names_get_lines_and_the_roundup_is_the_hubs_RoundUp()
+    {
+        var s = Settings();
+        var director = new CommentaryDirector(7);
+        // Built as the App's hub builds them, under its names.
+        director.Add(new CommentEvent { Kind = CommentKind.Hit, Ticker = "NVDA", At = At, Name = "VWAP Push", ArcId = "r1", Price = 101m, Entry = 100m, MovePct = 1m, Elapsed = TimeSpan.FromMinutes(6) });
+        director.Add(new CommentEvent { Kind = CommentKind.Miss, Ticker = "NVDA", At = At, Name = "Gap Fade", ArcId = "r2", Price = 99m, Entry = 100m, MovePct = -1m, Elapsed = TimeSpan.FromMinutes(9) });
+        director.Add(new CommentEvent { Kind = CommentKind.BigMoveUp, Ticker = "NVDA", At = At, Price = 102m, MovePct = 2m, Window = TimeSpan.FromMinutes(5) });
+
+        var hit = director.Next(At, s)!;
+        var miss = director.Next(At.AddSeconds(30), s)!;
+        // A fast move waits for the minute roundup.
+        var roundup = director.Next(At.AddSeconds(90), s)!;
+
+        Assert.Equal(CommentKind.SetupHit, hit[0].Event.Kind);
+        Assert.Contains("Nvidia", hit[0].Spoken);
+        Assert.Equal(CommentKind.SetupMiss, miss[0].Event.Kind);
+        Assert.Contains("Nvidia", miss[0].Spoken);
+        Assert.Equal(CommentKind.RoundUp, roundup[0].Event.Kind);
+        Assert.Equal("roundup", roundup[0].Event.Name);
+        Assert.Contains("a fast move up", roundup[0].Display);
+    }
+
+    [Fact]
     public void An_empty_board_says_nothing_and_an_unknown_ticker_is_spelled()
     {
         var s = Settings();
