@@ -206,6 +206,8 @@ public sealed partial class CommentaryHub : IDisposable
         ResetInsights();
         ResetCharts();
         LoadFiller();
+        // The lines take the viewer's own wording from phrases.json, as it stands at the start.
+        PhraseBook.Current = PhraseBook.Load(_dataRoot);
         WarmOllama();
         await ShowLayoutFirstAsync();
         if (s.ObsControlRecording || s.ObsSync) await ConnectObsAsync(record, stream);
