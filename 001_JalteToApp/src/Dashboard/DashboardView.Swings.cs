@@ -459,7 +459,7 @@ namespace JalteTo.App.Dashboard
             return new DateTimeOffset(unspec, Eastern.GetUtcOffset(unspec));
         }
 
-        // The stream's convergence rows: today's in-play runs that resulted, newest first.
+        // The stream's convergence rows: today's runs that hit, newest first.
         // The live page keeps the day's earlier hits; a commentary feed shows only its own.
         private List<StreamHit> ConvergenceStreamHits(DateOnly today)
         {
@@ -527,7 +527,7 @@ namespace JalteTo.App.Dashboard
             var rows = new List<StreamHit>();
             foreach (SetupHit h in hits)
             {
-                // Only live rows join the stream; PreStart rows stay off.
+                // Only hits join the stream; PreStart rows stay off.
                 if (h.Status != SetupStatus.LivePnl || h.PreStart)
                 {
                     continue;

@@ -75,9 +75,8 @@ public enum ConvergenceStatus
     Miss,
     Expired,
     TimedOut,
-    /// <summary>The App's own states; the step engine never sets them.</summary>
+    /// <summary>The App's own state; the step engine never sets it.</summary>
     NoSetup,
-    InPlay,
     // The App's names for the same states.
     Pending = Wait,
     Watch = Wait,
@@ -90,6 +89,8 @@ public enum ConvergenceStatus
     Achieved = Hit,
     HitTarget = Hit,
     Target = Hit,
+    /// <summary>The stream's name for a run that hit.</summary>
+    InPlay = Hit,
     Failed = Miss,
     Missed = Miss,
     HitStop = Miss,
@@ -227,11 +228,12 @@ public enum SetupStatus
     Live = Active,
     Pin = Active,
     InProgress = Active,
-    LivePnl = Active,
     Triggered = Active,
     Beyond = Active,
     HitTarget = Hit,
     Target = Hit,
+    /// <summary>The stream's name for a resolved hit.</summary>
+    LivePnl = Hit,
     Missed = Miss,
     Failed = Miss,
     HitStop = Miss,
