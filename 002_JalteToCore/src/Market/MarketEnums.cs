@@ -9,9 +9,12 @@ namespace JalteTo.Core.Market;
 /// </summary>
 public static class EnumNames
 {
-    public static string Canon<T>(T value) where T : struct, Enum =>
-        (typeof(T).GetFields(BindingFlags.Public | BindingFlags.Static)
-            .FirstOrDefault(f => value.Equals(f.GetValue(null)))?.Name ?? value.ToString()).ToLowerInvariant();
+    public static string Canon<T>(T value) where T : struct, Enum => Name(value).ToLowerInvariant();
+
+    /// <summary>The engine's own (first declared) name, as declared.</summary>
+    public static string Name<T>(T value) where T : struct, Enum =>
+        typeof(T).GetFields(BindingFlags.Public | BindingFlags.Static)
+            .FirstOrDefault(f => value.Equals(f.GetValue(null)))?.Name ?? value.ToString();
 }
 
 /// <summary>
@@ -72,9 +75,8 @@ public enum ConvergenceStatus
     Miss,
     Expired,
     TimedOut,
-    /// <summary>The App's own states; the step engine never sets them.</summary>
+    /// <summary>The App's own state; the step engine never sets it.</summary>
     NoSetup,
-    InPlay,
     // The App's names for the same states.
     Pending = Wait,
     Watch = Wait,
@@ -87,6 +89,8 @@ public enum ConvergenceStatus
     Achieved = Hit,
     HitTarget = Hit,
     Target = Hit,
+    /// <summary>The stream's name for a run that hit.</summary>
+    InPlay = Hit,
     Failed = Miss,
     Missed = Miss,
     HitStop = Miss,
@@ -224,11 +228,12 @@ public enum SetupStatus
     Live = Active,
     Pin = Active,
     InProgress = Active,
-    LivePnl = Active,
     Triggered = Active,
     Beyond = Active,
     HitTarget = Hit,
     Target = Hit,
+    /// <summary>The stream's name for a resolved hit.</summary>
+    LivePnl = Hit,
     Missed = Miss,
     Failed = Miss,
     HitStop = Miss,
