@@ -677,6 +677,7 @@ public sealed partial class CommentaryHub : IDisposable
                 if (!_primed) continue;
                 Emit(new CommentEvent { Kind = CommentKind.SetupArmed, Ticker = h.Ticker, At = now, Rec = rec, Name = h.SetupName,
                     Glyph = h.Glyph ?? "", ArcId = h.RowId, Up = up, Price = entry, Entry = entry, Target = arc.Target, Fail = arc.Fail,
+                    MovePct = entry == 0 ? null : (arc.Target - entry) / entry * 100,   // the move it looks for
                     Window = arc.Deadline - arc.Start, Context = Context(h.Ticker, _board.CommentaryCard(h.Ticker), true) });
                 continue;
             }
@@ -688,8 +689,8 @@ public sealed partial class CommentaryHub : IDisposable
             if (done != null) SendCard(done, kind == CommentKind.Hit ? "hit" : kind == CommentKind.Miss ? "miss" : "expired", label,
                 h.CurrentPrice, CloseAt(now));
             Emit(new CommentEvent { Kind = kind, Ticker = h.Ticker, At = now, Rec = rec, Name = h.SetupName, Glyph = h.Glyph ?? "",
-                ArcId = h.RowId, Up = up, Price = h.CurrentPrice, Entry = entry, MovePct = h.RealizedPct,
-                Elapsed = (h.ResolvedAt ?? now) - h.TriggeredAt });
+                ArcId = h.RowId, Up = up, Price = h.CurrentPrice, Entry = entry, Target = done?.Target, Fail = done?.Fail,
+                MovePct = h.RealizedPct, Elapsed = (h.ResolvedAt ?? now) - h.TriggeredAt });
         }
     }
 
