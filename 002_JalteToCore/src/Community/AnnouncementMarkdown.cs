@@ -202,8 +202,8 @@ public static class AnnouncementMarkdown
         foreach (var b in Parse(body))
         {
             // List blocks keep their text in Items, not Inlines, so they must be flattened here or
-            // lists would add nothing to the excerpt.
-            var items = b.Kind is MdBlockKind.Bullets or MdBlockKind.Numbered ? b.Items.SelectMany(i => i) : b.Inlines;
+            // lists would add nothing to the excerpt; each item ends with a space so items stay apart.
+            var items = b.Kind is MdBlockKind.Bullets or MdBlockKind.Numbered ? b.Items.SelectMany(i => i.Append(new MdInline(MdInlineKind.Text, " "))) : b.Inlines;
             foreach (var inline in items)
             {
                 sb.Append(inline.Text);

@@ -13,6 +13,11 @@ public class CommunityRulesTests
     public void Announcement_posts_are_checked_for_title_html_links_and_version(string title, string body, string? below, string? problem) =>
         Assert.Equal(problem, AnnouncementRules.Problem(title, body, below));
 
+    [Fact]
+    public void Announcement_excerpts_keep_list_items_apart() =>
+        Assert.Equal("Update New build is out. See notes or settings. one two first second",
+            AnnouncementMarkdown.Excerpt("Update\n\nNew build is out. See notes or settings.\n\n- one\n- two\n\n1. first\n2. second", 90));
+
     [Theory]
     [InlineData("https://support.example.com/a", true)]
     [InlineData("https://user@evil.example/", false)]
