@@ -282,7 +282,7 @@ public sealed partial class CommentaryHub : IDisposable
                 if (runs.Count == 0) break;
                 var shownRuns = runs.OrderByDescending(x => x.Run.ResultAt ?? x.Run.TriggerAt ?? x.Run.L1At).Take(9).Select(x => new
                 {
-                    ticker = x.Run.Ticker, name = x.Cube.Name, glyph = x.Cube.Glyph,
+                    ticker = x.Run.Ticker, name = x.Cube?.Name, glyph = x.Cube?.Glyph,
                     status = EnumNames.Canon(x.Run.Status),
                     move = x.Run.MovePct, when = x.Run.ResultAt ?? x.Run.TriggerAt ?? x.Run.L1At
                 }).ToList();
