@@ -176,6 +176,8 @@ public sealed partial class CommentaryHub
         // whatever the settings hold.
         if ((now - _lastFiller).TotalMinutes < Math.Max(5, _s.FillerEveryMinutes)
             || !QuietFor(now, Math.Max(20, _s.FillerQuietSeconds)) || PlannedSoon(now)) return;
+        var today = EtDay();
+        if (_filler.Day != today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) return;
         var st = _filler.Next();
         if (st == null) return;
         _lastFiller = now;
@@ -184,7 +186,7 @@ public sealed partial class CommentaryHub
         st.Used = true;
         try
         {
-            _filler.Save(_dataRoot, EtDay()); // so a stop/restart cannot replay it
+            _filler.Save(_dataRoot, today); // so a stop/restart cannot replay it
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         var ev = new CommentEvent
