@@ -78,7 +78,7 @@ public sealed partial class CommentaryHub : IDisposable
         if (!Running || mentions.Length < 2) return;
         var now = DateTimeOffset.Now;
         var up = mentions[^1] >= mentions[0];
-        var detail = $"Mentions are up from {mentions[0]} to {mentions[^1]}, about {bullPct} percent bullish";
+        var detail = $"Mentions are {(up ? "up" : "down")} from {mentions[0]} to {mentions[^1]}, about {bullPct} percent bullish";
         Emit(new CommentEvent
         {
             Kind = CommentKind.Buzz,
