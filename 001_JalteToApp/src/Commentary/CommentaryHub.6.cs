@@ -358,7 +358,7 @@ public sealed partial class CommentaryHub : IDisposable
         if (!known || prev.Status == run.Status || !_primed) return;
         if (run.Status == ConvergenceStatus.Complete && fw.CubeComplete)
             Spotlight(run.Ticker, $"{cube.Glyph} {cube.Name} complete", now);
-        else if ((run.Status == ConvergenceStatus.Target && fw.CubeComplete)
+        else if ((run.Status == ConvergenceStatus.Target && fw.Hit)
                  || (run.Status == ConvergenceStatus.Failed && fw.Miss))
         {
             var hit = run.Status == ConvergenceStatus.Target;
