@@ -117,13 +117,14 @@ public sealed partial class CommentaryWindow : Window
                              ("Voice file (.onnx)", Line(piperModel, BrowseButton(piperModel, "Piper voice|*.onnx", p => piperModel.Text = p))));
         var serverRows = Form(("Server", serverPreset),
                               ("Address", Line(serverUrl, Text("Model", Muted, 11.5), serverModel)));
-        var engine = Pick(new (string, SpeechEngine)[]
+        var engineChoices = new (string, SpeechEngine)[]
         {
             ("Windows voice (built in)", SpeechEngine.Windows),
             ("Piper", SpeechEngine.Piper),
             ("Local server (Kokoro, Chatterbox …)", SpeechEngine.Server),
             ("Off (text only)", SpeechEngine.Off)
-        }, v.Engine, x => { v.Engine = x; ShowEngineRows(); }, 260);
+        };
+        var engine = Pick(engineChoices, v.Engine, x => { v.Engine = x; ShowEngineRows(); }, 260);
         // Sets the starting visibility for the stored engine. After this, only the engine picker
         // and VoicePicked call it.
         ShowEngineRows();
@@ -205,6 +206,7 @@ public sealed partial class CommentaryWindow : Window
             // Recomputed after every pick because the boost depends on the voice and engine that
             // were just set.
             v.Volume = SpeechEngines.VolumeBoost(v);
+            engine.SelectedIndex = Array.FindIndex(engineChoices, c => c.Item2 == v.Engine);
             ShowEngineRows();
             SaveSettings();
         }
