@@ -898,14 +898,14 @@ public sealed partial class CommentaryWindow : Window
     /// A set's own voice card for one host: its name, voice and delivery, coloured like the host,
     /// with the focus row last (the caller adds a tooltip to it).
     /// </summary>
-    private Border BuildVoice(string title, string? voiceOrRate, string? pitchOrPace, string? energyOrStyle, string? ear, string? mouth, string color, string key)
+    private Border BuildVoice(string title, string? voice, string? pitch, string? energy, string? ear, string? mouth, string color, string key)
     {
         var editor = new StackPanel();
         editor.Children.Add(Text(title.ToUpperInvariant() + " · OWN VOICE", Frozen(color), 12, true));
         editor.Children.Add(Form(
-            (title == "Max" ? "Voice" : "Rate", Text(voiceOrRate ?? "—", Soft, 12)),
-            (title == "Max" ? "Pitch" : "Pace", Text(pitchOrPace ?? "—", Soft, 12)),
-            (title == "Max" ? "Energy" : "Style", Text(energyOrStyle ?? "—", Soft, 12)),
+            ("Voice", Text(voice ?? "—", Soft, 12)),
+            ("Pitch", Text(pitch ?? "—", Soft, 12)),
+            ("Energy", Text(energy ?? "—", Soft, 12)),
             ("Ear · mouth", Text((ear ?? "—") + " · " + (mouth ?? "—"), Soft, 12))));
         editor.Children.Add(new Grid());
         return new Border

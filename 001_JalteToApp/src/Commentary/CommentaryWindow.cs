@@ -305,11 +305,10 @@ public sealed partial class CommentaryWindow : Window
         {
             // Detach the old card first, so the rebuilt card doesn't stack on top of it.
             cardHost.Child = null;
-            // BuildVoice takes different fields of the main card per speaker. Max passes Voice,
-            // Pitch and Energy, while Riley passes Rate, Pace and Style. Keep this mapping in step
-            // with BuildVoice's parameters.
-            var card = BuildVoice(isMax ? "Max" : "Riley", isMax ? main?.Voice : main?.Rate,
-                isMax ? main?.Pitch : main?.Pace, isMax ? main?.Energy : main?.Style, main?.Ear, main?.Mouth, isMax ? "#20F3E4" : "#FF4DD8", voice
+            // BuildVoice takes the main card's Voice, Pitch and Energy for either speaker. Keep
+            // this mapping in step with BuildVoice's parameters.
+            var card = BuildVoice(isMax ? "Max" : "Riley", main?.Voice,
+                main?.Pitch, main?.Energy, main?.Ear, main?.Mouth, isMax ? "#20F3E4" : "#FF4DD8", voice
             );
             var focusPick = Pick(FocusChoices, main?.Focus ?? CommentaryVoice.FocusAll, v =>
             {
