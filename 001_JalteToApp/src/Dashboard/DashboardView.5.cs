@@ -72,7 +72,7 @@ namespace JalteTo.App.Dashboard
                 // Stale only while fetching, and only past the larger of the crypto spacing and
                 // four poll intervals; with 15-second polls that is 60 seconds, so one or two
                 // missed polls don't flag it.
-                if (fetching && haveFor.TotalSeconds > Math.Max(CryptoSpacingMs, pollSecs * 4))
+                if (fetching && haveFor.TotalSeconds > Math.Max(CryptoSpacingMs / 1000.0, pollSecs * 4))
                     tip.Stale = $"No new quote for {ChipTip.Age(stamp, null).Replace(" ago", "")} ({(int)(haveFor.TotalSeconds / pollSecs)} polls). Check Data feeds.";
             }
             return tip;
