@@ -315,9 +315,16 @@ public partial class DashboardView : UserControl, ICommentarySource
         {
             var path = JalteTo.Core.Trades.PositionBook.FilePath(root);
             var backup = System.IO.Path.ChangeExtension(path, ".unreadable.json");
-            // The copy is best effort: an IO failure is swallowed, and the message below still
-            // names the backup file.
-            try { System.IO.File.Copy(path, backup, overwrite: true); } catch (System.IO.IOException) { }
+            // The message below names the backup file only when the copy was made; without one,
+            // an empty book saved later replaces the only copy, so the user is told to keep it.
+            try { System.IO.File.Copy(path, backup, overwrite: true); }
+            catch (System.IO.IOException)
+            {
+                System.Windows.MessageBox.Show(
+                    "flux_positions.json could not be read, and no copy of it could be made, so Positions starts empty. Copy the file somewhere safe before changing positions, or it will be replaced.",
+                    "Positions", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return new() { MigratedLegacy = true };
+            }
             System.Windows.MessageBox.Show(
                 $"flux_positions.json could not be read, so Positions starts empty. A copy was kept as {System.IO.Path.GetFileName(backup)}.",
                 "Positions", MessageBoxButton.OK, MessageBoxImage.Warning);
