@@ -110,10 +110,10 @@ public partial class DashboardView
         _clMain.Rows = rows;
         // Size the cards from the scroller's height.
         var scrollH = (_clScroller?.ActualHeight ?? 0) - 12;
-        // Integer division: 8 cards over the column count gives the rows to fit in the height,
-        // e.g. 2 columns gives 4 rows and 3 columns gives 2. More than 8 columns gives 0, which
+        // Rounded-up division: 8 cards over the column count gives the rows to fit in the height,
+        // e.g. 2 columns gives 4 rows and 3 columns gives 3. More than 8 columns gives 0, which
         // makes target infinite and leaves every card at its height.
-        var rowSlot = 8 / cols;
+        var rowSlot = cols > 8 ? 0 : (8 + cols - 1) / cols;
         // At 200 or below the scroller is taken as not yet laid out (ActualHeight 0 gives -12), so
         // the card heights are left as they are.
         if (scrollH > 200)
