@@ -1290,9 +1290,9 @@ namespace JalteTo.App.Dashboard
             // The button is disabled during the send to stop double posts; the finally block
             // recomputes its state.
             SendButton.IsEnabled = false;
+            string? error = null;
             try
             {
-                string? error;
                 if (target.StartsWith(TickerPrefix, StringComparison.Ordinal))
                 {
                     var r = await _client.PostTickerMessageAsync(target[TickerPrefix.Length..], text);
@@ -1303,12 +1303,8 @@ namespace JalteTo.App.Dashboard
                     var r = await _client.PostRoomAsync(target[RoomPrefix.Length..], text);
                     error = r.IsOk ? null : r.Message ?? "Couldn't send.";
                 }
-                if (error != null)
-                {
-                    ComposeHint.Text = error;
-                    ComposeHint.SetResourceReference(TextBlock.ForegroundProperty, "Brush.Danger");
-                    return;
-                }
+                // A failure keeps the text; the finally block shows the error.
+                if (error != null) return;
                 ComposeBox.Text = "";
                 // After a successful post the backoff is reset and a poll runs at once, so the
                 // post shows without waiting.
@@ -1321,6 +1317,12 @@ namespace JalteTo.App.Dashboard
             finally
             {
                 ComposeBox_TextChanged(ComposeBox, null!);
+                if (error != null)
+                {
+                    ComposeHint.Text = error;
+                    ComposeHint.Visibility = Visibility.Visible;
+                    ComposeHint.SetResourceReference(TextBlock.ForegroundProperty, "Brush.Danger");
+                }
                 ComposeBox.Focus();
             }
         }
