@@ -465,7 +465,7 @@ public sealed class IntradayChart : FrameworkElement
             // right edge. PadTop doubles as the gap from the crosshair.
             var bx = cx + boxWidth + PadTop > PadLeft + plotW ? cx - PadTop - boxWidth : cx + PadTop;
             // The box centres vertically on the cursor but stays within the chart body.
-            var by = Math.Clamp(_hover.Value.Y - boxHeight / 2, PadTop, PadTop + bodyH - boxHeight);
+            var by = Math.Clamp(_hover.Value.Y - boxHeight / 2, PadTop, Math.Max(PadTop, PadTop + bodyH - boxHeight));
             var box = new Rect(bx, by, boxWidth, boxHeight);
             var card = Card;
             dc.DrawRoundedRectangle(
