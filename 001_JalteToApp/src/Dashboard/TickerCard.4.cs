@@ -354,6 +354,8 @@ namespace JalteTo.App.Dashboard
             {
                 // A missing snapshot or key counts as no glyph.
                 if (_snap?.Correlations.TryGetValue(key, out var r) != true) return false;
+                // With no glyphs given, any non-empty value for the key counts.
+                if (glyphs.Length == 0) return !string.IsNullOrWhiteSpace(r.Value);
                 foreach (var glyph in glyphs)
                     if (HitCounter.ContainsGlyph(r.Value, glyph)) return true;
                 return false;
