@@ -372,6 +372,9 @@ namespace JalteTo.App.Dashboard
                     : (System.Windows.UIElement)CycleDetail(f);
                 volumeHost.Content = f.Frame is { Bars.Count: > 0 } fv && showVolume
                     ? JalteTo.App.CandleChart.Volume(fv) : null;
+                candleHost.Dispatcher.BeginInvoke(
+                    new System.Action(place),
+                    System.Windows.Threading.DispatcherPriority.Loaded);
             }
             // Fit the drawing layer over the chart.
             void place()
