@@ -24,6 +24,8 @@ public partial class TickerChatOverlay : UserControl
 
     private CommunityClient? _client;
     private string _ticker = "";
+    // Bumped by each Open so a reply to a request from an earlier opening is dropped.
+    private int _generation;
     private bool _busy;
     /// <summary>
     /// Shared by load, poll and send so only one request runs at a time; a tick that lands while
@@ -57,6 +59,8 @@ public partial class TickerChatOverlay : UserControl
     public async void Open(CommunityClient client, string ticker)
     {
         _client = client;
+        _generation++;
+        _busy = false;
         // Normalised once so the feed filter's exact match on Target compares like with like.
         _ticker = ticker.Trim().ToUpperInvariant();
         _lastShownId = "";
@@ -84,9 +88,11 @@ public partial class TickerChatOverlay : UserControl
         // with an empty list.
         if (_client == null || _busy) return;
         _busy = true;
+        var generation = _generation;
         try
         {
             var result = await _client.TickerMessagesAsync(_ticker);
+            if (generation != _generation) return;
             if (result.IsOk)
             {
                 _messages.Clear();
@@ -98,13 +104,14 @@ public partial class TickerChatOverlay : UserControl
             Show(result, scrollToEnd);
         }
         catch (OperationCanceledException) { }
-        finally { _busy = false; }
+        finally { if (generation == _generation) _busy = false; }
     }
 
     private async Task PollNewAsync()
     {
         if (_client == null || _busy) return;
         _busy = true;
+        var generation = _generation;
         try
         {
             // Without a subscription yet, seed one with this ticker.
@@ -115,7 +122,7 @@ public partial class TickerChatOverlay : UserControl
                 // The subscription was lost; re-seed rather than sit quiet.
                 result = await _client.FeedAsync(_cursor, null, new[] { _ticker }, false);
             }
-            if (!result.IsOk) return;
+            if (!result.IsOk || generation != _generation) return;
 
             // Keeps the previous value when the reply omits one, so a sparse reply cannot drop the
             // subscription or cursor.
@@ -159,7 +166,7 @@ public partial class TickerChatOverlay : UserControl
             }, scrollToEnd: false);
         }
         catch (OperationCanceledException) { }
-        finally { _busy = false; }
+        finally { if (generation == _generation) _busy = false; }
     }
 
     private void Show(TickerChatResponse response, bool scrollToEnd)
@@ -337,10 +344,13 @@ public partial class TickerChatOverlay : UserControl
         if (text.Length == 0 || TickerChatRules.Problem(text) != null) return;
 
         _busy = true;
+        var generation = _generation;
+        string? failure = null;
         SendButton.IsEnabled = false;
         try
         {
             var result = await _client.PostTickerMessageAsync(_ticker, text);
+            if (generation != _generation) return;
             if (result.IsOk)
             {
                 ComposeBox.Text = "";
@@ -356,16 +366,18 @@ public partial class TickerChatOverlay : UserControl
             }
             else
             {
-                SetHint(result.Message ?? "Couldn't send. Try again.", error: true);
+                failure = result.Message ?? "Couldn't send. Try again.";
             }
         }
         catch (OperationCanceledException) { }
         finally
         {
-            _busy = false;
+            if (generation == _generation) _busy = false;
             // Recomputes the counter, hint and Send state now that _busy is cleared; the handler
             // ignores its arguments.
             ComposeBox_TextChanged(ComposeBox, null!);
+            // Set after the recompute, which would otherwise clear the error.
+            if (failure != null) SetHint(failure, error: true);
             ComposeBox.Focus();
         }
     }
