@@ -85,15 +85,15 @@ public partial class TradePromptOverlay : UserControl
         target = null;
         // The current culture is tried first and invariant is the fallback, so "1.5" parses even
         // where the comma is the decimal mark.
-        if (!decimal.TryParse(SharesBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out shares))
+        if (!decimal.TryParse(SharesBox.Text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out shares))
             if (!decimal.TryParse(SharesBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out shares))
                 return false;
-        if (!decimal.TryParse(PriceBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out price))
+        if (!decimal.TryParse(PriceBox.Text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out price))
             if (!decimal.TryParse(PriceBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out price))
                 return false;
         // Target is optional; text that fails both parses just leaves it null and does not block
         // the read.
-        if (decimal.TryParse(TargetBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var t)
+        if (decimal.TryParse(TargetBox.Text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var t)
             || decimal.TryParse(TargetBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out t))
             target = t;
         // Zero or negative shares or price count as unreadable, even when the text parsed.
