@@ -404,8 +404,8 @@ public sealed class CommentaryDirector
             return leads[_catchUpLead % leads.Length] + (shown.Count == 0 ? "a few moves on the board" : string.Join("; ", shown)) + ".";
         }
         var ev = new CommentEvent { Kind = CommentKind.CatchUp, Ticker = "", At = now, Name = GroupedName, Merged = items };
-        var display = Body(false);
         var spoken = Body(true);
+        var display = Body(false);
         _catchUpLead++;
         return new CommentLine(Speaker.Max, display, Pronounce.Spoken(spoken, s.Pronunciations), ev);
     }
@@ -630,7 +630,8 @@ public sealed class CommentaryDirector
             if (groups.Count > 4) shown.Add($"{groups.Count - 4} more");
             return lead + Join(shown) + ".";
         }
-        return new CommentLine(Speaker.Max, Note(false), Pronounce.Spoken(Note(true), s.Pronunciations), e);
+        var spokenNote = Note(true);
+        return new CommentLine(Speaker.Max, Note(false), Pronounce.Spoken(spokenNote, s.Pronunciations), e);
     }
 
     /// <summary>The lines for one event: combined results, a rollup, a prepared script

@@ -68,4 +68,19 @@ public class CommentaryDirectorTests
         Assert.Contains("ZQXW", lines[0].Display);
         Assert.Contains(CommentaryDirector.SpellTicker("ZQXW"), lines[0].Spoken);
     }
+
+    [Fact]
+    public void A_roundup_speaks_the_name_it_shows()
+    {
+        var s = Settings();
+        var director = new CommentaryDirector(7);
+        director.Add(new CommentEvent { Kind = CommentKind.BigMoveUp, Ticker = "NVDA", At = At, Price = 102m, MovePct = 2m, Window = TimeSpan.FromMinutes(5) });
+
+        // The move waits in the roundup while the air is free.
+        Assert.Null(director.Next(At, s));
+        var roundup = director.Next(At.AddSeconds(90), s)!;
+
+        Assert.Equal(CommentKind.RoundUp, roundup[0].Event.Kind);
+        Assert.Contains("Nvidia", roundup[0].Spoken);
+    }
 }
