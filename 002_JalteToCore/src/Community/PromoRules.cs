@@ -132,7 +132,7 @@ public static class PromoRules
     }
 
     /// <summary>
-    /// A key for one post (host without "www." plus path, lower case), so pasting
+    /// A key for one post (host without "www." plus path in lower case, then the query), so pasting
     /// the same link twice is caught.
     /// </summary>
     public static string? LinkKey(string? link)
@@ -143,7 +143,7 @@ public static class PromoRules
         if (n is null || !Uri.TryCreate(n, UriKind.Absolute, out var u)) return null;
         return (u.Host.Replace("www.", "", StringComparison.OrdinalIgnoreCase) + u.AbsolutePath)
             .TrimEnd('/')
-            .ToLowerInvariant();
+            .ToLowerInvariant() + u.Query;
     }
 }
 
