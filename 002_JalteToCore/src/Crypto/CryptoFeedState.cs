@@ -81,7 +81,7 @@ public sealed class CryptoFeedState
         _started ??= now;
         TimeSpan stale = StallAfter(pollSeconds);
         // Before any good sample, the time since startup counts as the silence.
-        bool primaryStale = now - (LastPrimaryOk ?? _started.Value) > stale;
+        bool primaryStale = now - (LastPrimaryOk is { } p && p > _started.Value ? p : _started.Value) > stale;
         switch (Mode)
         {
             case CryptoFeedMode.Off:

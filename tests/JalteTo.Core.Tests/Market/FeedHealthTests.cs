@@ -25,4 +25,18 @@ public class FeedHealthTests
         Assert.Equal(FeedHealthChange.Recovered, health.Record(t0.AddMinutes(5), "Alpaca", 1, Quote(t0.AddMinutes(5)), false));
         Assert.Equal((t0, 5, "Alpaca"), (health.Outages[0].Start, health.Outages[0].Minutes, health.Outages[0].Feed));
     }
+
+    [Fact]
+    public void A_crypto_feed_resumed_after_a_pause_does_not_count_the_pause_as_an_outage()
+    {
+        var feed = new JalteTo.Core.Crypto.CryptoFeedState();
+        var t0 = new DateTimeOffset(2026, 3, 10, 15, 0, 0, TimeSpan.Zero);
+        feed.Primary(true, t0);
+        feed.Evaluate(t0, 15, backupAllowed: true);
+        feed.SetPaused();
+
+        feed.Evaluate(t0.AddMinutes(10), 15, backupAllowed: true);
+
+        Assert.Equal(JalteTo.Core.Crypto.CryptoFeedMode.Live, feed.Evaluate(t0.AddMinutes(10).AddSeconds(30), 15, backupAllowed: true));
+    }
 }
