@@ -236,7 +236,6 @@ public static class FileColors
         if (atr is > 0)
         {
             var nearBand = 0.5m * atr.Value;                // ½ ATR near zone
-            var entryBand = 1.2m * atr.Value;               // inside the stock's profile width (PC/WC)
             // The colour for "extended above" depends on price tier: over 800, over 300, else
             // orange. ProfileChipTip looks for these exact strings to add its extra swatch.
             var extended = price > 800m ? "#E8F5E9" : price > 300m ? "#FCFFA4" : "#FFB347";
@@ -245,10 +244,10 @@ public static class FileColors
             {
                 case "PC" or "WC":
                     if (distance < nearBand || distancePct < 0.003m) return "#77DD77"; // near POC either side
-                    // Matches once price is more than 1.2 ATR below the POC, or within 0.6% of
-                    // price on either side. A small gap above the POC therefore still shows the
-                    // light green "below" fill.
-                    if (diff < -entryBand || distancePct < 0.006m) return "#90EE90";
+                    // Matches any price below the POC, or within 0.6% of price on either side.
+                    // A small gap above the POC therefore still shows the light green "below"
+                    // fill.
+                    if (diff < 0 || distancePct < 0.006m) return "#90EE90";
                     return extended;
                 case "VA":
                     // This test runs before the near test. Any distance above the VAH past ½ ATR
