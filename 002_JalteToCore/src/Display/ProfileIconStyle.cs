@@ -194,9 +194,10 @@ public sealed class ProfileIconStyle
             var style = System.Text.Json.JsonSerializer.Deserialize<ProfileIconStyle>(
                 System.IO.File.ReadAllText(path), Json) ?? new ProfileIconStyle();
             // Be tolerant of hand-edited files with an odd map or key case.
-            style.Icons = new Dictionary<string, ProfileIconChoice>(
-                style.Icons ?? new Dictionary<string, ProfileIconChoice>(),
-                StringComparer.OrdinalIgnoreCase);
+            // Keys that differ only in case collapse to one entry; the last one in the file wins.
+            style.Icons = (style.Icons ?? new Dictionary<string, ProfileIconChoice>())
+                .GroupBy(p => p.Key, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.OrdinalIgnoreCase);
             return style;
         }
         catch (Exception ex) when (ex is System.IO.IOException or System.Text.Json.JsonException

@@ -62,4 +62,16 @@ public class AppearanceTests
         File.WriteAllText(HeaderStyle.FilePath(root), "[1,2");
         Assert.Null(HeaderStyle.Load(root).HeaderAccent);
     }
+
+    [Fact]
+    public void A_hand_edited_icon_file_with_a_key_twice_loads_and_the_price_below_the_poc_reads_below()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(ProfileIconStyle.FilePath(root),
+            "{\"icons\":{\"bagholder\":{\"glyph\":\"A\"},\"Bagholder\":{\"glyph\":\"B\"}}}");
+
+        Assert.Equal("B", ProfileIconStyle.Load(root).GlyphFor("BAGHOLDER"));
+        // 1% under the POC, inside 1.2 ATR: the "below" fill, not "extended above".
+        Assert.Equal("#90EE90", FileColors.Profile(99m, 100m, "PC", 2m));
+    }
 }
