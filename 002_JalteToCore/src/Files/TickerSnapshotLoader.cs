@@ -498,8 +498,8 @@ public static class TickerSnapshotLoader
     /// <summary>Old daily files note <c>Benchmark ETF LIT sampled ...</c> — recover symbol for delegated sector cycle.</summary>
     private static string? SectorEtfFromNote(IReadOnlyList<IReadOnlyDictionary<string, string>> rows)
     {
-        // Only the first SECT row whose note starts with the prefix counts. The text after the
-        // prefix is trimmed and accepted only if it is 1 to 6 characters long.
+        // Only the first SECT row whose note starts with the prefix counts. The first word after
+        // the prefix is accepted only if it is 1 to 6 characters long.
         foreach (var row in rows)
         {
             if (!string.Equals(SimpleCsv.Text(row, "id", "ID"), "SECT", StringComparison.OrdinalIgnoreCase))
@@ -510,8 +510,9 @@ public static class TickerSnapshotLoader
                 continue;
 
             var rest = note["Benchmark ETF ".Length..].Trim();
-            var end = rest.Length;
-            return end is > 0 and <= 6 ? rest : null;
+            var end = rest.IndexOfAny([' ', '\t']);
+            if (end < 0) end = rest.Length;
+            return end is > 0 and <= 6 ? rest[..end] : null;
         }
 
         return null;
