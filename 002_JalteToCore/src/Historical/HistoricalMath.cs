@@ -70,9 +70,9 @@ public static class HistoricalMath
     public static SessionVolumeProfile? ValueArea(IReadOnlyList<OhlcBar> bars)
     {
         var sessions = LastTradingSessions(bars);
-        // The count is of bars, not sessions, so ten daily bars across seven sessions can never
-        // pass; only intraday input with several bars per day reaches the profile.
-        if (sessions.Count < 10) return null; // too few bars to rank levels
+        // The count is of bars, so daily input, with one bar per session, passes when it covers
+        // all the trailing sessions; intraday input needs at least ten bars.
+        if (sessions.Count < 10 && sessions.Select(b => b.Time.Date).Distinct().Count() < ProfileDays) return null; // too few bars to rank levels
 
         // Round closes to 2 decimals for the "level" and keep the raw volumes.
         var profile = new SortedDictionary<decimal, decimal>();
