@@ -34,8 +34,8 @@ public static class WeeklyAnalysis
         var o = Ohlson(f, assets, ni, roa, wc, liab);
         // Missing debt-to-equity scores as the worst value 1, and any ratio above 1 is capped at
         // 1.
-        var qty = debt is double de ? Math.Min(1, de / 1) : 1;
-        var debtRating = Band(debt, 0.5, 1, true);
+        var qty = debt is double de && de >= 0 ? Math.Min(1, de / 1) : 1;
+        var debtRating = Band(debt is < 0 ? null : debt, 0.5, 1, true);
         var liqRating = liq > 0.2 ? 1 : liq > 0.1 ? 2 : 3;
         var levRating = lev < 0.5 ? 1 : lev < 0.7 ? 2 : 3;
         // Every part is capped at 1, so riskZ stays at most 1; a missing or non-positive current
@@ -87,7 +87,7 @@ public static class WeeklyAnalysis
         var depi = RatioOfRatios(f.PriorDepreciation, f.PriorPpe, f.Depreciation, f.Ppe);
         // A missing SGAI rates 3, the same as 1.2 or above.
         var sgRating = sgai is < 1 ? 1 : sgai is < 1.2 ? 2 : sgai is null ? 3 : 3;
-        var dpRating = depi is > 1 ? 1 : depi is > 0.8 ? 2 : 3;
+        var dpRating = depi is < 1 ? 1 : depi is < 1.2 ? 2 : 3;
         var sgScore = sgai is null ? 0 : Clamp((sgai.Value - 1) / 2);
         var dpScore = depi is null ? 0 : Clamp((depi.Value - 1) / 2);
         var idxComp = 0.5 * sgScore + 0.5 * dpScore;
@@ -150,7 +150,7 @@ public static class WeeklyAnalysis
         // Only 3 to 5 percent rates best; exactly 0.05, or 10 percent and above, rate 3.
         var capexRating = capexSales is > 0.03 and < 0.05 ? 1 : capexSales is > 0.05 and < 0.10 ? 2 : 3;
         var varRating = epsVar < 0.2 ? 1 : epsVar < 0.5 ? 2 : 3;
-        var peScore = betaPe is double pe ? Math.Min(1, pe / 25) : 1;
+        var peScore = betaPe is double pe && pe >= 0 ? Math.Min(1, pe / 25) : 1;
         var invest = 0.15 * Math.Min(1, rdSales / 0.05) + 0.15 * Math.Min(1, capexSales / 0.05) + 0.15 * peScore + 0.15 * Math.Min(1, epsVar / 0.5)
                    + SqEpsCagrWeight * (1 - Math.Min(1, (epsCagr ?? 0) / 0.1)) + 0 * (1 - Math.Min(1, (fcfYld ?? 0) / 0.08));
         var investRating = ScoreBand(invest);
@@ -252,7 +252,7 @@ public static class WeeklyAnalysis
         // Log of assets assumes positive assets; Compute rules out only zero, so negative assets
         // would give NaN.
         return -1.32 - 0.407 * Math.Log(assets) + 6.03 * liab / assets - 1.43 * wc / assets + 0.0757 * cl / ca
-               - 1.72 * intw - 2.37 * roa - 1.83 * (liab == 0 ? 0 : cfo / liab) + 0.285 * intw - 0.521 * ni2;
+               - 1.72 * (liab > assets ? 1 : 0) - 2.37 * roa - 1.83 * (liab == 0 ? 0 : cfo / liab) + 0.285 * intw - 0.521 * ni2;
     }
 
     private static double Aqi(FilingFacts f, double assets)
@@ -301,8 +301,8 @@ public static class WeeklyAnalysis
     {
         // Reads eps[0] as the newest value and eps[^1] as the oldest; a zero oldest value returns
         // null to avoid division by zero.
-        if (eps.Count < 2 || eps[^1] == 0) return null;
-        // A negative ratio gives NaN from Math.Pow.
+        if (eps.Count < 2 || eps[^1] == 0 || eps[0] / eps[^1] < 0) return null;
+        // A negative ratio would give NaN from Math.Pow, so it also returns null above.
         return Math.Pow(eps[0] / eps[^1], 1.0 / (eps.Count - 1)) - 1;
     }
 }

@@ -73,4 +73,17 @@ public class BuildJobTests
         Assert.Contains(rows, r => r.StartsWith("AAA,S14,fmp,", StringComparison.Ordinal) && r.Contains(",0.100,"));
         Assert.DoesNotContain(http.Urls, u => u.Contains("sec.gov"));
     }
+
+    [Fact]
+    public void An_insolvent_filing_rates_its_debt_risky_and_a_loss_turned_profit_falls_back_to_reported_growth()
+    {
+        var metrics = WeeklyAnalysis.Compute(new FilingFacts
+        {
+            TotalAssets = 1000, TotalLiabilities = 1200, TotalEquity = -200, TotalDebt = 500, NetIncome = 50,
+            EpsList = [2.0, -1.0], EpsGrowth = 0.2,
+        }).ToDictionary(m => m.Id);
+
+        Assert.Equal("3 (Risky)", metrics["R3"].Rating);
+        Assert.Equal("0.200", metrics["S12"].Value);
+    }
 }
