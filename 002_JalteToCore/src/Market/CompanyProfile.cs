@@ -152,7 +152,7 @@ public static class CompanyProfiles
         // Trailing text without closing punctuation is not a sentence here and is never kept, even
         // when it would fit.
         var sentences = System.Text.RegularExpressions.Regex
-            .Matches(flat, @"[^.!?]+[.!?]+(\s|$)").Cast<System.Text.RegularExpressions.Match>()
+            .Matches(flat, @"(?:[^.!?]|[.!?](?!\s|$))+[.!?]+(\s|$)").Cast<System.Text.RegularExpressions.Match>()
             .Select(x => x.Value.Trim()).ToList();
 
         string kept = "";
