@@ -58,7 +58,10 @@ public static class SetupTarget
         pct = 0m;
         // Invariant culture with NumberStyles.Number accepts "2.25", " 2.25 %" and "1,000", but
         // "2,25" is rejected and does not read as 2.25.
-        if (!decimal.TryParse((text ?? "").Trim().TrimEnd('%').Trim(),
+        var s = (text ?? "").Trim().TrimEnd('%').Trim();
+        if (s.Split('.')[0].Split(',').Skip(1).Any(g => g.Count(char.IsDigit) != 3))
+            return false;
+        if (!decimal.TryParse(s,
                 System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out pct))
             return false;

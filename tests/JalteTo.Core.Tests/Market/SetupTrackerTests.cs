@@ -32,4 +32,13 @@ public class SetupTrackerTests
         Assert.Equal(50m, hit.TriggerPrice);
         Assert.Equal("BB bull break EN bull", hit.Tags);
     }
+
+    [Theory]
+    [InlineData("2,25", false, 0)]
+    [InlineData("1,000", true, 1000)]
+    [InlineData(" 2.25 %", true, 2.25)]
+    public void A_typed_move_reads_the_comma_only_as_a_thousands_mark(string text, bool ok, decimal pct)
+    {
+        Assert.Equal((ok, pct), (SetupTarget.TryParseMove(text, out var read), read));
+    }
 }
