@@ -833,7 +833,7 @@ public sealed class DailyReport
                     AddTip(tips, LowerTarget(c));
                     break;
                 case TipReview:
-                    tips.Add(c.Tip(TipReview, $"fired {stat.Fired} times, 0 hits, average move {Signed(stat.AvgMove)}",
+                    tips.Add(c.Tip(TipReview, $"fired {stat.Fired} times, {stat.Hits} hit{(stat.Hits == 1 ? "" : "s")}, average move {Signed(stat.AvgMove)}",
                         "Rework the trigger or the target", "—"));
                     break;
                 case "KEEP":
