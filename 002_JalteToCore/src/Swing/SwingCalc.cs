@@ -33,14 +33,18 @@ internal sealed class SwingCalc
 
     /// <summary>
     /// Look-up and store are locked separately, so two threads missing the same key may both run
-    /// make; the later store wins and each caller returns its own result.
+    /// make; the first store wins and every caller returns that stored value.
     /// </summary>
     private T Get<T>(string key, Func<T> make) where T : class
     {
         // A stored value of another type under the key counts as a miss and gets replaced.
         lock (_items) { if (_items.TryGetValue(key, out var o) && o is T t) return t; }
         var v = make();
-        lock (_items) _items[key] = v;
+        lock (_items)
+        {
+            if (_items.TryGetValue(key, out var e) && e is T et) return et;
+            _items[key] = v;
+        }
         return v;
     }
 
