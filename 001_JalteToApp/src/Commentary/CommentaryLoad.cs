@@ -1,4 +1,4 @@
-// Health snapshot for Flux's own voice (CT-43 / CS-127) — the engine's measured
+// Health snapshot for Flux's own voice — the engine's measured
 // load, not the machine's, built by the vm on demand (GetLoad) so Flux can speak
 // about its own health and the strip can show it honestly, placebo-free.
 using System.Collections.Generic;

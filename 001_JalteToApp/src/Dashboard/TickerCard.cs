@@ -385,7 +385,7 @@ public partial class TickerCard : UserControl
             string? path;
             if (session is { } day)
             {
-                // The logged CSV only (no Option B extra props — ForChart bar-reads rows, not props).
+                // The logged CSV only (no extra props — ForChart bar-reads rows, not props).
                 path = Path.Combine(_snap.DataRoot, ticker, "data",
                     day.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture), "current_data.csv");
                 // A missing file for a pinned session gives no bars; it never falls back to

@@ -56,7 +56,7 @@ public static class ShareLimits
     }
 
     /// <summary>One map for all call sites — the four-tuple overload it
-    /// replaced was a swap waiting to happen (default #1's note). Convergence
+    /// replaced was a swap waiting to happen. Convergence
     /// and swing default to 2 per kind, like the Admin Console's own defaults;
     /// markup rides its own limit (defaults to 1 where missing).</summary>
     public static Dictionary<string, int> From(int setup, int thresholds, int appearance,
@@ -75,8 +75,7 @@ public static class ShareLimits
 /// <summary>
 /// The per-user daily counters behind the limits, in ONE place so every module
 /// counts identically (they used to share five functions BY VALUE — a copy
-/// edited in one file drifts silently, exactly #2's SharedRowMarks / SharedRowsSource
-/// lesson).
+/// edited in one file drifts silently).
 /// </summary>
 public static class ShareQuota
 {

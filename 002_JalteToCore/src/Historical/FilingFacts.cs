@@ -1,7 +1,7 @@
 namespace JalteTo.Core.Historical;
 
 /// <summary>
-/// Inputs assembled by the Step 2 orchestrator: income and balance-sheet levels from SEC
+/// Inputs assembled by the weekly build: income and balance-sheet levels from SEC
 /// XBRL (dei / us-gaap), plus price-side facts from the upstream equity profile. Every
 /// field is optional so partial filings still score.
 /// </summary>

@@ -1,6 +1,5 @@
 namespace JalteTo.Core.Reports;
 
-#region CTHR-2026-05-14-24-66-08
 public sealed record ReportCube(string Id, string Name, string Glyph)
 {
 	/// <summary>
@@ -11,9 +10,7 @@ public sealed record ReportCube(string Id, string Name, string Glyph)
 	public string	Top			{ get; init; } = "";
 	public string	Cycle		{ get; init; } = "";
 }
-#endregion
 
-#region CTHR-2026-05-14-24-66-10
 /// <summary>
 /// One setup's scoreboard row: how many times it fired, how many resolved,
 /// and how those resolved calls ended.
@@ -42,4 +39,3 @@ public sealed record SetupStat(
 	/// </summary>
 	public decimal	DirectionRate		=> Resolved == 0 ? 0 : (decimal) (Hits + ExpUp) / Resolved * 100m;
 }
-#endregion
