@@ -232,7 +232,7 @@ public static class SwingChart
 
         // Outcome wash: a tint across the run's window in the run's colour — one
         // hue under everything, so the build reads up or down before a pixel of candle.
-        var build4 = r.Status == SwingStatus.SlotHit ? up : r.Status == SwingStatus.Miss ? down : r.Status == SwingStatus.Expired ? violet : ink;
+        var outcome = r.Status == SwingStatus.SlotHit ? up : r.Status == SwingStatus.Miss ? down : r.Status == SwingStatus.Expired ? violet : ink;
         // The wash spans whole slots from the entry bar to the end bar. It is drawn before the
         // candles so it stays underneath them.
         if (card && start >= 0 && end >= start)
@@ -241,7 +241,7 @@ public static class SwingChart
             {
                 Width = Math.Max(2, (end - start + 1) * slot),
                 Height = Math.Max(1, h - top - bottom),
-                Fill = build4,
+                Fill = outcome,
                 Opacity = 0.08,
                 IsHitTestVisible = false,
             };
@@ -253,22 +253,20 @@ public static class SwingChart
         // The standing levels: on the card the fail line sits where the fail started, when known.
         var levels = new List<(double Y, string Text, MediaBrush Brush)>();
         // On the card, a positive FailStart replaces the live fail for the dashed line.
-        var fail2 = card && r.FailStart is > 0 ? r.FailStart : r.Fail;
-        if (r.Target is { } tgtV)
+        var shownFail = card && r.FailStart is > 0 ? r.FailStart : r.Fail;
+        if (r.Target is { } targetPrice)
         {
-            var target1 = tgtV;
-            HLine(canvas, Y(target1), target, dashed: true, right: right, thickness: card ? 1.2 : 1);
-            if (card) levels.Add((Y(target1), "target " + Money(target1), target));
-            else Label(canvas, "target " + Money(target1) + (entry is { } ? " (" + Pct(PctOf(target1)) + ")" : ""), Left + 2, Y(target1) - 12, target, labelSize);
+            HLine(canvas, Y(targetPrice), target, dashed: true, right: right, thickness: card ? 1.2 : 1);
+            if (card) levels.Add((Y(targetPrice), "target " + Money(targetPrice), target));
+            else Label(canvas, "target " + Money(targetPrice) + (entry is { } ? " (" + Pct(PctOf(targetPrice)) + ")" : ""), Left + 2, Y(targetPrice) - 12, target, labelSize);
         }
-        if (fail2 is { } failV)
+        if (shownFail is { } failPrice)
         {
-            var fail1 = failV;
-            HLine(canvas, Y(fail1), fail, dashed: true, right: right, thickness: card ? 1.2 : 1);
+            HLine(canvas, Y(failPrice), fail, dashed: true, right: right, thickness: card ? 1.2 : 1);
             // When the live fail differs from this line, the card labels it as the old fail.
             if (card)
-                levels.Add((Y(fail1), (r.Fail is { } f && f != fail1 ? "fail was " : "fail ") + Money(fail1), fail));
-            else Label(canvas, "fail " + Money(fail1) + (entry is { } ? " (" + Pct(PctOf(fail1)) + ")" : ""), Left + 2, Y(fail1) + 1, fail, labelSize);
+                levels.Add((Y(failPrice), (r.Fail is { } f && f != failPrice ? "fail was " : "fail ") + Money(failPrice), fail));
+            else Label(canvas, "fail " + Money(failPrice) + (entry is { } ? " (" + Pct(PctOf(failPrice)) + ")" : ""), Left + 2, Y(failPrice) + 1, fail, labelSize);
         }
         // A moved fail: a dotted line at the live fail across the run's window.
         if (card && r.Fail is { } trail && r.FailStart is { } failStart && trail != failStart && trail > 0)
@@ -277,18 +275,17 @@ public static class SwingChart
             canvas.Children.Add(new System.Windows.Shapes.Line { X1 = fromX, X2 = X(end), Y1 = Y(trail), Y2 = Y(trail), Stroke = fail, StrokeThickness = 1.2, StrokeDashArray = new System.Windows.Media.DoubleCollection { 1.5, 2.5 } });
             levels.Add((Y(trail), "trail " + Money(trail), fail));
         }
-        if (entry is { } entryV)
+        if (entry is { } entryPrice)
         {
-            var entry2 = entryV;
-            HLine(canvas, Y(entry2), card ? ink : muted, dashed: false, opacity: card ? 0.75 : 0.6, right: right, thickness: card ? 1.2 : 1);
+            HLine(canvas, Y(entryPrice), card ? ink : muted, dashed: false, opacity: card ? 0.75 : 0.6, right: right, thickness: card ? 1.2 : 1);
             if (card)
-                levels.Add((Y(entry2), "entry " + Money(entry2), ink));
+                levels.Add((Y(entryPrice), "entry " + Money(entryPrice), ink));
             else
             {
-                string text = "entry " + Money(entry2);
+                string text = "entry " + Money(entryPrice);
                 // The label width is estimated at 0.56 × the font size per character,
                 // right-aligned against the plot edge.
-                Label(canvas, text, w - right - text.Length * labelSize * 0.56 - 2, Y(entry2) - 12, muted, labelSize);
+                Label(canvas, text, w - right - text.Length * labelSize * 0.56 - 2, Y(entryPrice) - 12, muted, labelSize);
             }
         }
         if (levels.Count > 0)
@@ -359,23 +356,23 @@ public static class SwingChart
         var marked = bars[bars.Count - 1];
         if (r.IsOpen)
             Dot(canvas, X(bars.Count - 1), Y(r.Last is > 0 ? r.Last.Value : marked.Close), ink, card ? 3.5 : 3);
-        else if (r.ResultAt is { } resolvedAt && entry is { } entryV2 && r.MovePct is { } move)
+        else if (r.ResultAt is { } resolvedAt && entry is { } entryLevel && r.MovePct is { } move)
         {
             // The resolution price is rebuilt from entry and MovePct. An entry of 100 with a move
             // of −5 gives 95, which is where the ring or dot goes.
-            decimal price = entryV2 * (1m + move / 100m);
+            decimal price = entryLevel * (1m + move / 100m);
             int on = IndexAt(resolvedAt);
             if (card)
             {
-                canvas.Children.Add(new Ellipse { Width = 12, Height = 12, Stroke = build4, StrokeThickness = 2, Fill = MediaBrushes.Transparent });
+                canvas.Children.Add(new Ellipse { Width = 12, Height = 12, Stroke = outcome, StrokeThickness = 2, Fill = MediaBrushes.Transparent });
                 // The last child is the ring that was just added.
-                Canvas.SetLeft(canvas.Children[canvas.Children.Count - 1] as UIElement, X(on) - 6);
-                Canvas.SetTop(canvas.Children[canvas.Children.Count - 1] as UIElement, Y(price) - 6);
+                Canvas.SetLeft(canvas.Children[canvas.Children.Count - 1], X(on) - 6);
+                Canvas.SetTop(canvas.Children[canvas.Children.Count - 1], Y(price) - 6);
                 var cue = r.Status == SwingStatus.SlotHit ? "HIT" : r.Status == SwingStatus.Miss ? "MISS" : r.Status == SwingStatus.Expired ? "EXP" : "";
                 // The cue is centred at about 3.6px per character, 22px above the result price.
-                if (cue.Length > 0) Label(canvas, cue, X(on) - cue.Length * 3.6, Y(price) - 22, build4, 10, bold: true);
+                if (cue.Length > 0) Label(canvas, cue, X(on) - cue.Length * 3.6, Y(price) - 22, outcome, 10, bold: true);
             }
-            else Dot(canvas, X(on), Y(price), build4, 4);
+            else Dot(canvas, X(on), Y(price), outcome, 4);
         }
         return canvas;
     }
