@@ -790,12 +790,12 @@ public partial class ConvergenceWidget : UserControl
                 string toGo = "";
                 // Distance to go is shown only for one-way cubes with a live price and a target. A
                 // Both cube has two targets.
-                if (cube.Direction != ConvergenceDirection.Both && r.LastPrice is { } lp && lp > 0 && r.Target is { } tgtp)
+                if (cube.Direction != ConvergenceDirection.Both && r.LastPrice is { } lp && lp > 0 && r.Target is { } targetPrice)
                 {
-                    var dist = up ? tgtp - lp : lp - tgtp;
+                    var dist = up ? targetPrice - lp : lp - targetPrice;
                     // For example, an Up cube with target 21 and last 20.50 shows "$0.50 to go
                     // (+2.44%)". A zero or negative distance reads "reached".
-                    toGo = dist > 0 ? " — " + Money(dist) + " to go " + Pct((tgtp / lp - 1) * 100) : " — reached";
+                    toGo = dist > 0 ? " — " + Money(dist) + " to go " + Pct((targetPrice / lp - 1) * 100) : " — reached";
                 }
                 return "PIN · Target " + Money(r.Target)
                     + (cube.Direction == ConvergenceDirection.Both ? " above " + Pct(e) + " or " + Money(r.Target2) + " below " + Pct(-e)
@@ -809,7 +809,7 @@ public partial class ConvergenceWidget : UserControl
                 // Minutes here are truncated, unlike Took's rounding, so 59.9 minutes reads 59.
                 var spanS = r.TriggerAt is { } a && r.ResultAt is { } b ? " · " + ((int)(b - a).TotalMinutes) + " min after entry" : "";
                 return "HIT · reached " + Money(entryHot) + " " + Pct(r.MovePct) + " at " + Clock(r.ResultAt) + spanS + Environment.NewLine
-                    + "Target was " + Money(r.Target) + (r.Target2 is { } twx ? " / " + Money(twx) : "") + " · " + triggerLine;
+                    + "Target was " + Money(r.Target) + (r.Target2 is { } target2 ? " / " + Money(target2) : "") + " · " + triggerLine;
             }
             case ConvergenceStatus.Miss:
             {
@@ -817,14 +817,14 @@ public partial class ConvergenceWidget : UserControl
                 return "MISS · " + (down ? "rose to " : "fell to ") + Money(run) + " " + Pct(r.MovePct) + " at " + Clock(r.ResultAt)
                     + " · hit the fail level @ " + Money(r.FailPrice) + Environment.NewLine
                     + triggerLine + " · target was " + Money(r.Target)
-                    + (r.Target2 is { } twx ? " / " + Money(twx) : "") + " " + Pct(down ? -e : e);
+                    + (r.Target2 is { } target2 ? " / " + Money(target2) : "") + " " + Pct(down ? -e : e);
             }
             case ConvergenceStatus.MissUnanswered:
             {
                 var run = entry is { } et4 && r.MovePct is { } mp4 ? (decimal?)(et4 * (1 + mp4 / 100)) : null;
                 return "EXP · ended at " + Money(run) + " " + Pct(r.MovePct) + " at " + Clock(r.ResultAt)
                     + " · target was " + Money(r.Target)
-                    + (r.Target2 is { } twx ? " / " + Money(twx) : "") + " "
+                    + (r.Target2 is { } target2 ? " / " + Money(target2) : "") + " "
                     + Pct(down ? -e : e)
                     + Environment.NewLine + triggerLine + " · time ran out (not counted as a MISS)";
             }

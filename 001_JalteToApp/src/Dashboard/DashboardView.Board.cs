@@ -111,7 +111,7 @@ public partial class DashboardView
     /// <summary>The feed the minute bars come from.</summary>
     private static string? BarsFeed(IAppSettings settings) => IntradayBarClient.FeedName(settings);
 
-    private static string Bzf(decimal v) => v.ToString(CultureInfo.InvariantCulture);
+    private static string Invariant(decimal v) => v.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>A new set of tickers: every ticker's bars are read again in full.</summary>
     private void ResetIncrementalBars()

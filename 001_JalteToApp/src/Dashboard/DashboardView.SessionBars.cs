@@ -43,7 +43,7 @@ public partial class DashboardView : UserControl, ICommentarySource
             // becomes an empty cell rather than a zero.
             var rows = bars.OrderBy(b => b.Time).Select(b => (IReadOnlyList<string>)[
                 b.Time.ToString("yyyy-MM-dd HH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture),
-                Bzf(b.Open), Bzf(b.High), Bzf(b.Low), Bzf(b.Close), Bzf(b.Volume), b.Vwap is { } v ? Bzf(v) : ""]);
+                Invariant(b.Open), Invariant(b.High), Invariant(b.Low), Invariant(b.Close), Invariant(b.Volume), b.Vwap is { } v ? Invariant(v) : ""]);
             SimpleCsv.Write(file, new[] { "Date", "Open", "High", "Low", "Close", "Volume", "VWAP" }, rows);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or TimeZoneNotFoundException)

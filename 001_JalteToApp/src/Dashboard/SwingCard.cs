@@ -514,7 +514,7 @@ public static class SwingCard
             string stop = cube.Stop == SwingStopStyle.Trailing ? $"trails {X(cube.TrailAtr)}× ATR after +{X(cube.TrailAfterAtr)}× ATR" : "fixed fail level";
             // The rows fill a two-column grid left to right, so the order here sets the pairs that
             // share a line.
-            var ruleRows = new (string Ctx, string Howtxt)[]
+            var ruleRows = new (string Label, string Value)[]
             {
                 ("Direction", cube.Direction == SwingDirection.Down ? "↓ down" : "↑ up"),
                 ("Applies to", appliesTo),

@@ -68,14 +68,14 @@ public static class SessionLiveChips
         var (absorption, showA) = Absorption(bars);
         (decimal red, decimal orange, decimal calm) = VsBands(easternHour);
 
-        string Aus(string fill, string reading, string? abs = null) =>
+        string VsTip(string fill, string reading, string? abs = null) =>
             LiveChipTips.Vs(freq, fill, reading, red, orange, calm, Th.VsSpikeRatio, easternHour, abs);
 
         // Order matters: absorption first, then spike, then the hour-dependent bands from heaviest
         // to calm.
-        if (showA && absorption == "Bullish") return new LiveChip { Label = "AV", Fill = "#195905", Tip = Aus("#195905", "Bullish absorption", "Bullish") };
-        if (showA && absorption == "Bearish") return new LiveChip { Label = "AV", Fill = "#8B0000", Tip = Aus("#8B0000", "Bearish absorption", "Bearish") };
-        if (freq >= Th.VsSpikeRatio) return new LiveChip { Label = "VS", Fill = "#FF0000", Tip = Aus("#FF0000", "Spike") };
+        if (showA && absorption == "Bullish") return new LiveChip { Label = "AV", Fill = "#195905", Tip = VsTip("#195905", "Bullish absorption", "Bullish") };
+        if (showA && absorption == "Bearish") return new LiveChip { Label = "AV", Fill = "#8B0000", Tip = VsTip("#8B0000", "Bearish absorption", "Bearish") };
+        if (freq >= Th.VsSpikeRatio) return new LiveChip { Label = "VS", Fill = "#FF0000", Tip = VsTip("#FF0000", "Spike") };
 
         string fill, reading;
         // Anything between calm and orange counts as Normal; the calm test is inclusive, the red
@@ -84,7 +84,7 @@ public static class SessionLiveChips
         else if (freq >= orange) { fill = "#FFAA66"; reading = "Elevated"; }
         else if (freq <= calm) { fill = "#77DD77"; reading = "Calm"; }
         else { fill = "#FCFFA4"; reading = "Normal"; }
-        return new LiveChip { Label = "VS", Fill = fill, Tip = Aus(fill, reading) };
+        return new LiveChip { Label = "VS", Fill = fill, Tip = VsTip(fill, reading) };
     }
 
     /// <summary>Before 11: 0.35 / 11–13: 0.30 / later: 0.25.</summary>
