@@ -474,7 +474,7 @@ public sealed partial class CommentaryWindow : Window
     {
         var root = new StackPanel();
         root.Children.Add(Help("Two voices: Max calls what happens, Riley adds the colour. Pick an engine per voice, press Play test to hear it."));
-        var cards = new UniformGrid2();
+        var cards = new TwoColumnCards();
         cards.Add(VoiceCard(_s.Max, "MAX", "Play-by-play", ["Calm", "Lively", "Standby"],
             "There it is, VWAP Push on NVDA at 182.40, 40 cents to target.", "am_michael"));
         cards.Add(VoiceCard(_s.Riley, "RILEY", "Colour", ["Analyst", "Coach", "Dry wit"],
@@ -491,7 +491,7 @@ public sealed partial class CommentaryWindow : Window
     }
 
     /// <summary>Two columns of cards.</summary>
-    private sealed class UniformGrid2
+    private sealed class TwoColumnCards
     {
         public readonly System.Windows.Controls.Primitives.UniformGrid Panel = new() { Columns = 2 };
         public void Add(UIElement e)

@@ -93,10 +93,10 @@ public static class PillContrast
     public static Brush Readable(Brush brush, Color back)
     {
         if (ColorOf(brush) is not Color c) return brush;
-        Color fixd = Fix(c, back);
-        if (fixd == c) return brush;
+        Color fixedColor = Fix(c, back);
+        if (fixedColor == c) return brush;
         // The colour is rebuilt from its RGB channels alone, so the new brush is fully opaque.
-        var solid = new SolidColorBrush(Color.FromRgb(fixd.R, fixd.G, fixd.B));
+        var solid = new SolidColorBrush(Color.FromRgb(fixedColor.R, fixedColor.G, fixedColor.B));
         solid.Freeze();
         return solid;
     }

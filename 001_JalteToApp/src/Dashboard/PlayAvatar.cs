@@ -64,8 +64,8 @@ internal sealed class PlayAvatar : Border
     /// (<c>host_idle.png</c> present), else the desk's folder itself.</summary>
     public static string FolderFor(string deskFolder, Speaker voice)
     {
-        string sister = Path.Combine(deskFolder, voice == Speaker.Max ? "max" : "riley");
-        return File.Exists(Path.Combine(sister, "host_idle.png")) ? sister : deskFolder;
+        string voiceFolder = Path.Combine(deskFolder, voice == Speaker.Max ? "max" : "riley");
+        return File.Exists(Path.Combine(voiceFolder, "host_idle.png")) ? voiceFolder : deskFolder;
     }
 
     public bool HasFrames => _frames.ContainsKey("host_idle");

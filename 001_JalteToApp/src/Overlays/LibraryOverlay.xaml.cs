@@ -1099,7 +1099,7 @@ public partial class LibraryOverlay : UserControl
         AccuracyHost.Children.Add(rateMarks);
 
         // The numbers worth having at a glance
-        var mets = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new System.Windows.Thickness(0, 8, 0, 0) };
+        var metricsGrid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new System.Windows.Thickness(0, 8, 0, 0) };
         void Met(string label, string text, Brush? ink = null)
         {
             var line = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(0, 1, 10, 1) };
@@ -1107,7 +1107,7 @@ public partial class LibraryOverlay : UserControl
             System.Windows.Controls.DockPanel.SetDock(value, System.Windows.Controls.Dock.Right);
             line.Children.Add(value);
             line.Children.Add(VerText(label, 12, "Brush.Muted"));
-            mets.Children.Add(line);
+            metricsGrid.Children.Add(line);
         }
         Met("Win rate (incl. EXP)", snap.WinRate is decimal wr ? wr.ToString("0", CultureInfo.InvariantCulture) + "%" : "—");
         Met("EXP", snap.Expired.ToString(global::System.Globalization.CultureInfo.InvariantCulture), ExpInk);
@@ -1133,7 +1133,7 @@ public partial class LibraryOverlay : UserControl
         {
             Met("Avg move (its way)", am.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture) + "%");
         }
-        AccuracyHost.Children.Add(mets);
+        AccuracyHost.Children.Add(metricsGrid);
 
         // The tiny day chart (hits at the bottom) under the numbers
         if (snap.Days.Count > 0)

@@ -824,9 +824,9 @@ public partial class ManageConvergenceOverlay : UserControl
                 ("Accumulate", cube.Counting == ConvergenceCounting.Accumulate, true,
                     (System.Action)(() => { cube.Counting = ConvergenceCounting.Accumulate; RenderEditor(); })),
             }), "Together: the k faces true at once. Accumulate: each face counts once seen in its step."));
-        var olpt = new CheckBox { Content = "One level per evaluation", IsChecked = cube.OneLevelPerTick, FontSize = 12, Margin = new Thickness(0, 3, 0, 0) };
-        olpt.Click += (_, __) => cube.OneLevelPerTick = olpt.IsChecked == true;
-        Place(1, 1, Cell("Evaluation", olpt, "L1, each L2 step and L3 can't all complete on the same refresh."));
+        var oneLevelBox = new CheckBox { Content = "One level per evaluation", IsChecked = cube.OneLevelPerTick, FontSize = 12, Margin = new Thickness(0, 3, 0, 0) };
+        oneLevelBox.Click += (_, __) => cube.OneLevelPerTick = oneLevelBox.IsChecked == true;
+        Place(1, 1, Cell("Evaluation", oneLevelBox, "L1, each L2 step and L3 can't all complete on the same refresh."));
         Place(1, 2, Cell("After a result", Seg(new[]
             {
                 ("Once per day", !cube.Rearm, true, (System.Action)(() => { cube.Rearm = false; RenderEditor(); })),

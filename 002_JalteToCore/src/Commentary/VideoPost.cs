@@ -152,7 +152,7 @@ public sealed record VideoPost(
     /// YouTube needs the first chapter at 0:00 and chapters at least ten seconds apart. Adds a 0:00 start when missing and drops marks that are too close.
     public static List<(string At, string Title)> YouTubeChapters(IReadOnlyList<(string At, string Title)> raw)
     {
-        var outv = new List<(string, string)>();
+        var chapters = new List<(string, string)>();
         // Starting at -100 lets a first mark at 0:00 pass the ten-second check.
         double last = -100;
         foreach (var (at, title) in raw)
@@ -163,13 +163,13 @@ public sealed record VideoPost(
             // When the first usable mark is after zero, a "Start" chapter is inserted at 00:00 and
             // the spacing rule is then measured from 0. A mark 5 s in is dropped, and one at 12 s
             // is kept.
-            if (outv.Count == 0 && t > TimeSpan.Zero) { outv.Add(("00:00", "Start")); last = 0; }
+            if (chapters.Count == 0 && t > TimeSpan.Zero) { chapters.Add(("00:00", "Start")); last = 0; }
             // Spacing is measured from the last kept mark, not the last seen one. With marks at 0,
             // 8 and 15 s, the 8 is dropped and the 15 is kept.
             if (t.TotalSeconds - last < 10) continue;
-            outv.Add((Short(t), title.Trim())); last = t.TotalSeconds;
+            chapters.Add((Short(t), title.Trim())); last = t.TotalSeconds;
         }
-        return outv;
+        return chapters;
     }
     /// <summary>
     /// Hours are shown only when needed, e.g. 1:05:09 for 65 min 9 s, or 04:30 below an hour.

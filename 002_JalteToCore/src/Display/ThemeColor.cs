@@ -38,8 +38,8 @@ public static class ThemeColor
         const int min = MinSideGap;
         const int max = MaxCardGap;
         // Gap 8 gives 0 and scale 1.0; gap 4 gives 1 and scale 1.22; gap 6 gives 1.11.
-        var rang = min <= 0 ? 0 : (double)(max - ClampSideGap(sideGap)) / min;
-        return 1.0 + rang * 0.22;
+        var shrink = min <= 0 ? 0 : (double)(max - ClampSideGap(sideGap)) / min;
+        return 1.0 + shrink * 0.22;
     }
 
     /// <summary>Scale for table fonts; fixed regardless of the side gap.</summary>

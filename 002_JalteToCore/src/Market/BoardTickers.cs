@@ -129,15 +129,15 @@ public sealed partial class BoardTickers
     private static List<string> Clean(IEnumerable<string> raw)
     {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var outp = new List<string>();
+        var kept = new List<string>();
         foreach (var item in raw)
         {
             // Clean only trims quotes and spaces and does not apply TickerPattern, so source
             // tickers are looser than manual adds. Dedupe keeps the first spelling seen.
             var t = (item ?? "").Trim().Trim('"').ToUpperInvariant();
-            if (t.Length > 0 && !t.Contains(' ') && seen.Add(t)) outp.Add(t);
+            if (t.Length > 0 && !t.Contains(' ') && seen.Add(t)) kept.Add(t);
         }
-        return outp;
+        return kept;
     }
 
     /// <summary>

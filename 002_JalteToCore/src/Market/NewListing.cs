@@ -362,11 +362,11 @@ namespace JalteTo.Core.Market
             else s.Add(Wait("NRG", "RG post-IPO range", "Needs 3 trading days."));
 
             // DY: days listed.
-            (string dl2, string word2) = info.Days < 5 ? (Red, "first week: very wide swings")
+            (string daysColor, string daysWord) = info.Days < 5 ? (Red, "first week: very wide swings")
                 : info.Days < QuietDays ? (Orange, "first month")
                 : info.Days < 90 ? (Yellow, "first quarter") : (Green, "settling in");
-            s.Add(new NewListingChip("NDY", dl2,
-                $"DY days listed: {info.Days} · {word2}{Environment.NewLine}{ip}{Environment.NewLine}Moves to the Stocks section when its first filings arrive, or after {MaxDays} days."));
+            s.Add(new NewListingChip("NDY", daysColor,
+                $"DY days listed: {info.Days} · {daysWord}{Environment.NewLine}{ip}{Environment.NewLine}Moves to the Stocks section when its first filings arrive, or after {MaxDays} days."));
 
             // AT daily ATR % (up to 14 days).
             s.Add(info.AtrPct is decimal at

@@ -282,9 +282,9 @@ public static class SimScoring
         {
             // All days of the best suggested version, matching the original's all-days count
             // above.
-            var brows = rows.Where(r => r.VersionId == best.Version.Id && r.Status == "exp").ToList();
+            var bestExpRows = rows.Where(r => r.VersionId == best.Version.Id && r.Status == "exp").ToList();
             lines.Add($"Best suggested ({best.Version.Label}): "
-                + (brows.Count == 0 ? "no EXP." : ExpSplit(brows) + "."));
+                + (bestExpRows.Count == 0 ? "no EXP." : ExpSplit(bestExpRows) + "."));
         }
         return new SimSummaryBlock("Expired fires (EXP)", lines);
     }
