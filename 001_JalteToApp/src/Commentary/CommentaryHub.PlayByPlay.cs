@@ -484,7 +484,7 @@ public sealed partial class CommentaryHub : IDisposable
         // skipped.
         if (_demo) return;                       // the demo's tale is the whole show
         // The market strip refreshes at most every 30 seconds.
-        if (((TimeSpan)(now - _lastMarketStrip)).TotalSeconds >= 30)
+        if ((now - _lastMarketStrip).TotalSeconds >= 30)
         {
             _lastMarketStrip = now;
             MarketStrip(pre || postOpen);        // the bar exists once, not twice
@@ -492,7 +492,7 @@ public sealed partial class CommentaryHub : IDisposable
         // Nothing is called until _primed is set.
         if (!_primed) return;
         // ---- the extended-hours market itself ----------------------
-        if (pre && _s.FuturesTalk && ((TimeSpan)(now - _lastFuturesLine)).TotalMinutes >= 15)
+        if (pre && _s.FuturesTalk && (now - _lastFuturesLine).TotalMinutes >= 15)
             FuturesLine(now, rec);
         if (pre && _s.PremarketTalk)
             foreach (var t in _s.Priority)

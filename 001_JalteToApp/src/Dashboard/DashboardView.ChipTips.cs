@@ -259,7 +259,7 @@ namespace JalteTo.App.Dashboard
                     // A WPF element can have only one parent, so it must leave the old panel
                     // before being added to the new one.
                     current.Children.Remove(card);
-                    ((Panel)wanted).Children.Add(card);
+                    wanted.Children.Add(card);
                 }
             }
             // Runs after every move so the section's visibility and count reflect the final

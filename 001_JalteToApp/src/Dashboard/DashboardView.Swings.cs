@@ -49,7 +49,7 @@ namespace JalteTo.App.Dashboard
                     DemoActionOff("adding a position"); return;
                 }
                 // Falls back to the run's last known price when there is no live quote.
-                var spot = (decimal?)SwingPriceNow(run.Symbol, run.IsCrypto) ?? run.Last;
+                var spot = SwingPriceNow(run.Symbol, run.IsCrypto) ?? run.Last;
                 SwingAddPosition?.Invoke(run.Symbol, run.IsCrypto, spot);
             };
             SwingsView.HelpRequested += run => ShowSwingShare(run, askHelp: true);

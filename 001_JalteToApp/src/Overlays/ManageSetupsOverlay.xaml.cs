@@ -1217,7 +1217,7 @@ public partial class ManageSetupsOverlay : UserControl
     private void UpdatePickers()
     {
         ColorSwatchButton.Background = HexBrush(_color!);
-        var ring = (Brush)Res("Brush.Accent");
+        var ring = Res("Brush.Accent");
         // Glyphs take the chosen color, lifted so they stay readable on the picker's dark cells.
         var onCell = ReadableOn(_color!, "#111A1F");
         PreviewLabel.Foreground = ReadableOn(_color!);
@@ -1228,7 +1228,7 @@ public partial class ManageSetupsOverlay : UserControl
             btn.Foreground = onCell;
         }
         foreach (var (hex, btn) in _colorButtons)
-            btn.BorderBrush = string.Equals(hex, _color, StringComparison.OrdinalIgnoreCase) ? ring : (Brush)Res("Brush.Line");
+            btn.BorderBrush = string.Equals(hex, _color, StringComparison.OrdinalIgnoreCase) ? ring : Res("Brush.Line");
     }
 
     private void UpdateConditionCount()
@@ -1327,7 +1327,7 @@ public partial class ManageSetupsOverlay : UserControl
                 ? "Not used for Neutral (either side of the band is a HIT)."
                 : "Move against the direction that ends the setup early as MISS. Sign is set for you. Blank = none.";
         FailHint.Foreground = Res(valid ? "Brush.Muted" : "Brush.Danger");
-        FailBox.BorderBrush = valid ? (Brush)Res("Brush.Line") : Res("Brush.Danger");
+        FailBox.BorderBrush = valid ? Res("Brush.Line") : Res("Brush.Danger");
         // A Neutral setup keeps its stored fail level, but the box is disabled.
         FailBox.IsEnabled = _direction != SetupDirection.Neutral;
     }
@@ -1356,7 +1356,7 @@ public partial class ManageSetupsOverlay : UserControl
             ? "Size of the move, e.g. 3. Sign comes from the direction (Up +, Down −, Neutral ±)."
             : $"Enter a number up to {1000m.ToString("0", CultureInfo.InvariantCulture)} (e.g. 3). No sign needed.";
         MoveHint.Foreground = Res(valid ? "Brush.Muted" : "Brush.Danger");
-        MoveBox.BorderBrush = valid ? (Brush)Res("Brush.Line") : Res("Brush.Danger");
+        MoveBox.BorderBrush = valid ? Res("Brush.Line") : Res("Brush.Danger");
     }
 
     private void UpdateDirectionButtons()

@@ -162,7 +162,7 @@ public static class SessionLiveChips
 
         // Volume is compared with the median of up to 25 bars before this one, excluding the bar
         // itself.
-        int v0 = Math.Max(0, index - 25);
+        int v0 = Math.Max(0, index - WashRules.VolumeLookback);
         decimal medianVolume = Median(Enumerable.Range(v0, index - v0).Select(k => bars[k].Volume).ToArray());
         decimal relVolume = medianVolume > 0 ? bar.Volume / medianVolume : 0m;
         decimal range = bar.High - bar.Low;
@@ -368,7 +368,7 @@ public static class SessionLiveChips
         public static int ConfirmBars => Th.WashConfirmBars;
         public const int MinBars = 16;
         /// <summary>
-        /// VolumeLookback matches the 25 used in BarWash, which does not read this constant.
+        /// VolumeLookback is the number of bars before the bar whose median volume BarWash compares with.
         /// </summary>
         public const int VolumeLookback = 25;
         public const int ConfirmWindow = 3;

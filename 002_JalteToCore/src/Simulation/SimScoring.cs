@@ -125,7 +125,7 @@ public static class SimScoring
     /// </summary>
     static bool? Held(SimResult r, SimResult orig) =>
         r.Check is { Done: > 0 } a && orig.Check is { Done: > 0 } o
-            ? a.AvgMove >= o.AvgMove - 0.02m && (a.WinAll ?? 0) >= (o.WinAll ?? 0) : null;
+            ? a.AvgMove >= o.AvgMove - MoveNoise && (a.WinAll ?? 0) >= (o.WinAll ?? 0) : null;
 
     /// <summary>
     /// avgMovePct is a percent of price, so a $10,000 position makes $100 per 1%. For example, 0.07
@@ -213,7 +213,7 @@ public static class SimScoring
         // 0.02, matching MoveNoise.
         string Line(string name, SimStats st, decimal overall) =>
             $"{name}: {st.Done} fires · avg {Move(st.AvgMove)} · win % of all {Pct(st.WinAll)}"
-            + (st.AvgMove - overall > 0.02m ? "  ▲" : overall - st.AvgMove > 0.02m ? "  ▼" : "");
+            + (st.AvgMove - overall > MoveNoise ? "  ▲" : overall - st.AvgMove > MoveNoise ? "  ▼" : "");
         var lines = new List<string> { $"The original's training fires (all: {all.Done} · avg {Move(all.AvgMove)}). ▲ / ▼ = better / worse than all." };
         lines.Add("Cycle score when it fired:");
         // "no score" is appended so fires without a cycle score are listed too. Empty bands are
