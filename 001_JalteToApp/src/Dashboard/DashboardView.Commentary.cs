@@ -460,13 +460,12 @@ public partial class DashboardView
     /// the streaming overlay to fill.</summary>
     private FrameworkElement Avatar(string who, double w, double h)
     {
-        var g = new Grid
+        return new Grid
         {
             Width = w, Height = h,
             Background = Brushes.Transparent,
             ToolTip = $"{who} · reserved for the OBS avatar ({(int)w} × {(int)h})",
         };
-        return g;
     }
 
     private void AddExtra(FrameworkElement el)

@@ -421,8 +421,7 @@ namespace JalteTo.App.Dashboard
                 go.Click += (_, _) => OpenCreatorStudio();
                 p.Children.Add(go);
             }
-            var card = new Border { Child = p, Background = PbpBrush("#0F171C"), BorderBrush = accent, BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(10), Padding = new Thickness(18, 14, 18, 16) };
-            return card;
+            return new Border { Child = p, Background = PbpBrush("#0F171C"), BorderBrush = accent, BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(10), Padding = new Thickness(18, 14, 18, 16) };
         }
 
         /// <summary>The Creator Studio window: the live show, opened on its

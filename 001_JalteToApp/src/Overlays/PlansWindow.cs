@@ -286,14 +286,13 @@ public sealed class PlansWindow : Window
         DockPanel.SetDock(inner, Dock.Top);     // the sentences own the top,
         body.Children.Add(inner);
 
-        var border = new Border
+        return new Border
         {
             Child = body, Background = Card,
             BorderBrush = current ? Teal : Edge,
             BorderThickness = new Thickness(current ? 1.5 : 1),
             CornerRadius = new CornerRadius(14), Padding = new Thickness(16)
         };
-        return border;
     }
 
     // The tools the add-on works with, each as a small badge.

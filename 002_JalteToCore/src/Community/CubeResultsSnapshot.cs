@@ -166,7 +166,7 @@ public sealed class CubeResultsSnapshot
             .ToList();
         // Every count is clamped and the day strings are rechecked, so nothing from the sender is
         // taken as is.
-        var clean = new CubeResultsSnapshot
+        return new CubeResultsSnapshot
         {
             Days = days,
             // Passed through as the seller wrote it.
@@ -177,7 +177,6 @@ public sealed class CubeResultsSnapshot
             AvgMove = s.AvgMove == null ? null : Math.Round(Math.Clamp(s.AvgMove.Value, -50m, 50m), 2),
             Taken = Day(s.Taken),
         };
-        return clean;
     }
 
     internal static int Tally(int n) => Math.Clamp(n, 0, MaxCount);
