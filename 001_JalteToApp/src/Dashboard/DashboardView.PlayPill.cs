@@ -284,7 +284,7 @@ namespace JalteTo.App.Dashboard
             // Reports need a live show and are greyed out during the demo.
             p.Children.Add(PlayMenuItem("📊  Hits report (Setups & Convergence)", () => _ = PlayReportAsync(hub.PlayHitsReportAsync), on && !demo));
             p.Children.Add(PlayMenuItem("🏁  Scoreboard", () => _ = PlayReportAsync(hub.PlayScoreboardAsync), on && !demo));
-            p.Children.Add(PlayMenuItem(demo ? "■  Stop the demo" : "▶  Demo (made-up prices)", () => hub.PlayDemoStart(), !creator || demo));
+            p.Children.Add(PlayMenuItem(demo ? "■  Stop the demo" : "▶  Demo (made-up prices)", () => { if (demo) hub.PlayDemoStop(); else hub.PlayDemoStart(); }, !creator || demo));
             p.Children.Add(PlayMenuItem("⚙  Play-by-Play settings…", () => OpenSettingsTab?.Invoke(TabAccount), true));
             p.Children.Add(PlayMenuItem("🎬  Creator Studio…", OpenCreatorStudioOrUpsell, true));
 

@@ -40,7 +40,7 @@ public static class AdminFeedRules
     public const string NoticesThread = "notices";
 
     /// <summary>How many characters a post's Text may hold.</summary>
-    public static int MaxLength(string kind) => kind == "ticker" ? MaxResults : MaxResults;
+    public static int MaxLength(string kind) => kind == "ticker" ? TickerChatRules.MaxLength : FeedRules.RoomMaxLength;
 
     /// <summary>The reason an edited text is refused, or <c>null</c> when it is committable. Empty text is refused (remove instead).</summary>
     public static string Problem(string kind, string text)
